@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+
+
+namespace GarteVia.App.Views
+{
+    public partial class AppsCard : UserControl
+    {
+        /// <summary>
+        /// This code-behind only loads the XAML markup and adds no logic.
+        /// </summary>
+        public AppsCard()
+        {
+            InitializeComponent();
+        }
+    }
+}

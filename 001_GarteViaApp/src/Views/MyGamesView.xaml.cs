@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace GarteVia.App.Views;
+
+public partial class MyGamesView : UserControl
+{
+    /// <summary>
+    /// Builds the view from its XAML; the code-behind holds no logic beyond this.
+    /// </summary>
+    public MyGamesView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace GarteVia.App.Views;
+
+public partial class NetworkPriorityCard : UserControl
+{
+    /// <summary>
+    /// Builds the card from its XAML; the code-behind holds no logic beyond this.
+    /// </summary>
+    public NetworkPriorityCard()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace GarteVia.App.Views;
+
+public partial class PowerPlanInfoCard : UserControl
+{
+    /// <summary>
+    /// The card has no code-behind logic; its content and bindings all come from its XAML.
+    /// </summary>
+    public PowerPlanInfoCard() => InitializeComponent();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace GarteVia.App.Views;
+
+public partial class ResourcesView : UserControl
+{
+    /// <summary>
+    /// The page has no code-behind logic; its content and bindings come from its XAML.
+    /// </summary>
+    public ResourcesView() => InitializeComponent();
+}
