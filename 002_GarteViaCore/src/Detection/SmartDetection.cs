@@ -1,4 +1,5 @@
 using System.Globalization;
+using GarteVia.Core.Actions;
 using GarteVia.Core.Hardware;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Machine;

@@ -1,11 +1,5 @@
 using System.Text.Json;
-using GarteVia.Core.Compat;
-using GarteVia.Core.Diagnostics;
-using GarteVia.Core.Filesystem;
-using GarteVia.Core.Guards;
 using GarteVia.Core.Journal;
-using GarteVia.Core.Restore;
-using GarteVia.Core.Safety;
 using GarteVia.Core.Tweaks;
 
 namespace GarteVia.Core.Engine;

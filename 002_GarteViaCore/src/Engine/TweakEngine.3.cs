@@ -1,10 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using GarteVia.Core.Abstractions;
-using GarteVia.Core.Backup;
-using GarteVia.Core.Catalog;
 using GarteVia.Core.Changes;
-using GarteVia.Core.Elevation;
 using GarteVia.Core.Journal;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Machine;

@@ -1,7 +1,5 @@
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Changes;
-using GarteVia.Core.Diagnostics;
-using GarteVia.Core.Discovery;
 using GarteVia.Core.Journal;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Machine;

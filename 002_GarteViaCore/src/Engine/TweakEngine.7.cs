@@ -1,11 +1,8 @@
-using GarteVia.Core.Apply;
 using GarteVia.Core.Changes;
 using GarteVia.Core.Journal;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Machine;
-using GarteVia.Core.Platform;
 using GarteVia.Core.Tweaks;
-using GarteVia.Core.Verification;
 
 namespace GarteVia.Core.Engine;
 
@@ -13,7 +10,7 @@ namespace GarteVia.Core.Engine;
 public sealed partial class TweakEngine
 {
     /// <summary>Applies the selected tweaks after confirmation.</summary>
-    public async Task<EngineRunResult> ApplyAsync(ApplyRequest request, SystemModel.SystemInfo system,
+    internal async Task<EngineRunResult> ApplyAsync(ApplyRequest request, SystemModel.SystemInfo system,
         JournalIndex journal, IMachineWriter writer, IProgress<EngineProgress>? progress,
         CancellationToken ct, ExecuteOptions options, List<string> warnings)
     {

@@ -1,13 +1,8 @@
 using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
-using GarteVia.Core.Backups;
 using GarteVia.Core.Changes;
-using GarteVia.Core.Changes.Handlers;
-using GarteVia.Core.Health;
 using GarteVia.Core.Journal;
-using GarteVia.Core.Logging;
 using GarteVia.Core.Machine;
-using GarteVia.Core.CLI;
 using GarteVia.Core.Profiles;
 using GarteVia.Core.SystemModel;
 using GarteVia.Core.Tweaks;
@@ -18,7 +13,7 @@ namespace GarteVia.Core.Engine;
 
 public sealed partial class TweakEngine
 {
-    public async Task<ChangePlan> GetPlanAsync(ApplyRequest request, SystemInfo system, JournalIndex journal,
+    internal async Task<ChangePlan> GetPlanAsync(ApplyRequest request, SystemInfo system, JournalIndex journal,
         CancellationToken ct = default)
     {
         TweakEngineDependencies d = _d;

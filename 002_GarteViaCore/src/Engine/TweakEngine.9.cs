@@ -51,7 +51,7 @@ public sealed partial class TweakEngine
     /// <param name="warnings">The receiving warning list.</param>
     /// <param name="ct">Cancels confirmation.</param>
     /// <returns><see langword="true"/> when work may continue.</returns>
-    private async System.Threading.Tasks.Task<bool> RestorePointGateAsync(
+    private async System.Threading.Tasks.Task<bool> RestorePointGateCoreAsync(
         SystemInfo system, bool forRevert, bool hasHigh,
         IMachineWriter writer, List<string> warnings, CancellationToken ct)
     {

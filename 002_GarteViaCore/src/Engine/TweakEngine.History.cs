@@ -64,7 +64,5 @@ public sealed partial class TweakEngine
 
     private string SuspendBitLocker() => _d.BitLocker.SuspendForOneRestart();
 
-    private string ResumeBitLocker() => _d.BitLocker.Resume();
-
     private sealed record Captured(IChangeHandler Handler, ChangeSpec Spec, JsonNode Original);
 }

@@ -1,3 +1,4 @@
+using GarteVia.Core.Actions;
 using GarteVia.Core.Cleaning;
 using GarteVia.Core.Localization;
 

@@ -1,3 +1,5 @@
+using GarteVia.Core.Actions;
+
 namespace GarteVia.Core.Hardware;
 
 /// <summary>

@@ -118,7 +118,7 @@ public static class Loc
 	}
 
 	/// <summary>The line a source string stands for in the current language: its pack's entry where the pack has it, itself where it does not.</summary>
-	public static string T(string english) => current.T(english);
+	public static string T(this string english) => current.T(english);
 
 	/// <summary>The line an interpolated English string stands for in the current language: the pack's entry with the values at its slots, or, where the pack has no such entry, the English line built the same way.</summary>
 	public static string T(LocText text) => current.T(text);

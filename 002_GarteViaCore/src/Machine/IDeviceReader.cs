@@ -2,24 +2,6 @@ using GarteVia.Core.Abstractions;
 
 namespace GarteVia.Core.Machine;
 
-/// <summary>A device as powercfg sees it.</summary>
-public sealed record DevicePowerFacts(
-    string InstanceName,
-    string Name,
-    bool CanWakeAnyLogon,
-    bool CanWakeAnyAc,
-    bool CanWakeAnyBattery);
-
-/// <summary>A device that is present and enumerates.</summary>
-public sealed record DeviceFacts(
-    string InstanceId,
-    string Name,
-    int? Status,
-    string Service,
-    string SetupClass,
-    string HardwareIds,
-    string FriendlyName);
-
 /// <summary>One node of the OS's device tree, with its parent, driver service, class and ids.</summary>
 public sealed record DeviceNode(
     string InstanceId,

@@ -1,6 +1,4 @@
-using GarteVia.Core.Environment;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Plan;
 using GarteVia.Core.Tweaks;
 
 namespace GarteVia.Core.Profiles;

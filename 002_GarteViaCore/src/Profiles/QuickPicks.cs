@@ -1,7 +1,5 @@
 using GarteVia.Core.Actions;
-using GarteVia.Core.Environment;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Plan;
 using GarteVia.Core.Tweaks;
 
 namespace GarteVia.Core.Profiles;

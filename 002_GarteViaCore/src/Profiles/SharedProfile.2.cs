@@ -1,6 +1,5 @@
 using GarteVia.Core.Actions;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Seal;
 using GarteVia.Core.Tweaks;
 
 namespace GarteVia.Core.Profiles;

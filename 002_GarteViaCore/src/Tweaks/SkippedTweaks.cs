@@ -1,4 +1,3 @@
-using GarteVia.Core.Settings;
 
 namespace GarteVia.Core.Tweaks;
 

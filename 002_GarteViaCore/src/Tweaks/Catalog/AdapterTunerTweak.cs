@@ -1,6 +1,5 @@
 using GarteVia.Core.Changes;
 using GarteVia.Core.Machine;
-using GarteVia.Core.Plans;
 using GarteVia.Core.SystemModel;
 
 namespace GarteVia.Core.Tweaks.Catalog;

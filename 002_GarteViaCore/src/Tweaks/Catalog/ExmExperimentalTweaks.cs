@@ -1,7 +1,5 @@
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Changes;
-using GarteVia.Core.HardwareDb;
-using GarteVia.Core.HardwareDb.Devices;
 using GarteVia.Core.SystemModel;
 
 namespace GarteVia.Core.Tweaks.Catalog;

@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Changes;
 using GarteVia.Core.Abstractions;
-using GarteVia.Core.Plans;
 using GarteVia.Core.SystemModel;
 
 namespace GarteVia.Core.Tweaks.Catalog;

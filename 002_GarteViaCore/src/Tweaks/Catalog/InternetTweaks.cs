@@ -1,6 +1,5 @@
 using GarteVia.Core.Changes;
 using GarteVia.Core.Engine;
-using GarteVia.Core.Tweaks.Advice;
 
 namespace GarteVia.Core.Tweaks.Catalog;
 

@@ -1,8 +1,6 @@
 using GarteVia.Core.Changes;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Machine;
-using GarteVia.Core.Plans;
-using GarteVia.Core.Safety;
 using GarteVia.Core.SystemModel;
 
 namespace GarteVia.Core.Tweaks.Catalog;

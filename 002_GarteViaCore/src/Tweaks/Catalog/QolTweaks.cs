@@ -1,4 +1,3 @@
-using GarteVia.Core.Capabilities;
 using GarteVia.Core.Changes;
 using GarteVia.Core.SystemModel;
 

@@ -1,0 +1,6 @@
+namespace GarteVia.Core.Changes;
+
+/// <summary>A change to a network adapter, which takes effect only once the adapter restarts.</summary>
+public interface IAdapterChange
+{
+}

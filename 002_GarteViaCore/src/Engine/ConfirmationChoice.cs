@@ -1,0 +1,14 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>The choice a confirmation was answered with.</summary>
+public enum ConfirmationChoice
+{
+    Confirm,
+    Cancel,
+    Continue,
+    ApplyAtNextRestart,
+    PauseAndRestart,
+    ContinueWithout,
+    EnableProtectionAndCreate,
+    EnableProtectionAndRetry,
+}

@@ -1,0 +1,7 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>When Windows last started.</summary>
+public interface IBootTimeProvider
+{
+    DateTimeOffset? LastBootUtc { get; }
+}

@@ -1,0 +1,6 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>Restarts Windows.</summary>
+public interface IRestarter
+{
+}

@@ -1,0 +1,7 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>The restore points on the machine.</summary>
+public interface IRestorePointCatalog
+{
+    IReadOnlyList<RestorePointInfo> List();
+}

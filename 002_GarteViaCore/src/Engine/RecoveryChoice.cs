@@ -1,0 +1,8 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>What to do with an interrupted earlier run.</summary>
+public enum RecoveryChoice
+{
+    KeepChanges,
+    RestoreOriginal,
+}

@@ -1,0 +1,10 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>How a restart request ended.</summary>
+public enum RestartStatus
+{
+    Restarting,
+    Busy,
+    Cancelled,
+    Failed,
+}

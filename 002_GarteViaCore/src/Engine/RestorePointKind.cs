@@ -1,0 +1,9 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>Who made a restore point.</summary>
+public enum RestorePointKind
+{
+    GarteVia,
+    System,
+    Other,
+}

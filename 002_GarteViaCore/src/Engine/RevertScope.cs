@@ -1,0 +1,10 @@
+namespace GarteVia.Core.Engine;
+
+/// <summary>How much an undo covers.</summary>
+public enum RevertScope
+{
+    Session,
+    Tweak,
+    TweakList,
+    UndoEverything,
+}

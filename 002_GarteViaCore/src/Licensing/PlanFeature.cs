@@ -1,0 +1,37 @@
+namespace GarteVia.Core.Licensing;
+
+/// <summary>A feature of the app that a plan may or may not include.</summary>
+public enum PlanFeature
+{
+    QuickOptimise,
+    SmartDetection,
+    Backups,
+    Fixes,
+    Resources,
+    BiosGuide,
+    Support,
+    Settings,
+    Tests,
+    StartupViewer,
+    CleanerWindowsTemp,
+    AskAi,
+    Crosshair,
+    CrosshairPlus,
+    Profiles,
+    SystemCleaner,
+    ServicesBasic,
+    ServicesCustom,
+    Uninstall,
+    Autoruns,
+    NetworkRepair,
+    FpsLimiter,
+    GameSettings,
+    DriveOptimise,
+    GameBoost,
+    TimerTools,
+    NetworkPriority,
+    AdapterTuner,
+    UsbPresets,
+    NvidiaProfiles,
+    ExtremeTweaks,
+}
