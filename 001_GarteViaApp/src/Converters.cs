@@ -53,12 +53,12 @@ public sealed class StatusIconConverter : IValueConverter
     /// </summary>
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is Core.Tweaks.TweakStatusKind s ? s switch
     {
-        Core.Tweaks.TweakStatusKind.Applied or Core.Tweaks.TweakStatusKind.Kept => "circle-check",
-        Core.Tweaks.TweakStatusKind.RevertsAtBoot => "rotate-cw",
+        Core.Tweaks.TweakStatusKind.Applied or Core.Tweaks.TweakStatusKind.AlreadySetByWindows => "circle-check",
+        Core.Tweaks.TweakStatusKind.AppliedRestartPending => "rotate-cw",
         Core.Tweaks.TweakStatusKind.NotApplied => "circle-minus",
-        Core.Tweaks.TweakStatusKind.Unavailable => "ban",
-        Core.Tweaks.TweakStatusKind.Overwritten or Core.Tweaks.TweakStatusKind.Stale or Core.Tweaks.TweakStatusKind.GroupPolicyOverwritten => "triangle-alert",
-        Core.Tweaks.TweakStatusKind.Failed => "circle-x",
+        Core.Tweaks.TweakStatusKind.NotSupported => "ban",
+        Core.Tweaks.TweakStatusKind.ChangedOutsideApp or Core.Tweaks.TweakStatusKind.NeedsAttention or Core.Tweaks.TweakStatusKind.ManagedByPolicy => "triangle-alert",
+        Core.Tweaks.TweakStatusKind.Unknown => "circle-x",
         _ => "circle",
     } : "circle";
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;

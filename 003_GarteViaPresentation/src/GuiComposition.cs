@@ -54,7 +54,7 @@ public static class GuiComposition
         var adapter = system.Current.Network?.Active;
         // Only the IPv4 DNS servers are read, so an adapter with IPv6-only DNS yields an empty
         // list.
-        var dns = adapter is null ? null : engine.Machine.Dns.Read(adapter.InterfaceGuid, DnsFamily.V4);
+        var dns = adapter is null ? null : engine.Machine.Dns.Read(adapter.InterfaceGuid, DnsFamily.IPv4);
         // Empty rather than null, so the DNS test always starts from a list.
         return dns?.Servers ?? [];
     }

@@ -7,17 +7,17 @@ public static class Ct
 {
     /// <summary>Leading icon path.</summary>
     public static readonly DependencyProperty IconProperty =
-        DependencyProperty.RegisterAttached(nameof(Icon), typeof(string), typeof(Ct),
+        DependencyProperty.RegisterAttached("Icon", typeof(string), typeof(Ct),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsMeasure));
 
     /// <summary>Trailing icon path.</summary>
     public static readonly DependencyProperty TrailingIconProperty =
-        DependencyProperty.RegisterAttached(nameof(TrailingIcon), typeof(string), typeof(Ct),
+        DependencyProperty.RegisterAttached("TrailingIcon", typeof(string), typeof(Ct),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsMeasure));
 
     /// <summary>Empty-state hint.</summary>
     public static readonly DependencyProperty PlaceholderProperty =
-        DependencyProperty.RegisterAttached(nameof(Placeholder), typeof(string), typeof(Ct),
+        DependencyProperty.RegisterAttached("Placeholder", typeof(string), typeof(Ct),
             new FrameworkPropertyMetadata(propertyChangedCallback: null));
 
     /// <summary>

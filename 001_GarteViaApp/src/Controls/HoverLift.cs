@@ -10,7 +10,7 @@ public static class HoverLift
 {
     /// <summary>Attach to a card or tile and the hover motion follows, in whatever the element is made of.</summary>
     public static readonly DependencyProperty IsEnabledProperty =
-        DependencyProperty.RegisterAttached(nameof(IsEnabled), typeof(bool), typeof(HoverLift), new(false, OnIsEnabledChanged));
+        DependencyProperty.RegisterAttached("IsEnabled", typeof(bool), typeof(HoverLift), new(false, OnIsEnabledChanged));
 
     /// <summary>
     /// Negative Y moves the element up by 3 device-independent pixels.

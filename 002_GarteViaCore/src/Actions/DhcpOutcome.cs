@@ -5,4 +5,5 @@ public enum DhcpOutcome
 {
     Renewed,
     FixedIp,
+    Failed,
 }

@@ -7,7 +7,7 @@ using GarteVia.Core.Tweaks;
 
 /// <summary>
 /// Runs Windows' own drive optimiser (<c>defrag.exe X: /O</c>) on one fixed drive. The action has no undo by design:
-/// defragmenting changes nothing you could want back, so its token is empty.
+/// defragmenting changes nothing you could want back.
 /// </summary>
 public sealed class OptimiseDriveAction(IDriveTools tools, FixedDrive drive, DriveOptimisationHistory history, TimeProvider time) : IOneShotAction
 {
@@ -36,16 +36,14 @@ public sealed class OptimiseDriveAction(IDriveTools tools, FixedDrive drive, Dri
     public Applicability IsApplicable(SystemInfo system) => Applicability.Yes;
 
     /// <summary>
-    /// The plan reports no bytes or seconds freed and no undo token, matching an action that cannot
-    /// be reversed.
+    /// The plan reports no bytes freed and no count, only the optimiser step it runs.
     /// </summary>
     public Task<ActionPlan> PlanAsync(CancellationToken cancellationToken) => Task.FromResult(new ActionPlan(
         Id,
         Name,
-        BytesFreed: null,
-        SecondsFreed: null,
-        DriveSteps: [$"defrag {_drive.Letter}: /O ({_drive.What})"],
-        UndoToken: null));
+        Bytes: null,
+        Count: null,
+        Locations: [$"defrag {_drive.Letter}: /O ({_drive.What})"]));
 
     public Task<ActionOutcome> ExecuteAsync(CancellationToken cancellationToken)
     {

@@ -16,9 +16,9 @@ public sealed class CleanerTarget(
     string name,
     string description,
     Risk risk,
-    bool perUser,
     Func<IReadOnlyList<WinPath>> roots,
     CleanerServices services,
+    bool perUser = false,
     bool blockWhileRestartPending = false,
     string? note = null) : IOneShotAction
 {
@@ -38,9 +38,9 @@ public sealed class CleanerTarget(
         if (blockWhileRestartPending && services.Servicing.RebootPending)
             return Task.FromResult(new ActionPlan(
                 Id, Name,
-                EstimatedBytes: null, EstimatedFiles: null,
-                Operations: [],
-                Warning: Loc.T("An installer is waiting for a restart – restart first, then clean.")));
+                Bytes: null, Count: null,
+                Locations: [],
+                Blocker: Loc.T("An installer is waiting for a restart – restart first, then clean.")));
 
         var (allowed, notes) = Verified();
         // With no allowed root, the first guard refusal is shown as the warning; only when every
@@ -48,10 +48,10 @@ public sealed class CleanerTarget(
         if (allowed.Count == 0)
             return Task.FromResult(new ActionPlan(
                 Id, Name,
-                EstimatedBytes: null,
-                EstimatedFiles: null,
-                Operations: [],
-                Warning: notes.FirstOrDefault() ?? Loc.T("Nothing found to clean on this PC.")));
+                Bytes: null,
+                Count: null,
+                Locations: [],
+                Blocker: notes.FirstOrDefault() ?? Loc.T("Nothing found to clean on this PC.")));
 
         // The estimate sums one scan per verified root; duplicate roots were already dropped, so
         // no folder is counted twice.
@@ -62,10 +62,10 @@ public sealed class CleanerTarget(
 
         return Task.FromResult(new ActionPlan(
             Id, Name,
-            EstimatedBytes: total.Bytes,
-            EstimatedFiles: total.Files,
-            Operations: operations.AsReadOnly(),
-            Warning: null));
+            Bytes: total.Bytes,
+            Count: total.Files,
+            Locations: operations.AsReadOnly(),
+            Blocker: null));
     }
 
     public Task<ActionOutcome> ExecuteAsync(CancellationToken cancellationToken)

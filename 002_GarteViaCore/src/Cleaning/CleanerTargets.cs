@@ -81,58 +81,53 @@ public static class CleanerTargets
         [
             new CleanerTarget(
                 id: "clean.user-temp",
-                title: Loc.T("Your temporary files"),
+                name: Loc.T("Your temporary files"),
                 description: Loc.T("Leftovers in your user TEMP folder that apps didn't delete. Anything changed in the last 24 hours, or in use, is kept."),
                 risk: Risk.Safe,
-                recommended: true,
-                paths: () => user is not null ? UserTemp(user) : [],
-                services: services,
-                removesRoots: true),
+                roots: () => user is not null ? UserTemp(user) : [],
+                services: services),
 
             new CleanerTarget(
                 id: "clean.windows-temp",
-                title: Loc.T("Windows temporary files"),
+                name: Loc.T("Windows temporary files"),
                 description: Loc.T("Leftovers in Windows' own Temp folder. Anything changed in the last 24 hours, or in use, is kept."),
                 risk: Risk.Safe,
-                paths: () => [folders.Windows.Append("Temp")],
-                services: services,
-                removesRoots: true),
+                roots: () => [folders.Windows.Append("Temp")],
+                services: services),
 
             new CleanerTarget(
                 id: "clean.shader-cache",
-                title: Loc.T("GPU shader caches"),
+                name: Loc.T("GPU shader caches"),
                 description: Loc.T("DirectX shader cache folders from Windows, NVIDIA and AMD found on this PC."),
                 risk: Risk.Moderate,
-                recommended: true,
-                paths: () => user is not null ? ShaderCaches(user) : [],
+                roots: () => user is not null ? ShaderCaches(user) : [],
                 services: services,
-                consequence: Loc.T("Games stutter briefly the first time you play them again while the cache rebuilds.")),
+                note: Loc.T("Games stutter briefly the first time you play them again while the cache rebuilds.")),
 
             new CleanerTarget(
                 id: "clean.browser-cache",
-                title: Loc.T("Browser caches (Chrome, Edge, Firefox)"),
+                name: Loc.T("Browser caches (Chrome, Edge, Firefox)"),
                 description: Loc.T("Saved copies of web pages and images. Your history, passwords, cookies and sign-ins are not touched. Close your browser first: files in use are kept."),
                 risk: Risk.Safe,
-                recommended: true,
-                paths: () => user is not null ? BrowserCaches(files, user) : [],
+                roots: () => user is not null ? BrowserCaches(files, user) : [],
                 services: services,
-                consequence: Loc.T("Websites load a little slower the first time you visit them again.")),
+                note: Loc.T("Websites load a little slower the first time you visit them again.")),
 
             new CleanerTarget(
                 id: "clean.crash-reports",
-                title: Loc.T("Crash dumps and error reports"),
+                name: Loc.T("Crash dumps and error reports"),
                 description: Loc.T("Memory dumps and error reports Windows and apps saved after crashes."),
                 risk: Risk.Safe,
-                paths: () => CrashReports(folders, user),
+                roots: () => CrashReports(folders, user),
                 services: services,
-                consequence: Loc.T("If you're troubleshooting crashes with support, keep these until they've seen them.")),
+                note: Loc.T("If you're troubleshooting crashes with support, keep these until they've seen them.")),
 
             new CleanerTarget(
                 id: "clean.delivery-optimization",
-                title: Loc.T("Delivery Optimization cache"),
+                name: Loc.T("Delivery Optimization cache"),
                 description: Loc.T("Update pieces Windows kept to share with other PCs. Windows downloads them again if it needs them."),
                 risk: Risk.Safe,
-                paths: () => [folders.Windows.Append("ServiceProfiles").Append("NetworkService")
+                roots: () => [folders.Windows.Append("ServiceProfiles").Append("NetworkService")
                     .Append("AppData").Append("Local").Append("Microsoft").Append("Windows")
                     .Append("DeliveryOptimization").Append("Cache")],
                 services: services),
@@ -140,43 +135,41 @@ public static class CleanerTargets
             // Display driver installers unpack here and never tidy up after themselves.
             new CleanerTarget(
                 id: "clean.driver-installers",
-                title: Loc.T("Graphics driver installer leftovers"),
+                name: Loc.T("Graphics driver installer leftovers"),
                 description: Loc.T("Files NVIDIA and AMD driver installers unpack and leave behind (C:\\NVIDIA, C:\\AMD). The installed drivers aren't affected."),
                 risk: Risk.Safe,
-                paths: () => DriverLeftovers(files, folders),
+                roots: () => DriverLeftovers(files, folders),
                 services: services),
 
             new CleanerTarget(
                 id: "clean.thumbnails",
-                title: Loc.T("Thumbnail cache"),
+                name: Loc.T("Thumbnail cache"),
                 description: Loc.T("Small pictures File Explorer saves for folders of photos and videos. They are made again when needed."),
                 risk: Risk.Safe,
-                recommended: true,
-                paths: () => user is null
+                roots: () => user is null
                     ? []
                     : [user.LocalAppData.Append("Microsoft").Append("Windows").Append("Explorer")],
                 services: services,
-                consequence: Loc.T("File Explorer keeps some of these open, so part of the cache may only be removed after a restart.")),
+                note: Loc.T("File Explorer keeps some of these open, so part of the cache may only be removed after a restart.")),
 
             new CleanerTarget(
                 id: "clean.launcher-caches",
-                title: Loc.T("Game launcher caches and logs"),
+                name: Loc.T("Game launcher caches and logs"),
                 description: Loc.T("Web caches, logs and crash dumps of Steam and the Epic Games Launcher. Games, saves and settings are never touched."),
                 risk: Risk.Safe,
-                recommended: true,
-                paths: () => LauncherCaches(folders, user),
+                roots: () => LauncherCaches(folders, user),
                 services: services),
 
             // Prefetch helps a program's second launch onwards – mostly game launchers and utilities – not
             // a game's frame rate, so it's a cleanup with an honest downside, not an FPS tweak.
             new CleanerTarget(
                 id: "clean.prefetch",
-                title: Loc.T("Prefetch"),
+                name: Loc.T("Prefetch"),
                 description: Loc.T("Windows' notes on how programs start, used to start them faster. Windows rebuilds them as you use the PC."),
                 risk: Risk.Moderate,
-                paths: () => [folders.Windows.Append("Prefetch")],
+                roots: () => [folders.Windows.Append("Prefetch")],
                 services: services,
-                consequence: Loc.T("What can happen: apps and games open slower for the first few launches. No FPS gain."))
+                note: Loc.T("What can happen: apps and games open slower for the first few launches. No FPS gain."))
         ];
     }
 

@@ -167,7 +167,7 @@ public sealed class CliApplication
             return 2;
         }
 
-        var system = new SystemInfoProvider(facts).Get();
+        var system = SystemInfoBuilder.Build(facts.Read());
         // The JSON report gets a trailing newline added, while the text report is written as
         // returned, so the shell prompt starts on its own line either way.
         var text = output == "json"

@@ -60,15 +60,15 @@ public sealed class CliConfirmationService : IConfirmationService
                 if (rpu.ForRevert)
                 {
                     _host.Error.WriteLine("Warning: no restore point (" + rpu.Reason + "). Undoing anyway: undo is never blocked.");
-                    return new ConfirmationAnswer(ConfirmationChoice.Continue);
+                    return new ConfirmationAnswer(ConfirmationChoice.ContinueWithout);
                 }
                 // Enabling protection is checked before continuing without a checkpoint. With both
                 // flags given, the run still gets a restore point whenever the engine can enable
                 // protection.
                 if (rpu.CanEnableProtection && _consent.EnableSystemProtection)
-                    return new ConfirmationAnswer(ConfirmationChoice.EnableProtectionAndRetry);
+                    return new ConfirmationAnswer(ConfirmationChoice.EnableProtectionAndCreate);
                 if (rpu.CanContinue && _consent.ContinueWithoutRestorePoint)
-                    return new ConfirmationAnswer(ConfirmationChoice.Continue);
+                    return new ConfirmationAnswer(ConfirmationChoice.ContinueWithout);
                 // Exit code 4 sets restore-point refusals apart from code 3, which is used for
                 // missing consent. The message offers only the flags that this request's
                 // CanEnableProtection and CanContinue allow.

@@ -155,7 +155,7 @@ public static class CliPlanText
     private static string Label(OutcomeKind kind) => kind switch
     {
         OutcomeKind.Applied => "done",
-        OutcomeKind.AlreadySet => "already set",
+        OutcomeKind.AlreadyInState => "already set",
         OutcomeKind.Reverted => "undone",
         OutcomeKind.KeptNewerValue => "kept your newer value",
         OutcomeKind.RolledBack => "failed, put back",

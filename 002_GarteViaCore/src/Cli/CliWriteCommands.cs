@@ -145,7 +145,7 @@ internal sealed class CliWriteCommands
             return Codes.Blocked;
         }
 
-        if (plan.Skipped.FirstOrDefault(s => s.Reason == SkipReason.UpdatePending) is { } pending)
+        if (plan.Skipped.FirstOrDefault(s => s.Reason == SkipReason.WaitingForUpdate) is { } pending)
         {
             // An update is still pending: stop, so the command isn't
             // reported as Done over what never ran.
@@ -455,7 +455,7 @@ internal sealed class CliWriteCommands
             return Codes.Blocked;
         }
 
-        var result = Wait(writer.RecoverAsync(keep ? RecoveryChoice.KeepChanges : RecoveryChoice.RestoreOriginal, CancellationToken.None));
+        var result = Wait(writer.RecoverAsync(keep ? RecoveryChoice.KeepAsIs : RecoveryChoice.RestoreOriginal, CancellationToken.None));
         _host.Out.WriteLine(keep ? "Kept the interrupted change as it is." : "Put back the original values of the interrupted change.");
         _host.Out.Write(CliPlanText.Outcomes(result));
         // Settled outcomes return null so the caller goes on with its own change; any other status
@@ -470,7 +470,7 @@ internal sealed class CliWriteCommands
         _host.Out.Write(CliPlanText.Outcomes(result));
         if (confirmations.Refusal is { } refusal)
         {
-            _host.Error.WriteLine(refusal.Text);
+            _host.Error.WriteLine(refusal.Message);
         }
 
         var code = MapStatus(result, confirmations.Refusal?.Code);
@@ -489,12 +489,12 @@ internal sealed class CliWriteCommands
     {
         EngineRunStatus.Completed => result.RestartNeeded ? Codes.RebootRequired : Codes.Ok,
         EngineRunStatus.NothingToDo => Codes.Ok,
-        EngineRunStatus.CompletedWithIssues when refusal is null && result.Outcomes.All(o => o.Kind is OutcomeKind.Applied or OutcomeKind.AlreadyApplied or OutcomeKind.Skipped or OutcomeKind.Recovered or OutcomeKind.Reverted) => result.RestartNeeded ? Codes.RebootRequired : Codes.Ok,
+        EngineRunStatus.CompletedWithIssues when refusal is null && result.Outcomes.All(o => o.Kind is OutcomeKind.Applied or OutcomeKind.AlreadyInState or OutcomeKind.Skipped or OutcomeKind.Recovered or OutcomeKind.Reverted) => result.RestartNeeded ? Codes.RebootRequired : Codes.Ok,
         EngineRunStatus.CompletedWithIssues => refusal ?? Codes.RunFailed,
         EngineRunStatus.Cancelled => refusal ?? Codes.Blocked,
         EngineRunStatus.Busy => Codes.AlreadyRunning,
         EngineRunStatus.BackupFailed => result.Outcomes.Any(o => o.Kind == OutcomeKind.Applied) ? Codes.RunFailed : Codes.NoRestorePoint,
-        EngineRunStatus.SafeMode or EngineRunStatus.RecoveryPending or EngineRunStatus.NotElevated or EngineRunStatus.BlockedOnThisPc => Codes.Blocked,
+        EngineRunStatus.SafeMode or EngineRunStatus.RecoveryPending or EngineRunStatus.NotElevated or EngineRunStatus.ServerEdition => Codes.Blocked,
         _ => Codes.UnknownError,
     };
 

@@ -38,7 +38,7 @@ public static partial class DebugReport
 
         sb.AppendLine();
         sb.AppendLine("== This PC ==");
-        sb.AppendLine(ScanReport.Text(publicView, tweaks.Select(t => t.Tweak).ToList()));
+        sb.AppendLine(ScanReport.Text(publicView, tweaks.Select(t => t.Tweak).ToList(), ignoreServerGate: false));
 
         sb.AppendLine("== Tweak status ==");
         // Ordinal ordering by id keeps the status list in the same order on every machine and

@@ -42,8 +42,8 @@ public static class DiagnosticsExport
 
         var files = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["scan.txt"] = ScanReport.Text(info, tweaks),
-            ["scan.json"] = ScanReport.Json(info, tweaks),
+            ["scan.txt"] = ScanReport.Text(info, tweaks, ignoreServerGate: false),
+            ["scan.json"] = ScanReport.Json(info, tweaks, ignoreServerGate: false),
             ["facts.json"] = JsonSerializer.Serialize(redactedFacts, Options),
         };
         // The snapshot is stored as given; only the final scrub below passes over it.

@@ -33,7 +33,7 @@ public static class TweakDocs
 
         // Grouped exactly like the app: Advanced and Lab tweaks group under the tab name.
         foreach (IGrouping<string, ITweak> group in tweaks
-                     .GroupBy(t => t.Tab == TweakTab.Main
+                     .GroupBy(t => t.Tab == TweakTab.None
                          ? TweakText.Display(t.Category)
                          : TweakTabs.Where(t.Tab))
                      .OrderBy(g => Order(g.First())))
@@ -86,7 +86,7 @@ public static class TweakDocs
         return sb.ToString();
     }
 
-    private static int Order(ITweak t) => t.Tab == TweakTab.Main ? 1000 + (int)t.Category : (int)t.Tab;
+    private static int Order(ITweak t) => t.Tab == TweakTab.None ? 1000 + (int)t.Category : (int)t.Tab;
 
     /// <summary>Keeps a table cell on one line and one column; a pipe would split the row.</summary>
     private static string Cell(string text) => text.Replace("|", "\\|", StringComparison.Ordinal)

@@ -37,7 +37,7 @@ public static class TweakSourcesDoc
             "Undo always puts back exactly what was there before (the value, its type, or \"not set\"), as recorded in the backup the moment before the change. The \"How Undo restores it\" column says what that means for each tweak.");
 
         foreach (IGrouping<string, ITweak> group in tweaks
-                     .GroupBy(t => t.Tab == TweakTab.Main
+                     .GroupBy(t => t.Tab == TweakTab.None
                          ? TweakText.Display(t.Category)
                          : TweakTabs.Where(t.Tab))
                      .OrderBy(g => Order(g.First())))
@@ -77,7 +77,7 @@ public static class TweakSourcesDoc
         return sb.ToString();
     }
 
-    private static int Order(ITweak t) => t.Tab == TweakTab.Main ? 1000 + (int)t.Category : (int)t.Tab;
+    private static int Order(ITweak t) => t.Tab == TweakTab.None ? 1000 + (int)t.Category : (int)t.Tab;
 
     private static string Links(IReadOnlyList<string> urls) => urls.Count == 0
         ? "–"

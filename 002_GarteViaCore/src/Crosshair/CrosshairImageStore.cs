@@ -130,7 +130,7 @@ public sealed class CrosshairImageStore(IAppDataStore store, AppPaths paths)
         int left = p.Width, right = -1, top = p.Height, bottom = -1;
         for (var y = 0; y < p.Height; y++)
             for (var x = 0; x < p.Width; x++)
-                if (p[x, y].A != 0)
+                if (p[x, y].Alpha != 0)
                 {
                     left = Math.Min(left, x); right = Math.Max(right, x);
                     top = Math.Min(top, y); bottom = Math.Max(bottom, y);

@@ -395,6 +395,33 @@ public static class CrosshairPng
         }
     }
 
+    /// <summary>The pixels as a PNG file: 8-bit RGBA, rows unfiltered, the same pixels always giving the same bytes.</summary>
+    public static byte[] Encode(CrosshairPixels pixels)
+    {
+        ArgumentNullException.ThrowIfNull(pixels);
+        using var file = new MemoryStream();
+        file.Write(Signature);
+        // Bit depth 8 and colour type 6 (RGBA); compression, filter and interlace stay 0.
+        Span<byte> header = stackalloc byte[13];
+        BinaryPrimitives.WriteUInt32BigEndian(header, (uint)pixels.Width);
+        BinaryPrimitives.WriteUInt32BigEndian(header[4..], (uint)pixels.Height);
+        header[8] = 8;
+        header[9] = 6;
+        WriteChunk(file, "IHDR", header);
+        using var packed = new MemoryStream();
+        using (var zlib = new ZLibStream(packed, CompressionLevel.SmallestSize, leaveOpen: true))
+        {
+            for (int y = 0; y < pixels.Height; y++)
+            {
+                zlib.WriteByte(0);
+                zlib.Write(pixels.Rgba, y * pixels.Width * 4, pixels.Width * 4);
+            }
+        }
+        WriteChunk(file, "IDAT", packed.ToArray());
+        WriteChunk(file, "IEND", []);
+        return file.ToArray();
+    }
+
     private static void WriteChunk(Stream to, string name, ReadOnlySpan<byte> body)
     {
         Span<byte> number = stackalloc byte[4];

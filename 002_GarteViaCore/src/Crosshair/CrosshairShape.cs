@@ -6,4 +6,10 @@ public sealed record CrosshairShape(CrosshairPart Part, bool IsOutline, int X, i
     public uint Rgb { get; init; }
     public double Alpha { get; init; } = 1;
     public int Layer { get; init; }
+
+    /// <summary>For a picture: its id, the size it is drawn at before turning, and the turn in degrees.</summary>
+    public string? Image { get; init; }
+    public int ImageWidth { get; init; }
+    public int ImageHeight { get; init; }
+    public int Rotation { get; init; }
 }

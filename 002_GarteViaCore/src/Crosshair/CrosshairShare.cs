@@ -221,6 +221,79 @@ public static class CrosshairShare
     }
 
     /// <summary>
+    /// Reads an exported file back into the crosshairs it carries, with the same checks as a
+    /// code: every design must read back, and every picture must be kept under a safe name.
+    /// </summary>
+    /// <param name="fileName">The file's name, for the message when it isn't a crosshair file.</param>
+    /// <param name="content">The file's bytes.</param>
+    /// <param name="keepImage">As for <see cref="ReadCode"/>.</param>
+    /// <param name="error">Why it's not usable, for the message box to show.</param>
+    /// <returns>The crosshairs in file order, or null when the file is not usable.</returns>
+    public static IReadOnlyList<SharedCrosshair>? ReadFile(
+        string? fileName,
+        byte[] content,
+        Func<byte[], CrosshairImageImport> keepImage,
+        out string? error)
+    {
+        ArgumentNullException.ThrowIfNull(content);
+        ArgumentNullException.ThrowIfNull(keepImage);
+
+        error = null;
+        if (content.Length > MaxFileBytes)
+        {
+            error = Loc.T("That file is too big to be a crosshair file.");
+            return null;
+        }
+
+        const string Damaged = "That crosshair file is damaged or incomplete. Ask for it to be exported again.";
+        try
+        {
+            using var document = JsonDocument.Parse(content, new JsonDocumentOptions { MaxDepth = 16 });
+            var root = document.RootElement;
+            // The format marker is checked first, so another program's JSON gets its own message.
+            if (root.ValueKind != JsonValueKind.Object
+                || !root.TryGetProperty("format", out var format) || format.ValueKind != JsonValueKind.String
+                || format.GetString() != FileFormat)
+            {
+                error = Loc.T($"{fileName ?? "That file"} isn't a crosshair file. Crosshair files end in .{FileExtension} and are made with Export.");
+                return null;
+            }
+            if (!root.TryGetProperty("crosshairs", out var list) || list.ValueKind != JsonValueKind.Array
+                || list.GetArrayLength() is 0 or > MaxFileCrosshairs
+                || ReadImages(root, "images") is not { } images)
+            {
+                error = Loc.T(Damaged);
+                return null;
+            }
+
+            var read = new List<SharedCrosshair>();
+            foreach (var item in list.EnumerateArray())
+            {
+                if (item.ValueKind != JsonValueKind.Object
+                    || !item.TryGetProperty("design", out var designElement)
+                    || ReadDesign(designElement) is not { } design)
+                {
+                    error = Loc.T(Damaged);
+                    return null;
+                }
+                var name = item.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
+                // One picture that can't be kept refuses the whole file, as it does a code.
+                if (KeepPictures(new SharedCrosshair(CleanName(name), design), images, keepImage, out error) is not { } kept)
+                {
+                    return null;
+                }
+                read.Add(kept);
+            }
+            return read;
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
+        {
+            error = Loc.T(Damaged);
+            return null;
+        }
+    }
+
+    /// <summary>
     /// A name made pasteable and shortened to the width a crosshair list can draw: no control
     /// letters, runs of spaces folded into one, capped at 40.
     /// What's left reads as "Shared crosshair" when nothing readable does.

@@ -21,7 +21,7 @@ public static class CrosshairSimple {
     /// added here joins every row at once.
     /// </summary>
     private static bool IsLine(CrosshairLayer l)
-        => l.Role is CrosshairRole.Top or CrosshairRole.Bottom or CrosshairRole.Left or CrosshairRole.Right;
+        => l.Role is CrosshairRole.TopLine or CrosshairRole.BottomLine or CrosshairRole.LeftLine or CrosshairRole.RightLine;
 
     /// <summary>All of the lines: the layers in one of the four arm roles.</summary>
     public static IEnumerable<CrosshairLayer> Lines(CrosshairDesign design)

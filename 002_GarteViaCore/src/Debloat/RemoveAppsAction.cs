@@ -28,10 +28,10 @@ public sealed class RemoveAppsAction(
     public Task<ActionPlan> PlanAsync(CancellationToken cancellationToken) =>
         Task.FromResult(new ActionPlan(
             Id, Name,
-            ReclaimBytes: null,
-            ItemCount: picked.Count,
-            Details: picked.Select(p => Loc.T($"{Loc.T(p.App.DisplayName)} ({p.Package.Name})")).ToList(),
-            Preview: picked.Count == 0 ? Loc.T("No apps are ticked.") : null));
+            Bytes: null,
+            Count: picked.Count,
+            Locations: picked.Select(p => Loc.T($"{Loc.T(p.App.DisplayName)} ({p.Package.Name})")).ToList(),
+            Blocker: picked.Count == 0 ? Loc.T("No apps are ticked.") : null));
 
     public Task<ActionOutcome> ExecuteAsync(CancellationToken cancellationToken)
     {

@@ -146,7 +146,7 @@ public static class SmartDetection
         {
             // The driver said nothing about its age: the brand link is all that is honest to offer.
             return new DetectionCheck(Loc.T("Graphics driver"), version, CheckStatus.Info,
-                Loc.T("Check for a newer driver on your card maker's website now and then (Resources has the official links)."), GuideId: "resources");
+                Loc.T("Check for a newer driver on your card maker's website now and then (Resources has the official links)."), PageKey: "resources");
         }
 
         // Counts whole calendar months and ignores days: a driver dated 2025-12-31 checked on
@@ -164,7 +164,7 @@ public static class SmartDetection
         return new DetectionCheck(Loc.T("Graphics driver"), detail, CheckStatus.Tip,
             Loc.T(months, $"This driver is {months} month old.", $"This driver is {months} months old.") +
             " " + Loc.T("Newer drivers often fix games: get the latest from your card maker (Resources has the official links)."),
-            GuideId: "resources");
+            PageKey: "resources");
     }
 
     /// <summary>
@@ -194,7 +194,7 @@ public static class SmartDetection
             // The only guide id passed on is "expo", remapped to "bios". Any other guide id from
             // the tip is dropped, so it has no link here.
             return new DetectionCheck(Loc.T("Memory"), detail, CheckStatus.Tip, below.Text,
-                GuideId: below.GuideId == "expo" ? "bios" : null);
+                PageKey: below.GuideId == "expo" ? "bios" : null);
         }
 
         if (assessment.Tips.FirstOrDefault(t => t.Kind == HardwareTipKind.Info) is not { } note)
@@ -202,7 +202,7 @@ public static class SmartDetection
             return new DetectionCheck(Loc.T("Memory"), detail, CheckStatus.Good, Loc.T("Your memory runs at its rated speed."));
         }
 
-        return new DetectionCheck(Loc.T("Memory"), detail, CheckStatus.Info, note.Text, GuideId: note.GuideId == "expo" ? "bios" : null);
+        return new DetectionCheck(Loc.T("Memory"), detail, CheckStatus.Info, note.Text, PageKey: note.GuideId == "expo" ? "bios" : null);
     }
 
     /// <summary>
@@ -224,7 +224,7 @@ public static class SmartDetection
         // A drive with a sick part is the first thing to look at, before any tweak.
         if (details.Drives.SelectMany(HardwareAdvice.DriveProblems).FirstOrDefault() is { } parts)
         {
-            return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Warning, parts, GuideId: "hardware");
+            return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Warning, parts, PageKey: "hardware");
         }
 
         // True only when every drive is a hard disk. A mix of an SSD and an HDD falls through to
@@ -240,7 +240,7 @@ public static class SmartDetection
         if (details.TrimOn is false)
         {
             return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Tip,
-                Loc.T("TRIM is off, so SSDs slowly get slower. Hardware › Storage › Optimise drives runs it now."), GuideId: "hardware");
+                Loc.T("TRIM is off, so SSDs slowly get slower. Hardware › Storage › Optimise drives runs it now."), PageKey: "hardware");
         }
 
         return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Good, Loc.T("SSD with TRIM on."));

@@ -1,11 +1,22 @@
+using GarteVia.Core.Tweaks;
+
 namespace GarteVia.Core.Engine;
 
 /// <summary>What a run would change, what it leaves out and why, before anything is changed.</summary>
 public sealed record ChangePlan(
     PlanKind Kind,
-    object Request,
+    PlanRequest Request,
     IReadOnlyList<PlannedTweak> Tweaks,
     IReadOnlyList<SkippedItem> Skipped,
     IReadOnlyList<DriftItem> Drift,
     string? Blocker,
-    string? ProfileId);
+    IReadOnlyList<string>? Notes)
+{
+    public bool IsEmpty => Tweaks.Count == 0;
+
+    public bool HasHighRisk => Tweaks.Any(t => t.EffectiveRisk >= Risk.High);
+
+    public bool NeedsRestart => Tweaks.Any(t => t.Restart == RestartKind.Restart);
+
+    public string? ProfileId => (Request as ApplyRequest)?.ProfileId;
+}

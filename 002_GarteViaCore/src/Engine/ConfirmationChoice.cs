@@ -5,10 +5,8 @@ public enum ConfirmationChoice
 {
     Confirm,
     Cancel,
-    Continue,
     ApplyAtNextRestart,
     PauseAndRestart,
     ContinueWithout,
     EnableProtectionAndCreate,
-    EnableProtectionAndRetry,
 }

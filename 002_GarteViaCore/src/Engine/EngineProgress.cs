@@ -1,4 +1,4 @@
 namespace GarteVia.Core.Engine;
 
 /// <summary>How far a run has got.</summary>
-public sealed record EngineProgress(string Text, int Done, int Total);
+public sealed record EngineProgress(string Message, int Done, int Total);

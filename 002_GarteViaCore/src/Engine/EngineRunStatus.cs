@@ -14,5 +14,4 @@ public enum EngineRunStatus
     ServerEdition,
     BackupFailed,
     RiskNotAllowed,
-    BlockedOnThisPc,
 }

@@ -4,4 +4,6 @@ namespace GarteVia.Core.Engine;
 public interface IRestorePointCatalog
 {
     IReadOnlyList<RestorePointInfo> List();
+    bool Delete(long sequence);
+    bool ScheduleRestore(long sequence);
 }

@@ -54,7 +54,7 @@ internal sealed class JournalIndex
     public IEnumerable<JournalFile> Files => Loaded.Files;
 
     public IEnumerable<EntryRef> Outstanding(string? tweakId = null) =>
-        Entries.Where(e => e.Operation.Type == OperationType.Tweak
+        Entries.Where(e => e.Operation.Type == OperationType.Apply
                            && e.Entry.IsOutstanding
                            && (tweakId is null || string.Equals(e.Operation.TweakId, tweakId, StringComparison.Ordinal)));
 
@@ -64,7 +64,7 @@ internal sealed class JournalIndex
     /// </summary>
     public IEnumerable<(JournalFile File, JournalOperation Operation)> PendingOperations(bool includeTransient) =>
         Files.SelectMany(f => f.Document.Operations
-            .Where(o => o.State == OperationState.InProgress
+            .Where(o => o.State == OperationState.Pending
                         && o.Type != OperationType.Action
                         && (includeTransient || o.Type != OperationType.Transient))
             .Select(o => (f, o)));

@@ -5,8 +5,6 @@ public enum OutcomeKind
 {
     Applied,
     AlreadyInState,
-    AlreadyApplied,
-    AlreadySet,
     NotSupported,
     Cancelled,
     Skipped,

@@ -3,6 +3,6 @@ namespace GarteVia.Core.Engine;
 /// <summary>What to do with an interrupted earlier run.</summary>
 public enum RecoveryChoice
 {
-    KeepChanges,
+    KeepAsIs,
     RestoreOriginal,
 }

@@ -4,7 +4,13 @@ namespace GarteVia.Core.Engine;
 public enum RestorePointAvailability
 {
     Available,
+
+    /// <summary>Turned off by policy.</summary>
     Disabled,
+
+    /// <summary>System Restore isn't there (Safe Mode, Sandbox, this edition).</summary>
     NotAvailable,
+
+    /// <summary>System Protection is off for the system drive.</summary>
     Covered,
 }

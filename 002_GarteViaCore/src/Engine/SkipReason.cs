@@ -16,5 +16,4 @@ public enum SkipReason
     MadeByNewerVersion,
     OtherAccount,
     NothingToUndo,
-    UpdatePending,
 }

@@ -9,7 +9,7 @@ namespace GarteVia.Core.Engine;
 
 public sealed partial class TweakEngine
 {
-    private async Task<TweakStatusResult> EvaluateAsync(SystemInfo system, ITweak tweak, JournalIndex journal, CancellationToken ct)
+    private async Task<TweakStatusResult> StateOfAsync(ITweak tweak, SystemInfo system, JournalIndex journal, CancellationToken ct)
     {
         try
         {
@@ -45,8 +45,8 @@ public sealed partial class TweakEngine
             if (tweak.Blocker(ctx) is { } blocker)
                 return new TweakStatusResult(tweak.Id, TweakStatus.NotSupported(blocker), null, false, note, null);
 
-            // Madness blocker: a Windows update still waiting on a restart.
-            string? finishUpdate = (tweak.Risk >= Risk.Madness ? FinishingUpdateReason : null) is { } fr
+            // Extreme blocker: a Windows update still waiting on a restart.
+            string? finishUpdate = (tweak.Risk >= Risk.Extreme ? FinishingUpdateReason : null) is { } fr
                 ? Loc.T($"{fr} Restart first, then this can be turned on.")
                 : null;
 
@@ -56,11 +56,11 @@ public sealed partial class TweakEngine
                     tweak.Choice is null or { MultiSelect: true } ? TweakStatus.NotSupported(tweak.NoChangesReason) : new TweakStatus(TweakStatusKind.NotApplied, null),
                     null, false, note, null);
 
-            // Each change is probed separately, so 2 of 3 applied gives PartiallyApplied and 0 of
+            // Each change is probed separately, so 2 of 3 applied gives Partial and 0 of
             // 3 gives NotApplied.
             int done = spec.Count(s => HandlerFor(s).IsApplied(s, _d.Reader));
             var kind = done == spec.Count && spec.Count > 0 ? TweakStatusKind.Applied
-                     : done > 0 ? TweakStatusKind.PartiallyApplied : TweakStatusKind.NotApplied;
+                     : done > 0 ? TweakStatusKind.Partial : TweakStatusKind.NotApplied;
             return new TweakStatusResult(tweak.Id, new TweakStatus(kind, null), finishUpdate, false, note, null);
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -72,7 +72,7 @@ public sealed partial class TweakEngine
 
     /// <summary>Creates a system restore point and waits for Windows to list it. Returns null on
     /// success, otherwise a message saying why no restore point was made.</summary>
-    private async Task<string?> CreateRestorePointAsync(IMachineWriter writer, string description, CancellationToken ct)
+    private async Task<string?> TryCreateRestorePointAsync(IMachineWriter writer, CancellationToken ct, string description)
     {
         IRestorePointService restorePoints = _d.RestorePoints;
         // A missing sequence number counts as 0, so the first restore point ever made still shows

@@ -113,7 +113,7 @@ public sealed partial class TweakEngine
         // Targets are deduplicated case-insensitively, so two entries on the same target with
         // different casing count once.
         targets.AddRange(LoadReadOnly().Outstanding(id.Value).Select(e => e.Entry.Target).Distinct(StringComparer.OrdinalIgnoreCase));
-        return new ListAdapter<string>(targets);
+        return targets.AsReadOnly();
     }
 
     /// <summary>
@@ -286,7 +286,7 @@ public sealed partial class TweakEngine
             // live but Windows has not switched to it yet.
             bool awaitingRestart = tweak.Restart == RestartKind.Restart
                 && outstanding.Any(e => e.Operation.StartedUtc > _d.Boot.LastBootUtc);
-            return new TweakStatus(awaitingRestart ? TweakStatusKind.AwaitingRestart : TweakStatusKind.Enabled, null);
+            return new TweakStatus(awaitingRestart ? TweakStatusKind.AppliedRestartPending : TweakStatusKind.Applied, null);
         }
 
         // Partial means some parts still hold and the rest are back at their originals, with none
@@ -358,7 +358,7 @@ public sealed partial class TweakEngine
                 })
                 .Where(b => b.Changes > 0)
                 .OrderByDescending(b => b.CreatedUtc));
-        return new ListAdapter<BackupFileInfo>(backups);
+        return backups.AsReadOnly();
     }
 
     /// <summary>
@@ -427,16 +427,16 @@ public sealed partial class TweakEngine
             return Loc.T("Another Combo's Tweaks operation is running. Try again when it has finished.");
         }
 
-        // Safe Mode is treated as Unsupported without asking the restore-point service.
+        // Safe Mode is treated as NotAvailable without asking the restore-point service.
         var availability = _d.System().Boot.IsSafeMode
-            ? RestorePointAvailability.Unsupported
+            ? RestorePointAvailability.NotAvailable
             : _d.RestorePoints.GetAvailability();
         var message = availability switch
             {
                 RestorePointAvailability.Available => await TryCreateRestorePointAsync(writer, cancellationToken, description).ConfigureAwait(false),
-                RestorePointAvailability.ProtectionOff =>
+                RestorePointAvailability.Covered =>
                     Loc.T("System Protection (System Restore) is turned off for your system drive. Turn it on in System Properties › System Protection first."),
-                RestorePointAvailability.BlockedByPolicy =>
+                RestorePointAvailability.Disabled =>
                     Loc.T("System Restore is turned off by your organisation."),
                 _ => Loc.T("System Restore isn't available here (Safe Mode, Windows Sandbox or this edition of Windows)."),
             };

@@ -116,7 +116,7 @@ public sealed partial class TweakEngine
         }
 
         // The explicit "these tweaks" set: only the listed tweaks' records apply (always newest-first).
-        var listFilter = request.Scope == RevertScope.Tweaks
+        var listFilter = request.Scope == RevertScope.TweakList
             ? new HashSet<string>((request.TweakList ?? throw new ArgumentException("Tweak IDs required.", nameof(request))).Select(static t => t.Value), StringComparer.Ordinal)
             : null;
 
@@ -191,10 +191,10 @@ public sealed partial class TweakEngine
             if (changes.Count > 0)
             {
                 // A tweak that no longer exists in the catalogue still gets a plan row, with
-                // default ID, Recommended risk, Restart impact and no restart.
-                perTweak.Add(new PlannedTweak(tweak?.Id ?? default, name, tweak?.EffectiveRisk(system) ?? Risk.Recommended,
-                    tweak?.Impact ?? Impact.Restart, tweak?.Restart ?? RestartKind.None, null, Array.Empty<SideEffect>(),
-                    changes, null, TweakWarnings.None, null, tweak?.ShortDescription, WhatItChanges: tweak?.Details.WhatItChanges));
+                // default ID, Safe risk, Situational impact and no restart.
+                perTweak.Add(new PlannedTweak(tweak?.Id ?? default, name, tweak?.EffectiveRisk(system) ?? Risk.Safe,
+                    tweak?.Impact ?? Impact.Situational, tweak?.Restart ?? RestartKind.None, null, Array.Empty<SideEffect>(),
+                    changes, null, TweakWarnings.None, null, tweak?.ShortDescription, Technical: tweak?.Details.WhatItChanges));
             }
         }
 
@@ -457,7 +457,7 @@ public sealed partial class TweakEngine
             // Rollback gets the handlers in the same order as captured, which matches op.Entries
             // by index; false is passed as the last argument.
             var needsAttention = !Rollback(op, captured.Select(static c => c.Handler).ToList(), writer, false);
-            op.State = needsAttention ? OperationState.NeedsAttention : OperationState.Reverted;
+            op.State = needsAttention ? OperationState.RollbackFailed : OperationState.RolledBack;
             // The journal save here is best-effort: a failed save must not hide the apply failure
             // being reported.
             TrySave(file, null);

@@ -44,35 +44,28 @@ public sealed partial class TweakEngine
         List<(ITweak Tweak, JournalOperation Op)> adapterOps, IMachineWriter writer,
         List<TweakOutcome> outcomes, List<string> warnings)
     {
-        // Each distinct non-empty adapter behind the registry values of these operations is
+        // Each distinct non-empty adapter behind the adapter changes of these operations is
         // restarted once, even when several tweaks touched it, so a reconnect failure is judged
         // per adapter rather than per tweak.
-        foreach (Guid adapter in adapterOps.SelectMany(a => a.Op.Entries
-                         .Select(e => RegistryChangeHandler.DeserializeSpecStatic(e.Spec).Target)
-                         .OfType<RegistryValueTarget>()
-                         .Select(t => new RegistryAccessor(_d.Reader, writer).AdapterForRegistryTarget(t))
-                         .OfType<Guid>())
+        foreach (Guid adapter in adapterOps.SelectMany(a => AdaptersOf(a.Op))
                      .Where(g => g != Guid.Empty)
                      .Distinct().ToList())
         {
             if (TryRestartAdapter(adapter, writer)) continue;
 
             _log.Warn($"Adapter {adapter:B} didn't reconnect after restarting; putting its changes back.");
-            // Only operations that wrote a registry value mapping to the failed adapter are
-            // undone; changes to other adapters stay in place.
-            foreach (var (tweak, op) in adapterOps.Where(a => a.Op.Entries
-                         .Select(e => RegistryChangeHandler.DeserializeSpecStatic(e.Spec).Target)
-                         .OfType<RegistryValueTarget>()
-                         .Any(t => new RegistryAccessor(_d.Reader, writer).AdapterForRegistryTarget(t) == adapter)))
+            // Only operations that changed the failed adapter are undone; changes to other
+            // adapters stay in place.
+            foreach (var (tweak, op) in adapterOps.Where(a => AdaptersOf(a.Op).Contains(adapter)))
             {
-                List<IChangeHandler> handlers = op.Entries.Select(e => ChangeHandlerRegistrar.HandlerFor(e.Kind)).ToList();
+                List<IChangeHandler> handlers = op.Entries.Select(e => ChangeHandlers.All[e.Kind]).ToList();
                 // Passing true limits the rollback to entries already marked Applied, so pending
                 // entries that never reached the machine are not restored.
                 bool undone = Rollback(op, handlers, writer, true);
                 op.State = undone ? OperationState.RolledBack : OperationState.Failed;
                 // Any earlier outcome for this tweak is dropped first, so each tweak reports a
                 // single outcome and the rollback result replaces the success.
-                outcomes.RemoveAll(o => o.TweakId == tweak.Id.Value);
+                outcomes.RemoveAll(o => o.Id == tweak.Id.Value);
                 outcomes.Add(new(tweak.Id.Value, tweak.Name, undone
                     ? OutcomeKind.RolledBack
                     : OutcomeKind.RollbackFailed,
@@ -88,6 +81,9 @@ public sealed partial class TweakEngine
                 warnings.Add(Loc.T("Still offline: restart your PC. Your original network settings have been put back."));
         }
     }
+
+    private static IEnumerable<Guid> AdaptersOf(JournalOperation op) =>
+        op.Entries.Select(e => TryDecode(e, out _, out var spec) ? spec : null).OfType<IAdapterChange>().Select(c => c.Adapter);
 
     private bool TryRestartAdapter(Guid adapter, IMachineWriter writer)
     {
@@ -290,7 +286,7 @@ public sealed partial class TweakEngine
 
     private void RestoreTransients(JournalIndex journal, IMachineWriter writer, List<string> warnings)
     {
-        foreach (var pending in journal.PendingOperations(true).Where(p => p.Op.Type == OperationType.Transient).ToList())
+        foreach (var pending in journal.PendingOperations(true).Where(p => p.Operation.Type == OperationType.Transient).ToList())
         {
             (JournalFile file, JournalOperation op) = pending;
             EndTransient((file, op), writer);
@@ -351,7 +347,7 @@ public sealed partial class TweakEngine
         JournalIndex journal = LoadReadOnly();
         // Pending operations are listed from a read-only load, so reporting interrupted runs never
         // changes the journal.
-        IReadOnlyList<InterruptedItem> pending = journal.PendingOperations(false).Select(p => Describe(p.Op)).ToList();
+        IReadOnlyList<InterruptedItem> pending = journal.PendingOperations(false).Select(p => Describe(p.Operation)).ToList();
         return Task.FromResult(new RecoveryReport(pending, journal.Loaded.Unreadable.Count));
     }
 

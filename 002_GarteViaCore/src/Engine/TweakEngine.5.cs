@@ -43,7 +43,7 @@ public sealed partial class TweakEngine
 
         var outcomes = new List<TweakOutcome>();
         // Snapshot: the loop saves as it goes, so don't enumerate the live list.
-        foreach (var (file, op) in journal.PendingOperations().ToList())
+        foreach (var (file, op) in journal.PendingOperations(false).ToList())
         {
             var identity = Describe(op);
             var result = op.Type == OperationType.Apply
@@ -70,11 +70,11 @@ public sealed partial class TweakEngine
                 identity.Description));
         }
 
-        // Success needs every outcome Recovered. One RevertFailed makes the run Partial, and an
+        // Completed needs every outcome Recovered. One RevertFailed makes it CompletedWithIssues, and an
         // empty list is NothingToDo.
         var status = outcomes.Count == 0
             ? EngineRunStatus.NothingToDo
-            : outcomes.All(o => o.Kind == OutcomeKind.Recovered) ? EngineRunStatus.Success : EngineRunStatus.Partial;
+            : outcomes.All(o => o.Kind == OutcomeKind.Recovered) ? EngineRunStatus.Completed : EngineRunStatus.CompletedWithIssues;
         return Task.FromResult(new EngineRunResult(status, outcomes, false, warnings));
     }
 
@@ -301,7 +301,7 @@ public sealed partial class TweakEngine
             if (!TryDecode(entry.Entry, out var handler, out var change))
             {
                 // Recorded by a newer build's handler; can't be described or reverted here.
-                warnings.Add(Loc.T($"{Loc.T(TweakName(entry.Operation.TweakId))}: made by a newer version of Combo's Tweaks."));
+                warnings.Add(Loc.T($"{Loc.T(TweakDisplayName(entry.Operation.TweakId))}: made by a newer version of Combo's Tweaks."));
                 continue;
             }
 
@@ -320,14 +320,14 @@ public sealed partial class TweakEngine
             }
 
             changes.Add(new ReportChange(
-                TweakName(entry.Operation.TweakId), handler.DescribeTarget(change), handler.DescribeOriginal(entry.Entry.Original),
+                TweakDisplayName(entry.Operation.TweakId), handler.DescribeTarget(change), handler.DescribeOriginal(entry.Entry.Original),
                 handler.DescribeDesired(change), current, entry.Operation.StartedUtc));
 
             // Outstanding entries that aren't cleanly Applied, or whose operation is still
             // pending, are listed and also raised as warnings.
             if (entry.Entry.State != EntryState.Applied || entry.Operation.State == OperationState.Pending)
             {
-                warnings.Add(Loc.T($"{Loc.T(TweakName(entry.Operation.TweakId))}: {handler.DescribeTarget(change)} – interrupted or couldn't be undone ({entry.Entry.State})."));
+                warnings.Add(Loc.T($"{Loc.T(TweakDisplayName(entry.Operation.TweakId))}: {handler.DescribeTarget(change)} – interrupted or couldn't be undone ({entry.Entry.State})."));
             }
         }
 
@@ -341,7 +341,7 @@ public sealed partial class TweakEngine
                 string action;
                 if (op.Type == OperationType.Apply)
                 {
-                    action = Loc.T($"Applied {Loc.T(TweakName(op.TweakId))}");
+                    action = Loc.T($"Applied {Loc.T(TweakDisplayName(op.TweakId))}");
                 }
                 else if (op.TweakId == BitLockerSuspendId)
                 {
@@ -357,7 +357,7 @@ public sealed partial class TweakEngine
                 }
                 else
                 {
-                    action = op.TweakId is not null ? Loc.T($"Undid {Loc.T(TweakName(op.TweakId))}") : Loc.T("Undo everything");
+                    action = op.TweakId is not null ? Loc.T($"Undid {Loc.T(TweakDisplayName(op.TweakId))}") : Loc.T("Undo everything");
                 }
 
                 string result = op.State switch

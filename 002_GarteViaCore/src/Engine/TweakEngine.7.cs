@@ -10,9 +10,9 @@ namespace GarteVia.Core.Engine;
 public sealed partial class TweakEngine
 {
     /// <summary>Applies the selected tweaks after confirmation.</summary>
-    internal async Task<EngineRunResult> ApplyAsync(ApplyRequest request, SystemModel.SystemInfo system,
-        JournalIndex journal, IMachineWriter writer, IProgress<EngineProgress>? progress,
-        CancellationToken ct, ExecuteOptions options, List<string> warnings)
+    private async Task<EngineRunResult> ExecuteApplyAsync(ApplyRequest request, ExecuteOptions options, SystemModel.SystemInfo system,
+        JournalIndex journal, IMachineWriter writer, List<string> warnings, IProgress<EngineProgress>? progress,
+        CancellationToken ct)
     {
         if (system.Boot.IsSafeMode) { return EngineRunResult.Refused(EngineRunStatus.SafeMode, ApplyBlocker(system, journal)!); }
         if (!system.Session.IsElevated) { return EngineRunResult.Refused(EngineRunStatus.NotElevated, Loc.T("Combo's Tweaks needs to run as administrator to change system settings.")); }
@@ -32,7 +32,7 @@ public sealed partial class TweakEngine
         }
 
         // Confirmation, built from the plan rather than the UI's own best guess.
-        if (!await ConfirmApplyAsync(plan, options.PreviewShown, ct).ConfigureAwait(false))
+        if (!await ConfirmPlanAsync(plan, options.PreviewShown, ct).ConfigureAwait(false))
         {
             _log.Info("Apply cancelled at confirmation; nothing was changed.");
             return new EngineRunResult(EngineRunStatus.Cancelled, skippedOutcomes, false, warnings);
@@ -56,7 +56,7 @@ public sealed partial class TweakEngine
         }
 
         // A declined or failed restore-point gate cancels the run before any tweak is written.
-        if (!await RestorePointGateAsync(system, forTweakRestore: false, highRisk: plan.HasHighRisk, writer, warnings, ct).ConfigureAwait(false))
+        if (!await RestorePointGateAsync(system, forRevert: false, hasHigh: plan.HasHighRisk, writer, warnings, ct).ConfigureAwait(false))
         { return new EngineRunResult(EngineRunStatus.Cancelled, skippedOutcomes, false, warnings); }
 
         EngineRunStatus status = EngineRunStatus.Completed;
@@ -85,7 +85,7 @@ public sealed partial class TweakEngine
                 continue;
             }
             // A failed DNS pre-check skips only this tweak, and nothing is written for it.
-            string? preCheckProblem = await DnsPreCheckAsync(captures!, ct).ConfigureAwait(false);
+            string? preCheckProblem = await CheckDnsServersAsync(captures!, ct).ConfigureAwait(false);
             if (preCheckProblem is not null)
             {
                 skippedOutcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name, OutcomeKind.Skipped, preCheckProblem));
@@ -99,7 +99,7 @@ public sealed partial class TweakEngine
                 {
                     // The same handlers that wrote the entries restore them. The post-actions then
                     // run again so the restored DNS takes effect as well.
-                    bool restored = Rollback(operation, operation.Entries.Select(e => ChangeHandlers.All[e.Kind]).ToList(), writer, withinTimeSlice: true);
+                    bool restored = Rollback(operation, operation.Entries.Select(e => ChangeHandlers.All[e.Kind]).ToList(), writer, onlyApplied: true);
                     operation.State = restored ? OperationState.RolledBack : OperationState.RollbackFailed;
                     RunPostActions(tweak, writer, warnings);
                     // Saving here makes the journal record RolledBack or RollbackFailed rather
@@ -147,7 +147,7 @@ public sealed partial class TweakEngine
             {
                 foreach (var (tweak, op) in probation)
                 {
-                    bool ok = Rollback(op, op.Entries.Select(e => ChangeHandlers.All[e.Kind]).ToList(), writer, withinTimeSlice: true);
+                    bool ok = Rollback(op, op.Entries.Select(e => ChangeHandlers.All[e.Kind]).ToList(), writer, onlyApplied: true);
                     op.State = ok ? OperationState.RolledBack : OperationState.RollbackFailed;
                     // The earlier Applied outcome is removed so that each tweak is reported
                     // exactly once, with its final state.

@@ -13,10 +13,10 @@ namespace GarteVia.Core.Engine;
 
 public sealed partial class TweakEngine
 {
-    internal async Task<ChangePlan> GetPlanAsync(ApplyRequest request, SystemInfo system, JournalIndex journal,
+    private async Task<ChangePlan> PlanApplyCoreAsync(ApplyRequest request, SystemInfo system, JournalIndex journal,
         CancellationToken ct = default)
     {
-        TweakEngineDependencies d = _d;
+        EngineDependencies d = _d;
         List<PlannedTweak> plan = new ();
         List<SkippedItem> skipped = new ();
         TweakTier needs = Plans.TierOfProfile(request.ProfileId);
@@ -71,7 +71,7 @@ public sealed partial class TweakEngine
     }
 
     /// <summary>
-    /// One tweak's planning pass from GetPlanAsync: retired, applicability, tier and licence checks,
+    /// One tweak's planning pass from PlanApplyCoreAsync: retired, applicability, tier and licence checks,
     /// extreme and pending-update checks, option check, manual-only check, target context, claim check
     /// against DeclaredTargets, change description and capture, restorability checks. Returns the
     /// planned tweak and its captured changes, or a skip explaining why it can't be safely done on
@@ -195,7 +195,7 @@ public sealed partial class TweakEngine
     public async Task<RestartResult> RestartAsync(
         CancellationToken cancellationToken = default)
     {
-        TweakEngineDependencies d = _d;
+        EngineDependencies d = _d;
         if (d.Restarter is null)
         {
             return new RestartResult(RestartStatus.Failed, Loc.T("Restart Windows from the Start menu."), false);

@@ -65,11 +65,11 @@ public sealed partial class TweakEngine
         // Safe Mode can't create one, and no protection isn't an "error";
         // both are stated up front rather than surfaced as a failure.
         var availability = system.Boot.IsSafeMode
-            ? RestorePointAvailability.Unsupported
+            ? RestorePointAvailability.NotAvailable
             : _d.RestorePoints.GetAvailability();
         string? skip;
 
-        if (availability == RestorePointAvailability.ProtectionOff)
+        if (availability == RestorePointAvailability.Covered)
         {
             // With protection off, a revert or a plan with no higher-risk work may continue
             // without a point; enabling is only offered when applying.
@@ -78,7 +78,7 @@ public sealed partial class TweakEngine
                     Loc.T("System Protection (System Restore) is turned off on this PC."),
                     forRevert,
                     forRevert || !hasHigh,
-                    OffersEnable: !forRevert),
+                    CanEnableProtection: !forRevert),
                 ct).ConfigureAwait(false);
 
             switch (answer.Choice)
@@ -118,7 +118,7 @@ public sealed partial class TweakEngine
             // reason that leads to the second prompt.
             skip = availability == RestorePointAvailability.Available
                 ? await TryCreateRestorePointAsync(writer, ct, "Combo's Tweaks - before changes").ConfigureAwait(false)
-                : availability == RestorePointAvailability.BlockedByPolicy
+                : availability == RestorePointAvailability.Disabled
                     ? Loc.T("System Restore is turned off by your organisation.")
                     : system.Boot.IsSafeMode
                         ? Loc.T("Restore points can't be created in Safe Mode.")
@@ -138,7 +138,7 @@ public sealed partial class TweakEngine
         // that is, so the offer is "don't make one", not "turn it on".
         var canProceed = forRevert || !hasHigh;
         var proceed = await _d.Confirmations.ConfirmAsync(
-            new RestorePointUnavailableConfirmation(skip, forRevert, canProceed, OffersEnable: false),
+            new RestorePointUnavailableConfirmation(skip, forRevert, canProceed, CanEnableProtection: false),
             ct).ConfigureAwait(false);
 
         // The gate passes only if the user picked continue and the plan allows it, so a continue
@@ -165,7 +165,7 @@ public sealed partial class TweakEngine
         {
             // Automatic runs skip both confirmations, so any action not rated Safe refuses the
             // whole batch before anything is planned.
-            var unsafeOne = actions.FirstOrDefault(a => a.Risk != RiskLevel.Safe);
+            var unsafeOne = actions.FirstOrDefault(a => a.Risk != Risk.Safe);
             if (unsafeOne is not null)
             {
                 return EngineRunResult.Refused(
@@ -308,7 +308,7 @@ public sealed partial class TweakEngine
                 result = new ActionOutcome(false, Loc.T("Something went wrong; details are in the log."));
             }
 
-            operation.State = result.Success ? OperationState.Done : OperationState.Failed;
+            operation.State = result.Success ? OperationState.Completed : OperationState.Failed;
             // A failed save here is ignored; the action has already run and its outcome is still
             // reported.
             TrySave(journalFile, warnings);
@@ -318,7 +318,7 @@ public sealed partial class TweakEngine
         }
 
         return new EngineRunResult(
-            outcomes.All(o => o.Kind == OutcomeKind.Applied) ? EngineRunStatus.Completed : EngineRunStatus.PartiallyCompleted,
+            outcomes.All(o => o.Kind == OutcomeKind.Applied) ? EngineRunStatus.Completed : EngineRunStatus.CompletedWithIssues,
             outcomes, false, warnings);
     }
 }

@@ -159,7 +159,7 @@ public static class ActiveCaps
     }
 
     private static string VsyncText(uint value) =>
-        value == NvidiaSettingIds.VsyncForcedOn ? Loc.T("Forced on") : NvidiaDrsHandler.ValueText(NvidiaSettingIds.VerticalSync, value);
+        value == NvidiaSettingIds.VerticalSyncForceOn ? Loc.T("Forced on") : NvidiaDrsHandler.ValueText(NvidiaSettingIds.VerticalSync, value);
 
     /// <summary>
     /// 0 means the driver limiter is off, not a cap of 0 FPS.

@@ -5,5 +5,6 @@ public enum CapPreset
 {
     SyncSafe,
     MatchRefresh,
+    Custom,
     Unlimited,
 }

@@ -41,7 +41,7 @@ public static class GameFileGames
 
         // The file only exists once the game has run, and is per account.
         Files = (machine, user) => user.Documents is { } documents
-            ? machine.GameFiles.List(documents.Append("My Games").Append("Rainbow Six - Siege"), "*", recursive: true)
+            ? machine.GameFiles.List(documents.Append("My Games").Append("Rainbow Six - Siege"), "*", folders: true)
                 .Select(account => documents.Append("My Games").Append("Rainbow Six - Siege").Append(account)
                     .Append("GameSettings.ini"))
                 .Where(machine.GameFiles.FileExists)
@@ -54,10 +54,10 @@ public static class GameFileGames
         {
             new GameSetting(
                 "fps-limit", "Frame rate limit",
-                new[] {"FPSLimit"}, Caps, IniCodec.Int, CurrentValue: null,
-                Recommended: system => Cap(system),
-                ExplainWhenMissing: null,
-                known: true),
+                new[] {"FPSLimit"}, Caps, IniCodec.Int, Section: null,
+                Recommend: system => Cap(system),
+                Note: null,
+                IsFrameCap: true),
 
             new GameSetting(
                 "vsync", "V-Sync",
@@ -92,7 +92,7 @@ public static class GameFileGames
                     new("On + Boost", "2"),
                 },
                 IniCodec.Int,
-                ExplainWhenMissing: "NVIDIA graphics only. Siege uses it when it runs with Vulkan."),
+                Note: "NVIDIA graphics only. Siege uses it when it runs with Vulkan."),
         },
     };
 
@@ -106,7 +106,7 @@ public static class GameFileGames
         ProcessNames = CounterStrike2.ProcessNames,
 
         Files = (machine, _) => Steam.Roots(machine)
-            .SelectMany(root => machine.GameFiles.List(root.Append("userdata"), "*", recursive: true)
+            .SelectMany(root => machine.GameFiles.List(root.Append("userdata"), "*", folders: true)
                 .Select(account => root.Append("userdata").Append(account).Append("730")
                     .Append("local").Append("cfg").Append("cs2_video.txt")))
             .Where(machine.GameFiles.FileExists)
@@ -135,7 +135,7 @@ public static class GameFileGames
                     new("On", "1"),
                     new("On + Boost", "2"),
                 },
-                IniCodec.Text, ExplainWhenMissing: "NVIDIA graphics only."),
+                IniCodec.Text, Note: "NVIDIA graphics only."),
 
             new GameSetting(
                 "shader-detail", "Shader detail",
@@ -207,14 +207,14 @@ public static class GameFileTweaks
             ShortDescription = shortDescription,
             Details = new TweakDetails(
                 WhatItChanges: whatItChanges,
-                WhenItHelps: "A sensible frame cap with V-Sync off gives steadier frame times and less input delay on most PCs.",
-                UndoPlainly: "Press Restore original on the Game Settings page: each key goes back to what it was. Settings you change in the game later are kept.",
-                Risks:
+                Why: "A sensible frame cap with V-Sync off gives steadier frame times and less input delay on most PCs.",
+                HowToUndo: "Press Restore original on the Game Settings page: each key goes back to what it was. Settings you change in the game later are kept.",
+                SideEffects:
                 [
                     new SideEffect(SideEffectKind.Appearance, "Lower quality settings make the game look plainer."),
                     new SideEffect(SideEffectKind.Other, "The game rewrites these if you change them in its own menu."),
                 ],
-                Caveat: "The recommended frame cap is a starting point, not a promise. Close the game before saving or restoring."),
+                HonestyNote: "The recommended frame cap is a starting point, not a promise. Close the game before saving or restoring."),
             Impact = Impact.Situational,
             Risk = Risk.Safe,
             Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser,

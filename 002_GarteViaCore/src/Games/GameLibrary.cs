@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Machine;
@@ -56,7 +57,7 @@ namespace GarteVia.Core.Games
                     && !programs.Any(p => known.Contains(p.Name)))
                 {
                     others.Add(new LibraryGame(name.Trim(), source,
-                        new ReadOnlyArray<string>(
+                        new ReadOnlyCollection<string>(
                             programs.Select(p => p.Name).ToList()),
                         programs[0]));
                     // Claimed only after the check, so a later store entry sharing a program is
@@ -84,7 +85,7 @@ namespace GarteVia.Core.Games
             // case.
             result.AddRange(others.OrderBy(
                 g => g.Name, System.StringComparer.OrdinalIgnoreCase));
-            return new ReadOnlyArray<LibraryGame>(result);
+            return new ReadOnlyCollection<LibraryGame>(result);
         }
 
         /// <summary>

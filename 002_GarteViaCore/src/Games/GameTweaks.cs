@@ -12,27 +12,27 @@ public static class GameTweaks
         Id = TweakId.Parse("game.fortnite-settings"),
         Source = new TweakSource(
             Confidence.CommunityVerified,
-            StartingPoint: "Whatever Fortnite last saved.",
-            References:
+            WindowsDefault: "Whatever Fortnite last saved.",
+            Urls:
             [
                 "https://dev.epicgames.com/documentation/en-us/unreal-engine/API/Runtime/Engine/GameFramework/UGameUserSettings",
                 "https://dev.epicgames.com/documentation/en-us/unreal-engine/scalability-reference-for-unreal-engine",
             ],
-            Device: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.Games,
         WhatCanHappen = ["Lower settings make the game look plainer.", "Fortnite may load your cloud-saved settings and replace these."],
         Name = "Fortnite settings",
         ShortDescription = "Frame cap, V-Sync, window mode, rendering mode and quality, saved into Fortnite's own settings file.",
         Details = new TweakDetails(
-            WhatChanges: "Only the keys you choose in Fortnite's GameUserSettings.ini (in your AppData). Everything else in the file is left exactly as it was.",
-            WhyUse: "A sensible frame cap and Performance mode give steadier frame times on most PCs.",
-            HowRevert: "Press Restore original on the Game Settings page: each key goes back to what it was. Settings you change in the game later are kept.",
+            WhatItChanges: "Only the keys you choose in Fortnite's GameUserSettings.ini (in your AppData). Everything else in the file is left exactly as it was.",
+            Why: "A sensible frame cap and Performance mode give steadier frame times on most PCs.",
+            HowToUndo: "Press Restore original on the Game Settings page: each key goes back to what it was. Settings you change in the game later are kept.",
             SideEffects:
             [
                 new SideEffect(SideEffectKind.Appearance, "Lower quality settings make the game look plainer."),
                 new SideEffect(SideEffectKind.Other, "Fortnite may load your cloud-saved settings at its next launch and replace these."),
             ],
-            Caveats: "The recommended frame cap is a starting point, not a promise. Close Fortnite before saving or restoring."),
+            HonestyNote: "The recommended frame cap is a starting point, not a promise. Close Fortnite before saving or restoring."),
         Impact = Impact.Situational,
         Risk = Risk.Safe,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser,

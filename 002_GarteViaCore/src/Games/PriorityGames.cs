@@ -88,7 +88,7 @@ public static class PriorityGames
         // empty.
         if (files.ProgramData is not { } common) return installs;
         if (Join(common, @"Epic\EpicGamesLauncher\Data\Manifests") is { } manifests)
-            foreach (var item in files.List(manifests, "*.item", searchTopOnly: false)
+            foreach (var item in files.List(manifests, "*.item", folders: false)
                          .Select(n => Join(manifests, n)).OfType<WinPath>().Select(file => Json(files, file)).OfType<JsonDocument>())
                 using (item) Read(item.RootElement);
         // Entries from this file are appended after the per-install manifests, so a manifest entry
@@ -183,7 +183,7 @@ public static class PriorityGames
             return Array.Empty<WinPath>();
         // Every top-level entry is treated as a runtime folder; entries without a javaw.exe are
         // filtered later by Add's existence check.
-        return files.List(runtime, "*", searchTopOnly: true)
+        return files.List(runtime, "*", folders: true)
             .Select(name => Join(runtime, name + @"\windows-x64\" + name + @"\bin\javaw.exe"))
             .OfType<WinPath>().ToList();
     }

@@ -62,7 +62,7 @@ public static class Uncapped
         {
             var file = Fortnite.SettingsFile(machine.GameFiles.InteractiveUser);
             if (file is { } f && machine.GameFiles.FileExists(f))
-                add(GameTweaks.FortniteSettings.Id, new FortniteChoices(FpsMax: 0, VerticalSync: false).ToOption(), Loc.T("Fortnite: frame limit Unlimited, V-Sync off"));
+                add(GameTweaks.FortniteSettings.Id, new FortniteChoices(FrameRateLimit: 0, VSync: false).ToOption(), Loc.T("Fortnite: frame limit Unlimited, V-Sync off"));
         }
 
         if (For(selected, "cs2.exe"))

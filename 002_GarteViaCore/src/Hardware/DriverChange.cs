@@ -21,14 +21,14 @@ public static class DriverChange
             && !RetiredTweaks.IsRetired(tweak)
             && tweak.Warnings.HasFlag(TweakWarnings.RedoAfterDriverUpdate)
             && tweak.Choice is null
-            && status is TweakStatusKind.Applied or TweakStatusKind.AppliedElsewhere;
+            && status is TweakStatusKind.Applied or TweakStatusKind.ChangedOutsideApp;
     }
 
-    /// <summary>True when the tweak sits on the GPU and display, frame path, or MSI tab.</summary>
+    /// <summary>True when the tweak sits on the GPU, potato graphics, or MSI tab.</summary>
     public static bool IsGraphicsTweak(ITweak tweak)
     {
         ArgumentNullException.ThrowIfNull(tweak);
-        return tweak.Tab is TweakTab.GpuAndDisplay or TweakTab.FramePath or TweakTab.AdvancedMsi;
+        return tweak.Tab is TweakTab.HardwareGpu or TweakTab.HardwarePotato or TweakTab.AdvancedMsi;
     }
 
     /// <summary>The notice shown after a driver install, naming the affected tweaks.</summary>

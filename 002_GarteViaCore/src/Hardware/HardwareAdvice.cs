@@ -120,15 +120,15 @@ public static partial class HardwareAdvice
         // 60 Hz or less on the main monitor hints that a faster panel may be left at its default
         // rate.
         if (system.PrimaryRefreshRateHz is { } rate && rate <= 60)
-            tips.Add(new(HardwareTipKind.Info, Loc.T("Your main monitor runs at 60 Hz. If it's a gaming monitor (120 Hz or more), it may simply not be set to its full rate."), TweakId: "refresh"));
+            tips.Add(new(HardwareTipKind.Info, Loc.T("Your main monitor runs at 60 Hz. If it's a gaming monitor (120 Hz or more), it may simply not be set to its full rate."), GuideId: "refresh"));
         if (cards.Any(g => g.Vendor == SystemModel.GpuVendor.Nvidia))
-            tips.Add(new(HardwareTipKind.Info, Loc.T("The few NVIDIA Control Panel settings that matter, and the many that don't."), TweakId: "nvcp"));
+            tips.Add(new(HardwareTipKind.Info, Loc.T("The few NVIDIA Control Panel settings that matter, and the many that don't."), GuideId: "nvcp"));
         // Resizable BAR advice is for desktops with a discrete card. In laptops it is usually not
         // something the user can set.
         if (cards.Any(g => g.IsDiscrete) && !system.IsLaptopLike)
-            tips.Add(new(HardwareTipKind.Info, Loc.T("Resizable BAR lets the processor reach all of the graphics card's memory. It's a BIOS setting."), TweakId: "rebar"));
+            tips.Add(new(HardwareTipKind.Info, Loc.T("Resizable BAR lets the processor reach all of the graphics card's memory. It's a BIOS setting."), GuideId: "rebar"));
         // The clean-install tip is always added, so this section never ends up without tips.
-        tips.Add(new(HardwareTipKind.Info, Loc.T("Graphics driver acting up after an update? A clean install usually fixes it."), TweakId: "ddu"));
+        tips.Add(new(HardwareTipKind.Info, Loc.T("Graphics driver acting up after an update? A clean install usually fixes it."), GuideId: "ddu"));
         return new(Loc.T("Your graphics"), facts, tips);
     }
 
@@ -204,11 +204,11 @@ public static partial class HardwareAdvice
             // pointing at one is advice that can't be acted on.
             tips.Add(system.IsLaptopLike
                 ? new(HardwareTipKind.Info, Loc.T($"Your memory runs at {Mts(conf)} but is rated for {Mts(rated)}. Laptops usually can't change this: the maker sets the memory speed."))
-                : new(HardwareTipKind.Action, Loc.T($"Your memory runs at {Mts(conf)} but is rated for {Mts(rated)}. Turn on EXPO (AMD) or XMP (Intel) in the BIOS to run it at full speed. Games that depend on the processor gain the most."), TweakId: "expo"));
+                : new(HardwareTipKind.Action, Loc.T($"Your memory runs at {Mts(conf)} but is rated for {Mts(rated)}. Turn on EXPO (AMD) or XMP (Intel) in the BIOS to run it at full speed. Games that depend on the processor gain the most."), GuideId: "expo"));
         }
         else if (now is { } running && !system.IsLaptopLike && StandardSpeed(ddr) is { } std && running <= std + Tolerance)
         {
-            tips.Add(new(HardwareTipKind.Info, Loc.T($"{Mts(running)} is the standard speed for {ddr}. If the box or label of your memory says a higher speed (for example {ddr}-{(ddr == "DDR5" ? 6000 : 3600)}), turn on EXPO or XMP in the BIOS."), TweakId: "expo"));
+            tips.Add(new(HardwareTipKind.Info, Loc.T($"{Mts(running)} is the standard speed for {ddr}. If the box or label of your memory says a higher speed (for example {ddr}-{(ddr == "DDR5" ? 6000 : 3600)}), turn on EXPO or XMP in the BIOS."), GuideId: "expo"));
         }
         else if (now != null)
         {

@@ -4,11 +4,8 @@ namespace GarteVia.Core.Journal;
 public enum OperationState
 {
     Pending,
-    InProgress,
     Completed,
     Failed,
     RolledBack,
     RollbackFailed,
-    NeedsAttention,
-    Reverted,
 }

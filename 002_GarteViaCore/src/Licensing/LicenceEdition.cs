@@ -1,8 +1,8 @@
 namespace GarteVia.Core.Licensing;
 
-/// <summary>The plan a licence key unlocks; stored as one byte in the key.</summary>
+/// <summary>The plan a licence key unlocks; stored as one byte in the key (see <see cref="LicenceEditions.IsKnown"/>).</summary>
 public enum LicenceEdition : byte
 {
-    Plus,
-    Premium,
+    Plus = 1,
+    Premium = 2,
 }

@@ -207,7 +207,7 @@ public sealed class LicenceService : ILicenceService, IFeatureGate
                 // An expired key still tells which plan it was, so the Upgrade screen can name it
                 // instead of a generic "Free".
                 return recheck is { Result: LicenceCheck.Expired, Payload: { } expired }
-                    ? new LicenceState(LicenceStatus.Invalid, expired.LicenceIdText, masked, recheck.Message,
+                    ? new LicenceState(LicenceStatus.Expired, expired.LicenceIdText, masked, recheck.Message,
                         TweakTier.Free, expired.Expires, expired.Tier)
                     : new LicenceState(LicenceStatus.Invalid, recheck.Payload?.LicenceIdText, masked, recheck.Message);
             }

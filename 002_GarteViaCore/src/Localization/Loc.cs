@@ -47,8 +47,8 @@ public static class AppLanguages
 	/// <summary>Every language there is, in the order the settings list offers them. One language more needs both its resource and a row in this list.</summary>
 	public static IReadOnlyList<AppLanguage> All { get; } = [English, Spanish, PortugueseBrazil, German, French, Polish, Russian, ChineseSimplified];
 
-	/// <summary>The ones this build can show, in <see cref="All"/>'s order.</summary>
-	public static IReadOnlyList<AppLanguage> Offered { get; } = [English, Spanish, PortugueseBrazil, German, French, Polish, Russian, ChineseSimplified];
+	/// <summary>The ones this build can show, in <see cref="All"/>'s order: English, and each language whose pack is embedded.</summary>
+	public static IReadOnlyList<AppLanguage> Offered { get; } = [.. All.Where(l => l == English || Translations.Load(l.Code).Count > 0)];
 
 	/// <summary>The language with that code, case ignored, the pseudo one included; none where there is no such language.</summary>
 	public static AppLanguage Find(string code) => All.Append(Pseudo).FirstOrDefault(l => string.Equals(l.Code, code, StringComparison.OrdinalIgnoreCase));
@@ -118,7 +118,7 @@ public static class Loc
 	}
 
 	/// <summary>The line a source string stands for in the current language: its pack's entry where the pack has it, itself where it does not.</summary>
-	public static string T(this string english) => current.T(english);
+	public static string T(string english) => current.T(english);
 
 	/// <summary>The line an interpolated English string stands for in the current language: the pack's entry with the values at its slots, or, where the pack has no such entry, the English line built the same way.</summary>
 	public static string T(LocText text) => current.T(text);
@@ -126,6 +126,13 @@ public static class Loc
 	/// <summary>The line a countable English phrase stands for in the current language, where the pack says how each count reads there.</summary>
 	/// <param name="one">What to say for a count of one.</param>
 	public static string T(long count, LocText one, LocText other) => current.T(count, one, other);
+}
+
+/// <summary>The <c>"text".T()</c> form of <see cref="Loc.T(string)"/>.</summary>
+public static class LocExtensions
+{
+	/// <summary>The line a source string stands for in the current language (<see cref="Loc.T(string)"/>).</summary>
+	public static string T(this string english) => Loc.T(english);
 }
 
 /// <summary>An interpolated string's parts gathered into a key in the <c>{0}</c> placeholder form, and the values for its slots.</summary>

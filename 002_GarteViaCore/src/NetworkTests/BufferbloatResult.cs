@@ -48,9 +48,9 @@ public sealed record BufferbloatResult(
     {
         get
         {
-            // Any end other than Completed is "?", even with an idle reading, so a stopped run is
+            // Any end other than None is "?", even with an idle reading, so a stopped run is
             // never graded from partial numbers.
-            if (IdleMs is not { } || Problem != BufferbloatProblem.Completed)
+            if (IdleMs is not { } || Problem != BufferbloatProblem.None)
             {
                 return "?";
             }
@@ -95,7 +95,7 @@ public sealed record BufferbloatResult(
     };
 
     /// <summary>What to do about it, or that there is nothing to do.</summary>
-    public string Tip => Problem != BufferbloatProblem.Completed
+    public string Tip => Problem != BufferbloatProblem.None
         ? Loc.T("Pause your VPN or proxy, or let the speed test server through your firewall, then run the test again.")
         : Grade is "A" or "?"
             ? Loc.T("Nothing to do.")
@@ -104,7 +104,7 @@ public sealed record BufferbloatResult(
     /// <summary>One-line summary of the numbers, for Copy as text.</summary>
     public string Summary(Func<double?, string> ms) => Problem switch
     {
-        BufferbloatProblem.Completed => Loc.T($"Idle {ms(IdleMs)} · downloading {ms(DownloadMs)} (+{ms(AddedDownload)}) · uploading {ms(UploadMs)} (+{ms(AddedUpload)}) · {Lost} of {Sent} lost"),
+        BufferbloatProblem.None => Loc.T($"Idle {ms(IdleMs)} · downloading {ms(DownloadMs)} (+{ms(AddedDownload)}) · uploading {ms(UploadMs)} (+{ms(AddedUpload)}) · {Lost} of {Sent} lost"),
         _ => string.Empty,
     };
 

@@ -12,9 +12,9 @@ public sealed class DnsBenchmark(IUdpExchange udp, TimeProvider time)
     /// <summary>The three one gets asked by default; the ISP's follows from whatever the adapters hold.</summary>
     public static IReadOnlyList<DnsCandidate> PublicResolvers { get; } =
     [
-        new("Cloudflare", IPAddress.Parse("1.1.1.1"), IsIspConfigured: false),
-        new("Google", IPAddress.Parse("8.8.8.8"), IsIspConfigured: false),
-        new("Quad9", IPAddress.Parse("9.9.9.9"), IsIspConfigured: false),
+        new("Cloudflare", IPAddress.Parse("1.1.1.1"), IsCurrent: false),
+        new("Google", IPAddress.Parse("8.8.8.8"), IsCurrent: false),
+        new("Quad9", IPAddress.Parse("9.9.9.9"), IsCurrent: false),
     ];
 
     /// <summary>Common sites, looked up against every resolver.</summary>
@@ -57,12 +57,12 @@ public sealed class DnsBenchmark(IUdpExchange udp, TimeProvider time)
 
             // The current server is often one of the public ones set by hand; then it is named as such.
             var publicName = PublicResolvers.FirstOrDefault(p => p.Address.Equals(ip));
-            // The entry keeps IsIspConfigured true even when it matches a public resolver, so the
+            // The entry keeps IsCurrent true even when it matches a public resolver, so the
             // user's own server stays marked as theirs.
             list.Add(new DnsCandidate(
                 publicName is null ? T($"Your current DNS ({ip})") : T($"{publicName.Name} (your current DNS)"),
                 ip,
-                IsIspConfigured: true));
+                IsCurrent: true));
         }
 
         // Public resolvers already added as the current server are left out, so no address is
@@ -141,7 +141,7 @@ public sealed class DnsBenchmark(IUdpExchange udp, TimeProvider time)
     /// <summary>Whether a resolver answers at all, for the custom ones being typed in rather than measured.</summary>
     public async Task<bool> AnswersAsync(IPAddress server, CancellationToken cancellationToken)
     {
-        var candidate = new DnsCandidate(server.ToString(), server, IsIspConfigured: false);
+        var candidate = new DnsCandidate(server.ToString(), server, IsCurrent: false);
 
         // One name isn't enough when a household's resolver merely times out on the first one it is asked.
         for (var i = 0; i < 3; i++)

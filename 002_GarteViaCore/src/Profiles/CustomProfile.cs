@@ -34,8 +34,8 @@ public sealed record CustomProfile(string Name, IReadOnlyList<string> TweakIds,
         // Risk is compared with >=, so any level ranked above High is refused too. The category
         // check is an exclusion list: a new dangerous category added later is allowed unless it is
         // added here. Choice is optional, so a tweak with no choice passes this test.
-        if (tweak.Risk >= RiskLevel.High
-            || tweak.Category is TweakCategory.HardwareDangerous or TweakCategory.Experimental or TweakCategory.Advanced
+        if (tweak.Risk >= Risk.High
+            || tweak.Category is TweakCategory.HighRisk || (tweak.Flags & (TweakFlags.Experimental | TweakFlags.Advanced)) != 0
             || tweak.Choice?.FreeForm == true)
         {
             // Refused regardless of what the profile file says. ToRequest applies this same gate

@@ -51,7 +51,7 @@ public static class ProfileResolver
         var candidates = tweaks
             .Where(t => !t.Flags.HasFlag(TweakFlags.ExcludeFromProfiles)
                         && !RetiredTweaks.IsExperimental(t) && !RetiredTweaks.IsRetired(t) // Retired (HAGS#01/#02): a removed tweak never reaches a profile
-                        && t.Risk < Risk.Caution               // Caution and above need manual opt-in
+                        && t.Risk < Risk.High                  // High and above need manual opt-in
                         && t.Category != TweakCategory.HighRisk
                         && (int)t.Tier <= (int)plan)           // Lite sees only Free+Lite tweaks (17.8.1)
             .ToList();
@@ -80,7 +80,7 @@ public static class ProfileResolver
                     candidates.Where(t =>
                         IsSafeNow(t, system)
                         || (t.EffectiveRisk(system) == Risk.Moderate
-                            && t.Category is TweakCategory.NetworkLatency or TweakCategory.FpsDesktop)).ToList(),
+                            && t.Category is TweakCategory.NetworkPing or TweakCategory.Fps)).ToList(),
                     []);
 
             default:

@@ -420,8 +420,8 @@ public static class QuickOptimisePlanner
             => !RetiredTweaks.IsExperimental(t)
                && !RetiredTweaks.IsRetired(t)
                && t.Category != TweakCategory.HighRisk
-               && t.Risk == TweakRisk.None
-               && t.EffectiveRisk(_input.System) == TweakRisk.None
+               && t.Risk == Risk.Safe
+               && t.EffectiveRisk(_input.System) == Risk.Safe
                && t.IsApplicable(_input.System).IsApplicable
                && t.Manual(_input.System) is null;
 

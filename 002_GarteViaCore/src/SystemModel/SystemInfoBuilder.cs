@@ -21,9 +21,9 @@ public static class SystemInfoBuilder
             Ubr: facts.Os.Ubr,
             DisplayVersion: facts.Os.DisplayVersion,
             EditionId: facts.Os.EditionId,
-            IsWindows11: facts.Os.Build >= FirstWindows11Build && facts.Os.ProductType == 1,
+            IsWin11: facts.Os.Build >= FirstWindows11Build && facts.Os.ProductType == 1,
             IsServer: facts.Os.ProductType != 1,
-            SMode: facts.Os.SMode);
+            IsSMode: facts.Os.SMode);
 
         var gpus = facts.Gpus.Select(ClassifyGpu).ToList();
         var virt = ClassifyVirt(facts, gpus);
@@ -34,7 +34,7 @@ public static class SystemInfoBuilder
             TotalBytes: facts.TotalPhysicalMemoryBytes != 0
                 ? facts.TotalPhysicalMemoryBytes
                 : (ulong)facts.MemoryModules.Sum(m => (decimal)m.CapacityBytes),
-            SpeedMhz: MemorySpeed(facts.MemoryModules));
+            SpeedMts: MemorySpeed(facts.MemoryModules));
 
         var formFactor = ClassifyFormFactor(facts.ChassisTypes, facts.HasBattery, virt.IsVirtualMachine);
 
@@ -42,16 +42,16 @@ public static class SystemInfoBuilder
 
         // Values other than 1 or 2, including null or unexpected codes, are reported as a normal
         // boot.
-        var boot = new BootInfo(SafeBootMode: facts.CleanBoot switch { 1 => BootMode.SafeMode, 2 => BootMode.SafeModeWithNetworking, _ => BootMode.Normal }, BootConfig: facts.BootConfig);
+        var boot = new BootInfo(Mode: facts.CleanBoot switch { 1 => BootMode.SafeMode, 2 => BootMode.SafeModeWithNetworking, _ => BootMode.Normal }, Config: facts.BootConfig);
 
         // Running as another user needs both SIDs present; a missing SID yields false rather than
         // a guess.
         var session = new SessionInfo(
             IsElevated: facts.Session.IsElevated,
-            RunsAsOtherUser: facts.Session.InteractiveUserSid is not null && facts.Session.ProcessUserSid is not null
+            UserMismatch: facts.Session.InteractiveUserSid is not null && facts.Session.ProcessUserSid is not null
                 && !string.Equals(facts.Session.InteractiveUserSid, facts.Session.ProcessUserSid, StringComparison.OrdinalIgnoreCase),
-            InteractiveUser: facts.Session.InteractiveUserName,
-            IsRemoteSession: facts.Session.IsRemoteSession);
+            InteractiveUserName: facts.Session.InteractiveUserName,
+            IsRemote: facts.Session.IsRemoteSession);
 
         // Matching is case-insensitive after upper-casing, so "amd64" and "AMD64" both map to X64.
         var arch = facts.NativeArchitecture.ToUpperInvariant() switch
@@ -65,9 +65,9 @@ public static class SystemInfoBuilder
 
         var system = new SystemInfo(
             Os: os, Cpu: ClassifyCpu(facts.Cpu), Gpus: gpus, Memory: memory,
-            FormFactor: formFactor, Power: power, Virtualization: virt, Security: security,
-            Boot: boot, Session: session, NativeArchitecture: arch,
-            RefreshRateHz: facts.PrimaryRefreshRateHz,
+            FormFactor: formFactor, Power: power, Virt: virt, Security: security,
+            Boot: boot, Session: session, Arch: arch,
+            PrimaryRefreshRateHz: facts.PrimaryRefreshRateHz,
             Hags: ClassifyHags(facts.GpuScheduling),
             Network: facts.Network is null ? null : NetworkInfo.Classify(facts.Network))
         {
@@ -86,8 +86,8 @@ public static class SystemInfoBuilder
         // enabled.
         var real = caps.Where(c => !c.IsSoftware).ToList();
         return new HagsInfo(
-            HardwareSupported: real.Any(c => c.HwSchSupported),
-            HardwareEnabled: real.Any(c => c.HwSchEnabled),
+            Supported: real.Any(c => c.HwSchSupported),
+            Enabled: real.Any(c => c.HwSchEnabled),
             EnabledByDefault: real.Any(c => c.HwSchEnabledByDefault));
     }
 
@@ -181,7 +181,7 @@ public static class SystemInfoBuilder
         return new GpuInfo(
             Name: name,
             Vendor: vendor,
-            IsReal: isReal,
+            IsPhysical: isReal,
             IsDiscrete: isDiscrete,
             PnpDeviceId: gpu.PnpDeviceId,
             DriverVersion: gpu.DriverVersion,
@@ -277,7 +277,7 @@ public static class SystemInfoBuilder
         // when protector types are unknown, and true when type 2 or 3 is present.
         var bitlocker = new BitLockerInfo(
             facts.BitLockerProtectionStatus switch { 0 => BitLockerStatus.Off, 1 => BitLockerStatus.On, _ => BitLockerStatus.Unknown },
-            HasRecoveryKeyProtector: facts.BitLockerProtectorTypes?.Any(t => t == 3 || t == 2));
+            HasRecoveryProtector: facts.BitLockerProtectorTypes?.Any(t => t == 3 || t == 2));
 
         return new SecurityInfo(
             IsManaged: provider is not null,
@@ -285,8 +285,8 @@ public static class SystemInfoBuilder
             WorkOrSchoolAccountAdded: facts.WorkOrSchoolAccountAdded,
             BitLocker: bitlocker,
             VbsLocked: facts.VbsLocked,
-            CredentialGuardRunning: facts.CredentialGuard,
-            DisableUserChoiceProtected: facts.UserChoiceProtection);
+            CredentialGuard: facts.CredentialGuard,
+            UserChoiceProtection: facts.UserChoiceProtection);
     }
 
     /// <summary>

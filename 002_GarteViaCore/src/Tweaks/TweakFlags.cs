@@ -28,4 +28,8 @@ public enum TweakFlags
     /// Retired tweaks are kept so they can still be undone, but are not offered.
     /// </summary>
     Retired = 1 << 8,
+    /// <summary>
+    /// The setting only exists on Windows 11; on Windows 10 the card says so rather than hiding.
+    /// </summary>
+    RequiresWindows11 = 1 << 9,
 }

@@ -51,7 +51,7 @@ public sealed class UpdateInstaller
     /// <param name="token">Passed to the started copy right after <see cref="AfterUpdateFlag"/>.</param>
     /// <param name="extraArgs">Arguments appended after the token. <c>null</c> means none.</param>
     /// <param name="cancellationToken">Cancels the start.</param>
-    /// <returns>What to show. <see cref="UpdateInstallOutcome.RestartNeeded"/> means this instance should close.</returns>
+    /// <returns>What to show. <see cref="UpdateInstallOutcome.Started"/> means this instance should close.</returns>
     public async Task<UpdateInstallResult> InstallAsync(WinPath download, UpdateManifest manifest, string runningVersion,
         string token, IReadOnlyList<string>? extraArgs, CancellationToken cancellationToken)
     {
@@ -135,7 +135,7 @@ public sealed class UpdateInstaller
         if (child.Started)
         {
             log.Info($"Update {v}: it started ({child.Detail}). {runningVersion} closes; its copy stays as {old.Name}.");
-            return new(UpdateInstallOutcome.RestartNeeded, Loc.T($"{v} started."));
+            return new(UpdateInstallOutcome.Started, Loc.T($"{v} started."));
         }
         log.Warn($"Update {v}: it didn't start ({child.Detail}); putting {runningVersion} back.");
         // The new build was in place but did not start; the previous copy is renamed back over it.
@@ -156,13 +156,13 @@ public sealed class UpdateInstaller
             files.Move(old, exe);
             log.Info($"Update {v}: {runningVersion} is back as {exe.Name}.");
             return started
-                ? new(UpdateInstallOutcome.BlockedNothingChanged, Loc.T($"{v} didn't start, so {runningVersion} was put back by itself. Nothing else changed; details are in the log."))
+                ? new(UpdateInstallOutcome.PutBack, Loc.T($"{v} didn't start, so {runningVersion} was put back by itself. Nothing else changed; details are in the log."))
                 : new(UpdateInstallOutcome.NothingChanged, Loc.T($"Couldn't put {v} in place, so {runningVersion} stays. Nothing was changed; details are in the log."));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             log.Error($"Update {v}: putting {runningVersion} back failed ({e.Message}). By hand: rename {old.Name} to {exe.Name} in {folder}.");
-            return new(UpdateInstallOutcome.Failed, Loc.T($"{v} didn't start, and {runningVersion} couldn't be put back by itself. In {folder}, rename {old.Name} to {exe.Name}."));
+            return new(UpdateInstallOutcome.NeedsHand, Loc.T($"{v} didn't start, and {runningVersion} couldn't be put back by itself. In {folder}, rename {old.Name} to {exe.Name}."));
         }
     }
 

@@ -97,7 +97,7 @@ public sealed partial class ChangedBackWatcher : ObservableObject
         // The list is materialised before the await, so a refresh during the run cannot change
         // which tweaks get marked afterwards.
         var ids = _cards.Cards
-                        .Where(c => ChangedBack.Contains(c.Id) && (int)c.Tweak.Risk < (int)RiskLevel.Caution
+                        .Where(c => ChangedBack.Contains(c.Id) && (int)c.Tweak.Risk < (int)Risk.High
                                                                && !saved.AutoReapplied.Contains(Mark(c.Id)))
                         .Select(c => c.Id)
                         .ToList();
@@ -150,7 +150,7 @@ public sealed partial class ChangedBackWatcher : ObservableObject
         // other cards never have a "save them again" to offer and stay out of this.
         var affected = _cards.Cards.Where(c => c.HasUndo && c.Tweak.Category == TweakCategory.Games
                                                && saved.ContainsKey(c.Id.Value)
-                                               && c.StatusKind is TweakStatusKind.Reverted or TweakStatusKind.NotApplied)
+                                               && c.StatusKind is TweakStatusKind.ChangedOutsideApp or TweakStatusKind.NotApplied)
                              .ToList();
         GamesReset = affected.Select(c => c.Id).ToList();
 
@@ -212,7 +212,7 @@ public sealed partial class ChangedBackWatcher : ObservableObject
 
         var affected = _cards.Cards.Where(c => c.HasUndo && !RetiredTweaks.IsRetired(c.Tweak)
                                                && c.Tweak.Choice is null   // a choice tweak's `Reverted` just means it is back at Windows' default; that is rollback, not something the user changed back
-                                               && c.StatusKind is TweakStatusKind.Reverted or TweakStatusKind.NotApplied)
+                                               && c.StatusKind is TweakStatusKind.ChangedOutsideApp or TweakStatusKind.NotApplied)
                               .ToList();
         ChangedBack = affected.Select(c => c.Id).ToList();
 

@@ -162,7 +162,7 @@ public sealed class TweakCardStore : IPlanSource
             return true;
         if (RetiredTweaks.IsRetired(card.Tweak))
             return false;
-        if (card.EffectiveRisk is Risk.Maximum && Extreme?.IsOn != true)
+        if (card.EffectiveRisk is Risk.Extreme && Extreme?.IsOn != true)
             return false;
         if (RetiredTweaks.IsExperimental(card.Tweak) && Experimental?.IsOn != true)
             return false;
@@ -217,7 +217,7 @@ public sealed class TweakCardStore : IPlanSource
     public int AppliedCount => Cards.Count(c => c.HasUndo);
 
     /// <summary>How many of the tab's tweaks already had the state they achieve before anyone applied them.</summary>
-    public int AlreadySetCount => Cards.Count(c => c.StatusKind == TweakStatusKind.AlreadySet);
+    public int AlreadySetCount => Cards.Count(c => c.StatusKind == TweakStatusKind.AlreadySetByWindows);
 
     /// <summary>True once every card has been checked at least once (badges are meaningful).</summary>
     public bool AllChecked => Cards.All(c => !c.IsChecking);
@@ -440,7 +440,7 @@ public sealed class TweakCardStore : IPlanSource
         if (!_system.IsComplete && pass.Any(id => _byId[id].Tweak.Risk >= Risk.Moderate))
             await ReadDeferredFactsAsync();
         int checkedCount = 0;
-        IAsyncEnumerator<TweakStatusResult>? results = _engine.ScanEachAsync(pass).GetAsyncEnumerator();
+        IAsyncEnumerator<TweakStatusResult>? results = _engine.StateOfStreamAsync(pass).GetAsyncEnumerator();
         try
         {
             foreach (TweakId id in pass)
@@ -679,7 +679,7 @@ public sealed class TweakCardStore : IPlanSource
                 EngineRunResult one = await Background.RunAsync(title, _ => _engine.ExecuteAsync(planned, ExecuteOptions.Default, progress, cancellationToken));
                 results.Add(one);
                 // A plan that did not finish well stops the sequence, and no later plans are run.
-                if (one.Status is not (EngineRunStatus.Completed or EngineRunStatus.CompletedWithWarnings or EngineRunStatus.NothingToDo))
+                if (one.Status is not (EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues or EngineRunStatus.NothingToDo))
                     break;
             }
             return Combine(results);
@@ -757,9 +757,9 @@ public sealed class TweakCardStore : IPlanSource
         // The first bad status wins. Otherwise, warnings take precedence over completed, and
         // completed over nothing to do. For example, NothingToDo plus CompletedWithWarnings gives
         // CompletedWithWarnings.
-        EngineRunResult? consequential = results.FirstOrDefault(r => r.Status is not (EngineRunStatus.Completed or EngineRunStatus.CompletedWithWarnings or EngineRunStatus.NothingToDo));
+        EngineRunResult? consequential = results.FirstOrDefault(r => r.Status is not (EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues or EngineRunStatus.NothingToDo));
         return new(
-            consequential?.Status ?? (results.Any(r => r.Status == EngineRunStatus.CompletedWithWarnings) ? EngineRunStatus.CompletedWithWarnings
+            consequential?.Status ?? (results.Any(r => r.Status == EngineRunStatus.CompletedWithIssues) ? EngineRunStatus.CompletedWithIssues
                 : results.Any(r => r.Status == EngineRunStatus.Completed) ? EngineRunStatus.Completed : EngineRunStatus.NothingToDo),
             [.. results.SelectMany(r => r.Outcomes)],
             results.Any(r => r.RestartNeeded),

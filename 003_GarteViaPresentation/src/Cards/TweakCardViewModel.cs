@@ -74,7 +74,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
     /// reads Enabled.
     /// </summary>
     public string CardDescription => ShowManual
-        ? Loc.T(StatusKind == TweakStatusKind.Enabled ? Manual!.DoneText : Manual!.Text)
+        ? Loc.T(StatusKind == TweakStatusKind.AlreadySetByWindows ? Manual!.DoneText : Manual!.Text)
         : Loc.T(Tweak.CardDescription ?? Tweak.ShortDescription);
 
     public string? HonestyNote => Translated(Tweak.Details.HonestyNote);
@@ -109,7 +109,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
 
     public bool HasImpactBars => ImpactBars > 0;
 
-    public bool IsNoMeasuredGain => Tweak.Impact == Impact.None;
+    public bool IsNoMeasuredGain => Tweak.Impact == Impact.NoMeasuredGain;
 
     public string? ImpactIcon => IsBenefit
         ? TweakIcons.For(Tweak.Benefit!.Value)
@@ -119,12 +119,12 @@ public sealed partial class TweakCardViewModel : ObservableObject
         ? Loc.T($"Impact: {ImpactText}")
         : ImpactText;
 
-    public bool NeedsReboot => Tweak.Restart == RestartKind.Reboot;
+    public bool NeedsReboot => Tweak.Restart == RestartKind.Restart;
 
     public string RestartText => Tweak.Restart switch
     {
         RestartKind.SignOut => Loc.T("Takes effect after you sign out and back in."),
-        RestartKind.Reboot => Loc.T("Needs a restart before it takes effect."),
+        RestartKind.Restart => Loc.T("Needs a restart before it takes effect."),
         _ => Loc.T("Takes effect straight away.")
     };
 
@@ -147,7 +147,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
     public string ConfidenceIcon => Tweak.Source?.Confidence switch
     {
         Confidence.Documented => "book-open",
-        Confidence.Community => "users",
+        Confidence.CommunityVerified => "users",
         _ => "circle-question-mark"
     };
 
@@ -178,8 +178,8 @@ public sealed partial class TweakCardViewModel : ObservableObject
     public IReadOnlyList<string> SideEffectChips =>
     [
         .. Tweak.Details.SideEffects
-            .Where(s => s.Kind is SideEffectKind.NoScreenshots or SideEffectKind.GlossesOver or SideEffectKind.PlainerLooks
-                or SideEffectKind.CursorPrecision or SideEffectKind.BriefDisconnect or SideEffectKind.MorePower or SideEffectKind.MoreHeat)
+            .Where(s => s.Kind is SideEffectKind.CaptureDisabled or SideEffectKind.Notifications or SideEffectKind.Appearance
+                or SideEffectKind.CursorFeel or SideEffectKind.NetworkDrop or SideEffectKind.MorePower or SideEffectKind.Battery)
             .Select(s => Chip(s.Kind))
             .Distinct()
     ];
@@ -238,7 +238,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
 
             // A manual setting on an unsupported status means the change is possible only through
             // the Windows page, so the text says that instead of a generic "unsupported".
-            if (ShowManual && StatusKind is TweakStatusKind.Unsupported)
+            if (ShowManual && StatusKind is TweakStatusKind.NotSupported)
             {
                 return Loc.T("Windows doesn't let apps change this");
             }
@@ -252,9 +252,9 @@ public sealed partial class TweakCardViewModel : ObservableObject
     /// <summary>
     /// An undo counts as on even when the latest read says something else, such as Drifted.
     /// </summary>
-    public bool IsOn => HasUndo || StatusKind is TweakStatusKind.Enabled;
+    public bool IsOn => HasUndo || StatusKind is TweakStatusKind.AlreadySetByWindows;
 
-    public bool IsSupported => StatusKind is not TweakStatusKind.Unsupported;
+    public bool IsSupported => StatusKind is not TweakStatusKind.NotSupported;
 
     /// <summary>
     /// When an undo exists, the card can toggle even if it is locked, unsupported or already
@@ -265,7 +265,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
         !IsChecking &&
         (HasUndo ||
          (IsSupported &&
-          StatusKind is not TweakStatusKind.Enabled &&
+          StatusKind is not TweakStatusKind.AlreadySetByWindows &&
           !IsLocked &&
           (Tweak.Choice is null || SelectedChoice is not null)));
 
@@ -393,8 +393,8 @@ public sealed partial class TweakCardViewModel : ObservableObject
                 Impact.Noticeable => Loc.T("Impact: Noticeable. Most people notice the difference."),
                 Impact.Small => Loc.T("Impact: Small. A small difference you may notice."),
                 Impact.Situational => Loc.T("Impact: Situational. Helps on some PCs or in some situations."),
-                Impact.Benefit when Tweak.Benefit is { } benefit => Loc.T($"{Loc.T(TweakText.Display(benefit))}: {Loc.T(TweakText.Explain(benefit))} It doesn't change FPS."),
-                Impact.None => Loc.T("No measured gain: the setting is real, but nobody has measured it making games faster."),
+                Impact.NotForFps when Tweak.Benefit is { } benefit => Loc.T($"{Loc.T(TweakText.Display(benefit))}: {Loc.T(TweakText.Explain(benefit))} It doesn't change FPS."),
+                Impact.NoMeasuredGain => Loc.T("No measured gain: the setting is real, but nobody has measured it making games faster."),
                 _ => Loc.T($"Impact: {ImpactText}.")
             };
         }
@@ -411,7 +411,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
     {
         // This yields the risk chip when the risk is Moderate or higher, or when either warning
         // flag is set, so RiskChipText always has at least one part.
-        if (EffectiveRisk >= Risk.Moderate || Tweak.Warnings.HasFlag(TweakWarnings.CheatsCanFlagThis) || Tweak.Warnings.HasFlag(TweakWarnings.NeedsWindowsTrust))
+        if (EffectiveRisk >= Risk.Moderate || Tweak.Warnings.HasFlag(TweakWarnings.AntiCheat) || Tweak.Warnings.HasFlag(TweakWarnings.Security))
         {
             // Danger tone starts at High. Moderate risk, and warning flags alone, use Warning
             // tone.
@@ -450,14 +450,14 @@ public sealed partial class TweakCardViewModel : ObservableObject
             // trust flag reads "Security warning — see details".
             if (EffectiveRisk < Risk.High)
             {
-                if (Tweak.Warnings.HasFlag(TweakWarnings.CheatsCanFlagThis))
+                if (Tweak.Warnings.HasFlag(TweakWarnings.AntiCheat))
                 {
                     // The first part starts with a capital letter and later parts are lowercase,
                     // because the parts are joined into one sentence.
                     parts.Add(parts.Count == 0 ? Loc.T("Anti-cheat warning") : Loc.T("anti-cheat warning"));
                 }
 
-                if (Tweak.Warnings.HasFlag(TweakWarnings.NeedsWindowsTrust))
+                if (Tweak.Warnings.HasFlag(TweakWarnings.Security))
                 {
                     parts.Add(parts.Count == 0 ? Loc.T("Security warning") : Loc.T("security warning"));
                 }
@@ -473,12 +473,12 @@ public sealed partial class TweakCardViewModel : ObservableObject
     /// </summary>
     private IReadOnlyList<string> HeatLines =>
     [
-        ..Tweak.Details.SideEffects.Where(s => s.Kind is SideEffectKind.MorePower or SideEffectKind.MoreHeat).Select(s => s.Text),
-        .. Tweak.Warnings.HasFlag(TweakWarnings.ShorterBattery) ? new[] { "On a laptop, the battery runs down faster." } : Array.Empty<string>()
+        ..Tweak.Details.SideEffects.Where(s => s.Kind is SideEffectKind.MorePower or SideEffectKind.Battery).Select(s => s.Text),
+        .. Tweak.Warnings.HasFlag(TweakWarnings.LaptopBattery) ? new[] { "On a laptop, the battery runs down faster." } : Array.Empty<string>()
     ];
 
     /// <summary>Whether this card is about privacy: on the Privacy and Security tab, or tagged with telemetry or privacy.</summary>
-    private bool IsPrivacy => Tweak.Tab == TweakTab.PrivacyAndSecurity || Tweak.Keywords.Any(k => k.Contains("telemetry", StringComparison.OrdinalIgnoreCase) || k.Contains("privacy", StringComparison.OrdinalIgnoreCase));
+    private bool IsPrivacy => Tweak.Tab == TweakTab.GeneralPrivacy || Tweak.Keywords.Any(k => k.Contains("telemetry", StringComparison.OrdinalIgnoreCase) || k.Contains("privacy", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// A checking spinner while a check is in flight, then the one state that matters.
@@ -495,13 +495,13 @@ public sealed partial class TweakCardViewModel : ObservableObject
             // Kinds not listed here, including the plain off state, show no chip.
             return StatusKind switch
             {
-                TweakStatusKind.NeedsReboot => new CardChip("rotate-cw", ChipTone.Warning, Loc.T("Restart needed to finish")),
-                TweakStatusKind.PartiallyApplied => new CardChip("circle-minus", ChipTone.Warning, Loc.T("Partly applied — see details")),
-                TweakStatusKind.Drifted => new CardChip("triangle-alert", ChipTone.Warning, Loc.T("Changed outside the app — see details")),
+                TweakStatusKind.AppliedRestartPending => new CardChip("rotate-cw", ChipTone.Warning, Loc.T("Restart needed to finish")),
+                TweakStatusKind.Partial => new CardChip("circle-minus", ChipTone.Warning, Loc.T("Partly applied — see details")),
+                TweakStatusKind.ChangedOutsideApp => new CardChip("triangle-alert", ChipTone.Warning, Loc.T("Changed outside the app — see details")),
                 TweakStatusKind.NeedsAttention => new CardChip("triangle-alert", ChipTone.Warning, Loc.T("Needs attention — see details")),
-                TweakStatusKind.Managed => new CardChip("lock", ChipTone.Info, Loc.T("Managed by your organisation — see details")),
-                TweakStatusKind.Enabled => new CardChip("circle-check", ChipTone.Success, Loc.T("Already set on this PC")),
-                TweakStatusKind.Unsupported => new CardChip("ban", ChipTone.Neutral, Loc.T("Not available on this PC — see details")),
+                TweakStatusKind.ManagedByPolicy => new CardChip("lock", ChipTone.Info, Loc.T("Managed by your organisation — see details")),
+                TweakStatusKind.AlreadySetByWindows => new CardChip("circle-check", ChipTone.Success, Loc.T("Already set on this PC")),
+                TweakStatusKind.NotSupported => new CardChip("ban", ChipTone.Neutral, Loc.T("Not available on this PC — see details")),
                 TweakStatusKind.Unknown => new CardChip("circle-x", ChipTone.Danger, Loc.T("Couldn't read this setting — see details")),
                 _ => null
             };
@@ -583,7 +583,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
         StatusKind = result.Status.Kind;
         // An Enabled status with no undo means the setting was already as wanted, so the detail
         // text says there is nothing to undo instead of using the check's text.
-        StatusDetail = result.Status.Kind == TweakStatusKind.Enabled ? Loc.T("Nothing to undo.") : Translated(result.Status.Detail);
+        StatusDetail = result.Status.Kind == TweakStatusKind.AlreadySetByWindows ? Loc.T("Nothing to undo.") : Translated(result.Status.Detail);
         Advisory = Translated(result.Advisory);
         Note = Translated(result.Note);
         // IsChecking is cleared last so its dependents (StatusText, CanToggle, StatusChip) are
@@ -619,11 +619,11 @@ public sealed partial class TweakCardViewModel : ObservableObject
     /// <summary>The one word each side effect kind shows on the card.</summary>
     private static string Chip(SideEffectKind kind) => kind switch
     {
-        SideEffectKind.NoScreenshots => Loc.T("Capture off"),
-        SideEffectKind.GlossesOver => Loc.T("Notifications"),
-        SideEffectKind.PlainerLooks => Loc.T("Looks plainer"),
-        SideEffectKind.CursorPrecision => Loc.T("Cursor feel"),
-        SideEffectKind.BriefDisconnect => Loc.T("Brief disconnect"),
+        SideEffectKind.CaptureDisabled => Loc.T("Capture off"),
+        SideEffectKind.Notifications => Loc.T("Notifications"),
+        SideEffectKind.Appearance => Loc.T("Looks plainer"),
+        SideEffectKind.CursorFeel => Loc.T("Cursor feel"),
+        SideEffectKind.NetworkDrop => Loc.T("Brief disconnect"),
         SideEffectKind.MorePower => Loc.T("More power"),
         _ => Loc.T("Battery")
     };

@@ -213,14 +213,14 @@ public static class TweakIcons
     /// </summary>
     public static string For(TweakBenefit benefit) => benefit switch
     {
-        TweakBenefit.Privacy => "eye-off",
-        TweakBenefit.Faster => "sparkles",
-        TweakBenefit.BackgroundApps => "app-window",
-        TweakBenefit.Storage => "hard-drive",
-        TweakBenefit.Tidying => "settings-2",
-        TweakBenefit.QuietMode => "moon",
+        TweakBenefit.LessTracking => "eye-off",
+        TweakBenefit.CleanerWindows => "sparkles",
+        TweakBenefit.FewerBackgroundApps => "app-window",
+        TweakBenefit.MoreDiskSpace => "hard-drive",
+        TweakBenefit.KeepsYourSettings => "settings-2",
+        TweakBenefit.SleepAndWakeControl => "moon",
         TweakBenefit.Security => "shield",
-        TweakBenefit.FreedDevice => "unplug",
+        TweakBenefit.FixesDeviceDropOuts => "unplug",
         _ => "info"
     };
 
@@ -230,25 +230,25 @@ public static class TweakIcons
     /// </summary>
     public static string For(TweakTab tab) => tab switch
     {
-        TweakTab.Performance => "gauge",
-        TweakTab.Power => "battery-charging",
-        TweakTab.Privacy => "shield",
-        TweakTab.Responsiveness => "sparkles",
-        TweakTab.Windows => "layout-grid",
-        TweakTab.Input => "plug-zap",
-        TweakTab.GraphicsFramerate => "gpu",
-        TweakTab.FuserVisuals => "paintbrush",
-        TweakTab.Nvidia => "cpu",
-        TweakTab.Amd => "memory-stick",
-        TweakTab.Intel => "mouse",
-        TweakTab.Storage => "hard-drive",
-        TweakTab.WindowsUpdate => "shield-alert",
-        TweakTab.Bios => "circuit-board",
-        TweakTab.Vbs => "timer",
-        TweakTab.NoMeasuredFrameGain => NoMeasuredGain,
-        TweakTab.Networking => "wifi",
-        TweakTab.AdapterProperties => "ethernet-port",
-        TweakTab.Services => "cog",
+        TweakTab.GeneralCore => "gauge",
+        TweakTab.GeneralPower => "battery-charging",
+        TweakTab.GeneralPrivacy => "shield",
+        TweakTab.GeneralQualityOfLife => "sparkles",
+        TweakTab.GeneralApps => "layout-grid",
+        TweakTab.GeneralPowerPlan => "plug-zap",
+        TweakTab.HardwareGpu => "gpu",
+        TweakTab.HardwarePotato => "paintbrush",
+        TweakTab.HardwareCpu => "cpu",
+        TweakTab.HardwareRam => "memory-stick",
+        TweakTab.HardwarePeripherals => "mouse",
+        TweakTab.HardwareStorage => "hard-drive",
+        TweakTab.AdvancedSecurity => "shield-alert",
+        TweakTab.AdvancedMsi => "circuit-board",
+        TweakTab.AdvancedTimer => "timer",
+        TweakTab.AdvancedExperimental => NoMeasuredGain,
+        TweakTab.NetworkTweaks => "wifi",
+        TweakTab.NetworkAdapter => "ethernet-port",
+        TweakTab.DebloatServices => "cog",
         _ => "wrench"
     };
 }

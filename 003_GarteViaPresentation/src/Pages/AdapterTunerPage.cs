@@ -53,7 +53,7 @@ public sealed partial class AdapterTunerViewModel : ObservableObject, ILoadsWhen
     public PlanLock Lock => _lock ??= CreateLock();
     PlanLock CreateLock()
     {
-        var l = new PlanLock(cards, PlanFeature.AdvancedTweaks,
+        var l = new PlanLock(cards, PlanFeature.AdapterTuner,
             Loc.T("Reading your adapter's settings is free, and Undo always works."));
         l.Changed += (_, _) => ApplyCommand.NotifyCanExecuteChanged();
         return l;
@@ -138,13 +138,13 @@ public sealed partial class AdapterTunerViewModel : ObservableObject, ILoadsWhen
         // "*RSS=1;*FlowControl=0" as the single target for this tweak.
         var option = string.Join(';', picked.Select(r => $"{r.Property.Keyword}={r.RecommendedValue}"));
         var result = await cards.RunPlanAsync(Loc.T("Tuning your network adapter"), ct =>
-            engine.PlanApplyAsync(new(new[] { Id }, Targets: new Dictionary<TweakId, string> { [Id] = option }), ct));
+            engine.PlanApplyAsync(new(new[] { Id }, Options: new Dictionary<TweakId, string> { [Id] = option }), ct));
         // Reloading happens before Status is set, because LoadAsync overwrites Status with its own
         // message.
         await LoadAsync();
         Status = result?.Status switch
         {
-            EngineRunStatus.Done or EngineRunStatus.VerificationPending
+            EngineRunStatus.Completed
                 => Loc.T("Done. The old values are saved: press Undo to put them back."),
             EngineRunStatus.Cancelled or null => Loc.T("Cancelled. Nothing was changed."),
             _ => Loc.T("Not changed. See the message."),

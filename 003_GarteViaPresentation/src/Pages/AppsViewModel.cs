@@ -45,7 +45,7 @@ public sealed partial class AppsViewModel : ObservableObject, ILoadsWhenShown
     }
 
     /// <summary>Turning an app off at startup needs the plan; turning it back on does not.</summary>
-    public PlanLock? Lock => _lock ??= new PlanLock(_cards, PlanFeature.StartupApps,
+    public PlanLock? Lock => _lock ??= new PlanLock(_cards, PlanFeature.Autoruns,
         Loc.T("Turning an app back on at startup always works."));
 
     PlanLock? _lock;

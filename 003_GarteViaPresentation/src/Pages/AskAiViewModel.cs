@@ -248,12 +248,12 @@ public sealed partial class AskAiViewModel : PageViewModel
         IEnumerable<(string Id, TweakStatusKind Kind)> cards, IReadOnlyList<string> saved)
     {
         // Ordinal comparison throughout so ids are matched and sorted the same way on every
-        // culture. Example: with saved ["b"], cards (a, Detected), (b, RollbackOn), (c,
-        // RollbackOn) give ["a", "b"]; c is left out because it was never known on.
+        // culture. Example: with saved ["b"], cards (a, AlreadySetByWindows), (b, Applied), (c,
+        // Applied) give ["a", "b"]; c is left out because it was never known on.
         HashSet<string> wasOn = saved.ToHashSet(StringComparer.Ordinal);
         return [.. cards
-            .Where(c => c.Kind == TweakStatusKind.Detected
-                || (c.Kind == TweakStatusKind.RollbackOn && wasOn.Contains(c.Id)))
+            .Where(c => c.Kind == TweakStatusKind.AlreadySetByWindows
+                || (c.Kind == TweakStatusKind.Applied && wasOn.Contains(c.Id)))
             .Select(c => c.Id).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)];
     }
 
@@ -488,7 +488,7 @@ public sealed partial class AskAiViewModel : PageViewModel
     {
         // The token counts only while the licence is in trial, so a paid licence is always counted
         // by its key.
-        bool trial = _licence is { State.Status: LicenceStatus.Trial };
+        bool trial = _licence is { State.Status: LicenceStatus.DeveloperBuild };
         if (trial && _settings.Load().AiDevToken is { Length: > 0 } token)
         {
             return token;

@@ -33,7 +33,7 @@ public sealed partial class AutorunRowViewModel : ObservableObject
         IsOn = item.State == StartupState.Enabled;
 
         // Can't be switched without changing Windows' own record of it.
-        CanToggle = item.State != StartupState.Steered;
+        CanToggle = item.State != StartupState.Unknown;
 
         // Items flagged Caution always get Keep advice, whatever AutorunAdvisor would say for
         // their name.

@@ -62,7 +62,7 @@ public sealed partial class AutorunsViewModel : ObservableObject, ILoadsWhenShow
     }
     /// <summary>The switch on startup apps is the whole of the reason to see this list, and the listing costs nothing.</summary>
     public PlanLock Lock => _lock ??= new PlanLock(
-        _cards, PlanFeature.StartupApps,
+        _cards, PlanFeature.Autoruns,
         Loc.T("Seeing what starts with Windows is free, and turning a program back on always works."));
 
     /// <summary>Why the controls read the way they do.</summary>
@@ -144,9 +144,9 @@ public sealed partial class AutorunsViewModel : ObservableObject, ILoadsWhenShow
                 Status = Entries.Count == 0
                     ? Loc.T("Nothing starts with Windows apart from Windows itself.")
                     : Loc.T(Entries.Count, $"{Entries.Count} entry", $"{Entries.Count} entries")
-                        + " · " + Loc.T(apps.Count(i => i.State == StartupState.On),
-                            $"{apps.Count(i => i.State == StartupState.On)} program switched on.",
-                            $"{apps.Count(i => i.State == StartupState.On)} programs switched on.");
+                        + " · " + Loc.T(apps.Count(i => i.State == StartupState.Enabled),
+                            $"{apps.Count(i => i.State == StartupState.Enabled)} program switched on.",
+                            $"{apps.Count(i => i.State == StartupState.Enabled)} programs switched on.");
             }
             catch (TimeoutException)
             {

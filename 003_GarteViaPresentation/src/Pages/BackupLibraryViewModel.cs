@@ -112,8 +112,8 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
                     CreatedUtc = p.CreatedUtc,
                     TypeText = p.Kind switch
                     {
-                        RestorePointKind.Manual => "Combo's Tweaks",
-                        RestorePointKind.Automatic => Loc.T("Automatic"),
+                        RestorePointKind.GarteVia => "Combo's Tweaks",
+                        RestorePointKind.System => Loc.T("Automatic"),
                         _ => "Windows",
                     },
                     Details = Loc.T("Windows restore point"),
@@ -219,7 +219,7 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
             await RefreshAsync();
             Status = done?.Status switch
             {
-                EngineRunStatus.Success => Loc.T("Every change in that backup was undone."),
+                EngineRunStatus.Completed => Loc.T("Every change in that backup was undone."),
                 EngineRunStatus.NothingToDo => Loc.T("Nothing in that backup is left to undo."),
                 EngineRunStatus.Cancelled or null => Loc.T("Cancelled. Nothing was changed."),
                 _ => Loc.T("Not everything could be undone. See the message."),
@@ -280,7 +280,7 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
             // before anything after it runs.
             Status = Loc.T("Windows will go back to this restore point when the PC restarts.");
 
-            await Background.RunAsync("Restarting the PC", ct => _engine.RestartNowAsync(ct));
+            await Background.RunAsync("Restarting the PC", ct => _engine.RestartAsync(ct));
         }
         finally
         {

@@ -181,10 +181,10 @@ public sealed partial class BackupsViewModel : PageViewModel
     }
 
     [RelayCommand]
-    private Task RecoverUndoAsync() => RecoverAsync(RecoveryChoice.UndoOutstanding);
+    private Task RecoverUndoAsync() => RecoverAsync(RecoveryChoice.RestoreOriginal);
 
     [RelayCommand]
-    private Task RecoverKeepAsync() => RecoverAsync(RecoveryChoice.KeepPartial);
+    private Task RecoverKeepAsync() => RecoverAsync(RecoveryChoice.KeepAsIs);
 
     private async Task RecoverAsync(RecoveryChoice choice)
     {
@@ -193,9 +193,9 @@ public sealed partial class BackupsViewModel : PageViewModel
         if (done is null) return;
 
         _toasts.Show(
-            done.Status == EngineRunStatus.Ok ? ToastKind.Success : ToastKind.Warning,
+            done.Status == EngineRunStatus.Completed ? ToastKind.Success : ToastKind.Warning,
             Loc.T("Recovery"),
-            done.Status == EngineRunStatus.Ok
+            done.Status == EngineRunStatus.Completed
                 ? Loc.T("The interrupted change was resolved.")
                 : string.Join(" ", done.Warnings.Concat(done.Outcomes.Select(o => o.Detail ?? string.Empty))));
 

@@ -93,7 +93,7 @@ public sealed partial class CleanerViewModel : PageViewModel {
         LastRunUtc = settings?.Load().CleanerLastRunUtc;
         _engine = engine;
         _cards = cards;
-        Lock = new PlanLock(cards, PlanFeature.CleanerTargets, Loc.T("Windows temporary files can be cleaned in every plan."));
+        Lock = new PlanLock(cards, PlanFeature.SystemCleaner, Loc.T("Windows temporary files can be cleaned in every plan."));
         foreach (IOneShotAction target in targets) {
             var row = new CleanerRowViewModel(target);
             // One handler per row keeps the Clean button, the summary and the select-all header in
@@ -249,7 +249,7 @@ public sealed partial class CleanerViewModel : PageViewModel {
         EngineRunResult result = await _cards.RunActionsAsync(chosen, Loc.T("Cleaning"));
         // Only a run that actually applied something counts. A rolled-back or cancelled run has
         // removed nothing new, so it must not move this timestamp.
-        if (result is not null && result.Status is EngineRunStatus.Applied or EngineRunStatus.PartiallyApplied) {
+        if (result is not null && result.Status is EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues) {
             LastRunUtc = _time.GetUtcNow();
             _settings?.Save(_settings.Load() with { CleanerLastRunUtc = LastRunUtc });
         }

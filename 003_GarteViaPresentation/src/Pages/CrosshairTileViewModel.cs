@@ -70,7 +70,7 @@ public sealed partial class CrosshairTileViewModel : ObservableObject
     public string? Tag => IsOwn ? Loc.T("Yours") : (_isFreePlan() && !IsLocked ? Loc.T("Free") : null);
 
     /// <summary>Name plus the condition, spoken for a locked tile.</summary>
-    public string AccessibleName => IsLocked ? Loc.T($"{Name}, needs {Loc.T(TweakTiers.Display(Plans.TierOf(PlanFeature.DesignCrosshairs)))}") : Name;
+    public string AccessibleName => IsLocked ? Loc.T($"{Name}, needs {Loc.T(TweakTiers.Display(Plans.TierOf(PlanFeature.CrosshairPlus)))}") : Name;
 
     /// <summary>The edit action's name, which for a shown design offers to make an own copy.</summary>
     public string EditName => IsOwn ? Loc.T($"Edit {Name}") : Loc.T($"Make your own from {Name}");

@@ -163,7 +163,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         _aimMode = _current.WhenAiming == CrosshairAimAction.Off
             ? CrosshairAimAction.Hidden
             : _current.WhenAiming;
-        Lock = new PlanLock(cards, PlanFeature.CrosshairEditor, GarteVia.Core.Localization.Loc.T("Making, editing and saving your own crosshairs, 4 ready-made ones, a crosshair for each game, the key and the monitor stay free."));
+        Lock = new PlanLock(cards, PlanFeature.CrosshairPlus, GarteVia.Core.Localization.Loc.T("Making, editing and saving your own crosshairs, 4 ready-made ones, a crosshair for each game, the key and the monitor stay free."));
         // Plan changes can arrive after construction, so tiles read Lock.IsLocked lazily through
         // delegates instead of capturing its value now.
         Lock.Changed += (_, _) => OnPlanChanged();

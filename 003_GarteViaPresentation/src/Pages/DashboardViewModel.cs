@@ -1030,7 +1030,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         // request. A tweak that would not let go stays on it, so the list names what the
         // PC still has.
         HashSet<string> undone = result.Outcomes
-            .Where(o => o.Kind == OutcomeKind.Undone)
+            .Where(o => o.Kind == OutcomeKind.Reverted)
             .Select(o => o.Id)
             .ToHashSet(StringComparer.Ordinal);
         // Compared by the tweak id's Value with ordinal matching, because the outcomes carry plain

@@ -87,8 +87,8 @@ public sealed partial class FixRowViewModel : ObservableObject
     private IEnumerable<TweakCardViewModel> UndoFirstCards => Fix.Id switch
     {
         var id when id == FixTweaks.InternetSpeed.Id =>
-            _cards.Cards.Where(c => c.Tweak.Tab is TweakTab.PcSpecific or TweakTab.Network
-                || (RetiredTweaks.IsExperimental(c.Tweak) && c.Tweak.Category == TweakCategory.Network)),
+            _cards.Cards.Where(c => c.Tweak.Tab is TweakTab.NetworkAdapter or TweakTab.NetworkTweaks
+                || (RetiredTweaks.IsExperimental(c.Tweak) && c.Tweak.Category == TweakCategory.NetworkPing)),
         var id when id == FixTweaks.DnsAutomatic.Id =>
             _cards.Cards.Where(c => c.Tweak is DnsTweak),
         _ => Array.Empty<TweakCardViewModel>(),
@@ -173,7 +173,7 @@ public sealed partial class FixRowViewModel : ObservableObject
                     ct => _engine.PlanRevertAsync(RevertRequest.For(card.Id), ct));
                 // A null result, or any status other than applied or partially applied, leaves the
                 // card out of the "undid" report, and the loop carries on with the next card.
-                if (result is { Status: EngineRunStatus.Applied or EngineRunStatus.PartiallyApplied })
+                if (result is { Status: EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues })
                 {
                     undone.Add(card.Name);
                 }
@@ -196,7 +196,7 @@ public sealed partial class FixRowViewModel : ObservableObject
             // Status is read from Card.HasUndo after the toggle, not from the toggle's result, so
             // a toggle that failed reports "Not changed." or only the reverts.
             Status = Card.HasUndo
-                ? (Fix.Restart == RestartKind.Windows ? Loc.T("Fixed. Restart Windows to finish.") : Loc.T("Fixed."))
+                ? (Fix.Restart == RestartKind.Restart ? Loc.T("Fixed. Restart Windows to finish.") : Loc.T("Fixed."))
                     + (undone.Count > 0 ? " " + Loc.T($"Also undid: {string.Join(", ", undone)}.") : string.Empty)
                 : undone.Count > 0 ? Loc.T($"Undid: {string.Join(", ", undone)}.") : Loc.T("Not changed.");
         }

@@ -88,7 +88,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
 
     private PlanLock CreateLock()
     {
-        var created = new PlanLock(_cards, PlanFeature.PowerAndThermalPlans);
+        var created = new PlanLock(_cards, PlanFeature.GameBoost);
         created.Changed += (_, _) =>
         {
             // The lock is read by CanStart and CanUseAutoStart, so both are refreshed whenever it
@@ -390,7 +390,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
         : Loc.T($"{string.Join(", ", names.Take(names.Count - 1))} and {names[^1]} asks first on this PC, so it's only used when you start Game Boost yourself.");
 
     /// <summary>The options this machine won't do for Game Boost on its own.</summary>
-    private IEnumerable<ITweak> AskingOptions() => Options().Where(t => _cards.Cards.FirstOrDefault(c => c.Id == t.Id) is { } card && card.EffectiveRisk != TweakRisk.Safe);
+    private IEnumerable<ITweak> AskingOptions() => Options().Where(t => _cards.Cards.FirstOrDefault(c => c.Id == t.Id) is { } card && card.EffectiveRisk != Risk.Safe);
 
     private List<ITweak> Options() =>
     [
@@ -687,7 +687,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
                     Status = "Cancelled. Nothing was changed.".T();
                     return true;
                 }
-                changes.AddRange(plan.Outcomes.Where(o => o.Kind == OutcomeKind.Succeeded));
+                changes.AddRange(plan.Outcomes.Where(o => o.Kind == OutcomeKind.Applied));
             }
             else if (game is not null)
             {
@@ -717,7 +717,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
                         done.Add(Loc.T($"{tweak.Name.T()} wasn't turned on: another change was running."));
                         continue;
                     }
-                    changes.AddRange(plan.Outcomes.Where(o => o.Kind == OutcomeKind.Succeeded));
+                    changes.AddRange(plan.Outcomes.Where(o => o.Kind == OutcomeKind.Applied));
                 }
             }
 
@@ -825,7 +825,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
                 }
                 // Partial counts as undone. Null, meaning another change was running, or any other
                 // status is reported so the user can fix it by hand.
-                if (plan is null || (plan.Status != EngineRunStatus.Succeeded && plan.Status != EngineRunStatus.Partial))
+                if (plan is null || (plan.Status != EngineRunStatus.Completed && plan.Status != EngineRunStatus.CompletedWithIssues))
                 {
                     var name = _engine.Find(tid) is { } def ? def.Name.T() : id;
                     undo.Add(Loc.T($"{name} wasn't fully undone: use its card or Backups & Fixes."));

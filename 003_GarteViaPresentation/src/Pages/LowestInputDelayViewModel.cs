@@ -71,7 +71,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
 
         // Only Windows 11 offers the switch.
         IsAvailable = system.Os.IsWin11;
-        Lock = new PlanLock(cards, PlanFeature.LowestInputDelayMode,
+        Lock = new PlanLock(cards, PlanFeature.TimerTools,
             Loc.T("Measure sleep and the Timer Precision Test are free, and turning everything off always works."));
         // When the lock changes, TurnOnCommand's enabled state is re-evaluated. The off command is
         // not tied to the lock, so turning things off keeps working when the feature is locked.
@@ -167,9 +167,9 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
         GlobalState = global is null ? Loc.T("Not available")
             : global.StatusKind switch
             {
-                TweakStatusKind.RestartNeeded => Loc.T("On after you restart Windows"),
+                TweakStatusKind.AppliedRestartPending => Loc.T("On after you restart Windows"),
                 TweakStatusKind.Applied => Loc.T("On"),
-                TweakStatusKind.AlreadyInState => Loc.T("On (already set on this PC)"),
+                TweakStatusKind.AlreadySetByWindows => Loc.T("On (already set on this PC)"),
                 _ => global.IsChecking ? Loc.T("Checking…") : Loc.T("Off"),
             };
         HoldState = _hold.Level != TimerHoldLevel.None ? Loc.T($"{_hold.HeldText} while Combo's Tweaks is open") : Loc.T("Off");
@@ -224,7 +224,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
         // Applied, Reverted and AlreadyInState all count as success. Anything else, including a
         // null result, puts the earlier hold back and reports that nothing changed, so the page
         // ends up as it was before the test.
-        if (ran is not { Status: EngineRunStatus.Applied or EngineRunStatus.Reverted or EngineRunStatus.AlreadyInState })
+        if (ran is not { Status: EngineRunStatus.Completed or EngineRunStatus.NothingToDo })
         {
             RestoreHold(before);
             Status = ran?.Status == EngineRunStatus.Cancelled
@@ -238,7 +238,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
         string held = _hold.SetTuned(best.RequestedMs);
         // A restart is needed when either the card or the run result says so. The card can report
         // RestartNeeded for a change applied earlier, even when this run's result does not.
-        bool restart = Card(GlobalId)?.StatusKind == TweakStatusKind.RestartNeeded || ran.RestartNeeded;
+        bool restart = Card(GlobalId)?.StatusKind == TweakStatusKind.AppliedRestartPending || ran.RestartNeeded;
         Status = Loc.T($"On. {held}")
             + (restart ? $" {Loc.T("Restart Windows so your games get it: Global timer resolution requests is read when Windows starts.")}" : "")
             + (Card(StartupId)?.HasUndo ?? false ? $" {Loc.T("From your next sign-in, the tray copy keeps holding it.")}" : "");
@@ -361,7 +361,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
         if (plans.Count > 0)
         {
             EngineRunResult? ran = await _cards.RunPlansAsync(Loc.T("Turning off Timer Resolution mode"), plans);
-            if (ran is not { Status: EngineRunStatus.Applied or EngineRunStatus.Reverted or EngineRunStatus.AlreadyInState })
+            if (ran is not { Status: EngineRunStatus.Completed or EngineRunStatus.NothingToDo })
             {
                 Status = Loc.T("The timer hold is off, but not everything could be undone. See the message, or use Backups & Fixes.");
                 UpdateState();
@@ -381,7 +381,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
     private static string CantAddStartup => Loc.T("Combo's Tweaks can't add the startup entry from where it's running now; it needs a normal folder such as C:\\Tools. Untick it or move the file, then try again.");
 
     /// <summary>Whether Global timer resolution requests is on (or already was on this PC).</summary>
-    public bool IsGlobalOn => Card(GlobalId) is { } c && (c.HasUndo || c.StatusKind == TweakStatusKind.AlreadyInState);
+    public bool IsGlobalOn => Card(GlobalId) is { } c && (c.HasUndo || c.StatusKind == TweakStatusKind.AlreadySetByWindows);
 
     /// <summary>Whether the keep-holding startup copy is on.</summary>
     public bool IsStartupOn => Card(StartupId)?.HasUndo ?? false;
@@ -436,7 +436,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
             EngineRunResult? ran = await _cards.RunPlansAsync(
                 Loc.T("Setting the timer resolution"),
                 plans);
-            if (ran is not { Status: EngineRunStatus.Applied or EngineRunStatus.Reverted or EngineRunStatus.AlreadyInState })
+            if (ran is not { Status: EngineRunStatus.Completed or EngineRunStatus.NothingToDo })
             {
                 UpdateState();
                 return ran?.Status == EngineRunStatus.Cancelled
@@ -455,7 +455,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
         UpdateState();
         // The card's RestartNeeded status adds the restart hint only when this call asked for the
         // switch. A restart that was already pending from an earlier turn-on is not repeated here.
-        restart |= Card(GlobalId)?.StatusKind == TweakStatusKind.RestartNeeded && ids.Contains(GlobalId);
+        restart |= Card(GlobalId)?.StatusKind == TweakStatusKind.AppliedRestartPending && ids.Contains(GlobalId);
         return held
             + (restart ? $" {Loc.T("Restart Windows so your games get it: Global timer resolution requests is read when Windows starts.")}" : "")
             + (IsAvailable && !IsGlobalOn ? $" {Loc.T("Your games don't get it until Global timer resolution requests is on.")}" : "")
@@ -475,7 +475,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
             EngineRunResult? ran = await _cards.RunPlansAsync(
                 Loc.T("Releasing the timer"),
                 [ct => _engine.PlanRevertAsync(RevertRequest.For(StartupId), ct)]);
-            if (ran is not { Status: EngineRunStatus.Applied or EngineRunStatus.Reverted or EngineRunStatus.AlreadyInState })
+            if (ran is not { Status: EngineRunStatus.Completed or EngineRunStatus.NothingToDo })
             {
                 UpdateState();
                 return Loc.T("Released while Combo's Tweaks is open, but the startup entry is still there. See the message, or use Backups & Fixes.");

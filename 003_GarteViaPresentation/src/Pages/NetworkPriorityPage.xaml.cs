@@ -20,7 +20,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using ImpactSeverity = GarteVia.Core.Tweaks.Impact.Severity;
 
 namespace GarteVia.Presentation.Pages;
 
@@ -127,8 +126,8 @@ public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsW
             .Select(t => t.Split('\\'))
             .Where(parts => parts.Length >= 2)
             .Select(parts => parts[^2])
-            .Where(k => k.StartsWith(DeclarativeTweak.MarkerPrefix, StringComparison.OrdinalIgnoreCase))
-            .Select(k => k[DeclarativeTweak.MarkerPrefix.Length..].ToLowerInvariant())
+            .Where(k => k.StartsWith(GameQosTweak.KeyPrefix, StringComparison.OrdinalIgnoreCase))
+            .Select(k => k[GameQosTweak.KeyPrefix.Length..].ToLowerInvariant())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -218,7 +217,7 @@ public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsW
                 }
 
                 // On a failed or cancelled revert, the previous status line is left as it is.
-                Status = result?.Status is EngineRunStatus.Completed or EngineRunStatus.CompletedWithWarnings
+                Status = result?.Status is EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues
                     ? Loc.T($"{row.Name} is back to normal priority. Restart Windows to finish.")
                     : Status;
             }
@@ -228,7 +227,7 @@ public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsW
                     ct => engine.PlanApplyAsync(new ApplyRequest([Id],
                         Selections: new Dictionary<TweakId, string?> { [Id] = row.Game.Option }), ct));
 
-                Status = result?.Status is EngineRunStatus.Completed or EngineRunStatus.CompletedWithWarnings
+                Status = result?.Status is EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues
                     ? Loc.T($"{row.Name} is now marked as high priority. Restart Windows for it to take effect.")
                     : result?.Status == EngineRunStatus.NothingToDo
                         ? Loc.T($"{row.Name} already has Network Priority.")

@@ -40,7 +40,7 @@ public sealed partial class NetworkRepairViewModel : ObservableObject
 
     private PlanLock CreateLock()
     {
-        var plan = new PlanLock(_cards, PlanFeature.Games, Loc.T("Every other fix on this tab is free."));
+        var plan = new PlanLock(_cards, PlanFeature.NetworkRepair, Loc.T("Every other fix on this tab is free."));
         // CanRun reads Lock.IsLocked, so without this handler the Run button would keep its old
         // enabled state after the plan changes.
         plan.Changed += (_, _) => RunCommand.NotifyCanExecuteChanged();

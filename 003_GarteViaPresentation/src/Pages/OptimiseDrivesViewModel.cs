@@ -44,7 +44,7 @@ public sealed partial class OptimiseDrivesViewModel : ObservableObject, ILoadsWh
     /// </summary>
     private PlanLock CreateLock()
     {
-        PlanLock planLock = new(_cards, PlanFeature.OptimiseDrives,
+        PlanLock planLock = new(_cards, PlanFeature.DriveOptimise,
             Loc.T("Windows still optimises your drives by itself about once a week."));
         // Raised when the plan lock changes, so the button follows the lock without the page being
         // reloaded.

@@ -260,7 +260,7 @@ public sealed partial class PotatoGamesViewModel : ObservableObject, ILoadsWhenS
                 // card run showed stays in view.
                 Status = result?.Status switch
                 {
-                    EngineRunStatus.Succeeded or EngineRunStatus.Unverified =>
+                    EngineRunStatus.Completed =>
                         Loc.T($"{row.Name} looks normal again. Restart it to see the change."),
                     _ => Status,
                 };
@@ -272,11 +272,11 @@ public sealed partial class PotatoGamesViewModel : ObservableObject, ILoadsWhenS
                 var option = GamePotatoGraphicsTweak.OptionFor(Look, row.Game.Programs);
                 var result = await _cards.RunPlanAsync(Loc.T($"Potato graphics for {row.Name}"),
                     ct => _engine.PlanApplyAsync(new ApplyRequest(new[] { Id },
-                        OptionValues: new Dictionary<TweakId, string> { [Id] = option }), ct));
+                        Options: new Dictionary<TweakId, string> { [Id] = option }), ct));
                 Status = result?.Status switch
                 {
-                    EngineRunStatus.AlreadyApplied => Loc.T($"{row.Name} already has potato graphics."),
-                    EngineRunStatus.Succeeded or EngineRunStatus.Unverified =>
+                    EngineRunStatus.NothingToDo => Loc.T($"{row.Name} already has potato graphics."),
+                    EngineRunStatus.Completed =>
                         Loc.T($"Potato graphics is on for {row.Name}. Restart it to see the change."),
                     EngineRunStatus.Cancelled or null => Loc.T("Cancelled. Nothing was changed."),
                     _ => Loc.T("Not changed. See the message."),

@@ -79,7 +79,7 @@ public sealed partial class PrePlayViewModel : ObservableObject
             TweakCardViewModel? gameMode = cards.Cards.FirstOrDefault(c => c.Id == GameModeId);
             // Game mode is reported as unknown (null) when the card is missing or its status could
             // not be determined, so a row never claims on or off from a guess.
-            bool? gameModeOn = gameMode is null || gameMode.StatusKind is TweakStatusKind.Unknown or TweakStatusKind.Unsupported
+            bool? gameModeOn = gameMode is null || gameMode.StatusKind is TweakStatusKind.Unknown or TweakStatusKind.NotSupported
                 ? null
                 : gameMode.IsOn;
 

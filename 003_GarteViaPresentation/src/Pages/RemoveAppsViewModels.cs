@@ -18,9 +18,9 @@ public sealed partial class AppRemoveRowViewModel : ObservableObject
     {
         App = app;
         Package = package;
-        // Rows in the SafeToRemove group start ticked and the rest start unticked. A new read
+        // Rows in the Sucks group start ticked and the rest start unticked. A new read
         // rebuilds every row, so ticks the user changed are not kept across a refresh.
-        _isSelected = app.Group == BuiltInAppGroup.SafeToRemove; // the safe ones start ticked
+        _isSelected = app.Group == BuiltInAppGroup.Sucks; // the safe ones start ticked
     }
 
     public BuiltInApp App { get; }
@@ -38,8 +38,8 @@ public sealed partial class AppRemoveRowViewModel : ObservableObject
     /// <summary>The group heading this row is listed under.</summary>
     public string GroupText => App.Group switch
     {
-        BuiltInAppGroup.SafeToRemove => Loc.T("Suggested"),
-        BuiltInAppGroup.Optional => Loc.T("Optional"),
+        BuiltInAppGroup.Sucks => Loc.T("Suggested"),
+        BuiltInAppGroup.MaybeSucks => Loc.T("Optional"),
         _ => Loc.T("Keep recommended"),
     };
 
@@ -106,7 +106,7 @@ public sealed partial class UninstallAppsViewModel : ObservableObject, ILoadsWhe
 
     private PlanLock CreateLock()
     {
-        var l = new PlanLock(_cards, PlanFeature.RemoveApps, Loc.T("The list still shows what's installed, and removed apps can always be reinstalled from the Microsoft Store."));
+        var l = new PlanLock(_cards, PlanFeature.Uninstall, Loc.T("The list still shows what's installed, and removed apps can always be reinstalled from the Microsoft Store."));
         // The Remove button's enabled state depends on the lock, so it is re-checked whenever the
         // plan state changes.
         l.Changed += (_, _) => RemoveCommand.NotifyCanExecuteChanged();

@@ -446,9 +446,9 @@ public sealed partial class ServicesPresetsViewModel : ObservableObject, ILoadsW
             var result = await _cards.RunPlansAsync(Loc.T($"Applying the {preset} services preset"), plans);
             this.Status = result?.Status switch
             {
-                EngineRunStatus.Applied or EngineRunStatus.RestartRequired
+                EngineRunStatus.Completed
                     => Loc.T($"{preset} is on. Restart Windows to finish."),
-                EngineRunStatus.AlreadyCurrent => Loc.T("Nothing to change: these services are already set that way."),
+                EngineRunStatus.NothingToDo => Loc.T("Nothing to change: these services are already set that way."),
 
                 // A stopped run that still has outcomes means the undo went through before the new
                 // preset was stopped, and it's said that way.
@@ -486,7 +486,7 @@ public sealed partial class ServicesPresetsViewModel : ObservableObject, ILoadsW
                 ct => _engine.PlanRevertAsync(RevertRequest.For(Id), ct));
             this.Status = result?.Status switch
             {
-                EngineRunStatus.Applied or EngineRunStatus.RestartRequired
+                EngineRunStatus.Completed
                     => Loc.T("Undone: every service is back to the start type it had. Restart Windows to finish."),
                 null or EngineRunStatus.Cancelled => Loc.T("Cancelled. Nothing was changed."),
                 _ => Loc.T("Not undone. See the message, or use Backups & Fixes."),

@@ -291,8 +291,8 @@ public sealed partial class SettingsViewModel : PageViewModel
             var state = _licence.State;
             return state.Status switch
             {
-                LicenceStatus.Developer when _licence.Preview is { } preview => Loc.T($"Developer build, previewing {Loc.T(TweakTiers.Display(preview))}: the app and the engine behave exactly as {Loc.T(TweakTiers.Display(preview))} would. Licence keys can't be activated in this build."),
-                LicenceStatus.Developer => Loc.T("Developer build: every feature is unlocked for testing (Premium). Licence keys can't be activated in this build."),
+                LicenceStatus.DeveloperBuild when _licence.Preview is { } preview => Loc.T($"Developer build, previewing {Loc.T(TweakTiers.Display(preview))}: the app and the engine behave exactly as {Loc.T(TweakTiers.Display(preview))} would. Licence keys can't be activated in this build."),
+                LicenceStatus.DeveloperBuild => Loc.T("Developer build: every feature is unlocked for testing (Premium). Licence keys can't be activated in this build."),
                 LicenceStatus.Active when _licence.TimeLeft is { } timeLeft => Loc.T($"{state.Summary} · ends in {LicenceTime.Left(timeLeft)}"),
                 LicenceStatus.Active => state.Summary,
                 LicenceStatus.Expired when state.EndedTier is { } endedTier => Loc.T($"Free. {state.Message} Buy {Loc.T(TweakTiers.Display(endedTier))} to keep your {Loc.T(TweakTiers.Display(endedTier))} tweaks, or they're undone. Undo always works."),
@@ -374,7 +374,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     /// <summary>
     /// Whether this is a developer build; only then can each plan be previewed.
     /// </summary>
-    public bool IsDeveloperBuild => _licence.State.Status == LicenceStatus.Developer;
+    public bool IsDeveloperBuild => _licence.State.Status == LicenceStatus.DeveloperBuild;
 
     /// <summary>
     /// The plan to show in the app (Free, Plus or Premium); its cards, tabs, Upgrade screen and

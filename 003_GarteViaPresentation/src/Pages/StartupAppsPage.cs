@@ -47,7 +47,7 @@ public sealed partial class StartupAppsViewModel : PageViewModel
     /// <summary>
     /// Created on first use so the constructor stays free of localisation and card-store calls.
     /// </summary>
-    public PlanLock Lock => _lock ??= new(cards, PlanFeature.StartupAdjustment,
+    public PlanLock Lock => _lock ??= new(cards, PlanFeature.Autoruns,
         Loc.T("Seeing what starts with Windows is free, and turning a program back on always works."));
 
     public override string Key => "startup";

@@ -30,15 +30,15 @@ public sealed partial class StartupRowViewModel : ObservableObject
     public string IconPath => ProgramPaths.FromCommandLine(Item.Command);
     public bool Caution => Item.Caution;
     public bool AllUsers => Item.Scope == StartupScope.AllUsers;
-    public bool IsOn => Item.State == StartupState.On;
+    public bool IsOn => Item.State == StartupState.Enabled;
     /// <summary>
     /// An item whose state is Unknown can't be toggled, which matches "left alone" in StateText.
     /// </summary>
     public bool CanToggle => Item.State != StartupState.Unknown;
     public string StateText => Item.State switch
     {
-        StartupState.On => Loc.T("Starts with Windows"),
-        StartupState.Off => Loc.T("Off"),
+        StartupState.Enabled => Loc.T("Starts with Windows"),
+        StartupState.Disabled => Loc.T("Off"),
         _ => Loc.T("Unknown (left alone)"),
     };
 

@@ -34,7 +34,7 @@ public sealed partial class TweakPageViewModel : PageViewModel
         new(Loc.T("Small"), Impact.Small),
         new(Loc.T("Situational"), Impact.Situational),
         new(Loc.T("Not for FPS"), Impact.NotForFps),
-        new(Loc.T("No measured gain"), Impact.NoMeasurableGain),
+        new(Loc.T("No measured gain"), Impact.NoMeasuredGain),
     ];
 
     public IReadOnlyList<FilterOption<CardState>> StateOptions { get; } =

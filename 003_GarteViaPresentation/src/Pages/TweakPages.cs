@@ -46,18 +46,18 @@ public static class TweakPages
             Loc.T("Windows settings for speed, privacy and fewer distractions."),
             tabs:
             [
-                Tab(TweakTab.Core, intro, sections:
+                Tab(TweakTab.GeneralCore, intro, sections:
                 [
-                    new CardSection(Loc.T("Core"), TweakTab.Core, intro),
-                    new CardSection(Loc.T("Power"), TweakTab.Power,
+                    new CardSection(Loc.T("Core"), TweakTab.GeneralCore, intro),
+                    new CardSection(Loc.T("Power"), TweakTab.GeneralPower,
                         Loc.T("Sleep, hibernation and device power saving. Most use a little more power.")),
                 ]),
-                Tab(TweakTab.Privacy, Loc.T("Less data sent to Microsoft, and fewer AI features.")),
-                Tab(TweakTab.Ui, Loc.T("Make Windows quieter and snappier to use.")),
-                Tab(TweakTab.Apps,
+                Tab(TweakTab.GeneralPrivacy, Loc.T("Less data sent to Microsoft, and fewer AI features.")),
+                Tab(TweakTab.GeneralQualityOfLife, Loc.T("Make Windows quieter and snappier to use.")),
+                Tab(TweakTab.GeneralApps,
                     Loc.T("Your installed apps: stop them starting with Windows or running in the background. Only apps on this PC are shown."),
                     apps is null ? [] : [apps]),
-                Tab(TweakTab.PowerPlans,
+                Tab(TweakTab.GeneralPowerPlan,
                     Loc.T("How hard the PC works when it could be saving power. Only one plan is active at a time."),
                     // The named presets first, then the individual settings.
                     [.. plans is null ? [] : [plans], .. plan is null ? [] : [plan]],
@@ -65,7 +65,7 @@ public static class TweakPages
                     // power settings.
                     sections:
                     [
-                        new CardSection(Loc.T("More power settings"), TweakTab.PowerPlans)
+                        new CardSection(Loc.T("More power settings"), TweakTab.GeneralPowerPlan)
                         {
                             // Only the presets' member tweaks are hidden; with no presets the set
                             // is empty and every power setting shows in this section.
@@ -165,8 +165,8 @@ public static class TweakPages
             Loc.T("Settings for your graphics card, processor, memory, devices and drives."),
             tabs:
             [
-                Tab(TweakTab.GpuSettings, drivers, driversCard,
-                    Shown(GpuTweaks.Tips(system)), sections: [new CardSection(Loc.T(TweakTabs.Display(TweakTab.GpuSettings)), TweakTab.GpuSettings, drivers)
+                Tab(TweakTab.HardwareGpu, drivers, driversCard,
+                    Shown(GpuTweaks.Tips(system)), sections: [new CardSection(Loc.T(TweakTabs.Display(TweakTab.HardwareGpu)), TweakTab.HardwareGpu, drivers)
                     {
                         // The NVIDIA preset's tweaks show on its own card.
                         Hidden = MembersOf(nvidia),
@@ -175,7 +175,7 @@ public static class TweakPages
                         ? []
                         : new[] { new GpuPickerViewModel(system) }]),
                 // Without an NVIDIA card the tab has no tools and no tips.
-                Tab(TweakTab.GpuPotato,
+                Tab(TweakTab.HardwarePotato,
                     Loc.T("\"Potato graphics\": blurry, flat textures set in your NVIDIA driver, in Fortnite and the other games you pick. Only those games change, and turning it off puts everything back."),
                     tips: hasNvidia ? Shown(GpuTweaks.PotatoTips()) : [],
                     below: !hasNvidia ? [] :
@@ -183,17 +183,17 @@ public static class TweakPages
                         new ToolSection(Loc.T("Back to normal"), new PotatoBackToNormalViewModel(cards)),
                         .. potatoGames is null ? [] : new[] { new ToolSection(Loc.T("Other games"), potatoGames) },
                     ]),
-                Tab(TweakTab.Cpu, Loc.T("How Windows schedules and powers your processor."),
+                Tab(TweakTab.HardwareCpu, Loc.T("How Windows schedules and powers your processor."),
                     below: Info(Loc.T("Your processor"), HardwarePanelKind.Cpu)),
-                Tab(TweakTab.Ram,
+                Tab(TweakTab.HardwareRam,
                     Loc.T("Memory speed is set in the BIOS, not in Windows: this tab shows whether yours runs at its rated speed."),
                     // The EXPO / XMP guide follows the memory details.
                     below: [.. Info(Loc.T("Your memory"), HardwarePanelKind.Ram),
                         .. (memoryGuide is null
                             ? []
                             : new[] { new ToolSection(Loc.T("EXPO and XMP"), memoryGuide) })]),
-                Tab(TweakTab.Input, input, mousePolling is null ? [] : [mousePolling], Shown(InputTweaks.Tips(system)),
-                    sections: [new CardSection(Loc.T(TweakTabs.Display(TweakTab.Input)), TweakTab.Input, input)
+                Tab(TweakTab.HardwarePeripherals, input, mousePolling is null ? [] : [mousePolling], Shown(InputTweaks.Tips(system)),
+                    sections: [new CardSection(Loc.T(TweakTabs.Display(TweakTab.HardwarePeripherals)), TweakTab.HardwarePeripherals, input)
                     {
                         // The USB preset's tweaks show only under Advanced, so they are hidden
                         // here; with no preset the set is empty and all Input tweaks show.
@@ -201,7 +201,7 @@ public static class TweakPages
                     }],
                     below: usb is null ? [] : [new ToolSection(Loc.T("Advanced"), usb,
                         Loc.T("Per-device USB settings for the devices plugged in with a cable. Each change is checked: if a device stops responding, it's put back."))]),
-                Tab(TweakTab.Storage,
+                Tab(TweakTab.HardwareStorage,
                     Loc.T("Hard drives that keep spinning while plugged in, and TRIM & Defragment for your drives."),
                     // The maintenance panel first, then the drive details.
                     below: [.. drives is null ? [] : new[] { new ToolSection(Loc.T("TRIM & Defragment"), drives) },
@@ -221,14 +221,14 @@ public static class TweakPages
             Loc.T("Timer resolution, MSI mode and experimental settings, for people who measure."),
             tabs:
             [
-                Tab(TweakTab.Drivers, null, [.. driverChange is null ? [] : new[] { driverChange }, msi]),
-                Tab(TweakTab.Performance,
+                Tab(TweakTab.AdvancedMsi, null, [.. driverChange is null ? [] : new[] { driverChange }, msi]),
+                Tab(TweakTab.AdvancedTimer,
                     Loc.T("Measure Windows' timer, hold a finer one while you play, or turn on Timer Resolution mode."),
                     [.. timer is null ? [] : new[] { timer }, guide]),
-                Tab(TweakTab.Security, SecurityIntro),
-                Tab(TweakTab.Experimental, experimental, sections:
+                Tab(TweakTab.AdvancedSecurity, SecurityIntro),
+                Tab(TweakTab.AdvancedExperimental, experimental, sections:
                 [
-                    new CardSection(Loc.T("Experimental (no measured gain)"), TweakTab.Experimental, experimental),
+                    new CardSection(Loc.T("Experimental (no measured gain)"), TweakTab.AdvancedExperimental, experimental),
                 ]),
             ])
         {
@@ -272,9 +272,9 @@ public static class TweakPages
                 new TweakTabViewModel("cleaner", Loc.T("System Cleaner"), default,
                     cleaner.Intro, [cleaner], icon: "brush-cleaning"),
                 // The services presets as one card.
-                new TweakTabViewModel(nameof(TweakTab.Services),
-                    Loc.T(TweakTabs.Display(TweakTab.Services)),
-                    TweakTab.Services,
+                new TweakTabViewModel(nameof(TweakTab.DebloatServices),
+                    Loc.T(TweakTabs.Display(TweakTab.DebloatServices)),
+                    TweakTab.DebloatServices,
                     Loc.T("Turns off Windows services you probably don't use: a Basic preset, or your own pick. Updates, security, networking, Bluetooth, Xbox and audio keep working."),
                     services is null ? null : [services],
                     punctured: services is not null),
@@ -305,19 +305,19 @@ public static class TweakPages
             Loc.T("Settings and tests for a steadier connection."),
             tabs:
             [
-                Tab(TweakTab.NetworkSettings, Loc.T("How Windows handles network traffic, and which DNS servers it uses.")),
+                Tab(TweakTab.NetworkTweaks, Loc.T("How Windows handles network traffic, and which DNS servers it uses.")),
                 new TweakTabViewModel("priority", Loc.T("Network Priority"), default,
                     Loc.T("Mark one game's traffic as high priority on this PC (Moderate, needs a restart)."),
                     priority is null ? [] : [priority], icon: "list-ordered"),
                 // The presets first; their tweaks are hidden from the
                 // adapter settings below.
-                new TweakTabViewModel("tuner", Loc.T("Adapter Tuner"), TweakTab.AdapterTuning,
+                new TweakTabViewModel("tuner", Loc.T("Adapter Tuner"), TweakTab.NetworkAdapter,
                     Loc.T("Presets and settings for the adapter your internet goes through. Changing them restarts it: your internet drops for a few seconds."),
                     [.. new object?[] { adapterPresets, tuner }.OfType<object>()],
                     null, false, "settings-2",
                     [
                         new CardSection(adapterPresets is null ? Loc.T("Adapter settings") : Loc.T("More adapter settings"),
-                            TweakTab.AdapterTuning, adapter)
+                            TweakTab.NetworkAdapter, adapter)
                         {
                             // With no presets nothing is hidden, and the section title changes
                             // from "More adapter settings" to "Adapter settings" to match.

@@ -85,7 +85,7 @@ public sealed partial class ProgramRowViewModel(DesktopProgram program, Func<Pro
 public sealed partial class UninstallProgramsViewModel(TweakCardStore cards, TweakEngine engine, IShellActions? shell, IDialogPresenter? dialogs = null) : ObservableObject, ILoadsWhenShown
 {
     /// <summary>See <see cref="TempModeViewModel.Lock" />.</summary>
-    public PlanLock Lock => _lock ??= new PlanLock(cards, PlanFeature.UninstallPrograms,
+    public PlanLock Lock => _lock ??= new PlanLock(cards, PlanFeature.Uninstall,
         Loc.T("The list still shows every program, and you can always open Windows' own Installed apps to remove one."));
 
     public string Explanation => Loc.T("Every desktop program installed on this PC. MSI installers we remove for you through Windows' own tools; for anything else, open it in Windows' Installed apps. We never run a program's own uninstaller command for you.");

@@ -509,7 +509,7 @@ public sealed partial class QuickOptimiseViewModel : ObservableObject
         // take.
         _changed = done.Select(o => TweakId.TryParse(o.Id, out TweakId id) ? (TweakId?)id : null).OfType<TweakId>().ToList();
         var notes = new List<string>();
-        int restart = done.Count(o => TweakId.TryParse(o.Id, out TweakId id) && _engine.Find(id)?.Restart is RestartKind.Windows or RestartKind.YouChoose);
+        int restart = done.Count(o => TweakId.TryParse(o.Id, out TweakId id) && _engine.Find(id)?.Restart is RestartKind.Restart or RestartKind.SignOut);
         if (restart > 0)
         {
             // When every counted change needs a restart the note says so for all of them;

@@ -31,7 +31,7 @@ public static class ChristmasSale
 	public static decimal Price(Pricing pricing)
 	{
 		ArgumentNullException.ThrowIfNull(pricing);
-		var list = pricing.Price(TweakTier.AnnualSubscription);
+		var list = pricing.Price(TweakTier.Premium);
 		// Only the discount is rounded, at its half-penny: a list of 39.98 gives 9.995 off,
 		// rounded to 10.00, so the price is 29.98.
 		return list - Math.Round(list * PercentOff / 100m, 2, MidpointRounding.AwayFromZero);

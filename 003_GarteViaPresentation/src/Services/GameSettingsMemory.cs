@@ -16,7 +16,7 @@ public static class GameSettingsMemory
         // Only a run that left the option in place is remembered; a null result, failure or cancel
         // leaves the saved choice untouched.
         if (settings is null || result?.Status
-            is not (EngineRunStatus.Succeeded or EngineRunStatus.AlreadyCurrent))
+            is not (EngineRunStatus.Completed or EngineRunStatus.NothingToDo))
             return;
 
         AppSettings saved = settings.Load();
@@ -35,7 +35,7 @@ public static class GameSettingsMemory
     {
         // Abandoned also forgets, unlike Remember.
         if (settings is null || result?.Status
-            is not (EngineRunStatus.Succeeded or EngineRunStatus.AlreadyCurrent
+            is not (EngineRunStatus.Completed or EngineRunStatus.NothingToDo
                     or EngineRunStatus.Abandoned))
             return;
 

@@ -65,31 +65,31 @@ public sealed class UiConfirmationService : IConfirmationService
             // "Cancel" means don't apply – never *continue*.
             RestorePointUnavailableConfirmation => outcome.Button switch
             {
-                DialogButton.Primary => new ConfirmationAnswer(ConfirmationChoice.EnableProtectionThenRetry, false, default, null),
-                DialogButton.Secondary => new ConfirmationAnswer(ConfirmationChoice.ContinueWithoutRestorePoint, false, default, null),
+                DialogButton.Primary => new ConfirmationAnswer(ConfirmationChoice.EnableProtectionAndCreate, false, default, null),
+                DialogButton.Secondary => new ConfirmationAnswer(ConfirmationChoice.ContinueWithout, false, default, null),
                 _ => ConfirmationAnswer.Cancel,
             },
 
             RevertConflictConfirmation => outcome.Button == DialogButton.Primary
-                ? new ConfirmationAnswer(ConfirmationChoice.ProceedWithDrift, false, default, null)
+                ? new ConfirmationAnswer(ConfirmationChoice.Confirm, false, default, null)
                 : ConfirmationAnswer.Cancel,
 
             NetworkInterruptionConfirmation network => (network.CanApplyNow, outcome.Button) switch
             {
-                (true, DialogButton.Primary) => new ConfirmationAnswer(ConfirmationChoice.ConfirmAnyway, false, default, null),
-                (_, DialogButton.Secondary) => new ConfirmationAnswer(ConfirmationChoice.ApplyAtRestart, false, default, null),
+                (true, DialogButton.Primary) => new ConfirmationAnswer(ConfirmationChoice.Confirm, false, default, null),
+                (_, DialogButton.Secondary) => new ConfirmationAnswer(ConfirmationChoice.ApplyAtNextRestart, false, default, null),
                 _ => ConfirmationAnswer.Cancel,
             },
 
             RestartConfirmation restart when restart.CanPause => outcome.Button switch
             {
-                DialogButton.Primary => new ConfirmationAnswer(ConfirmationChoice.PauseBitLockerAndProceed, false, default, null),
-                DialogButton.Secondary => new ConfirmationAnswer(ConfirmationChoice.ConfirmAnyway, false, default, null),
+                DialogButton.Primary => new ConfirmationAnswer(ConfirmationChoice.PauseAndRestart, false, default, null),
+                DialogButton.Secondary => new ConfirmationAnswer(ConfirmationChoice.Confirm, false, default, null),
                 _ => ConfirmationAnswer.Cancel,
             },
 
             _ when outcome.Button == DialogButton.Primary => new ConfirmationAnswer(
-                ConfirmationChoice.ConfirmAnyway,
+                ConfirmationChoice.Confirm,
                 outcome.Acknowledged,
                 outcome.ShownFor,
                 outcome.Typed),
@@ -129,7 +129,7 @@ public sealed class UiConfirmationService : IConfirmationService
                 false,
                 null,
                 default,
-                Footer(review.Tweak.Restart == RestartKind.Immediate),
+                Footer(review.Tweak.Restart == RestartKind.Restart),
                 Duration: default,
                 Typed: null,
                 false,
@@ -151,7 +151,7 @@ public sealed class UiConfirmationService : IConfirmationService
                 Arm: true,
                 Loc.T("I understand the downsides"),
                 HighRiskWait,
-                Footer(high.Tweak.Restart == RestartKind.Immediate),
+                Footer(high.Tweak.Restart == RestartKind.Restart),
                 Chips: Chips(high.Tweak)),
 
             // Extreme is deliberately heavier than High-risk: a gate you can
@@ -172,7 +172,7 @@ public sealed class UiConfirmationService : IConfirmationService
                 Arm: true,
                 Armed: null,
                 HighRiskWait,
-                Footer(extreme.Tweak.Restart == RestartKind.Immediate)
+                Footer(extreme.Tweak.Restart == RestartKind.Restart)
                     .Append(Loc.T("Read \"Extreme tweaks — read first\" in Settings if you haven't."))
                     .ToArray(),
                 Duration: default,
@@ -411,7 +411,7 @@ public sealed class UiConfirmationService : IConfirmationService
             lines.AddRange(undo ? Array.Empty<string>() : t.Consequences.Select(c => Loc.T($"What can happen: {Loc.T(c)}")));
             // Informational side effects are left out, the same filter SideEffectTexts applies.
             lines.AddRange(undo ? Array.Empty<string>() : t.SideEffects
-                .Where(s => s.Kind != SideEffectKind.Informational)
+                .Where(s => s.Kind != SideEffectKind.None)
                 .Select(s => Loc.T($"Side effect: {Loc.T(s.Text)}")));
 
             // Sections come one per tweak, in plan order.
@@ -439,7 +439,7 @@ public sealed class UiConfirmationService : IConfirmationService
 
         // "Already configured" misses are collected silently by the engine, so
         // there is no honest sentence to put in front of the user about them.
-        var skipped = plan.Skipped.Where(s => s.Reason != SkipReason.AlreadyConfigured).ToList();
+        var skipped = plan.Skipped.Where(s => s.Reason != SkipReason.AlreadySet).ToList();
         // Skipped items are appended after Technical details, and only when at least one remains
         // after filtering.
         if (skipped.Count > 0)
@@ -502,7 +502,7 @@ public sealed class UiConfirmationService : IConfirmationService
         // The order of checks matters. A snapshot revert is also a Revert plan, so it must be
         // tested before undo, or it would read "Undo everything?". A profile plan comes before the
         // per-tweak count.
-        var what = plan.Request is RevertRequest { Scope: RevertScope.Snapshot }
+        var what = plan.Request is RevertRequest { Scope: RevertScope.Session }
             ? Loc.T("Restore this backup?")
             : undo
                 ? Loc.T("Undo everything?")
@@ -539,7 +539,7 @@ public sealed class UiConfirmationService : IConfirmationService
     /// Consequences before translating.
     /// </summary>
     private static IEnumerable<string> SideEffectTexts(PlannedTweak t)
-        => t.SideEffects.Where(e => e.Kind != SideEffectKind.Informational).Select(s => s.Text);
+        => t.SideEffects.Where(e => e.Kind != SideEffectKind.None).Select(s => s.Text);
 
     // Moderate dialog: when a tweak has no catalogue Consequences, fall back to
     // its declared side effects.
@@ -566,7 +566,7 @@ public sealed class UiConfirmationService : IConfirmationService
         // The chip order is fixed: the reboot chip first, then warning chips.
         ArgumentNullException.ThrowIfNull(t);
         return [
-            ..(t.Restart == RestartKind.Immediate ? new[] { Loc.T("Needs reboot") } : Array.Empty<string>()),
+            ..(t.Restart == RestartKind.Restart ? new[] { Loc.T("Needs reboot") } : Array.Empty<string>()),
             .. TweakText.Chips(t.Warnings)];
     }
 

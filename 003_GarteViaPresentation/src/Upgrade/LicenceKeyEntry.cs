@@ -23,8 +23,8 @@ public sealed partial class LicenceKeyEntry : ObservableObject
     /// plan.</summary>
     public bool CanEnterKey => _licence.State.Status switch
     {
-        LicenceStatus.Expired or LicenceStatus.Missing => true,
-        LicenceStatus.Active => _licence.State.Tier < TweakTier.Pro,
+        LicenceStatus.Expired or LicenceStatus.NotActivated => true,
+        LicenceStatus.Active => _licence.State.Tier < TweakTier.Premium,
         _ => false,
     };
 

@@ -18,7 +18,7 @@ public static class PlanLabels
             return Loc.T(TweakTiers.Display(licence.Tier));
         // With no licence at all the label is a preview when one is set, otherwise a developer
         // build.
-        if (holder.State is { Status: LicenceStatus.None })
+        if (holder.State is { Status: LicenceStatus.DeveloperBuild })
             return holder.Preview is { } preview
                 ? Loc.T($"{Loc.T(TweakTiers.Display(preview))} · preview")
                 : Loc.T($"{Loc.T(TweakTiers.Display(licence.Tier))} · developer build");

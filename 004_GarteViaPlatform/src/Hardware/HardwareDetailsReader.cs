@@ -6,6 +6,7 @@ using System.Linq;
 using System.Management;
 using System.Security;
 using GarteVia.Core.Abstractions;
+using GarteVia.Core.Actions;
 using GarteVia.Core.Hardware;
 using GarteVia.Core.Machine;
 
@@ -56,7 +57,7 @@ public sealed class HardwareDetailsReader : IHardwareDetailsReader
                 Text(d, "FriendlyName") ?? "Drive",
                 (WindowsSystemFactsSource.ToULong(WindowsSystemFactsSource.Get(d, "MediaType")) ?? 0UL) switch
                 {
-                    3 => DriveMedia.Hdd, 4 => DriveMedia.Ssd, _ => DriveMedia.Unspecified
+                    3 => DriveMedia.Hdd, 4 => DriveMedia.Ssd, _ => DriveMedia.Unknown
                 },
                 (WindowsSystemFactsSource.ToULong(WindowsSystemFactsSource.Get(d, "BusType")) ?? 0UL) switch
                 {

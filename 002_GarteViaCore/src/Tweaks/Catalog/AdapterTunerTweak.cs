@@ -51,9 +51,10 @@ public sealed class AdapterTunerTweak : DeclarativeTweak
 
     private static readonly TweakChoice ChoiceDefinition = new(
         Label: "Adapter settings",
-        Options: [],
+        Values: [],
+        FreeForm: true,
         IsValid: static o => Parse(o).Count > 0,
-        HelpText: "Use keyword=value pairs separated by ;, for example *RSS=1.");
+        Hint: "Use keyword=value pairs separated by ;, for example *RSS=1.");
 
     /// <summary>
     /// The value the tuner suggests for a property: Enabled for RSS when the driver allows it, the

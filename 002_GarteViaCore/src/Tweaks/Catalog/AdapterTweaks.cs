@@ -113,14 +113,14 @@ public static class AdapterTweaks
         Name = "Ethernet power saving off",
         ShortDescription = "Stops Windows putting your wired network adapter into power-saving states.",
         Details = new(
-            What: "On your active Ethernet adapter only: power management \"Selective suspend\" and "
+            WhatItChanges: "On your active Ethernet adapter only: power management \"Selective suspend\" and "
                   + "\"Device sleep on disconnect\" → Disabled. Wake-on-LAN and offloads are not touched.",
-            WhyCouldntBeInTheBox: "An adapter waking from a power-saving state can cause a short drop-out or delay.",
-            HowToReverse: "Switch the tweak off: each feature goes back to how it was. The adapter restarts briefly.",
+            Why: "An adapter waking from a power-saving state can cause a short drop-out or delay.",
+            HowToUndo: "Switch the tweak off: each feature goes back to how it was. The adapter restarts briefly.",
             SideEffects: [
                 new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts."),
                 new(SideEffectKind.Battery, "Slightly more power use on laptops.")],
-            InPlainEnglish: "Can prevent rare drop-outs or wake-up delays. " + NoPing),
+            HonestyNote: "Can prevent rare drop-outs or wake-up delays. " + NoPing),
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.CausesNetworkInterruption,
@@ -148,15 +148,15 @@ public static class AdapterTweaks
         Name = "Energy Efficient Ethernet off",
         ShortDescription = "Stops your wired adapter slowing the link down to save power between bursts of traffic.",
         Details = new(
-            What: "On your active Ethernet adapter only, whichever of these exact driver settings exist: "
+            WhatItChanges: "On your active Ethernet adapter only, whichever of these exact driver settings exist: "
                   + "*EEE, EEELinkAdvertisement, EEE, AdvancedEEE, EnableGreenEthernet, GreenEthernet → 0 (off).",
-            WhyCouldntBeInTheBox: "Energy-efficient Ethernet puts the link into low-power idle, which can add "
+            Why: "Energy-efficient Ethernet puts the link into low-power idle, which can add "
                   + "microseconds of wake-up delay and, with some switches, drop-outs.",
-            HowToReverse: "Switch the tweak off: each setting goes back to its previous value. The adapter restarts briefly.",
+            HowToUndo: "Switch the tweak off: each setting goes back to its previous value. The adapter restarts briefly.",
             SideEffects: [
                 new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts."),
                 new(SideEffectKind.MorePower, "Slightly more power use.")],
-            InPlainEnglish: "Mainly fixes drop-outs with some switches and routers. " + NoPing),
+            HonestyNote: "Mainly fixes drop-outs with some switches and routers. " + NoPing),
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.CausesNetworkInterruption,
@@ -191,13 +191,13 @@ public static class AdapterTweaks
         Name = "Interrupt Moderation off",
         ShortDescription = "Your wired adapter interrupts the CPU for every packet instead of batching them.",
         Details = new(
-            What: "On your active Ethernet adapter only: *InterruptModeration → 0 (Disabled).",
-            WhyCouldntBeInTheBox: "Batching packets saves CPU time but can hold a packet back for a few microseconds.",
-            HowToReverse: "Switch the tweak off: the previous value comes back. The adapter restarts briefly.",
+            WhatItChanges: "On your active Ethernet adapter only: *InterruptModeration → 0 (Disabled).",
+            Why: "Batching packets saves CPU time but can hold a packet back for a few microseconds.",
+            HowToUndo: "Switch the tweak off: the previous value comes back. The adapter restarts briefly.",
             SideEffects: [
                 new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts."),
                 new(SideEffectKind.MorePower, "Higher CPU use during heavy downloads.")],
-            InPlainEnglish: "Saves microseconds, far less than the 1 ms your ping counter shows. " + NoPing),
+            HonestyNote: "Saves microseconds, far less than the 1 ms your ping counter shows. " + NoPing),
         Impact = Impact.NoMeasuredGain, Risk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.CausesNetworkInterruption | TweakFlags.Experimental,
@@ -223,12 +223,12 @@ public static class AdapterTweaks
         Name = "Wi-Fi roaming: lowest",
         ShortDescription = "Stops your Wi-Fi adapter scanning for a \"better\" access point while you play.",
         Details = new(
-            What: "On your active Wi-Fi adapter only: Intel RoamAggressiveness → 0 (Lowest), or Realtek "
+            WhatItChanges: "On your active Wi-Fi adapter only: Intel RoamAggressiveness → 0 (Lowest), or Realtek "
                   + "RegROAMSensitiveLevel → 80, whichever your driver has.",
-            WhyCouldntBeInTheBox: "Roaming scans pause traffic briefly, which shows up as lag spikes.",
-            HowToReverse: "Switch the tweak off: the previous value comes back. The adapter restarts briefly.",
+            Why: "Roaming scans pause traffic briefly, which shows up as lag spikes.",
+            HowToUndo: "Switch the tweak off: the previous value comes back. The adapter restarts briefly.",
             SideEffects: [new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts.")],
-            InPlainEnglish: "Best for a PC that stays in one room; a laptop you carry may hold on to a weaker signal. " + NoPing),
+            HonestyNote: "Best for a PC that stays in one room; a laptop you carry may hold on to a weaker signal. " + NoPing),
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.CausesNetworkInterruption,
@@ -254,15 +254,15 @@ public static class AdapterTweaks
         Name = "Wi-Fi power saving off",
         ShortDescription = "Keeps your Wi-Fi adapter at full power while plugged in.",
         Details = new(
-            What: "On your active Wi-Fi adapter only: power management features → Disabled where supported, and "
+            WhatItChanges: "On your active Wi-Fi adapter only: power management features → Disabled where supported, and "
                   + "the power plan's \"Wireless adapter power saving mode\" → Maximum performance when plugged "
                   + "in (battery unchanged).",
-            WhyCouldntBeInTheBox: "Wi-Fi power saving lets the adapter doze between beacons, which can add delay spikes.",
-            HowToReverse: "Switch the tweak off: each setting goes back to how it was. The adapter restarts briefly.",
+            Why: "Wi-Fi power saving lets the adapter doze between beacons, which can add delay spikes.",
+            HowToUndo: "Switch the tweak off: each setting goes back to how it was. The adapter restarts briefly.",
             SideEffects: [
                 new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts."),
                 new(SideEffectKind.Battery, "Slightly more power use when plugged in.")],
-            InPlainEnglish: "Can smooth out Wi-Fi delay spikes. A network cable helps far more. " + NoPing),
+            HonestyNote: "Can smooth out Wi-Fi delay spikes. A network cable helps far more. " + NoPing),
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.CausesNetworkInterruption,
@@ -300,15 +300,15 @@ public static class AdapterTweaks
         Name = "Wi-Fi MIMO power saving off",
         ShortDescription = "Keeps all of your Wi-Fi adapter's antennas listening instead of resting one to save power.",
         Details = new(
-            What: "On your active Wi-Fi adapter only: the driver setting MIMO Power Save Mode → No SMPS, "
+            WhatItChanges: "On your active Wi-Fi adapter only: the driver setting MIMO Power Save Mode → No SMPS, "
                   + "using the value your driver lists for it.",
-            WhyCouldntBeInTheBox: "With MIMO power save (SMPS) the adapter rests an antenna when traffic is low. "
+            Why: "With MIMO power save (SMPS) the adapter rests an antenna when traffic is low. "
                   + "Intel says some older access points then give low throughput and recommends No SMPS.",
-            HowToReverse: "Switch the tweak off: the previous mode comes back. The adapter restarts briefly.",
+            HowToUndo: "Switch the tweak off: the previous mode comes back. The adapter restarts briefly.",
             SideEffects: [
                 new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts."),
                 new(SideEffectKind.Battery, "Slightly more power use.")],
-            InPlainEnglish: "A fix for slow Wi-Fi with some routers; no latency gain has been measured. " + NoPing),
+            HonestyNote: "A fix for slow Wi-Fi with some routers; no latency gain has been measured. " + NoPing),
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.CausesNetworkInterruption,
@@ -340,15 +340,15 @@ public static class AdapterTweaks
         Name = "Wi-Fi U-APSD off",
         ShortDescription = "Turns off U-APSD, a Wi-Fi power saving mode for calls that some routers handle badly.",
         Details = new(
-            What: "On your active Wi-Fi adapter only: the driver setting U-APSD support → Disabled, using the "
+            WhatItChanges: "On your active Wi-Fi adapter only: the driver setting U-APSD support → Disabled, using the "
                   + "value your driver lists for it.",
-            WhyCouldntBeInTheBox: "U-APSD lets the adapter sleep between the packets of steady traffic such as "
+            Why: "U-APSD lets the adapter sleep between the packets of steady traffic such as "
                   + "voice calls. Intel notes problems with some access points that lower download speed.",
-            HowToReverse: "Switch the tweak off: the previous setting comes back. The adapter restarts briefly.",
+            HowToUndo: "Switch the tweak off: the previous setting comes back. The adapter restarts briefly.",
             SideEffects: [
                 new(SideEffectKind.NetworkDrop, "Your internet drops for a few seconds while the adapter restarts."),
                 new(SideEffectKind.Battery, "Slightly more power use during calls.")],
-            InPlainEnglish: "Intel ships it disabled, so most PCs already have this; it matters only if it was "
+            HonestyNote: "Intel ships it disabled, so most PCs already have this; it matters only if it was "
                   + "turned on. " + NoPing),
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,

@@ -63,11 +63,11 @@ public static class AppSettingsTweaks
             Name = "Start Combo's Tweaks with Windows",
             ShortDescription = "Starts Combo's Tweaks in the tray when you sign in. Off unless you turn it on in Settings.",
             Details = new TweakDetails(
-                WhatEnabling: @"One startup entry for your account: HKCU\Software\Microsoft\Windows\CurrentVersion\Run › GarteVia = ""…\GarteVia.exe"" --tray.",
-                WhatDisabling: "So Combo's Tweaks is one click away in the tray after you sign in.",
-                RevertNotes: "Turn Start with Windows off in Settings: the startup entry is removed.",
-                Effects: [new SideEffect(SideEffectKind.Other, "A small tray icon after you sign in. It starts without administrator rights and changes nothing by itself.")],
-                TradeOffsNote: "Keep GarteVia.exe where it is: the entry points to this file."),
+                WhatItChanges: @"One startup entry for your account: HKCU\Software\Microsoft\Windows\CurrentVersion\Run › GarteVia = ""…\GarteVia.exe"" --tray.",
+                Why: "So Combo's Tweaks is one click away in the tray after you sign in.",
+                HowToUndo: "Turn Start with Windows off in Settings: the startup entry is removed.",
+                SideEffects: [new SideEffect(SideEffectKind.Other, "A small tray icon after you sign in. It starts without administrator rights and changes nothing by itself.")],
+                HonestyNote: "Keep GarteVia.exe where it is: the entry points to this file."),
             Impact = Impact.Situational,
             Risk = Risk.Safe,
             // No admin: the Run value sits under HKCU.

@@ -32,14 +32,14 @@ public sealed class BackgroundDownloadLimitTweak : DeclarativeTweak
             new TweakChoiceValue("50", "50 % of your connection"),
             new TweakChoiceValue("75", "75 % of your connection"),
         ],
-        Default: false);
+        FreeForm: false);
 
     /// <inheritdoc />
     public override TweakChoice? Choice => ChoiceDefinition;
 
     /// <inheritdoc />
     public override IReadOnlyList<TargetPattern> DeclaredTargets =>
-        [TargetPattern.For(new RegistryValueChange(Key, ValueName))];
+        [TargetPattern.For(new RegistryValueChange(Key, ValueName, null))];
 
     /// <inheritdoc />
     protected override IReadOnlyList<ChangeSpec> Describe(TweakContext context)
@@ -58,6 +58,6 @@ public sealed class BackgroundDownloadLimitTweak : DeclarativeTweak
 
         // The parsed number is written as-is as a DWORD percentage. For example, option "50"
         // writes 50.
-        return [new RegistryValueChange(Key, ValueName, RegistryValue.DWord(percent))];
+        return [new RegistryValueChange(Key, ValueName, new RegistryValue.DWord(percent))];
     }
 }

@@ -29,13 +29,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.CommunityVerified,
             "Not set: Windows waits a few seconds after you sign in before starting startup apps.",
-            references:
+            Urls:
             [
                 "https://github.com/ramensoftware/windhawk-mods/blob/main/mods/startup-app-delay-fix.wh.cpp",
                 "https://github.com/agadiffe/WindowsMize",
                 "https://www.elevenforum.com/t/enable-or-disable-delay-of-running-startup-apps-in-windows-11.9144/",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Startup delay for apps off",
@@ -43,13 +43,13 @@ public static class CoreTweaks
         Details = new TweakDetails(
             WhatItChanges: "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Serialize › " +
                 "StartupDelayInMSec = 0 and WaitForIdleState = 0 (the key is created if it isn't there).",
-            WhyPeopleDoIt: "Windows waits after you sign in before it starts the apps in your startup list. " +
+            Why: "Windows waits after you sign in before it starts the apps in your startup list. " +
                 "Without the wait, apps like Discord or Steam are ready sooner.",
             HowToUndo: "Switch the tweak off: both values (and the key, if we created it) are removed, and " +
                 "the delay is back from your next sign-in.",
             SideEffects: [new(SideEffectKind.Other, "The first seconds after signing in can be busier while " +
                 "all your startup apps open at once.")],
-            UninstallSurvival: "Only startup apps are affected: services and scheduled tasks start as before."),
+            HonestyNote: "Only startup apps are affected: services and scheduled tasks start as before."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,
@@ -75,13 +75,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.CommunityVerified,
             "Autorun 1: automatic maintenance clears the thumbnail cache.",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/win32/lwef/disk-cleanup",
                 "https://github.com/farag2/Sophia-Script-for-Windows",
                 "https://www.ghacks.net/2019/03/04/how-to-block-the-automatic-cleaning-of-windows-10s-thumbnail-cache/",
             ],
-            testedOn: "Windows 10 (1709+) and 11"),
+            AppliesTo: "Windows 10 (1709+) and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Thumbnail clean-up off",
@@ -93,12 +93,12 @@ public static class CoreTweaks
             WhatItChanges: "HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\VolumeCaches\\Thumbnail " +
                 "Cache › Autorun = 0, and the same under WOW6432Node on 64-bit Windows. Only where the key " +
                 "exists.",
-            WhyPeopleDoIt: "Automatic maintenance runs Disk Cleanup now and then and clears the thumbnail " +
+            Why: "Automatic maintenance runs Disk Cleanup now and then and clears the thumbnail " +
                 "cache. Folders full of pictures or videos then load their thumbnails slowly again.",
             HowToUndo: "Switch the tweak off: Autorun goes back to what it was.",
             SideEffects: [new(SideEffectKind.Other, "The thumbnail cache can grow over time (usually tens to " +
                 "a few hundred MB). Disk Cleanup can still clear it when you choose.")],
-            UninstallSurvival: "File Explorer just keeps the thumbnails it already made."),
+            HonestyNote: "File Explorer just keeps the thumbnails it already made."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,
@@ -129,12 +129,12 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.CommunityVerified,
             "Not set (0): Windows lists the apps blocking shutdown and waits for you.",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/previous-versions/windows/it-pro/windows-server-2003/cc736867(v=ws.10)",
                 "https://learn.microsoft.com/en-us/windows/win32/shutdown/shutdown-changes-for-windows-vista",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Auto-close blocking apps",
@@ -144,12 +144,12 @@ public static class CoreTweaks
             "Windows closes those apps.",
         Details = new TweakDetails(
             WhatItChanges: "HKCU\\Control Panel\\Desktop › AutoEndTasks = \"1\" (a text value).",
-            WhyPeopleDoIt: "A frozen or forgotten app can hold up a restart until you click \"Shut down " +
+            Why: "A frozen or forgotten app can hold up a restart until you click \"Shut down " +
                 "anyway\". With this on, Windows ends it for you.",
             HowToUndo: "Switch the tweak off and sign out: the value goes back to what it was (usually not set).",
             SideEffects: [new(SideEffectKind.Other, "Unsaved work in an app that's still open when you shut " +
                 "down is lost without a prompt.")],
-            UninstallSurvival: "Apps still get Windows' usual few seconds to close by themselves first."),
+            HonestyNote: "Apps still get Windows' usual few seconds to close by themselves first."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Moderate,
@@ -185,13 +185,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.CommunityVerified,
             "Web and Microsoft Store results on.",
-            references:
+            Urls:
             [
                 "https://support.microsoft.com/en-us/servicing/os/windows-11/2026/08/kb5120998-windows-11-24h2-25h2-update",
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-windowsexplorer#disablesearchboxsuggestions",
                 "https://github.com/agadiffe/WindowsMize",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Web results in Search off",
@@ -205,7 +205,7 @@ public static class CoreTweaks
                 "\"Turn off display of recent search entries in the File Explorer search box\" " +
                 "(HKCU\\Software\\Policies\\Microsoft\\Windows\\Explorer › DisableSearchBoxSuggestions = 1) " +
                 "and HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Search › BingSearchEnabled = 0.",
-            WhyPeopleDoIt: "Start searches the web while you type, which sends what you type to Bing and " +
+            Why: "Start searches the web while you type, which sends what you type to Bing and " +
                 "fills the list with results you didn't ask for.",
             HowToUndo: "Switch the tweak off and sign out: the values go back to what they were.",
             SideEffects: [
@@ -214,7 +214,7 @@ public static class CoreTweaks
                 new(SideEffectKind.Other, "On older Windows, File Explorer's search box stops suggesting " +
                     "your recent searches."),
             ],
-            UninstallSurvival: "On older Windows this uses a policy, so Windows may say some settings are " +
+            HonestyNote: "On older Windows this uses a policy, so Windows may say some settings are " +
                 "managed by your organisation."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.LessTracking,
@@ -257,13 +257,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.Documented,
             "Not set (the features are available).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-windowsai#disablecocreator",
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-windowsai#disableimagecreator",
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-windowsai#disablegenerativefill",
             ],
-            testedOn: "Windows 11 22H2 (22621.4870) and later"),
+            AppliesTo: "Windows 11 22H2 (22621.4870) and later"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Paint AI features off",
@@ -272,12 +272,12 @@ public static class CoreTweaks
             WhatItChanges: "Group Policy (Paint): HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion" +
                 "\\Policies\\Paint › DisableCocreator = 1, DisableImageCreator = 1 and " +
                 "DisableGenerativeFill = 1.",
-            WhyPeopleDoIt: "These features send your drawing or your words to Microsoft's AI service. If " +
+            Why: "These features send your drawing or your words to Microsoft's AI service. If " +
                 "you don't use them, they can be switched off.",
             HowToUndo: "Switch the tweak off: the three policy values are removed again.",
             SideEffects: [new(SideEffectKind.FeaturesStop, "Paint's AI buttons stop working or disappear " +
                 "the next time Paint opens.")],
-            UninstallSurvival: "Only Paint is affected."),
+            HonestyNote: "Only Paint is affected."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,
@@ -311,12 +311,12 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.Documented,
             "Not set: startup boost may be on; background mode starts off.",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/deployedge/microsoft-edge-policies/startupboostenabled",
                 "https://learn.microsoft.com/en-us/deployedge/microsoft-edge-policies/backgroundmodeenabled",
             ],
-            testedOn: "Windows 10 and 11 with Microsoft Edge 88 or later"),
+            AppliesTo: "Windows 10 and 11 with Microsoft Edge 88 or later"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Edge background running off",
@@ -325,7 +325,7 @@ public static class CoreTweaks
         Details = new TweakDetails(
             WhatItChanges: "Microsoft Edge policies: HKLM\\SOFTWARE\\Policies\\Microsoft\\Edge › " +
                 "StartupBoostEnabled = 0 and BackgroundModeEnabled = 0.",
-            WhyPeopleDoIt: "Startup boost keeps Edge running from sign-in so it opens faster, and background " +
+            Why: "Startup boost keeps Edge running from sign-in so it opens faster, and background " +
                 "mode keeps extensions running after the last window closes. Both use memory while you play.",
             HowToUndo: "Switch the tweak off: both policy values are removed and Edge decides again.",
             SideEffects:
@@ -334,7 +334,7 @@ public static class CoreTweaks
                     "these policies are set."),
                 new(SideEffectKind.Other, "Edge takes a moment longer to open the first time after you sign in."),
             ],
-            UninstallSurvival: "It frees some memory if you don't keep Edge open. Edge isn't removed."),
+            HonestyNote: "It frees some memory if you don't keep Edge open. Edge isn't removed."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.FewerBackgroundApps,
         Risk = Risk.Safe,
@@ -363,13 +363,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.UnverifiedGain,
             "Spooler Automatic; PrintNotify Manual.",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/iot/iot-enterprise/optimize/services",
                 "https://learn.microsoft.com/en-us/windows-server/security/windows-services/security-guidelines-for-disabling-system-services-in-windows-server",
                 "https://github.com/djdallmann/GamingPCSetup/blob/master/CONTENT/DOCS/SERVICES/README.md",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Printing services off",
@@ -377,13 +377,13 @@ public static class CoreTweaks
         Details = new TweakDetails(
             WhatItChanges: "Services Spooler (Print Spooler) and PrintNotify (Printer Extensions and " +
                 "Notifications) → Disabled. Only services on this PC are changed.",
-            WhyPeopleDoIt: "If you never print, the print services sit in memory doing nothing. The Print " +
+            Why: "If you never print, the print services sit in memory doing nothing. The Print " +
                 "Spooler has also had serious security holes, so less running is better.",
             HowToUndo: "Switch the tweak off and restart: both services get back their exact start type. " +
                 "Backups & Fixes › Fixes › Fax & printing also puts them back.",
             SideEffects: [new(SideEffectKind.FeaturesStop, "You can't print, and \"Microsoft Print to PDF\" " +
                 "stops working."), RestartEffect],
-            UninstallSurvival: "It frees a few MB of memory."),
+            HonestyNote: "It frees a few MB of memory."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.FewerBackgroundApps,
         Risk = Risk.Moderate,
@@ -408,12 +408,12 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.Documented,
             "On for PCs that came with Windows 10 1903 or later; often off on upgraded PCs.",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows-hardware/manufacture/desktop/dism-storage-reserve",
                 "https://learn.microsoft.com/en-us/powershell/module/dism/set-windowsreservedstoragestate",
             ],
-            testedOn: "Windows 10 (2004+) and 11"),
+            AppliesTo: "Windows 10 (2004+) and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Reserved storage off",
@@ -421,14 +421,14 @@ public static class CoreTweaks
         Details = new TweakDetails(
             WhatItChanges: "Windows' reserved storage → Disabled " +
                 "(DISM /Online /Set-ReservedStorageState /State:Disabled).",
-            WhyPeopleDoIt: "Windows keeps several GB of your system drive aside so updates always have room. " +
+            Why: "Windows keeps several GB of your system drive aside so updates always have room. " +
                 "On a small SSD you may want that space for games.",
             HowToUndo: "Switch the tweak off: reserved storage is turned back on (DISM /State:Enabled), as it was.",
             SideEffects: [
                 new(SideEffectKind.Other, "If the drive gets nearly full, Windows updates can fail until you free some space."),
                 new(SideEffectKind.Other, "Windows may only release the space after its next update."),
             ],
-            UninstallSurvival: "Windows refuses while an update is being installed: restart, then try again."),
+            HonestyNote: "Windows refuses while an update is being installed: restart, then try again."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.MoreDiskSpace,
         Risk = Risk.Moderate,
@@ -451,13 +451,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.UnverifiedGain,
             "Automatic (delayed start).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/win32/search/-search-3x-wds-overview",
                 "https://learn.microsoft.com/en-us/windows-server/remote/remote-desktop-services/remote-desktop-services-vdi-optimize-configuration",
                 "https://learn.microsoft.com/en-us/windows/iot/iot-enterprise/optimize/services",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Search indexing off",
@@ -465,13 +465,13 @@ public static class CoreTweaks
             "settings still works.",
         Details = new TweakDetails(
             WhatItChanges: "Service WSearch (Windows Search) → Disabled.",
-            WhyPeopleDoIt: "The indexer reads your files in the background to keep its index up to date, which " +
+            Why: "The indexer reads your files in the background to keep its index up to date, which " +
                 "can mean disk and CPU activity at the wrong moment.",
             HowToUndo: "Switch the tweak off and restart: the service gets back its exact start type (usually " +
                 "Automatic, delayed start).",
             SideEffects: [new(SideEffectKind.FeaturesStop, "Searching files, their contents and classic Outlook " +
                 "mail gets slow or incomplete."), RestartEffect],
-            UninstallSurvival: "The indexer already slows down while you use the PC, so this helps most on " +
+            HonestyNote: "The indexer already slows down while you use the PC, so this helps most on " +
                 "slow hard drives."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.FewerBackgroundApps,
@@ -540,13 +540,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.UnverifiedGain,
             "Manual (they start only when Bluetooth is used).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/iot/iot-enterprise/optimize/services",
                 "https://learn.microsoft.com/en-us/windows-server/security/windows-services/security-guidelines-for-disabling-system-services-in-windows-server",
                 "https://github.com/agadiffe/WindowsMize",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Bluetooth services off",
@@ -555,12 +555,12 @@ public static class CoreTweaks
             WhatItChanges: "Services bthserv (Bluetooth Support), BTAGService (Bluetooth Audio Gateway) and " +
                 "BthAvctpSvc (AVCTP, media controls) → Disabled. Not offered while a Bluetooth device is " +
                 "paired.",
-            WhyPeopleDoIt: "If you never use Bluetooth, its services can be switched off.",
+            Why: "If you never use Bluetooth, its services can be switched off.",
             HowToUndo: "Switch the tweak off and restart: each service gets back its exact start type. " +
                 "Backups & Fixes › Fixes › Bluetooth also puts them back.",
             SideEffects: [new(SideEffectKind.FeaturesStop, "Bluetooth stops working: you can't pair or use " +
                 "Bluetooth headsets, controllers, mice or keyboards."), RestartEffect],
-            UninstallSurvival: "These services only start when Bluetooth is used."),
+            HonestyNote: "These services only start when Bluetooth is used."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.FewerBackgroundApps,
         Risk = Risk.Moderate,
@@ -609,12 +609,12 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.Documented,
             "Not set (Copilot available; taskbar button on).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/client-management/manage-windows-copilot",
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-windowsai#turnoffwindowscopilot",
             ],
-            testedOn: "Windows 10 22H2 and Windows 11 22H2/23H2"),
+            AppliesTo: "Windows 10 22H2 and Windows 11 22H2/23H2"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Copilot off",
@@ -624,10 +624,10 @@ public static class CoreTweaks
                 "HKCU\\Software\\Policies\\Microsoft\\Windows\\WindowsCopilot › TurnOffWindowsCopilot = 1, " +
                 "and the taskbar switch " +
                 "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced › ShowCopilotButton = 0.",
-            WhyPeopleDoIt: "If you don't use Copilot, its button and side panel are one less thing on screen.",
+            Why: "If you don't use Copilot, its button and side panel are one less thing on screen.",
             HowToUndo: "Switch the tweak off and sign out: both values go back to what they were.",
             SideEffects: [new(SideEffectKind.FeaturesStop, "Copilot in Windows and its shortcut (Win+C) stop opening Copilot.")],
-            UninstallSurvival: "On Windows 11 24H2 and later Copilot is a normal app instead: uninstall it " +
+            HonestyNote: "On Windows 11 24H2 and later Copilot is a normal app instead: uninstall it " +
                 "from Settings › Apps if you don't want it."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
@@ -667,13 +667,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.UnverifiedGain,
             "Manual (they start only when a game uses Xbox services).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/iot/iot-enterprise/optimize/services",
                 "https://learn.microsoft.com/en-us/windows-server/remote/remote-desktop-services/remote-desktop-services-vdi-optimize-configuration",
                 "https://github.com/agadiffe/WindowsMize",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Xbox services off",
@@ -685,11 +685,11 @@ public static class CoreTweaks
             WhatItChanges: "Services XblAuthManager (Xbox Live Auth Manager), XblGameSave (Xbox Live Game Save) " +
                 "and XboxNetApiSvc (Xbox Live Networking) → Disabled. Not offered while Gaming Services " +
                 "(Xbox app, PC Game Pass) is installed. Xbox controllers keep working.",
-            WhyPeopleDoIt: "If you don't play games that use Xbox services, these services can be switched off.",
+            Why: "If you don't play games that use Xbox services, these services can be switched off.",
             HowToUndo: "Switch the tweak off and restart: each service gets back its exact start type.",
             SideEffects: [new(SideEffectKind.FeaturesStop, "Games that sign in to Xbox (including many " +
                 "Microsoft games on Steam) can't sign in, sync cloud saves or join Xbox parties."), RestartEffect],
-            UninstallSurvival: "These services only start when a game uses Xbox services."),
+            HonestyNote: "These services only start when a game uses Xbox services."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.FewerBackgroundApps,
         Risk = Risk.Moderate,
@@ -725,13 +725,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.Documented,
             "SearchOrderConfig 1; the policy isn't set (drivers come with Windows Update).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-update#excludewudriversinqualityupdate",
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-devicesetup",
                 "https://github.com/ChrisTitusTech/winutil",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Automatic driver updates off",
@@ -746,7 +746,7 @@ public static class CoreTweaks
                 "include drivers with Windows Updates\": " +
                 "HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate › " +
                 "ExcludeWUDriversInQualityUpdate = 1.",
-            WhyPeopleDoIt: "Windows Update sometimes replaces a graphics or audio driver you installed " +
+            Why: "Windows Update sometimes replaces a graphics or audio driver you installed " +
                 "yourself with an older or different one.",
             HowToUndo: "Switch the tweak off: both values go back to what they were.",
             SideEffects: [
@@ -755,7 +755,7 @@ public static class CoreTweaks
                 new(SideEffectKind.Other, "On Windows Home only the first setting exists, so Windows Update " +
                     "can still offer some drivers."),
             ],
-            UninstallSurvival: "Security and quality updates install as normal; only drivers are left out."),
+            HonestyNote: "Security and quality updates install as normal; only drivers are left out."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.KeepsYourSettings,
         Risk = Risk.Moderate,
@@ -786,13 +786,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.Documented,
             "Off (0) until the drive runs low on space or you turn it on.",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows-server/remote/remote-desktop-services/remote-desktop-services-vdi-optimize-configuration",
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-storage#allowstoragesenseglobal",
                 "https://github.com/agadiffe/WindowsMize",
             ],
-            testedOn: "Windows 10 (1903+) and 11"),
+            AppliesTo: "Windows 10 (1903+) and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Storage Sense off",
@@ -802,12 +802,12 @@ public static class CoreTweaks
             WhatItChanges: "Settings › System › Storage › Storage Sense off: " +
                 "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\StorageSense\\Parameters\\" +
                 "StoragePolicy › 01 = 0.",
-            WhyPeopleDoIt: "Storage Sense can start cleaning at a busy moment, and it can delete files you " +
+            Why: "Storage Sense can start cleaning at a busy moment, and it can delete files you " +
                 "meant to keep in the Recycle Bin or Downloads.",
             HowToUndo: "Switch the tweak off: the value goes back to what it was.",
             SideEffects: [new(SideEffectKind.Other, "Temporary files and the Recycle Bin are only cleaned " +
                 "when you do it (the Cleaner page can help).")],
-            UninstallSurvival: "It's off on most PCs already; this makes sure."),
+            HonestyNote: "It's off on most PCs already; this makes sure."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.KeepsYourSettings,
         Risk = Risk.Safe,
@@ -833,13 +833,13 @@ public static class CoreTweaks
         Source = new TweakSource(
             Confidence.CommunityVerified,
             "Not set (updates aren't paused).",
-            references:
+            Urls:
             [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-update#pausequalityupdatesstarttime",
                 "https://github.com/cschneegans/unattend-generator/blob/master/resource/PauseWindowsUpdate.xml",
                 "https://github.com/jdhitsolutions/WindowsUpdateSetting",
             ],
-            testedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.General,
         Tab = TweakTab.GeneralCore,
         Name = "Pause Windows Update",
@@ -853,7 +853,7 @@ public static class CoreTweaks
                 "PauseFeatureUpdatesStartTime and PauseQualityUpdatesStartTime = now; " +
                 "PauseUpdatesExpiryTime, PauseFeatureUpdatesEndTime and PauseQualityUpdatesEndTime = the " +
                 "end of the pause (5 weeks at most, Windows' own limit). Never extended automatically.",
-            WhyPeopleDoIt: "Stops an update downloading or restarting the PC during a tournament, a long " +
+            Why: "Stops an update downloading or restarting the PC during a tournament, a long " +
                 "session or right before a match.",
             HowToUndo: "Switch the tweak off: the pause is removed (like Resume updates) and Windows Update " +
                 "checks for updates again.",
@@ -863,7 +863,7 @@ public static class CoreTweaks
                 new(SideEffectKind.Other, "When the pause ends, Windows installs the waiting updates before " +
                     "it lets you pause again."),
             ],
-            UninstallSurvival: "This is Windows' official pause, never a permanent block: updates resume by " +
+            HonestyNote: "This is Windows' official pause, never a permanent block: updates resume by " +
                 "themselves when it ends."),
         Impact = Impact.Situational,
         Risk = Risk.Moderate,

@@ -193,15 +193,15 @@ public static class ExmExperimentalTweaks
         Name = "Automatic memory checks off",
         ShortDescription = "Stops Windows scheduling a RAM test by itself. You can still run the Memory Diagnostic yourself.",
         Details = new TweakDetails(
-            Changes: @"Disables the ticked Task Scheduler › Microsoft › Windows › MemoryDiagnostic tasks. Nothing is deleted.",
+            WhatItChanges: @"Disables the ticked Task Scheduler › Microsoft › Windows › MemoryDiagnostic tasks. Nothing is deleted.",
             Why: "After a crash, Windows can offer or schedule a RAM test. Some players don't want it running maintenance by itself.",
-            Undo: "Switch the tweak off: exactly the tasks that were enabled are enabled again.",
-            Side:
+            HowToUndo: "Switch the tweak off: exactly the tasks that were enabled are enabled again.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.FeaturesStop, "After a crash, Windows no longer offers or schedules a memory test, so faulty RAM is found later."),
                 new SideEffect(SideEffectKind.Other, "A big Windows update may turn some of them back on."),
             ],
-            Honest: "No FPS gain: these tasks run rarely, only when idle, and the scan never runs without your OK."),
+            HonestyNote: "No FPS gain: these tasks run rarely, only when idle, and the scan never runs without your OK."),
         Impact = Impact.NoMeasuredGain,
         Risk = Risk.Safe,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.Experimental,
@@ -397,12 +397,12 @@ public static class ExmExperimentalTweaks
         Name = "Motherboard COM/LPT ports off",
         ShortDescription = "Turns off the motherboard's built-in serial (COM) and parallel (LPT) ports. USB serial adapters aren't touched.",
         Details = new TweakDetails(
-            Changes: @"Device Manager › Ports (COM & LPT) → Disabled, only the built-in ACPI ones (ACPI\PNP0500, PNP0501, PNP0400, PNP0401). "
+            WhatItChanges: @"Device Manager › Ports (COM & LPT) → Disabled, only the built-in ACPI ones (ACPI\PNP0500, PNP0501, PNP0400, PNP0401). "
                    + "USB, PCI and Bluetooth serial devices are left alone.",
             Why: "Most gaming PCs never use the old serial or parallel port. Turning the built-in ones off frees their legacy interrupt.",
-            Undo: "Switch the tweak off: the same ports are turned back on.",
-            Side: [ new SideEffect(SideEffectKind.FeaturesStop, "Devices on the built-in COM/LPT port stop (UPS serial cables, serial consoles, some industrial and lab gear).") ],
-            Honest: "No measured gain. Only touches built-in ports; your USB-to-serial adapter keeps working."),
+            HowToUndo: "Switch the tweak off: the same ports are turned back on.",
+            SideEffects: [ new SideEffect(SideEffectKind.FeaturesStop, "Devices on the built-in COM/LPT port stop (UPS serial cables, serial consoles, some industrial and lab gear).") ],
+            HonestyNote: "No measured gain. Only touches built-in ports; your USB-to-serial adapter keeps working."),
         Impact = Impact.NoMeasuredGain,
         Risk = Risk.Moderate,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.Experimental,
@@ -429,12 +429,12 @@ public static class ExmExperimentalTweaks
         Name = "GS Wavetable Synth off",
         ShortDescription = "Turns off Windows' built-in MIDI synthesiser. Only old games and MIDI apps use it.",
         Details = new TweakDetails(
-            Changes: @"Device Manager › Software devices › Microsoft GS Wavetable Synth → Disabled (SWD\MMDEVAPI\MICROSOFTGSWAVETABLESYNTH). "
+            WhatItChanges: @"Device Manager › Software devices › Microsoft GS Wavetable Synth → Disabled (SWD\MMDEVAPI\MICROSOFTGSWAVETABLESYNTH). "
                    + "The MIDI settings (Drivers32) aren't edited.",
             Why: "The built-in MIDI synth is only used when something plays a MIDI file. Most people never use it.",
-            Undo: "Switch the tweak off: the synth is turned back on.",
-            Side: [ new SideEffect(SideEffectKind.FeaturesStop, "Old games, DOS emulators and notation apps that play MIDI through it go silent.") ],
-            Honest: "No measured gain: the synth only runs while something plays MIDI."),
+            HowToUndo: "Switch the tweak off: the synth is turned back on.",
+            SideEffects: [ new SideEffect(SideEffectKind.FeaturesStop, "Old games, DOS emulators and notation apps that play MIDI through it go silent.") ],
+            HonestyNote: "No measured gain: the synth only runs while something plays MIDI."),
         Impact = Impact.NoMeasuredGain,
         Risk = Risk.Safe,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.Experimental,
@@ -462,11 +462,11 @@ public static class ExmExperimentalTweaks
         ShortDescription = "Turns off the bus that redirects devices into an incoming Remote Desktop session. Your own Remote Desktop still works.",
         CardDescription = "Turns off the bus that redirects devices into incoming Remote Desktop sessions.",
         Details = new TweakDetails(
-            Changes: @"Device Manager › System devices › Remote Desktop Device Redirector Bus → Disabled (ROOT\RDPBUS).",
+            WhatItChanges: @"Device Manager › System devices › Remote Desktop Device Redirector Bus → Disabled (ROOT\RDPBUS).",
             Why: "This bus only matters when someone connects to this PC with Remote Desktop and redirects their devices. Most home gamers never do.",
-            Undo: "Switch the tweak off: the bus is turned back on.",
-            Side: [ new SideEffect(SideEffectKind.FeaturesStop, "When someone remotes into this PC, their redirected USB devices, printers and drives won't appear.") ],
-            Honest: "No measured gain. Connecting out from this PC with Remote Desktop is unaffected."),
+            HowToUndo: "Switch the tweak off: the bus is turned back on.",
+            SideEffects: [ new SideEffect(SideEffectKind.FeaturesStop, "When someone remotes into this PC, their redirected USB devices, printers and drives won't appear.") ],
+            HonestyNote: "No measured gain. Connecting out from this PC with Remote Desktop is unaffected."),
         Impact = Impact.NoMeasuredGain,
         Risk = Risk.Safe,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.Experimental,

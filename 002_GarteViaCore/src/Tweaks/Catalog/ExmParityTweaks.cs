@@ -42,12 +42,12 @@ public static class ExmParityTweaks
         ShortDescription = "Stops the NVIDIA App showing Windows pop-up notifications, including driver-update ones. The App still lists updates inside it.",
         CardDescription = "Stops the NVIDIA App's Windows pop-ups, including driver-update ones. The App still lists updates inside it.",
         Details = new TweakDetails(
-            What: "Settings › System › Notifications › NVIDIA App → Off: " +
+            WhatItChanges: "Settings › System › Notifications › NVIDIA App → Off: " +
                   "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Notifications\\Settings\\com.nvidia.nvapp › Enabled = 0.",
-            Problem: "The NVIDIA App pops up a Windows notification for every new driver and for its own messages, " +
+            Why: "The NVIDIA App pops up a Windows notification for every new driver and for its own messages, " +
                      "which can appear over a full-screen game.",
-            Revert: "Switch the tweak off: the value goes back to what it was.",
-            EffectsDetail:
+            HowToUndo: "Switch the tweak off: the value goes back to what it was.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.Notifications, "You stop seeing every NVIDIA App notification, not only driver updates. New drivers still " +
                                                             "show inside the NVIDIA App."),
@@ -81,11 +81,11 @@ public static class ExmParityTweaks
         ShortDescription = "Turns off the extra \"NVIDIA Virtual Audio\" sound device, used only for streaming to an NVIDIA SHIELD. Your real sound stays.",
         CardDescription = "Turns off the \"NVIDIA Virtual Audio\" device (only used for NVIDIA SHIELD streaming). Your real sound stays.",
         Details = new TweakDetails(
-            What: "Device Manager › Sound, video and game controllers › NVIDIA Virtual Audio Device (Wave Extensible) → Disabled " +
+            WhatItChanges: "Device Manager › Sound, video and game controllers › NVIDIA Virtual Audio Device (Wave Extensible) → Disabled " +
                   "(service nvvad_WaveExtensible). NVIDIA Broadcast's audio device and your real sound devices aren't touched.",
-            Problem: "The NVIDIA App installs a virtual sound device for streaming to a SHIELD. If you don't stream, it only clutters the sound menu.",
-            Revert: "Switch the tweak off: the device is turned back on.",
-            EffectsDetail:
+            Why: "The NVIDIA App installs a virtual sound device for streaming to a SHIELD. If you don't stream, it only clutters the sound menu.",
+            HowToUndo: "Switch the tweak off: the device is turned back on.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.FeaturesStop, "Streaming this PC's sound to an NVIDIA SHIELD (GameStream) stops working."),
                 new SideEffect(SideEffectKind.Other, "A clean NVIDIA driver install can turn it back on."),
@@ -120,11 +120,11 @@ public static class ExmParityTweaks
         Name = "Alt+Tab shows windows only",
         ShortDescription = "Alt+Tab shows only your open windows, not recent Microsoft Edge tabs.",
         Details = new TweakDetails(
-            What: "Settings › System › Multitasking › \"Show tabs from apps when snapping or pressing Alt+Tab\" → Don't show tabs: " +
+            WhatItChanges: "Settings › System › Multitasking › \"Show tabs from apps when snapping or pressing Alt+Tab\" → Don't show tabs: " +
                   "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced › MultiTaskingAltTabFilter = 3.",
-            Problem: "By default Alt+Tab also lists your recent Edge browser tabs, which clutters it if you keep many tabs open.",
-            Revert: "Switch the tweak off: the value goes back to what it was.",
-            EffectsDetail:
+            Why: "By default Alt+Tab also lists your recent Edge browser tabs, which clutters it if you keep many tabs open.",
+            HowToUndo: "Switch the tweak off: the value goes back to what it was.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.Appearance,
                     "Edge tabs no longer appear in Alt+Tab or Snap Assist. Sign out and back in if it hasn't taken effect."),
@@ -133,7 +133,7 @@ public static class ExmParityTweaks
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,
         Restart = RestartKind.SignOut,
-        Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference,
+        Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference | TweakFlags.RequiresWindows11,
         Added = Added,
         Keywords = ["Alt+Tab", "Edge tabs", "multitasking", "MultiTaskingAltTabFilter"],
         AppliesWhen = static s => s.Os.IsWin11 ? Applicability.Yes : Applicability.No(Loc.T("This setting is only on Windows 11.")),
@@ -157,13 +157,13 @@ public static class ExmParityTweaks
         ShortDescription = "Stops the snap-layouts pop-up appearing when you hover the maximize button or drag a window to the top. Win+Z still works.",
         CardDescription = "Stops the snap-layouts pop-up on the maximize button and the top of the screen. Win+Z still works.",
         Details = new TweakDetails(
-            What: "Settings › System › Multitasking › Snap windows: " +
+            WhatItChanges: "Settings › System › Multitasking › Snap windows: " +
                   "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced › EnableSnapAssistFlyout = 0 and EnableSnapBar = 0. " +
                   "Window snapping itself stays on.",
-            Problem: "The hover pop-up can appear over the top edge of a borderless game when your mouse rests on the maximize button, " +
+            Why: "The hover pop-up can appear over the top edge of a borderless game when your mouse rests on the maximize button, " +
                      "and the top-of-screen bar shows while dragging windows.",
-            Revert: "Switch the tweak off: both values go back to what they were.",
-            EffectsDetail:
+            HowToUndo: "Switch the tweak off: both values go back to what they were.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.Appearance,
                     "No snap-layouts pop-up. You can still snap windows by dragging, and Win+Z opens the layouts."),
@@ -171,7 +171,7 @@ public static class ExmParityTweaks
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,
-        Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference,
+        Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference | TweakFlags.RequiresWindows11,
         Added = Added,
         Keywords = ["snap layouts", "snap assist", "maximize button", "EnableSnapAssistFlyout", "EnableSnapBar"],
         AppliesWhen = static s => s.Os.IsWin11 ? Applicability.Yes : Applicability.No(Loc.T("Snap layouts are a Windows 11 feature.")),
@@ -200,17 +200,17 @@ public static class ExmParityTweaks
         ShortDescription = "Sets the mouse pointer speed to Windows' default middle notch. With acceleration off, the cursor then moves 1:1 with your mouse.",
         CardDescription = "Sets the pointer speed to Windows' middle notch. With acceleration off, the cursor moves 1:1 with your mouse.",
         Details = new TweakDetails(
-            What: "Settings › Bluetooth & devices › Mouse › Mouse pointer speed → the middle notch: " +
+            WhatItChanges: "Settings › Bluetooth & devices › Mouse › Mouse pointer speed → the middle notch: " +
                   "HKCU\\Control Panel\\Mouse › MouseSensitivity = 10, applied live.",
-            Problem: "At the middle notch Windows passes your mouse movement through unchanged. Any other notch multiplies or divides it, " +
+            Why: "At the middle notch Windows passes your mouse movement through unchanged. Any other notch multiplies or divides it, " +
                      "which (with acceleration off) stops it being a true 1:1.",
-            Revert: "Switch the tweak off: the speed goes back to what it was.",
-            EffectsDetail:
+            HowToUndo: "Switch the tweak off: the speed goes back to what it was.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.CursorFeel, "The cursor speed changes if you had moved the slider. " +
                                                           "Games that use raw input aren't affected either way."),
             ],
-            SkipReason: "Only changes something if your pointer-speed slider wasn't already in the middle."),
+            HonestyNote: "Only changes something if your pointer-speed slider wasn't already in the middle."),
         Impact = Impact.Situational,
         Risk = Risk.Safe,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference,
@@ -237,17 +237,17 @@ public static class ExmParityTweaks
         Name = "Compatibility data off",
         ShortDescription = "Stops Windows sampling which apps you run and install for compatibility data (Windows 11 24H2 and later).",
         Details = new TweakDetails(
-            What: "Policies under HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\AppCompat: DisableApplicationFootprint = 1, " +
+            WhatItChanges: "Policies under HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\AppCompat: DisableApplicationFootprint = 1, " +
                   "DisableInstallTracing = 1, DisableAPISamping = 1.",
-            Problem: "Windows watches a sample of the registry, files and installs your apps touch, to help Microsoft diagnose compatibility problems. " +
+            Why: "Windows watches a sample of the registry, files and installs your apps touch, to help Microsoft diagnose compatibility problems. " +
                      "Turning it off sends less about what you run.",
-            Revert: "Switch the tweak off: the policy values go back to what they were.",
-            EffectsDetail:
+            HowToUndo: "Switch the tweak off: the policy values go back to what they were.",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.Other, "Windows' own compatibility checks have less to work with. Settings may say some settings are managed by your organisation."),
                 new SideEffect(SideEffectKind.Other, "Takes effect the next time Windows would collect this data."),
             ],
-            SkipReason: "Only on Windows 11 24H2 and later; older Windows ignores these policies."),
+            HonestyNote: "Only on Windows 11 24H2 and later; older Windows ignores these policies."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.LessTracking,
         Risk = Risk.Safe,
@@ -286,16 +286,16 @@ public static class ExmParityTweaks
         Name = "Drop source-routed packets",
         ShortDescription = "Windows ignores packets that try to pick their own route to your PC. A Microsoft security baseline.",
         Details = new TweakDetails(
-            What: "HKLM\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters › DisableIPSourceRouting = 2 and the same under " +
+            WhatItChanges: "HKLM\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters › DisableIPSourceRouting = 2 and the same under " +
                   "Tcpip6\\Parameters (\"Highest protection, source routing is completely disabled\", Microsoft's security baseline). IPv4 and IPv6.",
-            Problem: "Source routing lets a sender choose the path its packets take, which can be used to get around network protections. " +
+            Why: "Source routing lets a sender choose the path its packets take, which can be used to get around network protections. " +
                      "Nothing on a home network needs it.",
-            Revert: "Switch the tweak off and restart: both values are removed again (or put back).",
-            EffectsDetail:
+            HowToUndo: "Switch the tweak off and restart: both values are removed again (or put back).",
+            SideEffects:
             [
                 new SideEffect(SideEffectKind.Restart, "Takes effect after a restart."),
             ],
-            SkipReason: "Security hardening only. Won't lower your ping to game servers."),
+            HonestyNote: "Security hardening only. Won't lower your ping to game servers."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.Security,
         Risk = Risk.Safe,

@@ -119,14 +119,14 @@ public static class FixTweaks
             TargetPattern.For(new RegistryValueChange(
                 RegistryPath.Parse(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone",
                     RegistryViewKind.Native64),
-                "Value", value: null)),
+                "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
                 RegistryPath.Parse(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone",
                     RegistryViewKind.Native64),
-                "Value", value: null)),
+                "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
                 RegistryPath.Parse(AppPrivacyPolicy, RegistryViewKind.Native64),
-                "LetAppsAccessMicrophone", value: null)),
+                "LetAppsAccessMicrophone", Desired: null)),
         ],
         Build = context =>
         {
@@ -145,7 +145,7 @@ public static class FixTweaks
             // Added unconditionally with a null value, which the Details text describes as
             // removing the policy "if one is set". Whether the value exists is not checked here.
             changes.Add(new RegistryValueChange(RegistryPath.Parse(AppPrivacyPolicy,
-                RegistryViewKind.Native64), "LetAppsAccessMicrophone", value: null));
+                RegistryViewKind.Native64), "LetAppsAccessMicrophone", Desired: null));
             return changes;
         },
     };
@@ -330,15 +330,15 @@ public static class FixTweaks
             {
                 // IPv6 is only reset when the machine has an IPv6 route. Otherwise only the IPv4
                 // servers are changed.
-                return [new DnsServersChange(adapter.InterfaceGuid, DnsFamily.IPv4)];
+                return [new DnsServersChange(adapter.InterfaceGuid, DnsFamily.IPv4, null)];
             }
 
             // Both families are changed on the same interface GUID, so the two changes refer to
             // one adapter.
             return
             [
-                new DnsServersChange(adapter.InterfaceGuid, DnsFamily.IPv4),
-                new DnsServersChange(adapter.InterfaceGuid, DnsFamily.IPv6),
+                new DnsServersChange(adapter.InterfaceGuid, DnsFamily.IPv4, null),
+                new DnsServersChange(adapter.InterfaceGuid, DnsFamily.IPv6, null),
             ];
         },
     };
@@ -426,14 +426,14 @@ public static class FixTweaks
             TargetPattern.For(new RegistryValueChange(
                 RegistryPath.Parse(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam",
                     RegistryViewKind.Native64),
-                "Value", value: null)),
+                "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
                 RegistryPath.Parse(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam",
                     RegistryViewKind.Native64),
-                "Value", value: null)),
+                "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
                 RegistryPath.Parse(AppPrivacyPolicy, RegistryViewKind.Native64),
-                "LetAppsAccessCamera", value: null)),
+                "LetAppsAccessCamera", Desired: null)),
         ],
         Build = context =>
         {
@@ -450,7 +450,7 @@ public static class FixTweaks
             // The policy removal is always part of the change list, whether or not the policy
             // value is present.
             changes.Add(new RegistryValueChange(RegistryPath.Parse(AppPrivacyPolicy,
-                RegistryViewKind.Native64), "LetAppsAccessCamera", value: null));
+                RegistryViewKind.Native64), "LetAppsAccessCamera", Desired: null));
             return changes;
         },
         NoChangesReason = "The camera service and settings on this PC already look fine.",
@@ -591,18 +591,18 @@ public static class FixTweaks
         Targets =
         [
             TargetPattern.For(new RegistryValueChange(RegistryPath.Parse(StorePolicy, RegistryViewKind.Native64),
-                "RemoveWindowsStore", value: null)),
+                "RemoveWindowsStore", Desired: null)),
             TargetPattern.For(new RegistryValueChange(RegistryPath.Parse(StorePolicy, RegistryViewKind.Native64),
-                "DisableStoreApps", value: null)),
+                "DisableStoreApps", Desired: null)),
         ],
         NoChangesReason = "No policy is turning off the Microsoft Store on this PC.",
         WhatCanHappen = ["The Microsoft Store is allowed again if a policy had turned it off."],
         Build = _ =>
         [
             new RegistryValueChange(RegistryPath.Parse(StorePolicy, RegistryViewKind.Native64),
-                "RemoveWindowsStore", value: null),
+                "RemoveWindowsStore", Desired: null),
             new RegistryValueChange(RegistryPath.Parse(StorePolicy, RegistryViewKind.Native64),
-                "DisableStoreApps", value: null),
+                "DisableStoreApps", Desired: null),
         ],
     };
 
@@ -635,18 +635,18 @@ public static class FixTweaks
         Targets =
         [
             TargetPattern.For(new RegistryValueChange(RegistryPath.Parse(SnippingPolicyHkcu, RegistryViewKind.Native64),
-                "DisableSnippingTool", value: null)),
+                "DisableSnippingTool", Desired: null)),
             TargetPattern.For(new RegistryValueChange(RegistryPath.Parse(SnippingPolicyHklm, RegistryViewKind.Native64),
-                "DisableSnippingTool", value: null)),
+                "DisableSnippingTool", Desired: null)),
         ],
         NoChangesReason = "No policy is blocking the Snipping Tool on this PC.",
         WhatCanHappen = ["The Snipping Tool is allowed again if a policy had blocked it."],
         Build = _ =>
         [
             new RegistryValueChange(RegistryPath.Parse(SnippingPolicyHkcu, RegistryViewKind.Native64),
-                "DisableSnippingTool", value: null),
+                "DisableSnippingTool", Desired: null),
             new RegistryValueChange(RegistryPath.Parse(SnippingPolicyHklm, RegistryViewKind.Native64),
-                "DisableSnippingTool", value: null),
+                "DisableSnippingTool", Desired: null),
         ],
     };
 

@@ -31,8 +31,8 @@ public sealed class NvidiaMaxFrameRateTweak : DeclarativeTweak
     /// </summary>
     private static readonly TweakChoice ChoiceDefinition = new(
         "Frame rate cap", [], true,
-        validator: o => GarteVia.Core.Games.NvidiaCapOption.ParseList(o) is not null,
-        validityDescription: "Use 0 (off) or 20–1000, optionally for one game: 237@cs2.exe.",
+        IsValid: o => GarteVia.Core.Games.NvidiaCapOption.ParseList(o) is not null,
+        Hint: "Use 0 (off) or 20–1000, optionally for one game: 237@cs2.exe.",
         false);
 
     public override TweakChoice? Choice => ChoiceDefinition;
@@ -88,12 +88,12 @@ public sealed class NvidiaVsyncOffTweak : DeclarativeTweak
 
     private static readonly TweakChoice ChoiceDefinition = new(
         "Where to turn V-Sync off", [], true,
-        validator: o =>
+        IsValid: o =>
         {
             var options = GarteVia.Core.Games.NvidiaCapOption.ParseList(o);
             return options is not null && options.All(c => c.Fps == 0);
         },
-        validityDescription: "Use off, optionally for one game: off@cs2.exe.",
+        Hint: "Use off, optionally for one game: off@cs2.exe.",
         false);
 
     public override TweakChoice? Choice => ChoiceDefinition;
@@ -137,8 +137,8 @@ public sealed class Cs2FpsMaxTweak : DeclarativeTweak
 {
     private static readonly TweakChoice ChoiceDefinition = new(
         "CS2 frame cap", [], true,
-        validator: o => FrameCap.TryParse(o, out _),
-        validityDescription: "Use 0 (unlimited) or 20–1000.",
+        IsValid: o => FrameCap.TryParse(o, out _),
+        Hint: "Use 0 (unlimited) or 20–1000.",
         false);
 
     public override TweakChoice? Choice => ChoiceDefinition;
@@ -187,7 +187,7 @@ public static class FrameCapTweaks
             Confidence.Documented,
             "Off.",
             ["https://github.com/NVIDIA/nvapi/blob/main/NvApiDriverSettings.h"],
-            TestedOn: "Windows 10 and 11 with NVIDIA driver 441.87 or newer"),
+            AppliesTo: "Windows 10 and 11 with NVIDIA driver 441.87 or newer"),
         Category = TweakCategory.FpsLimiter,
         WhatCanHappen = ["FPS counters show the cap: frames above it aren't drawn.",
             "The game picks up the change the next time it starts."],
@@ -223,7 +223,7 @@ public static class FrameCapTweaks
             Confidence.Documented,
             "Use the 3D application setting.",
             ["https://github.com/NVIDIA/nvapi/blob/main/NvApiDriverSettings.h"],
-            TestedOn: "Windows 10 and 11 with an NVIDIA driver"),
+            AppliesTo: "Windows 10 and 11 with an NVIDIA driver"),
         Category = TweakCategory.FpsLimiter,
         WhatCanHappen = ["You may see tearing: a line across the picture when you turn fast.",
             "The game picks up the change the next time it starts."],
@@ -258,7 +258,7 @@ public static class FrameCapTweaks
             Confidence.CommunityVerified,
             "fps_max 400.",
             ["https://github.com/SteamTracking/GameTracking-CS2/blob/master/game/csgo/gameinfo.gi"],
-            TestedOn: "Windows 10 and 11"),
+            AppliesTo: "Windows 10 and 11"),
         Category = TweakCategory.FpsLimiter,
         WhatCanHappen = ["CS2 may only read autoexec.cfg with +exec autoexec in its launch options."],
         Name = "CS2 frame cap (fps_max)",

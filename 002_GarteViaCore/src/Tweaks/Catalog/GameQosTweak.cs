@@ -42,10 +42,10 @@ public sealed partial class GameQosTweak : DeclarativeTweak
     /// </summary>
     private static readonly TweakChoice ChoiceDefinition = new(
         Label: "Game program",
-        Options: [],
+        Values: [],
+        FreeForm: true,
         IsValid: static o => Programs(o).Count > 0,
-        HelpText: "Use the game's program file name, for example FortniteClient-Win64-Shipping.exe.",
-        IsTranslatable: false);
+        Hint: "Use the game's program file name, for example FortniteClient-Win64-Shipping.exe.");
 
     public override TweakChoice Choice => ChoiceDefinition;
 

@@ -27,7 +27,7 @@ public static class HighRiskTweaks
     {
         // Checks run in a fixed order and the first failing one supplies the message shown, so a
         // remote session on a managed PC reports the management reason.
-        if (s.Arch != ProcessArch.X64) return Applicability.No(Loc.T("Only for x64 PCs."));
+        if (s.Arch != Architecture.X64) return Applicability.No(Loc.T("Only for x64 PCs."));
         if (s.Virt.IsSandbox) return Applicability.No(Loc.T("Not available in Windows Sandbox."));
         if (s.Security.IsManaged) return Applicability.No(Loc.T($"This PC is managed by {s.Security.ManagedBy}; High-risk changes are left to your organisation."));
         // Refused because recovery needs someone at the machine to reach Safe Mode if Windows

@@ -20,7 +20,7 @@ public sealed class NetworkDiscoveryTweak : DeclarativeTweak
     public override IReadOnlyList<TargetPattern> DeclaredTargets =>
     [
         new TargetPattern("firewall.rule:NETDIS-*".ToUpperInvariant()),
-        TargetPattern.For(new RegistryValueChange(AutoSetupKey, "AutoSetup")),
+        TargetPattern.For(new RegistryValueChange(AutoSetupKey, "AutoSetup", null)),
     ];
 
     /// <inheritdoc />
@@ -44,6 +44,6 @@ public sealed class NetworkDiscoveryTweak : DeclarativeTweak
 
         // AutoSetup is set to 0 after every rule change, keeping the order used when the changes
         // are applied and reversed.
-        return [.. rules, new RegistryValueChange(AutoSetupKey, "AutoSetup", RegistryValue.DWord(0))];
+        return [.. rules, new RegistryValueChange(AutoSetupKey, "AutoSetup", new RegistryValue.DWord(0))];
     }
 }

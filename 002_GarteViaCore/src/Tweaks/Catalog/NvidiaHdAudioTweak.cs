@@ -35,5 +35,5 @@ public sealed class NvidiaHdAudioTweak : DeclarativeTweak
             .Select(d => (ChangeSpec)new DeviceEnabledChange(
                 d.InstanceId,
                 d.FriendlyName.Length > 0 ? d.FriendlyName : "NVIDIA High Definition Audio",
-                Enable: false))];
+                Enabled: false))];
 }

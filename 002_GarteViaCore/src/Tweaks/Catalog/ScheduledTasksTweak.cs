@@ -1,6 +1,7 @@
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Changes;
 using GarteVia.Core.Engine;
+using GarteVia.Core.Machine;
 
 namespace GarteVia.Core.Tweaks.Catalog;
 
@@ -22,26 +23,27 @@ public sealed class ScheduledTasksTweak : DeclarativeTweak
 
     public override TweakChoice? Choice => _choice ??= new TweakChoice(
         "Tasks to turn off",
-        Tasks);
+        Tasks,
+        MultiSelect: true);
 
     /// <summary>
     /// One target per listed task, whether or not it is picked, so conflict checks see every task
     /// this tweak may touch.
     /// </summary>
     public override IReadOnlyList<TargetPattern> DeclaredTargets =>
-        [.. Tasks.Select(t => TargetPattern.For(new ScheduledTaskChange(t.Value, enable: false)))];
+        [.. Tasks.Select(t => TargetPattern.For(new ScheduledTaskChange(t.Value, Enabled: false)))];
 
     protected override IReadOnlyList<ChangeSpec> Describe(TweakContext context)
     {
         // No option means all of them.
-        var picked = context.Option is null ? Tasks : Choice.Picked(context.Option);
-        // Tasks that are already disabled are skipped, so nothing is recorded to undo for them;
-        // when every task is already disabled, the list is empty.
+        var picked = context.Option is null ? Tasks : Choice!.Picked(context.Option);
+        // Only enabled tasks are changed: those already disabled or not on this PC are skipped, so
+        // nothing is recorded to undo for them; when none is enabled, the list is empty.
         return
         [
             .. picked
-                .Where(t => context.Machine.ScheduledTasks.Read(t.Value) != TaskState.Disabled)
-                .Select(t => new ScheduledTaskChange(t.Value, enable: false)),
+                .Where(t => context.Machine.ScheduledTasks.Read(t.Value) == ScheduledTaskState.Enabled)
+                .Select(t => new ScheduledTaskChange(t.Value, Enabled: false)),
         ];
     }
 }

@@ -52,18 +52,18 @@ public static class SecurityTweaks
         Name = "Memory Integrity off",
         ShortDescription = "Turns off Memory Integrity (Core isolation), which Microsoft says can lower performance in some games.",
         Details = new TweakDetails(
-            WhatEnabling: "Windows Security › Device security › Core isolation › Memory integrity off: "
+            WhatItChanges: "Windows Security › Device security › Core isolation › Memory integrity off: "
                 + @"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity › Enabled = 0.",
-            WhatDisabling: "Microsoft's own gaming advice says Memory Integrity can lower performance in some games and that you can turn it off while you play.",
-            RevertNotes: "Switch the tweak off and restart: Memory Integrity comes back on.",
-            Effects: new[]
+            Why: "Microsoft's own gaming advice says Memory Integrity can lower performance in some games and that you can turn it off while you play.",
+            HowToUndo: "Switch the tweak off and restart: Memory Integrity comes back on.",
+            SideEffects: new[]
             {
                 new SideEffect(SideEffectKind.SecurityReduced, "Malicious drivers have an easier time getting into Windows."),
                 new SideEffect(SideEffectKind.Other, "Some anti-cheat (Vanguard, FACEIT) may refuse to start until you turn it back on."),
                 new SideEffect(SideEffectKind.Other, "Windows Security shows a warning."),
                 RestartEffect,
             },
-            TradeOffsNote: "Gains are small on recent processors and only show in some games."),
+            HonestyNote: "Gains are small on recent processors and only show in some games."),
         Impact = Impact.Situational,
         Risk = Risk.High,
         Restart = RestartKind.Restart,
@@ -76,7 +76,7 @@ public static class SecurityTweaks
             // The shared high risk checks run first and their refusal is returned as is, so their
             // reason wins over the policy lock below. This tweak passes false because it only
             // writes a registry value and leaves the boot setting alone.
-            if (HighRiskTweaks.Common(s, includesHypervisorTouch: false) is { IsApplicable: false } unsupported) { return unsupported; }
+            if (HighRiskTweaks.Common(s, bootChange: false) is { IsApplicable: false } unsupported) { return unsupported; }
             // Only a policy lock blocks this one; Credential Guard is not checked here, unlike the
             // VBS and hypervisor tweaks, because it keeps only the HVCI scenario value off.
             if (!s.Security.VbsLocked) { return Applicability.Yes; }
@@ -105,16 +105,16 @@ public static class SecurityTweaks
         Name = "Virtualisation security off",
         ShortDescription = "Turns off virtualisation-based security (VBS), the protected memory area Memory Integrity runs in.",
         Details = new TweakDetails(
-            WhatEnabling: @"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard › EnableVirtualizationBasedSecurity = 0.",
-            WhatDisabling: "VBS keeps a small part of the processor busy all the time. Turning it off can help a little on older processors.",
-            RevertNotes: "Switch the tweak off and restart: the value goes back to what it was.",
-            Effects: new[]
+            WhatItChanges: @"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard › EnableVirtualizationBasedSecurity = 0.",
+            Why: "VBS keeps a small part of the processor busy all the time. Turning it off can help a little on older processors.",
+            HowToUndo: "Switch the tweak off and restart: the value goes back to what it was.",
+            SideEffects: new[]
             {
                 new SideEffect(SideEffectKind.SecurityReduced, "Memory Integrity, Credential Guard and System Guard can't run."),
                 new SideEffect(SideEffectKind.Other, "Some anti-cheat (Vanguard, FACEIT) may refuse to start until you undo it."),
                 RestartEffect,
             },
-            TradeOffsNote: "Not possible when VBS is locked on in the firmware (UEFI lock) or Credential Guard needs it."),
+            HonestyNote: "Not possible when VBS is locked on in the firmware (UEFI lock) or Credential Guard needs it."),
         Impact = Impact.Situational,
         Risk = Risk.High,
         Restart = RestartKind.Restart,
@@ -126,7 +126,7 @@ public static class SecurityTweaks
         {
             // Same shared gate as Memory Integrity with no hypervisor touch; the order of the
             // checks below decides which reason the user sees when several apply.
-            if (HighRiskTweaks.Common(s, includesHypervisorTouch: false) is { IsApplicable: false } unsupported) { return unsupported; }
+            if (HighRiskTweaks.Common(s, bootChange: false) is { IsApplicable: false } unsupported) { return unsupported; }
             // The policy lock is checked before Credential Guard, so a locked PC reports the lock
             // even when Credential Guard is also on.
             if (s.Security.VbsLocked) { return Applicability.No(Loc.T("Virtualisation-based security is locked on by a policy on this PC.")); }
@@ -162,17 +162,17 @@ public static class SecurityTweaks
         Name = "Windows hypervisor off",
         ShortDescription = "Stops the Windows hypervisor starting, so VBS, Hyper-V, WSL 2 and Windows Sandbox can't run.",
         Details = new TweakDetails(
-            WhatEnabling: @"Boot setting hypervisorlaunchtype → Off on the current boot entry.",
-            WhatDisabling: "With the hypervisor off, Windows runs directly on the processor without the extra layer VBS and Hyper-V need.",
-            RevertNotes: "Switch the tweak off and restart: the boot setting goes back to exactly what it was.",
-            Effects: new[]
+            WhatItChanges: @"Boot setting hypervisorlaunchtype → Off on the current boot entry.",
+            Why: "With the hypervisor off, Windows runs directly on the processor without the extra layer VBS and Hyper-V need.",
+            HowToUndo: "Switch the tweak off and restart: the boot setting goes back to exactly what it was.",
+            SideEffects: new[]
             {
                 new SideEffect(SideEffectKind.SecurityReduced, "Memory Integrity, Credential Guard and System Guard can't run."),
                 new SideEffect(SideEffectKind.FeaturesStop, "Hyper-V, WSL 2, Windows Sandbox, Docker and Android apps stop working until you undo."),
                 new SideEffect(SideEffectKind.Other, "Some anti-cheat (Vanguard, FACEIT) may refuse to start."),
                 RestartEffect,
             },
-            TradeOffsNote: "On most new PCs the difference is within a few percent."),
+            HonestyNote: "On most new PCs the difference is within a few percent."),
         Impact = Impact.Situational,
         Risk = Risk.Extreme,
         Restart = RestartKind.Restart,
@@ -188,7 +188,7 @@ public static class SecurityTweaks
         {
             // True here, unlike the two registry tweaks, because this change edits the boot
             // configuration and the shared checks are told so.
-            if (HighRiskTweaks.Common(s, includesHypervisorTouch: true) is { IsApplicable: false } unsupported) { return unsupported; }
+            if (HighRiskTweaks.Common(s, bootChange: true) is { IsApplicable: false } unsupported) { return unsupported; }
             // The lock and Credential Guard checks match the VBS tweak, since stopping the
             // hypervisor also stops VBS.
             if (s.Security.VbsLocked) { return Applicability.No(Loc.T("Virtualisation-based security is locked on by a policy on this PC.")); }
@@ -220,15 +220,15 @@ public static class SecurityTweaks
         Name = "SMBv1 file sharing off",
         ShortDescription = "Makes sure your PC never shares files over SMBv1, the old protocol WannaCry spread through.",
         Details = new TweakDetails(
-            WhatEnabling: @"HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters › SMB1 = 0.",
-            WhatDisabling: "SMBv1 is decades old and insecure. Microsoft removed it from new Windows installs.",
-            RevertNotes: "Switch the tweak off: the value goes back to what it was.",
-            Effects: new[]
+            WhatItChanges: @"HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters › SMB1 = 0.",
+            Why: "SMBv1 is decades old and insecure. Microsoft removed it from new Windows installs.",
+            HowToUndo: "Switch the tweak off: the value goes back to what it was.",
+            SideEffects: new[]
             {
                 new SideEffect(SideEffectKind.Other, "Very old devices (some NAS drives and printers from before 2012) can't open folders shared from this PC."),
                 RestartEffect,
             },
-            TradeOffsNote: "Already off on most PCs; this makes sure."),
+            HonestyNote: "Already off on most PCs; this makes sure."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.Security,
         Risk = Risk.Safe,

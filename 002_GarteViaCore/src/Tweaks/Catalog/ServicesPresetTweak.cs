@@ -25,8 +25,8 @@ public sealed class ServicesPresetTweak : DeclarativeTweak
         [.. Services.Select(s => new TweakChoiceValue(
             s.Name,
             $"{s.DisplayName} → {s.StartText}: {s.Loses}",
-            Optional: s.Optional))],
-        PadEnds: true);
+            StartsUnticked: s.Optional))],
+        MultiSelect: true);
 
     /// <summary>The Custom services tier while a ticked optional service would change; otherwise the tweak's own tier.</summary>
     public override TweakTier TierFor(string? option)

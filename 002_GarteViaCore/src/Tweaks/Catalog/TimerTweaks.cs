@@ -77,19 +77,19 @@ public static class TimerTweaks
             Name = "Hold the timer from Windows start (tray)",
             ShortDescription = "Starts Combo's Tweaks minimised to the tray when you sign in, to keep the timer held.",
             Details = new TweakDetails(
-                WhatEnabling: @"One startup entry for your account: HKCU\Software\Microsoft\Windows\CurrentVersion\Run › GarteVia.TimerHold = ""…\GarteVia.exe"" --tray --hold <value>. It starts without administrator rights and only holds the timer.",
-                WhatDisabling: "Without it, the timer is only held while you have Combo's Tweaks open.",
-                RevertNotes: "Release or Turn it all off (Advanced › Timer Resolution), or Undo everything: the startup entry is removed and a running tray copy closes.",
-                Effects: [
+                WhatItChanges: @"One startup entry for your account: HKCU\Software\Microsoft\Windows\CurrentVersion\Run › GarteVia.TimerHold = ""…\GarteVia.exe"" --tray --hold <value>. It starts without administrator rights and only holds the timer.",
+                Why: "Without it, the timer is only held while you have Combo's Tweaks open.",
+                HowToUndo: "Release or Turn it all off (Advanced › Timer Resolution), or Undo everything: the startup entry is removed and a running tray copy closes.",
+                SideEffects: [
                     new SideEffect(SideEffectKind.MorePower, "The finer timer stays on all the time you're signed in: slightly more power use and heat."),
                     new SideEffect(SideEffectKind.Other, "Keep GarteVia.exe where it is: the entry points to this file."),
                 ],
-                TradeOffsNote: "For games that don't set the timer themselves; gains vary by game. In games with NVIDIA Reflex, Reflex On + Boost matters more."),
+                HonestyNote: "For games that don't set the timer themselves; gains vary by game. In games with NVIDIA Reflex, Reflex On + Boost matters more."),
             Impact = Impact.Situational,
             Risk = Risk.Safe,
             // No admin: the Run value sits under HKCU, and the live hold is a per-process API on the medium integrity
             // tray process.
-            Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser,
+            Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.RequiresWindows11,
             Keywords = ["timer", "timer resolution", "tray", "startup"],
             AppliesWhen = s => s.Os.IsWin11
                 ? Applicability.Yes

@@ -56,11 +56,11 @@ public static class VisualEffects
         Name = "Visual effects: performance",
         ShortDescription = "Turns off Windows animations, fades and shadows. Text stays smooth and thumbnails stay on.",
         Details = new(
-            DoesWhat: "Menu, list, tooltip and window animations, fades and shadows off (only those bits of HKCU\\Control Panel\\Desktop › UserPreferencesMask); \"Show window contents while dragging\" off; taskbar animations, Peek and list shadows off; Visual Effects set to Custom. Font smoothing and thumbnails are not changed.",
+            WhatItChanges: "Menu, list, tooltip and window animations, fades and shadows off (only those bits of HKCU\\Control Panel\\Desktop › UserPreferencesMask); \"Show window contents while dragging\" off; taskbar animations, Peek and list shadows off; Visual Effects set to Custom. Font smoothing and thumbnails are not changed.",
             Why: "Animations add a short delay to every menu and window, and use a little GPU time on the desktop.",
             HowToUndo: "Switch the tweak off: each effect goes back to how it was. Bits you change yourself afterwards are left alone.",
             SideEffects: [new(SideEffectKind.Appearance, "Windows will look plainer.")],
-            ExpectedEffect: "Makes the desktop feel snappier; games themselves don't use these effects."),
+            HonestyNote: "Makes the desktop feel snappier; games themselves don't use these effects."),
         Impact = Impact.NotForFps,
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,

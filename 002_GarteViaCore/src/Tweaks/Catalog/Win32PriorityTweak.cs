@@ -44,9 +44,9 @@ public sealed class Win32PriorityTweak : DeclarativeTweak
     private static readonly TweakChoice ChoiceDefinition = new(
         "Value",
         Presets,
-        CustomAllowed: true,
-        CustomPlaceholder: "Your own value: a number from 0 to 63, or hex such as 0x26.",
-        CustomExplain: o =>
+        FreeForm: true,
+        Hint: "Your own value: a number from 0 to 63, or hex such as 0x26.",
+        Explain: o =>
         {
             // Text that cannot be parsed gives null, so no reading is shown for it.
             if (Parse(o) is not { } value)

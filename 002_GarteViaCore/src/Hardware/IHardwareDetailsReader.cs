@@ -1,0 +1,7 @@
+namespace GarteVia.Core.Hardware;
+
+/// <summary>Reads the machine's hardware details.</summary>
+public interface IHardwareDetailsReader
+{
+    HardwareDetails Read();
+}

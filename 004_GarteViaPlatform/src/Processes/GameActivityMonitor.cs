@@ -1,0 +1,69 @@
+using System.Runtime.InteropServices;
+using GarteVia.Core.Monitoring;
+
+namespace GarteVia.Platform.Processes;
+
+/// <summary>
+/// Watches which program is in front, every two seconds, and names it while it is a known game.
+/// Only looks: no hook, nothing injected into the game.
+/// </summary>
+public sealed partial class GameActivityMonitor : IGameActivity, IDisposable
+{
+    private static readonly TimeSpan Every = TimeSpan.FromSeconds(2);
+
+    /// <summary>QUNS_ACCEPTS_NOTIFICATIONS and QUNS_QUIET_TIME: nothing has the screen to itself.</summary>
+    private const int AcceptsNotifications = 5, QuietTime = 6;
+
+    private Timer? _timer;
+    private string? _game;
+
+    [LibraryImport("user32.dll")]
+    private static partial nint GetForegroundWindow();
+
+    [LibraryImport("user32.dll")]
+    private static partial uint GetWindowThreadProcessId(nint window, out int processId);
+
+    [LibraryImport("shell32.dll")]
+    private static partial int SHQueryUserNotificationState(out int state);
+
+    public string? RunningGame => _game;
+
+    public event EventHandler? Changed;
+
+    public void Start() => _timer ??= new Timer(_ => Check(), null, TimeSpan.Zero, Every);
+
+    private void Check()
+    {
+        var game = ForegroundGame();
+        if (string.Equals(game, _game, StringComparison.OrdinalIgnoreCase)) return;
+        _game = game;
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>The canonical exe of the game in front, or null when what is in front isn't one.</summary>
+    private static string? ForegroundGame()
+    {
+        var window = GetForegroundWindow();
+        if (window == 0) return null;
+        GetWindowThreadProcessId(window, out var processId);
+        return ProcessImage.PathOf(processId) is { } path
+               && GamePrograms.Canonical(Path.GetFileName(path)) is var exe && GamePrograms.Known.Contains(exe)
+            ? exe
+            : null;
+    }
+
+    /// <summary>
+    /// Whether something could be shown now without getting in the way: no full-screen program,
+    /// presentation or game has the screen, and the desktop isn't locked.
+    /// </summary>
+    public static bool ScreenIsFree() =>
+        SHQueryUserNotificationState(out var state) == 0
+        && state is AcceptsNotifications or QuietTime
+        && ForegroundGame() is null;
+
+    public void Dispose()
+    {
+        _timer?.Dispose();
+        _timer = null;
+    }
+}
