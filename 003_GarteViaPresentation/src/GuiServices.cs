@@ -18,7 +18,6 @@ using GarteVia.Core.Startup;
 using GarteVia.Core.Updates;
 using GarteVia.Presentation.Services;
 using GarteVia.Presentation.Updates;
-using GarteVia.Presentation.ViewModels;
 
 namespace GarteVia.Presentation;
 /// <summary>

@@ -1,7 +1,7 @@
 namespace GarteVia.Core.Debloat;
 
 /// <summary>
-/// Where a startup entry was found: a registry run key, a logon task or the startup folder.
+/// Where a startup entry was found: a registry run key, a logon task, the startup folder or an automatic service.
 /// </summary>
 public enum AutorunKind
 {
@@ -14,6 +14,8 @@ public enum AutorunKind
     LogonTask,
 
     StartupFolder,
+
+    Service,
 }
 
 /// <summary>

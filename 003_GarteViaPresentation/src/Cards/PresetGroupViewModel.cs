@@ -12,7 +12,7 @@ namespace GarteVia.Presentation.Cards;
 
 /// <summary>One explainable area for a family of tweaks: its own
 /// explanation, then the presets it manages.</summary>
-public sealed class PresetGroupViewModel : ObservableObject, Pages.ILoadsWhenShown, Pages.IUsesTweaks
+public sealed partial class PresetGroupViewModel : ObservableObject, Pages.ILoadsWhenShown, Pages.IUsesTweaks
 {
     public string InfoIcon { get; }
     public string InfoTitle { get; }

@@ -4,9 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using GarteVia.Core.Crosshair;
 using GarteVia.Core.Licensing;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Themes;
 using GarteVia.Core.Tweaks;
-using GarteVia.Presentation.Models;
 using GarteVia.Presentation.Services;
 using GarteVia.Presentation.Upgrade;
 

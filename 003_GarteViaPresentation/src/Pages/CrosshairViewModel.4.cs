@@ -5,8 +5,6 @@ using System.Text.Json;
 using GarteVia.Core;
 using GarteVia.Core.Crosshair;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Watcher;
-using GarteVia.Presentation.Messages;
 using GarteVia.Presentation.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -53,6 +53,9 @@ public sealed partial class DownloadRowViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(OpenFolderCommand), nameof(RunInstallerCommand))]
     public partial WinPath? File { get; private set; }
 
+    /// <summary>Whether a download has been saved, so its folder and installer can be opened.</summary>
+    public bool HasFile => File is not null;
+
     private bool Idle() => !IsBusy;
 
     [RelayCommand(CanExecute = nameof(Idle))]

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Hardware;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Profile;
 using GarteVia.Core.Tweaks;
 using GarteVia.Presentation.Cards;
 using GarteVia.Presentation.Services;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Profile;
 using GarteVia.Core.Tweaks;
 using GarteVia.Presentation.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -125,19 +125,19 @@ public sealed partial class GameBoostViewModel : PageViewModel
     public partial IReadOnlyList<BoostAppRow> Apps { get; private set; }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AutoNote))]
-    [property: ExcludeFromCodeCoverage] private bool usePowerPlan;
+    private bool usePowerPlan;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AutoNote))]
-    [property: ExcludeFromCodeCoverage] private bool pauseNotifications;
+    private bool pauseNotifications;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage] private bool holdTimer;
+    private bool holdTimer;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AutoNote))]
-    [property: ExcludeFromCodeCoverage] private bool pauseUpdates;
+    private bool pauseUpdates;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage] private bool reopenApps = true;
+    private bool reopenApps = true;
 
     public bool CanHoldTimer => _timer is not null;
     public bool CanCloseApps => _apps is not null;
@@ -340,7 +340,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
 
     /// <summary>Start Game Boost itself when the chosen game opens, and end it once the game closes.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AutoNote), nameof(CanUseAutoStart))]
-    [property: ExcludeFromCodeCoverage] private bool autoStart;
+    private bool autoStart;
 
     /// <summary>The games on this PC that Game Boost knows, plus the one the user has chosen.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasGames), nameof(AutoNote))]
@@ -350,7 +350,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
 
     /// <summary>The game Game Boost watches for when it opens.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AutoNote))]
-    [property: ExcludeFromCodeCoverage] private BoostGameChoice? selectedGame;
+    private BoostGameChoice? selectedGame;
 
     public bool CanChooseGame => _picker is not null;
 

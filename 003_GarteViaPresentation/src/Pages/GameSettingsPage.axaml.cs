@@ -1,18 +1,4 @@
-using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Platform.Storage;
-using GarteVia.Core.IO;
-using GarteVia.Core.Markup;
-using GarteVia.Core.Models;
-using GarteVia.Core.Services;
-using GarteVia.Presentation.Localization;
 using GarteVia.Presentation.Services;
-using GarteVia.Presentation.ViewModels;
-using GarteVia.Presentation.Views;
 using CommunityToolkit.Mvvm.Input;
 
 namespace GarteVia.Presentation.Pages;

@@ -1,14 +1,11 @@
-using GarteVia.Core.Backup;
 using GarteVia.Core.Games;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Tweaks;
 using GarteVia.Core.Tweaks.Catalog;
-using GarteVia.Core.Tweaks.Impact;
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Licensing;
 using GarteVia.Presentation.Cards;
-using GarteVia.Presentation.Diagnostics;
 using GarteVia.Presentation.Services;
 using GarteVia.Presentation.Upgrade;
 using CommunityToolkit.Mvvm.ComponentModel;

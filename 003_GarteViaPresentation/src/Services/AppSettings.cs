@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using GarteVia.Core.Ai;
 using GarteVia.Core.Crosshair;
 using GarteVia.Core.Localization;
 

@@ -1,0 +1,5 @@
+namespace GarteVia.Presentation.Pages;
+
+public sealed class CrosshairFolderChoice
+{
+}
