@@ -77,7 +77,7 @@ internal static class TrayHost
 
     private static void UseSavedLanguage()
     {
-        var settings = new SettingsStore(new AppDataStore(), new AppPaths(new KnownFolders(portableMode: false)));
+        var settings = new SettingsStore(new AppDataStore(), new AppPaths(new KnownFolders(false)));
         Loc.Use(LanguageChoice.Saved(settings.Load(), AppLanguages.Offered));
     }
 
@@ -287,7 +287,7 @@ internal static class TrayHost
 
         private static CrosshairHost Draw(Mutex host, NotifyIcon icon)
         {
-            var paths = new AppPaths(new KnownFolders(portableMode: false));
+            var paths = new AppPaths(new KnownFolders(false));
             var data = new AppDataStore();
             // Settings changes are saved only when a tray changes path exists. Otherwise every
             // write is dropped by the read-only store.
@@ -386,7 +386,7 @@ internal static class TrayHost
         {
             try
             {
-                var paths = new AppPaths(new KnownFolders(portableMode: false));
+                var paths = new AppPaths(new KnownFolders(false));
                 // Without a greeting path, no greeter runs, and the caller keeps null.
                 if (paths.SeasonGreeting is null) return null;
 

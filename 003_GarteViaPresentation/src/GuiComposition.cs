@@ -142,7 +142,7 @@ public static class GuiComposition
         var christmas = new ChristmasViewModel(new(settings), s.Licence, Pricing.Current,
             s.SeasonTime ?? s.Time, s.Shell,
             new SeasonGreetingMemory(s.Store, SeasonGreetingMemory.FileFor(s.Paths,
-                dated: s.SeasonTime is not null)))
+                test: s.SeasonTime is not null)))
         { InFront = w is null ? null : () => w.IsActive && !w.IsMinimized };
         var pages = new List<PageViewModel>();
         pages.Add(new DashboardViewModel(s.System, cards, engine, s.Licence)
@@ -314,7 +314,7 @@ public static class GuiComposition
         // With no timer, there's no heartbeat to release — closing then has nothing
         // to drop, and the timer tools aren't offered at all.
         if (timerHold is not null)
-            shell.ShuttingDown += (_, _) => timerHold.Dispose();
+            shell.ShuttingDown += (_, _) => timerHold.Set(TimerHoldLevel.Off);
         shell.ShuttingDown += (_, _) =>
         {
             // Read before Shutdown, which could otherwise change what this reports, so the

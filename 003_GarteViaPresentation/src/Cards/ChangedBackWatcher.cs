@@ -78,7 +78,7 @@ public sealed partial class ChangedBackWatcher : ObservableObject
         if (CheckAfter > TimeSpan.Zero) await Task.Delay(CheckAfter, _time).ConfigureAwait(true);
         // No "clicked this session, don't warn about this yet" here, unlike the filter: the
         // banner waits thirty seconds, so the click has long settled either way.
-        await _cards.EnsureCheckedAsync([.. _cards.Cards.Where(c => c.HasUndo && !RetiredTweaks.IsRetired(c.Tweak)).Select(c => c.Id)], force: false).ConfigureAwait(true);
+        await _cards.EnsureCheckedAsync([.. _cards.Cards.Where(c => c.HasUndo && !RetiredTweaks.IsRetired(c.Tweak)).Select(c => c.Id)], evenWhileGaming: false).ConfigureAwait(true);
 
         // After the scan, so the banner this surfaces is already up to date.
         await ReapplyAutomaticallyAsync().ConfigureAwait(true);

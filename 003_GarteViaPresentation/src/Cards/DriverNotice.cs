@@ -36,10 +36,10 @@ public sealed class DriverNotice
         // the app launched is still judged against the current day.
         var today = DateOnly.FromDateTime(time.GetLocalNow().DateTime);
 
-        // Only the first Amber advice is taken; with none, Recommendation stays null and the
+        // Only the first Warning advice is taken; with none, Recommendation stays null and the
         // notice never shows.
         Recommendation = DriverAdvice.For(system.Current, today)
-            .FirstOrDefault(r => r.Status == HardwareTipKind.Amber);
+            .FirstOrDefault(r => r.Status == HardwareTipKind.Warning);
 
         if (Recommendation is { } r)
         {

@@ -40,7 +40,7 @@ public sealed partial class PresetCardViewModel : ObservableObject, IUsesTweaks
         string icon,
         string title,
         string description,
-        IReadOnlyList<TweakId> tweaks)
+        params IReadOnlyList<TweakId> tweaks)
     {
         ArgumentNullException.ThrowIfNull(cards);
         ArgumentNullException.ThrowIfNull(engine);

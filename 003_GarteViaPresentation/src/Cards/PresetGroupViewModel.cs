@@ -135,7 +135,7 @@ public static class PresetGroups
                     d.PowerNodes.Count == 0 ? T("Found")
                     : off ? T("Power saving off")
                     : T("Power saving on"),
-                    off ? ChipTone.Ok : ChipTone.Neutral);
+                    off ? ChipTone.Success : ChipTone.Neutral);
             }));
             return new PresetFacts([.. ratings]);
         }
@@ -243,7 +243,7 @@ public static class PresetGroups
             var adapters = system.Current.Network;
             // Network may be null, and then neither adapter is looked up and the card shows no
             // facts.
-            var adapter = kind == Core.SystemModel.AdapterKind.Wireless ? adapters?.PrimaryWifi : adapters?.PrimaryEthernet;
+            var adapter = kind == Core.SystemModel.AdapterKind.WiFi ? adapters?.PrimaryWifi : adapters?.PrimaryEthernet;
             if (adapter is null)
             {
                 // No primary adapter of this kind means no fact rows at all, not an "unknown" row.
@@ -252,7 +252,7 @@ public static class PresetGroups
             var driver = Core.Hardware.AdapterDriver.Read(engine.Machine.Registry, adapter);
 
             return new PresetFacts([
-                new PresetRating(kind == Core.SystemModel.AdapterKind.Wireless ? "wifi" : "ethernet-port",
+                new PresetRating(kind == Core.SystemModel.AdapterKind.WiFi ? "wifi" : "ethernet-port",
                     T("Adapter"), 0, DeviceNames.Plain(adapter.Description)),
                 new PresetRating("cog", T("Driver"), 0,
                     driver?.Version is null ? T("Not known")
@@ -260,8 +260,8 @@ public static class PresetGroups
                     : $"{driver.Version} ({driver.Provider})"),
             ]);
         }
-        PresetFacts WifiFacts() => Facts(Core.SystemModel.AdapterKind.Wireless);
-        PresetFacts EthernetFacts() => Facts(Core.SystemModel.AdapterKind.Wired);
+        PresetFacts WifiFacts() => Facts(Core.SystemModel.AdapterKind.WiFi);
+        PresetFacts EthernetFacts() => Facts(Core.SystemModel.AdapterKind.Ethernet);
 
         return new PresetGroupViewModel(
             infoIcon: "wrench",

@@ -736,7 +736,7 @@ public sealed class TweakCardStore : IPlanSource
     public async Task<EngineRunResult?> RunActionsAsync(IReadOnlyList<IOneShotAction> actions, string title)
     {
         EngineRunResult? result = await _runner.RunAsync(title, (_, cancellationToken) =>
-            Background.RunAsync(title, _ => _engine.RunActionsAsync(actions, cancellationToken, false)), true);
+            Background.RunAsync(title, _ => _engine.RunActionsAsync(actions, false, cancellationToken)), true);
         if (result != null)
             _results.Show(result);
         return result;
@@ -745,7 +745,7 @@ public sealed class TweakCardStore : IPlanSource
     /// <summary>RunActionsAsync for a run the app performs on its own: a pass with nothing to do is not reported.</summary>
     public async Task<EngineRunResult?> RunAutomaticActionsAsync(IReadOnlyList<IOneShotAction> actions, string title)
     {
-        EngineRunResult? result = await _runner.RunAsync(title, (_, cancellationToken) => Background.RunAsync(title, _ => _engine.RunActionsAsync(actions, cancellationToken, true)), false);
+        EngineRunResult? result = await _runner.RunAsync(title, (_, cancellationToken) => Background.RunAsync(title, _ => _engine.RunActionsAsync(actions, true, cancellationToken)), false);
         if (result != null && result.Status != EngineRunStatus.NothingToDo)
             _results.Show(result);
         return result;

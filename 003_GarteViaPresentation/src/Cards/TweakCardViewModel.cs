@@ -111,6 +111,8 @@ public sealed partial class TweakCardViewModel : ObservableObject
 
     public bool IsNoMeasuredGain => Tweak.Impact == Impact.NoMeasuredGain;
 
+    public bool IsBenefit => Tweak.Impact == Impact.NotForFps && Tweak.Benefit is not null;
+
     public string? ImpactIcon => IsBenefit
         ? TweakIcons.For(Tweak.Benefit!.Value)
         : IsNoMeasuredGain ? "flask-conical" : null;

@@ -4,4 +4,4 @@ namespace GarteVia.Presentation.Icons;
 /// Positional record: equality, ToString and Deconstruct compare, print and unpack both strings by
 /// value.
 /// </summary>
-public sealed record LucideGlyph(string Stroke, string Fill);
+public sealed record LucideGlyph(string Stroke, string? Fill = null);

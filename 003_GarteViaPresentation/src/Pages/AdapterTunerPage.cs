@@ -88,7 +88,7 @@ public sealed partial class AdapterTunerViewModel : ObservableObject, ILoadsWhen
             Status = info.Network?.AdapterBlocker ?? Loc.T("Your network adapter couldn't be read.");
             return;
         }
-        var kind = active.Kind == AdapterKind.Wifi ? "Wi-Fi" : Loc.T("Ethernet");
+        var kind = active.Kind == AdapterKind.WiFi ? "Wi-Fi" : Loc.T("Ethernet");
         AdapterName = $"{DeviceNames.Plain(active.Description)} ({kind})";
         var (rows, outstanding) = await Background.RunAsync("Reading adapter settings", () =>
         {

@@ -41,7 +41,7 @@ public sealed partial class AppsViewModel : ObservableObject, ILoadsWhenShown
         _folders = folders;
         _time = time;
         Apps = new ObservableCollection<AppRowViewModel>();
-        _summary = Loc.T("Looking for your apps…");
+        Summary = Loc.T("Looking for your apps…");
     }
 
     /// <summary>Turning an app off at startup needs the plan; turning it back on does not.</summary>

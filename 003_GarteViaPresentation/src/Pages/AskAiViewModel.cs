@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using GarteVia.Core;
 using GarteVia.Core.Ai;
 using GarteVia.Core.Licensing;
 using GarteVia.Core.Localization;
@@ -320,7 +321,7 @@ public sealed partial class AskAiViewModel : PageViewModel
             return;
         }
 
-        var turn = new AiChatMessage(FromPerson: true, [new(shown ?? question)], IsProblem: false);
+        var turn = new AiChatMessage(fromUser: true, [new(shown ?? question)], isProblem: false);
         Messages.Add(turn);
         OnPropertyChanged(nameof(HasMessages));
 
@@ -328,7 +329,7 @@ public sealed partial class AskAiViewModel : PageViewModel
         // to the reason it wasn't sent.
         if (_client is null || !_client.IsSetUp)
         {
-            Problem(AiReply.FriendlyText(AiOutcome.NotReady));
+            Problem(AiReply.FriendlyText(AiOutcome.NotSetUp));
             return;
         }
 
@@ -358,12 +359,12 @@ public sealed partial class AskAiViewModel : PageViewModel
             catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
             {
                 // a client that fails still ends in a message in the chat
-                reply = AiReply.Failure(AiOutcome.NoAnswer);
+                reply = AiReply.Failure(AiOutcome.ServerError);
             }
 
             if (reply.IsAnswer)
             {
-                Messages.Add(new AiChatMessage(FromPerson: false, Parse(reply.Text), IsProblem: false));
+                Messages.Add(new AiChatMessage(fromUser: false, Parse(reply.Text), isProblem: false));
                 // The last two exchanges go with the next question.
                 _history.Add(new AiTurn(true, question));
                 _history.Add(new AiTurn(false, reply.Text));
@@ -390,7 +391,7 @@ public sealed partial class AskAiViewModel : PageViewModel
 
     private void Problem(string text)
     {
-        Messages.Add(new AiChatMessage(FromPerson: false, [new AiSegment(text)], IsProblem: true));
+        Messages.Add(new AiChatMessage(fromUser: false, [new AiSegment(text)], isProblem: true));
         OnPropertyChanged(nameof(HasMessages));
     }
 
@@ -447,7 +448,7 @@ public sealed partial class AskAiViewModel : PageViewModel
         int limit = reply.DailyLimit ?? DailyLimit;
         // The daily-limit and quick-succession outcomes always store zero left, whatever count the
         // reply carries, so the page shows no questions left until the day changes.
-        int? left = reply.Outcome is AiOutcome.DailyLimit or AiOutcome.TooManyInQuickSuccession ? 0 : reply.RemainingToday;
+        int? left = reply.Outcome is AiOutcome.DailyLimit or AiOutcome.Busy ? 0 : reply.RemainingToday;
         // A count is kept only when the reply had one and the person is still asking as the same
         // kind of asker; if the plan or token changed during the wait, the count belongs to
         // someone else and is dropped.

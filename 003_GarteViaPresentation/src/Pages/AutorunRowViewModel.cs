@@ -75,7 +75,7 @@ public sealed partial class AutorunRowViewModel : ObservableObject
     {
         AutorunKind.RunKey => Loc.T("Run key"),
         AutorunKind.StartupFolder => Loc.T("Startup folder"),
-        AutorunKind.ScheduledTask => Loc.T("Scheduled task"),
+        AutorunKind.LogonTask => Loc.T("Scheduled task"),
         _ => Loc.T("Service"),
     };
 

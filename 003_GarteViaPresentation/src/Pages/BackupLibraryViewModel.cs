@@ -251,8 +251,9 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
                     }),
             },
             Loc.T("Restart and restore"),
-            Cancel: Loc.T("Cancel"),
-            IsDestructive: true));
+            null,
+            Loc.T("Cancel"),
+            IsDanger: true), CancellationToken.None);
 
         // Anything other than the primary button, closing the dialog included, counts as cancel.
         if (answer.Button != DialogButton.Primary)
@@ -324,8 +325,9 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
                     [.. unfinished.Select(r => $"{r.Name} · {r.When}")]),
             },
             Loc.T("Delete"),
-            Cancel: Loc.T("Cancel"),
-            IsDestructive: true));
+            null,
+            Loc.T("Cancel"),
+            IsDanger: true), CancellationToken.None);
 
         if (answer.Button != DialogButton.Primary)
         {

@@ -167,7 +167,7 @@ public sealed partial class BackupsViewModel : PageViewModel
             ct => _engine.PlanRevertAsync(RevertRequest.Everything, ct));
 
         // Once the undo has run, the timer hold and the tray hold are released as well.
-        if (done is { Status: not (EngineRunStatus.Failed or EngineRunStatus.Cancelled) })
+        if (done is { Status: EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues or EngineRunStatus.NothingToDo })
         {
             // Set is only called when the hold is not already off, so an idle hold is left
             // untouched.

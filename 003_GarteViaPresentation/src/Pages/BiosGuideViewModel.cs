@@ -197,16 +197,14 @@ public sealed partial class BiosGuideViewModel : PageViewModel
     {
         // Restarting a machine that's running something is disruptive and can corrupt
         // a write in progress, so warn first and only go ahead if the user confirms.
-        DialogOutcome ask = await dialogs.ShowMessageAsync(
+        DialogOutcome ask = await dialogs.ShowAsync(new DialogModel(
             Loc.T("Restart to BIOS"),
             Loc.T("Unsaved work will be lost. Windows shuts down normally, then restarts into the BIOS setup."),
-            Loc.T("Close apps and games first. The PC will turn off."),
-            DialogKind.Warning,
-            new DialogAction(Loc.T("Restart to BIOS"), DialogResult.Primary),
-            new DialogAction(Loc.T("Cancel"), DialogResult.Secondary));
+            [new DialogSection(Loc.T("Good to know"), [Loc.T("Close apps and games first. The PC will turn off.")])],
+            Loc.T("Restart to BIOS"), null, Loc.T("Cancel")), CancellationToken.None);
 
         // Closing the dialog any way other than the primary button counts as a cancel.
-        if (ask.Result != DialogResult.Primary)
+        if (ask.Button != DialogButton.Primary)
         {
             return;
         }
@@ -220,12 +218,12 @@ public sealed partial class BiosGuideViewModel : PageViewModel
             // restarter is non-null.
             CommandResult started = await restarter!.RestartToBiosAsync(default);
 
-            await dialogs.ShowMessageAsync(
+            // On failure Windows' own words are shown as they came, beside the plain message.
+            await dialogs.ShowAsync(new DialogModel(
                 Loc.T("Restart to BIOS"),
-                started.Succeeded ? Loc.T("Windows is closing. The PC restarts into the BIOS setup.") : RunnerFeedback.Friendly(started, Loc.T("Couldn't restart into the BIOS setup.")),
-                Loc.T("Close apps and games first. The PC will turn off."),
-                started.Succeeded ? DialogKind.Success : DialogKind.Warning,
-                DialogAction.Ok());
+                started.Succeeded ? Loc.T("Windows is closing. The PC restarts into the BIOS setup.") : Loc.T("Couldn't restart into the BIOS setup."),
+                started.Succeeded || string.IsNullOrWhiteSpace(started.Output) ? [] : [new DialogSection(Loc.T("What Windows said"), [started.Output], Technical: true)],
+                string.Empty, null, Loc.T("OK")), CancellationToken.None);
         }
         finally
         {

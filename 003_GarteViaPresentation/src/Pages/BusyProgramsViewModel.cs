@@ -65,7 +65,7 @@ public sealed partial class BusyProgramsViewModel : ObservableObject
     /// <summary>The three code-behind RadioButtons: picking one resorts.</summary>
     public bool SortByCpu { get => Sort == BusySort.Cpu; set { if (value) Sort = BusySort.Cpu; } }
     public bool SortByMemory { get => Sort == BusySort.Memory; set { if (value) Sort = BusySort.Memory; } }
-    public bool SortByIo { get => Sort == BusySort.DiskAndNetwork; set { if (value) Sort = BusySort.DiskAndNetwork; } }
+    public bool SortByIo { get => Sort == BusySort.Io; set { if (value) Sort = BusySort.Io; } }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasRows))]
     public partial IReadOnlyList<BusyProgramRow> Rows { get; private set; } = Array.Empty<BusyProgramRow>();
@@ -115,17 +115,28 @@ public sealed partial class BusyProgramsViewModel : ObservableObject
             _startup = await Task.Run(_startupCommands, ct);
             // The first measurement only primes _programs; rows are never built from it, so
             // nothing appears until one interval plus one more measurement has passed.
-            _programs = await _usage.MeasureAsync(Interval, ct);
+            _programs = await MeasureAsync(Interval, ct);
             while (!ct.IsCancellationRequested)
             {
                 await Task.Delay(Interval, _time, ct);
-                _programs = await _usage.MeasureAsync(Interval, ct);
+                _programs = await MeasureAsync(Interval, ct);
                 // Readings continue while another page is in front, but rows are only rebuilt when
                 // this page is in front, so a hidden page keeps its last rows.
                 if (InFront()) UpdateRows();
             }
         }
         catch (OperationCanceledException) { return; }
+    }
+
+    // One measurement is two readings the given time apart, taken off the UI thread: CPU and disk
+    // only mean something as rates between them.
+    private async Task<IReadOnlyList<BusyProgram>> MeasureAsync(TimeSpan over, CancellationToken ct)
+    {
+        var before = await Task.Run(_usage.Read, ct);
+        long started = _time.GetTimestamp();
+        await Task.Delay(over, _time, ct);
+        var after = await Task.Run(_usage.Read, ct);
+        return BusyPrograms.Between(before, after, _time.GetElapsedTime(started), _cores);
     }
 
     /// <summary>

@@ -234,7 +234,7 @@ public sealed partial class ChristmasViewModel : ObservableObject
             OnPropertyChanged(nameof(HomeGreeting));
         }
 
-        IsGreetingDay = today is not SeasonDay.Off;
+        IsGreetingDay = today is not SeasonDay.None;
         // Any January day, or a day after the 25th, counts as after Christmas. So the 25th still
         // shows the tree and the 26th shows the popper.
         Icon = local.Month == 1 || local.Day > 25 ? "party-popper" : "tree-pine";
@@ -282,7 +282,7 @@ public sealed partial class ChristmasViewModel : ObservableObject
     private void TryGreet(DateTime local, SeasonDay day)
     {
         // Only greet where the memory can record it, so a day is not greeted on every run.
-        if (!ShowLook || day == SeasonDay.Off || ShowGreeting || _memory is not { CanRemember: true })
+        if (!ShowLook || day == SeasonDay.None || ShowGreeting || _memory is not { CanRemember: true })
         {
             return;
         }

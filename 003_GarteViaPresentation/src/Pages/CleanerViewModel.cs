@@ -221,7 +221,7 @@ public sealed partial class CleanerViewModel : PageViewModel {
             // plan text instead of a size.
             List<CleanerRowViewModel> unlocked = Rows.Where(r => !r.IsLocked).ToList();
             IReadOnlyList<ActionPlan> plans = await Task.Run(() =>
-                _engine.PlanActionsAsync(new List<IOneShotAction>(unlocked.Select(r => r.Target))));
+                _engine.PlanActionsAsync(new List<IOneShotAction>(unlocked.Select(r => r.Target)), CancellationToken.None));
             // Zip pairs rows with plans by position, so the engine must return one plan per target
             // in the order given; any extra rows or plans past the shorter list are left
             // untouched.

@@ -1,5 +1,4 @@
 namespace GarteVia.Presentation.Pages;
 
-public sealed class CrosshairTip
-{
-}
+/// <summary>One numbered troubleshooting tip on the crosshair page.</summary>
+public sealed record CrosshairTip(string Number, string Title, string Detail);

@@ -43,26 +43,26 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         var problem = hotkey.Problem;
         // The Measure FPS check runs only for a key with no other problem, so a reserved or system
         // key reports that problem instead.
-        if (problem == CrosshairHotkeyProblem.Ok && IsMeasureShortcut(hotkey.Text))
+        if (problem == CrosshairHotkeyProblem.None && IsMeasureShortcut(hotkey.Text))
         {
             KeyProblem = Loc.T($"Measure FPS uses {hotkey.Text} to start and stop. Try another key.");
             return true;
         }
         KeyProblem = problem switch
         {
-            CrosshairHotkeyProblem.Ok => null,
-            CrosshairHotkeyProblem.ReservedKey => Loc.T($"{hotkey.Text} is used for typing, moving and shortcuts. "
+            CrosshairHotkeyProblem.None => null,
+            CrosshairHotkeyProblem.TypingKey => Loc.T($"{hotkey.Text} is used for typing, moving and shortcuts. "
                                                         + $"Hold Ctrl+Shift or Alt+Shift with it "
                                                         + $"(Ctrl+Alt types letters on many keyboards)."),
             CrosshairHotkeyProblem.WindowsKey => Loc.T("Windows keeps the Windows key's shortcuts for itself. "
                                                        + "Try another key."),
-            CrosshairHotkeyProblem.TakenBySystem => Loc.T($"Windows keeps {hotkey.Text} for itself. Try another key."),
+            CrosshairHotkeyProblem.Reserved => Loc.T($"Windows keeps {hotkey.Text} for itself. Try another key."),
             _ => Loc.T("That key can't be used. Try F1 to F11, Insert, Home, End, Page Up or "
                        + "Page Down, or a letter with Ctrl+Shift."),
         };
         // The message is already set. Returning true without ending capture swallows the key and
         // keeps waiting, so the user can press another one.
-        if (problem != CrosshairHotkeyProblem.Ok) return true;
+        if (problem != CrosshairHotkeyProblem.None) return true;
 
         if (KeyClash(hotkey.Text) is { } clash)
         {
@@ -281,7 +281,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
             // On a locked plan only the first shortcut stays usable.
             ShortcutRows.Add(new CrosshairShortcutRow(i, tile, shortcuts[i].Keys, shortcuts[i].Pad,
-                                                       IsLocked: i > 0 && Lock.IsLocked));
+                                                       isLocked: i > 0 && Lock.IsLocked));
         }
         RefreshKeyTexts();
 
@@ -376,6 +376,10 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         ShortcutsChanged();
     }
 
+    /// <summary>A shortcut whose keys are blank keeps none, as a shortcut not given keys yet does.</summary>
+    private static CrosshairShortcut ShortcutWithoutKeys(CrosshairShortcut shortcut) =>
+        string.IsNullOrEmpty(shortcut.Keys) ? shortcut with { Keys = null } : shortcut;
+
     /// <summary>Puts shortcuts back at their old places, up to ten.</summary>
     private static IReadOnlyList<CrosshairShortcut> WithShortcutsBack(
         IReadOnlyList<CrosshairShortcut> now,
@@ -411,20 +415,20 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     /// <summary>The step-through key, "Not set" until you give it one.</summary>
     public string NextKeyText => IsCapturingKey && _keyTarget == KeyTarget.Next
         ? Loc.T("Press a key…")
-        : Current.NextKeys ?? Loc.T("Not set");
+        : string.IsNullOrEmpty(Current.NextKeys) ? Loc.T("Not set") : Current.NextKeys;
 
     public string NextPadText => IsCapturingPad && _padTarget == KeyTarget.Next
         ? Loc.T("Hold the buttons…")
-        : Current.NextPad ?? Loc.T("Not set");
+        : string.IsNullOrEmpty(Current.NextPad) ? Loc.T("Not set") : Current.NextPad;
 
-    public bool HasNext => Current.NextKeys is not null || Current.NextPad is not null;
+    public bool HasNext => !string.IsNullOrEmpty(Current.NextKeys) || !string.IsNullOrEmpty(Current.NextPad);
 
     [RelayCommand]
     private void ClearNext()
     {
         CancelKeyCapture();
         CancelPadCapture();
-        Save(c => c with { NextKeys = null, NextPad = null });
+        Save(c => c with { NextKeys = "", NextPad = "" });
         ShortcutsChanged();
     }
 
@@ -488,9 +492,9 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
     public string PadButtonText => IsCapturingPad && _padTarget == KeyTarget.ShowHide
         ? Loc.T("Hold the buttons…")
-        : Current.Pad ?? Loc.T("Controller");
+        : string.IsNullOrEmpty(Current.Pad) ? Loc.T("Controller") : Current.Pad;
 
-    public bool HasPad => Current.Pad is not null;
+    public bool HasPad => !string.IsNullOrEmpty(Current.Pad);
 
     [RelayCommand]
     private void StartPadCapture()
@@ -519,7 +523,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     private void ClearPad()
     {
         CancelPadCapture();
-        Save(c => c with { Pad = null });
+        Save(c => c with { Pad = "" });
         ShortcutsChanged();
     }
 

@@ -87,8 +87,8 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         if (PositionChips.Count > 1)
         {
             menu.Add(new CrosshairTrayItem(Loc.T("Positions"), false, _running, null,
-                [.. PositionChips.Select(c => new CrosshairTrayItem(c.Name, c.Selected,
-                    _running && !c.Selected, c.UseCommand, null))]));
+                [.. PositionChips.Select(c => new CrosshairTrayItem(c.Name, c.IsCurrent,
+                    _running && !c.IsCurrent, () => UsePosition(c), null))]));
         }
         return menu;
     }
@@ -146,10 +146,10 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             // capture was open; an index out of range saves nothing but still refreshes the
             // shortcuts.
             case KeyTarget.Shortcut when shortcut >= 0 && shortcut < Current.Shortcuts.Count:
-                Save(s => s.WithShortcutPad(shortcut, text));
+                Save(s => s with { Shortcuts = [.. s.Shortcuts.Select((c, i) => i == shortcut ? c with { Pad = text } : c)] });
                 break;
             case KeyTarget.Next:
-                Save(s => s.WithNextPad(text));
+                Save(s => s with { NextPad = text });
                 break;
             case KeyTarget.ShowHide:
                 Save(s => s with { Pad = text });
@@ -266,9 +266,9 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             var nextKeys = Current.NextKeys;
             // Missing keys and keys already taken both reach this branch; only the taken case is
             // reported, since missing keys are not a problem.
-            if (nextKeys is null || !_overlay.RegisterShortcutKey(10, nextKeys, () => OnUi(NextFavourite)))
+            if (string.IsNullOrEmpty(nextKeys) || !_overlay.RegisterShortcutKey(10, nextKeys, () => OnUi(NextFavourite)))
             {
-                if (nextKeys is not null)
+                if (!string.IsNullOrEmpty(nextKeys))
                 {
                     taken.Add(nextKeys);
                 }

@@ -256,8 +256,8 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             // Screens[i] pairs with _rawScreens[i] only because Screens and _rawScreens come from
             // the same read. RefreshScreens assigns Screens before it calls this method.
             return new CrosshairMonitorViewModel(Screens[i], name, size,
-                X: Math.Round((s.X - left) * scale), Y: Math.Round((s.Y - top) * scale),
-                Width: Math.Round(s.Width * scale) - 6, Height: Math.Round(s.Height * scale) - 6,
+                left: Math.Round((s.X - left) * scale), top: Math.Round((s.Y - top) * scale),
+                width: Math.Round(s.Width * scale) - 6, height: Math.Round(s.Height * scale) - 6,
                 picked => SelectedScreen = picked.Choice);
         }).ToList();
         // The new pictures start unchecked, so the current choice is marked on them here.

@@ -47,7 +47,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     private CrosshairTileViewModel SavedTile(SavedCrosshair saved) => new(
         saved.Id, saved.Name, saved.Design.Clamped(), true,
         isLocked: () => false,
-        showLocked: () => Lock.IsLocked,
+        isFreePlan: () => Lock.IsLocked,
         pick: PickTile, edit: EditTile) { Library = this };
 
     private void DeleteSaved(CrosshairTileViewModel tile)
@@ -60,7 +60,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         // After the delete, a tile that still matches the design on screen becomes the selection.
         // With none, nothing is selected.
         var same = Tiles.FirstOrDefault(t => t.Design == Current.Design)?.Id;
-        Save(c => c with { Saved = [.. c.Saved.Where(s => s.Id != tile.Id)], Selected = same });
+        Save(c => c with { Selected = same });
         _editingId = same;
         ForgetDeleted(saved, was);
         _typedName = null;
@@ -179,7 +179,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     private void RefreshSelection()
     {
         // Shown(Current) is the design actually drawn, which may differ from Current.Design.
-        var current = IsProfileInUse ? ProfileTile.Id : Shown(Current).Id;
+        var current = IsProfileInUse ? ProfileTile.Id : Shown(Current).Selected;
         foreach (var tile in Tiles) tile.IsSelected = tile.Id == current;
     }
 
@@ -387,7 +387,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     {
         foreach (var tile in Tiles) tile.RefreshLock();
         RefreshLibraryView();
-        ProfilesChanged(permit: true);
+        ProfilesChanged();
         OnPropertyChanged(nameof(IsAimLocked));
         DesignChanged();
         AimChanged();
@@ -607,12 +607,12 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     public bool IsStraight { get => !IsDiagonal; set { if (value) IsDiagonal = false; } }
     public bool IsDiagonal
     {
-        get => Design.IsDiagonal();
+        get => CrosshairSimple.IsDiagonal(Design);
         set
         {
             // With the lines off there is nothing to turn, so the setting is ignored.
             if (value != IsDiagonal && LinesOn)
-                Edit(d => d.SetDiagonal(value));
+                Edit(d => CrosshairSimple.SetDiagonal(d, value));
         }
     }
 

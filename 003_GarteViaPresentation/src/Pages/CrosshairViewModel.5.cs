@@ -98,7 +98,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     public bool IsGlowLocked => Lock.IsLocked;
 
     public bool GlowOn {
-        get => Design.GlowLook.Size > 0;
+        get => Design.GlowLook.Count > 0;
         set {
             if (value == GlowOn)
                 return;
@@ -114,7 +114,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             // The size at the moment of turning off is kept so that turning back on restores it; 4
             // is used when glow was never on before.
             if (!value)
-                _glowBeforeOff = Design.GlowLook.Size;
+                _glowBeforeOff = Design.GlowLook.Count;
 
             Edit(d => d with { Glow = value ? (_glowBeforeOff ?? 4) : 0 });
         }
@@ -123,7 +123,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     public int GlowSize {
         // While glow is off the slider shows the size it will come back at, not the zero that is
         // stored.
-        get => GlowOn ? Design.GlowLook.Size : (_glowBeforeOff ?? 4);
+        get => GlowOn ? Design.GlowLook.Count : (_glowBeforeOff ?? 4);
         // Glow size never drops below 1 here, since 0 is what marks glow as off.
         set { if (!IsGlowLocked && GlowOn) Edit(d => d with { Glow = Math.Max(1, value) }); }
     }
@@ -383,15 +383,15 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         var layer = layers[index];
 
         // The four lines the classic design grew out of each go by their own name, not as an "anything else" count.
-        if (layer.Role is CrosshairRole.Top or CrosshairRole.Bottom or CrosshairRole.Left or CrosshairRole.Right)
+        if (layer.Role is CrosshairRole.TopLine or CrosshairRole.BottomLine or CrosshairRole.LeftLine or CrosshairRole.RightLine)
             return layer.Role switch {
-                CrosshairRole.Top => Loc.T("Top line"),
-                CrosshairRole.Bottom => Loc.T("Bottom line"),
-                CrosshairRole.Left => Loc.T("Left line"),
+                CrosshairRole.TopLine => Loc.T("Top line"),
+                CrosshairRole.BottomLine => Loc.T("Bottom line"),
+                CrosshairRole.LeftLine => Loc.T("Left line"),
                 _ => Loc.T("Right line")
             };
 
-        if (layer.Role == CrosshairRole.Dot)
+        if (layer.Role == CrosshairRole.CentreDot)
             return Loc.T("Centre dot");
 
         if (layer.Role == CrosshairRole.Circle)
@@ -399,7 +399,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
         // Counts only unnamed layers of the same kind up to and including this one, so the third
         // line listed after two role lines is still "Line 1".
-        var ordinal = layers.Take(index + 1).Count(l => l.Role == CrosshairRole.Any && l.Kind == layer.Kind).ToString(CultureInfo.CurrentCulture);
+        var ordinal = layers.Take(index + 1).Count(l => l.Role == CrosshairRole.Auto && l.Kind == layer.Kind).ToString(CultureInfo.CurrentCulture);
 
         return layer.Kind switch {
             CrosshairLayerKind.Line => Loc.T($"Line {ordinal}"),

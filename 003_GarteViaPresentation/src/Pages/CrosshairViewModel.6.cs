@@ -13,9 +13,9 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     private void AddLayer(string kind)
     {
         // CanExecute is checked again because the command can be invoked directly. An unknown kind
-        // name or Composite adds nothing, since Composite has no entry on the add menu.
+        // name or Image adds nothing, since an image is added with its own command.
         if (!CanAddLayer(kind) || !Enum.TryParse<CrosshairLayerKind>(kind, out var k)
-            || k == CrosshairLayerKind.Composite)
+            || k == CrosshairLayerKind.Image)
             return;
 
         // A new layer lands visibly: a colour, enough to be seen, placed over the
@@ -24,12 +24,12 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         var b = new CrosshairLayer { Color = CrosshairSimple.Color(Design), Outline = CrosshairSimple.Outline(Design) };
         var layer = k switch
         {
-            CrosshairLayerKind.Arm => b with { Kind = k, Direction = CrosshairArm.Up, Gap = 8, Length = 6, Thickness = 2 },
+            CrosshairLayerKind.Line => b with { Kind = k, Direction = CrosshairArm.Top, Gap = 8, Length = 6, Thickness = 2 },
             CrosshairLayerKind.Dot => b with { Kind = k, Size = 2, Y = 10 },
-            CrosshairLayerKind.Ring => b with { Kind = k, Size = 14, Thickness = 1 },
+            CrosshairLayerKind.Circle => b with { Kind = k, Size = 14, Thickness = 1 },
             CrosshairLayerKind.Rectangle => b with { Kind = k, Length = 15, Height = 15, Thickness = 1 },
             CrosshairLayerKind.Text => b with { Kind = k, Text = "GG", Size = 2, Y = 20 },
-            _ => b with { Kind = k, Direction = CrosshairArm.Down, Gap = 6, Length = 5, Thickness = 2 },
+            _ => b with { Kind = k, Direction = CrosshairArm.Bottom, Gap = 6, Length = 5, Thickness = 2 },
         };
 
         // The new layer is appended, so its index is the count taken before the edit; reading the
@@ -128,7 +128,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
     public string? LayerTitle => SelectedLayer is null
         ? null : LayerName(CurrentLayers, SelectedLayerIndex);
-    public CrosshairLayerKind LayerKind => SelectedLayer?.Kind ?? CrosshairLayerKind.Arm;
+    public CrosshairLayerKind LayerKind => SelectedLayer?.Kind ?? CrosshairLayerKind.Line;
 
     public bool LayerVisible
     {
@@ -173,14 +173,14 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
     public bool LayerFacesUp
     {
-        get => SelectedLayer?.Direction == CrosshairArm.Up;
-        set => SetDirection(value, CrosshairArm.Up);
+        get => SelectedLayer?.Direction == CrosshairArm.Top;
+        set => SetDirection(value, CrosshairArm.Top);
     }
 
     public bool LayerFacesDown
     {
-        get => SelectedLayer?.Direction == CrosshairArm.Down;
-        set => SetDirection(value, CrosshairArm.Down);
+        get => SelectedLayer?.Direction == CrosshairArm.Bottom;
+        set => SetDirection(value, CrosshairArm.Bottom);
     }
 
     public bool LayerFacesLeft
@@ -204,28 +204,28 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     }
 
     // What each kind derives its runtime shape from decides which settings mean anything.
-    public bool LayerHasDirection => LayerKind is CrosshairLayerKind.Arm or CrosshairLayerKind.ArmPipped;
+    public bool LayerHasDirection => LayerKind is CrosshairLayerKind.Line or CrosshairLayerKind.Chevron;
     /// <summary>
     /// Gap and direction only affect arms, so other kinds hide these settings.
     /// </summary>
-    public bool LayerHasGap => LayerKind is CrosshairLayerKind.Arm or CrosshairLayerKind.ArmPipped;
-    public bool LayerHasLength => LayerKind is CrosshairLayerKind.Arm or CrosshairLayerKind.ArmPipped or CrosshairLayerKind.Rectangle or CrosshairLayerKind.Composite;
-    public bool LayerHasHeight => LayerKind is CrosshairLayerKind.Rectangle or CrosshairLayerKind.Composite;
-    public bool LayerHasSize => LayerKind is CrosshairLayerKind.Dot or CrosshairLayerKind.Ring;
-    public bool LayerHasThickness => LayerKind is not CrosshairLayerKind.Dot and not CrosshairLayerKind.Composite and not CrosshairLayerKind.Text;
+    public bool LayerHasGap => LayerKind is CrosshairLayerKind.Line or CrosshairLayerKind.Chevron;
+    public bool LayerHasLength => LayerKind is CrosshairLayerKind.Line or CrosshairLayerKind.Chevron or CrosshairLayerKind.Rectangle or CrosshairLayerKind.Image;
+    public bool LayerHasHeight => LayerKind is CrosshairLayerKind.Rectangle or CrosshairLayerKind.Image;
+    public bool LayerHasSize => LayerKind is CrosshairLayerKind.Dot or CrosshairLayerKind.Circle;
+    public bool LayerHasThickness => LayerKind is not CrosshairLayerKind.Dot and not CrosshairLayerKind.Image and not CrosshairLayerKind.Text;
 
     public string LayerLengthLabel => Loc.T(LayerKind switch
     {
-        CrosshairLayerKind.Rectangle or CrosshairLayerKind.Composite => "Width",
-        CrosshairLayerKind.ArmPipped => "Arm length",
+        CrosshairLayerKind.Rectangle or CrosshairLayerKind.Image => "Width",
+        CrosshairLayerKind.Chevron => "Arm length",
         _ => "Length",
     });
 
-    public string LayerSizeLabel => Loc.T(LayerKind == CrosshairLayerKind.Ring ? "Radius" : "Size");
+    public string LayerSizeLabel => Loc.T(LayerKind == CrosshairLayerKind.Circle ? "Radius" : "Size");
 
     public string LayerThicknessLabel => Loc.T(LayerKind == CrosshairLayerKind.Rectangle ? "Frame (0: filled)" : "Thickness");
 
-    public string LayerDirectionLabel => Loc.T(LayerKind == CrosshairLayerKind.ArmPipped ? "Side (its tip points at the centre)" : "Side");
+    public string LayerDirectionLabel => Loc.T(LayerKind == CrosshairLayerKind.Chevron ? "Side (its tip points at the centre)" : "Side");
 
     /// <summary>
     /// The fallbacks apply only while no layer is selected, when the controls are hidden anyway.

@@ -157,7 +157,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         List<string> recent = [.. Current.Recent];
         return Current.LibrarySort switch
         {
-            CrosshairSort.Recent => indexed
+            CrosshairSort.RecentlyUsed => indexed
                 .OrderBy(x =>
                 {
                     int at = recent.IndexOf(x.Tile.Id);
@@ -229,7 +229,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         List<string> inFolders = [.. Current.Folders.Where(f => f.Items.Contains(saved.Id)).Select(f => f.Id)];
         // Each entry keeps its slot index, so the undo can put the shortcut back into the same
         // slot.
-        List<(int, CrosshairShortcut)> keys = [.. Current.Shortcuts.Select((to, slot) => (slot, to)).Where(e => e.to.CrosshairId == saved.Id)];
+        List<(int, CrosshairShortcut)> keys = [.. Current.Shortcuts.Select((to, slot) => (slot, to)).Where(e => e.to.Crosshair == saved.Id)];
         // Only the last delete is remembered. A second delete replaces it, so only the most recent
         // one can be undone.
         _lastDeleted = (saved, index, IsFavourite(saved.Id), inFolders, keys);
@@ -260,7 +260,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             Saved = Insert(l.Saved, index, last.Saved),
             Favourites = last.Favourite && !l.Favourites.Contains(last.Saved.Id) ? [.. l.Favourites, last.Saved.Id] : l.Favourites,
             Folders = [.. l.Folders.Select(f => last.InFolders.Contains(f.Id) && !f.Items.Contains(last.Saved.Id) ? f with { Items = [.. f.Items, last.Saved.Id] } : f)],
-            Shortcuts = [.. l.Shortcuts.Select((to, slot) => to.CrosshairId == null && last.Keys.Any(k => k.Slot == slot) ? last.Keys.First(k => k.Slot == slot).To : to)],
+            Shortcuts = [.. l.Shortcuts.Select((to, slot) => to.Crosshair == null && last.Keys.Any(k => k.Slot == slot) ? last.Keys.First(k => k.Slot == slot).To : to)],
         });
         Saved.Insert(index, SavedTile(last.Saved));
         // The star alone would be half a delete brought back; a shortcut too, when the crosshair had one.
@@ -268,6 +268,13 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         OnPropertyChanged(nameof(HasSaved));
         Say(Loc.T($"{last.Saved.Name} is back."));
     }
+
+    /// <summary>Whether there is a delete for <see cref="UndoDelete"/> to bring back.</summary>
+    public bool CanUndoDelete => _lastDeleted is not null;
+
+    private static IReadOnlyList<T> Insert<T>(IReadOnlyList<T> list, int index, T item) => [.. list.Take(index), item, .. list.Skip(index)];
+
+    private static IReadOnlyList<T> RemoveAt<T>(IReadOnlyList<T> list, int index) => [.. list.Where((_, i) => i != index)];
 
     /// <summary>Every folder, for <paramref name="tile"/>'s <c>Add to</c> sub-menu, with a check where it's in; none without folders.</summary>
     public IReadOnlyList<CrosshairFolderChoice> FolderChoices(CrosshairTileViewModel tile)
@@ -288,9 +295,9 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         // after the menu was built.
         if (!CanUseFolders || Current.Folders.FirstOrDefault(f => f.Id == folderId) is not { } folder) return;
         bool inIt = folder.Items.Contains(tile.Id);
-        // The folder is rebuilt with a new record, and only Tint is copied across. The save adds
-        // or removes the id based on the latest Items, while the message uses inIt from before.
-        Save(l => l with { Folders = [.. l.Folders.Select(f => f.Id == folderId ? new(f.Name, f.Items.Contains(tile.Id) ? [.. f.Items.Where(id => id != tile.Id)] : [.. f.Items, tile.Id]) { Tint = f.Tint } : f)] });
+        // The save adds or removes the id based on the latest Items, while the message uses inIt
+        // from before.
+        Save(l => l with { Folders = [.. l.Folders.Select(f => f.Id == folderId ? f with { Items = f.Items.Contains(tile.Id) ? [.. f.Items.Where(id => id != tile.Id)] : [.. f.Items, tile.Id] } : f)] });
         Say(inIt ? Loc.T($"Took {tile.Name} out of {folder.Name}.")
                  : Loc.T($"Added {tile.Name} to {folder.Name}."));
         RefreshFolders();

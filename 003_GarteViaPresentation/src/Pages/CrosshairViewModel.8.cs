@@ -111,6 +111,14 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 		await ExportAsync([(tile.Name, tile.Design)], tile.Name);
 	}
 
+	/// <summary>Saves <paramref name="crosshairs"/> as one crosshair file, to where the player picks.</summary>
+	private async Task ExportAsync(IEnumerable<(string Name, CrosshairDesign Design)> crosshairs, string name)
+	{
+		if (Saver is null) return;
+		string? path = await Saver.SaveTextAsync($"{name}.{CrosshairShare.FileExtension}", FileFilter, CrosshairShare.ToFile(crosshairs, ReadImagePng));
+		if (path is not null) Say(Loc.T($"Exported {name} to {path}."));
+	}
+
 	[RelayCommand(CanExecute = nameof(CanExportMine))]
 	private Task ExportMineAsync()
 	{
@@ -458,7 +466,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 		_activeGame = game;
 		// A new game never keeps the override from the old one.
 		SetOverride(null);
-		ProfilesChanged(movePositions: ShownDesign != shown);
+		ProfilesChanged(ShownDesign != shown);
 	}
 
 	/// <summary>Remembers which program the single crosshair is shown for instead

@@ -146,7 +146,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     /// <summary>
     /// The banner only applies on the tabs where picking a crosshair also changes the default.
     /// </summary>
-    public bool HasGameBanner => GameBanner is not null && Tab is CrosshairTab.Picks or CrosshairTab.Settings;
+    public bool HasGameBanner => GameBanner is not null && Tab is CrosshairTab.Crosshairs or CrosshairTab.Settings;
 
     public string? InUseDefaultText =>
         IsProfileInUse && DefaultCrosshair is { } d ? Loc.T($"Default: {d.Name}") : null;

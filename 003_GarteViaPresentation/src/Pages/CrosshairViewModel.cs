@@ -85,7 +85,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     /// Holds the last deleted saved design with its position, flags, ids and shortcuts, so one
     /// delete can be restored.
     /// </summary>
-    private (SavedCrosshair, int, bool, IReadOnlyList<string>, IReadOnlyList<(int, CrosshairShortcut)>)? _lastDeleted;
+    private (SavedCrosshair Saved, int Index, bool Favourite, IReadOnlyList<string> InFolders, IReadOnlyList<(int Slot, CrosshairShortcut To)> Keys)? _lastDeleted;
     public const int RecentShown = 6;
     private IGameActivity? _games;
     private SynchronizationContext? _ui;
@@ -158,10 +158,10 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         // Settings saved before the crosshair section existed load with null here, so a fresh
         // CrosshairSettings stands in rather than failing.
         _current = settings.Load().Crosshair ?? new CrosshairSettings();
-        // A stored Off aim action is not used as the editor's aim mode; Hidden takes its place,
+        // A stored Nothing aim action is not used as the editor's aim mode; Hide takes its place,
         // and any other stored value is kept as is.
-        _aimMode = _current.WhenAiming == CrosshairAimAction.Off
-            ? CrosshairAimAction.Hidden
+        _aimMode = _current.WhenAiming == CrosshairAimAction.Nothing
+            ? CrosshairAimAction.Hide
             : _current.WhenAiming;
         Lock = new PlanLock(cards, PlanFeature.CrosshairPlus, GarteVia.Core.Localization.Loc.T("Making, editing and saving your own crosshairs, 4 ready-made ones, a crosshair for each game, the key and the monitor stay free."));
         // Plan changes can arrive after construction, so tiles read Lock.IsLocked lazily through
@@ -169,11 +169,11 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         Lock.Changed += (_, _) => OnPlanChanged();
 
         var presets = new List<CrosshairTileViewModel>();
-        // Every preset tile locks in the grid while the plan is locked, but only presets that need
-        // Plus lock for viewing, so free ready-made designs can still be picked.
+        // Only presets that need Plus lock while the plan is locked, so free ready-made designs can
+        // still be picked, and are tagged Free while the plan is locked.
         presets.AddRange(CrosshairPresets.All.Select(p => new CrosshairTileViewModel(p.Id, GarteVia.Core.Localization.Loc.T(p.Name), p.Design, false,
-            isLockedForView: () => p.NeedsPlus && Lock.IsLocked,
-            isLockedForGrid: () => Lock.IsLocked,
+            isLocked: () => p.NeedsPlus && Lock.IsLocked,
+            isFreePlan: () => Lock.IsLocked,
             pick: PickTile, edit: EditTile) { Library = this }));
         Presets = presets.AsReadOnly();
 

@@ -631,6 +631,45 @@ public sealed partial class DashboardViewModel : PageViewModel
     }
 
     /// <summary>
+    /// Reads the counters once a second, waiting while the window is not in front. Stops after
+    /// <see cref="MaxLiveFailures"/> failed readings in a row, so a broken counter is not asked forever.
+    /// </summary>
+    private async Task LiveLoopAsync(ISystemUsage usage, CancellationToken ct)
+    {
+        int failures = 0;
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                if (Window is not null)
+                {
+                    await WhenInFrontAsync(ct);
+                }
+
+                try
+                {
+                    // Read off the UI thread; the sample is added back on it.
+                    AddSample(await Task.Run(usage.Sample, ct));
+                    failures = 0;
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException or COMException)
+                {
+                    if (++failures >= MaxLiveFailures)
+                    {
+                        return;
+                    }
+                }
+
+                await Task.Delay(TimeSpan.FromSeconds(1), Time, ct);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // Leaving the page cancels the loop; nothing to report.
+        }
+    }
+
+    /// <summary>
     /// Waits until the window is active and not minimised.
     /// </summary>
     private async Task WhenInFrontAsync(CancellationToken ct)
@@ -727,6 +766,29 @@ public sealed partial class DashboardViewModel : PageViewModel
     /// </summary>
     [ObservableProperty]
     public partial string QuickstartText { get; private set; } = string.Empty;
+
+    /// <summary>
+    /// Ticks the getting-started steps this PC has already done, from the backups, the cards and
+    /// the saved settings, and counts them for the line under the steps.
+    /// </summary>
+    private void UpdateQuickstart()
+    {
+        AppSettings? saved = Settings?.Load();
+        foreach (QuickstartItem item in Quickstart)
+        {
+            item.IsDone = item.Id switch
+            {
+                "backup" => _hasBackupFile || saved?.RestorePointCreatedUtc is not null,
+                "tweak" => _cards.AppliedCount > 0,
+                "clean" => saved?.CleanerLastRunUtc is not null,
+                "scan" => saved?.SmartScanUtc is not null,
+                _ => item.IsDone,
+            };
+        }
+
+        int done = Quickstart.Count(i => i.IsDone);
+        QuickstartText = Loc.T($"{done} of {Quickstart.Count} steps done");
+    }
 
     /// <summary>
     /// The newest release's notes, for the welcome card.

@@ -68,7 +68,7 @@ public sealed partial class FpsLimiterViewModel : PageViewModel
         };
 
         Presets = [
-            new CapPresetOption(CapPreset.GSyncSafe, Loc.T("G-SYNC / FreeSync safe cap")),
+            new CapPresetOption(CapPreset.SyncSafe, Loc.T("G-SYNC / FreeSync safe cap")),
             new CapPresetOption(CapPreset.MatchRefresh, Loc.T("Match refresh rate")),
             new CapPresetOption(CapPreset.Custom, Loc.T("Custom number")),
             new CapPresetOption(CapPreset.Unlimited, Loc.T("Unlimited"))
@@ -152,7 +152,7 @@ public sealed partial class FpsLimiterViewModel : PageViewModel
         => SelectedPreset.Preset switch
         {
             CapPreset.Custom => int.TryParse(CustomCap.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var typed) ? typed : -1,
-            _ => FrameCap.For(SelectedPreset.Preset, MainRefreshHz)
+            _ => FrameCap.For(SelectedPreset.Preset, MainRefreshHz, -1)
         };
 
     /// <summary>
@@ -166,7 +166,7 @@ public sealed partial class FpsLimiterViewModel : PageViewModel
             ? Loc.T($"Enter a number from {20} to {1000}.")
             : SelectedPreset.Preset switch
             {
-                CapPreset.GSyncSafe => Loc.T($"{FrameCap.Text(Cap)} (your main monitor runs at {RefreshText} Hz; about 3 % below keeps G-SYNC/FreeSync in range)"),
+                CapPreset.SyncSafe => Loc.T($"{FrameCap.Text(Cap)} (your main monitor runs at {RefreshText} Hz; about 3 % below keeps G-SYNC/FreeSync in range)"),
                 CapPreset.MatchRefresh => Loc.T($"{FrameCap.Text(Cap)} (your main monitor runs at {RefreshText} Hz)"),
                 _ => FrameCap.Text(Cap)
             };
@@ -343,7 +343,7 @@ public sealed partial class FpsLimiterViewModel : PageViewModel
         string? problem = null;
         // An invalid file only sets the preview message; SelectedProgram and the list stay as they
         // were.
-        if (!GameExe.IsValid(path, ref problem))
+        if (!GameExe.IsValid(path, out problem))
         {
             NvidiaPreview = problem!;
             return;
@@ -431,11 +431,11 @@ public sealed partial class FpsLimiterViewModel : PageViewModel
         => SelectedProgram.Program is { } path ? new DrsTarget(path) : DrsTarget.Global;
 
     private static string FortniteKey(WinPath file)
-        => new IniKeyChange(file, FortniteSection, FrameRateLimitKey, DefaultValue: string.Empty,
-            Codec: IniCodec.Utf8WithBom, Processes: Fortnite.ProcessNames, Name: "Fortnite").TargetKey;
+        => new IniKeyChange(file, FortniteSection, FrameRateLimitKey, Value: string.Empty,
+            Codec: IniCodec.UeFloat, ProcessNames: Fortnite.ProcessNames, GameName: "Fortnite").TargetKey;
 
     private static string Cs2Key(WinPath file)
-        => new CfgCvarChange(file, FpsMaxCvar, DefaultValue: string.Empty, Processes: CounterStrike2.ProcessNames, Name: "CS2").TargetKey;
+        => new CfgCvarChange(file, FpsMaxCvar, Value: string.Empty, ProcessNames: CounterStrike2.ProcessNames, GameName: "CS2").TargetKey;
 
     /// <summary>Remembers a list-changing action so leaving and returning waits for it.</summary>
     private void Track(Task task)

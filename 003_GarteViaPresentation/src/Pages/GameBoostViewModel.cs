@@ -226,7 +226,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
                 // Waits first, so the first sample comes one HeatInterval after the start. With
                 // the 30 s default, a 2-minute session gets about four samples.
                 await Task.Delay(HeatInterval, _time, session.Stop.Token);
-                var sample = await Task.Run(() => Thermals?.Read()).ConfigureAwait(false);
+                var sample = await Task.Run(() => Thermals?.Sample()).ConfigureAwait(false);
                 if (sample is not null)
                 {
                     // The lock is needed because this runs off the UI thread, and
@@ -730,14 +730,14 @@ public sealed partial class GameBoostViewModel : PageViewModel
             }
 
             var heldTimer = false;
-            // The timer is raised only from Normal. If something else already holds it higher,
+            // The timer is raised only from Off. If something else already holds it higher,
             // it's left alone and heldTimer stays false, so the end won't lower it.
-            if (HoldTimer && _timer is { Level: TimerHoldLevel.Normal })
+            if (HoldTimer && _timer is { Level: TimerHoldLevel.Off })
             {
-                _timer.Set(TimerHoldLevel.GameBoost);
-                // Read back after Set, because Set may not reach the GameBoost level. Only a
+                _timer.Set(TimerHoldLevel.HalfMs);
+                // Read back after Set, because Set may not reach the half-millisecond level. Only a
                 // confirmed hold gets recorded for undoing.
-                heldTimer = _timer.Level == TimerHoldLevel.GameBoost;
+                heldTimer = _timer.Level == TimerHoldLevel.HalfMs;
             }
 
             // The state holds only what this boost changed: options that succeeded, programs that
@@ -832,9 +832,9 @@ public sealed partial class GameBoostViewModel : PageViewModel
                 }
             }
             // The timer is put back only when the boost itself set it and it is still at that level.
-            if (state?.TimerHeld == true && _timer is { Level: TimerHoldLevel.GameBoost })
+            if (state?.TimerHeld == true && _timer is { Level: TimerHoldLevel.HalfMs })
             {
-                _timer.Set(TimerHoldLevel.Normal);
+                _timer.Set(TimerHoldLevel.Off);
             }
             // Reopen what Game Boost closed; any that can't be reopened are named.
             if (ReopenApps && _apps is not null && state is { ClosedApps.Count: > 0 })

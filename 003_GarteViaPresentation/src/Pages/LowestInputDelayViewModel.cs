@@ -172,13 +172,13 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
                 TweakStatusKind.AlreadySetByWindows => Loc.T("On (already set on this PC)"),
                 _ => global.IsChecking ? Loc.T("Checking…") : Loc.T("Off"),
             };
-        HoldState = _hold.Level != TimerHoldLevel.None ? Loc.T($"{_hold.HeldText} while Combo's Tweaks is open") : Loc.T("Off");
+        HoldState = _hold.Level != TimerHoldLevel.Off ? Loc.T($"{_hold.HeldText} while Combo's Tweaks is open") : Loc.T("Off");
         // The startup line counts as on only when there is an undo. A startup task that this tool
         // did not create shows as Off.
         StartupState = startup?.HasUndo == true ? Loc.T("On (tray at sign-in)") : Loc.T("Off");
         // This enables the off command. It counts the switch and the startup task only when they
         // have an undo, and counts the hold whenever its level is not None.
-        AnyPartOn = global?.HasUndo == true || startup?.HasUndo == true || _hold.Level != TimerHoldLevel.None;
+        AnyPartOn = global?.HasUndo == true || startup?.HasUndo == true || _hold.Level != TimerHoldLevel.Off;
     }
 
     /// <summary>Whether the test can start now (nothing running, Windows 11, the feature is unlocked).</summary>
@@ -256,7 +256,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
         // The test runs with no hold in place, so the probe measures the values being tried and
         // not one already held. This is why TurnOnAsync saves the earlier hold first and puts it
         // back when no value is chosen.
-        _hold.Set(TimerHoldLevel.None);
+        _hold.Set(TimerHoldLevel.Off);
         _cts = new CancellationTokenSource();
         try
         {
@@ -270,11 +270,11 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
             foreach (TuneRow row in result.Rows)
             {
                 Results.Add(new TuneRowView(
-                    RequestedText: TrayHoldCommand.Ms(row.RequestedMs) + " ms",
-                    ReportedText: row.ReportedMs is { } reported ? TimerResolutionInfo.Ms(reported) : "–",
-                    AverageText: $"{row.AverageMs.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)} ms",
-                    JitterText: $"{row.JitterMs.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)} ms",
-                    ScoreText: row.Score.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture),
+                    Requested: TrayHoldCommand.Ms(row.RequestedMs) + " ms",
+                    Reported: row.ReportedMs is { } reported ? TimerResolutionInfo.Ms(reported) : "–",
+                    Average: $"{row.AverageMs.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)} ms",
+                    Jitter: $"{row.JitterMs.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)} ms",
+                    Score: row.Score.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture),
                     IsBest: ReferenceEquals(row, result.Best)));
             }
 
@@ -319,9 +319,9 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
     /// </summary>
     private void RestoreHold((TimerHoldLevel Level, double? Tuned) before)
     {
-        // A tuned value is restored only when the earlier level was On. Every other level is
+        // A tuned value is restored only when the earlier level was Tuned. Every other level is
         // restored with Set, which keeps no tuned value.
-        if (before.Level == TimerHoldLevel.On && before.Tuned is { } ms)
+        if (before.Level == TimerHoldLevel.Tuned && before.Tuned is { } ms)
         {
             _hold.SetTuned(ms);
         }
@@ -343,7 +343,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
     {
         // The hold and the tray copy stop before the reverts run, so they are off even when a
         // revert later fails. The failure message below relies on this.
-        _hold.Set(TimerHoldLevel.None);
+        _hold.Set(TimerHoldLevel.Off);
         _tray?.Stop();
 
         List<Func<CancellationToken, Task<ChangePlan>>> plans = [];
@@ -466,7 +466,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
     /// <summary>Stops the hold here and the tray copy, if any. Turning off the switch itself stays one click away.</summary>
     public async Task<string> ReleaseHoldAsync()
     {
-        _hold.Set(TimerHoldLevel.None);
+        _hold.Set(TimerHoldLevel.Off);
         _tray?.Stop();
         // Only the startup entry is reverted here. The global switch stays on, and Turn it all off
         // is what reverts it.

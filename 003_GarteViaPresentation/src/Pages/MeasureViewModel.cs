@@ -571,7 +571,7 @@ public sealed partial class MeasureViewModel : PageViewModel
                 {
                     // Hardware readings run beside the frame capture, skipping
                     // the first seconds.
-                    work.Add(Task.Run(() => readings.Add(probe.Read())));
+                    work.Add(Task.Run(() => readings.Add(probe.Sample())));
                 }
                 if (Processes is { } usage)
                 {
@@ -580,7 +580,7 @@ public sealed partial class MeasureViewModel : PageViewModel
                     // the task runs, and only counts processes above 1 MiB (1 << 20 bytes). The
                     // list is never added to by two tasks at once, because each tick waits for its
                     // own tasks.
-                    work.Add(Task.Run(() => snapshots.Add((at, usage.Snapshot(minimumBytes: 1 << 20)))));
+                    work.Add(Task.Run(() => snapshots.Add((at, usage.Read().Where(p => p.MemoryBytes >= 1 << 20).ToList()))));
                 }
                 await Task.WhenAll(work);
                 // The tick lasts at least one second of the TimeProvider, or less if the capture

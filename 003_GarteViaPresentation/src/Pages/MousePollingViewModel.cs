@@ -22,7 +22,7 @@ public sealed partial class MousePollingViewModel : ObservableObject
         // Defaults suit a live run; the init setters let a test shorten the run and the tick.
         Duration = TimeSpan.FromSeconds(5);
         Tick = TimeSpan.FromMilliseconds(250);
-        live = string.Empty;
+        Live = string.Empty;
     }
 
     public string Title => Loc.T("Mouse polling rate");

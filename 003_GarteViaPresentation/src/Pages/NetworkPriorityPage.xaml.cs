@@ -152,7 +152,7 @@ public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsW
                 // The id is built the same way as in AddGameAsync, from "added:" and the lowercase
                 // file name.
                 games.Add(new PriorityGame("added:" + program, KnownGames.NameFor(program), Loc.T("Added by you"),
-                    [program]));
+                    [program], null));
             }
 
             // A row is on only when every one of its programs is marked; a game with one of two
@@ -222,7 +222,7 @@ public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsW
             {
                 result = await cards.RunPlanAsync(Loc.T($"Network Priority for {row.Name}"),
                     ct => engine.PlanApplyAsync(new ApplyRequest([Id],
-                        Selections: new Dictionary<TweakId, string?> { [Id] = row.Game.Option }), ct));
+                        Options: new Dictionary<TweakId, string> { [Id] = row.Game.Option }), ct));
 
                 Status = result?.Status is EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues
                     ? Loc.T($"{row.Name} is now marked as high priority. Restart Windows for it to take effect.")

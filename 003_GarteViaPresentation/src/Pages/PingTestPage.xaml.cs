@@ -220,11 +220,11 @@ public sealed partial class PingTestViewModel : ObservableObject
 
             var when = _time.GetUtcNow();
             var result = new PingResult(
-                When: when,
-                Target: target.Name,
+                WhenUtc: when,
+                TargetName: target.Name,
                 Host: target.Host,
-                ResolvedAddress: resolved.ToString(),
-                AdapterKind: _system.Current.Network?.Active?.Kind.ToString() ?? "Unknown",
+                Address: resolved.ToString(),
+                AdapterMedium: _system.Current.Network?.Active?.Kind.ToString() ?? "Unknown",
                 Tag: tag,
                 Samples: resolvedSamples);
             // The runner's final list replaces the live one, so any report dropped or still queued
@@ -242,7 +242,7 @@ public sealed partial class PingTestViewModel : ObservableObject
             {
                 var before = _history.LatestBefore(target.Host);
                 if (before is not null)
-                    ComparisonText = PingComparison.Compare(before, result).Text;
+                    ComparisonText = PingComparison.Compare(before, result).Note;
             }
 
             _history.Add(result);

@@ -133,7 +133,7 @@ public sealed partial class PotatoGamesViewModel : ObservableObject, ILoadsWhenS
                 games.Concat(og.Select(o => o.Row)).All(g => !g.Programs.Contains(p, StringComparer.OrdinalIgnoreCase))))
             {
                 games.Add(new LibraryGame(KnownGames.NameFor(program), Loc.T("Added by you"),
-                    new[] { program }));
+                    new[] { program }, null));
             }
 
             var rows = new List<PotatoGameRow>();

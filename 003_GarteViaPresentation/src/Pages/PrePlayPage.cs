@@ -150,7 +150,7 @@ public sealed partial class PrePlayViewModel : ObservableObject
                         elsewhere.AddRange(busy.Where(
                             p => !GamePrograms.Known.Contains(p.Name + ".exe")
                                 && !p.Name.Equals("GarteVia", StringComparison.OrdinalIgnoreCase)));
-                        busiest = BusyPrograms.Top(elsewhere).FirstOrDefault();
+                        busiest = BusyPrograms.Top(elsewhere, BusySort.Cpu, 1).FirstOrDefault();
                     }
                     return PrePlayCheck.Run(new PrePlayFacts(
                         facts,
@@ -163,9 +163,9 @@ public sealed partial class PrePlayViewModel : ObservableObject
                 Presentation.Services.Background.ReadTimeout);
             // Rows are replaced in one assignment, so HasRows and the list change together.
             Rows = checks.Select(Row).ToList();
-            // Both NeedsAttention and Info count toward the summary; only checks with other
+            // Both Warning and Info count toward the summary; only checks with other
             // statuses count as all set.
-            int notes = checks.Count(c => c.Status is CheckStatus.NeedsAttention or CheckStatus.Info);
+            int notes = checks.Count(c => c.Status is CheckStatus.Warning or CheckStatus.Info);
             Summary = notes == 0
                 ? Loc.T("All set: nothing to change before you play.")
                 : Loc.T(notes, $"{notes} thing worth a look before you play.", $"{notes} things worth a look before you play.");

@@ -46,6 +46,30 @@ public sealed partial class SettingsViewModel : PageViewModel
     /// </summary>
     public event EventHandler? ShowWelcomeRequested;
 
+    public SettingsViewModel(SettingsStore store, IThemeService theme, IShellActions shell, ILicenceService licence,
+        ExtremeTweaksSetting? extreme = null, IDialogPresenter? dialogs = null)
+    {
+        ArgumentNullException.ThrowIfNull(store);
+        ArgumentNullException.ThrowIfNull(licence);
+        _store = store;
+        _theme = theme;
+        _shell = shell;
+        _licence = licence;
+        _extreme = extreme;
+        _dialogs = dialogs;
+        Themes = [AppTheme.Dark, AppTheme.Light, AppTheme.System];
+        Theme = store.Load().Theme;
+        Extreme = new ExtremeGuideViewModel(extreme);
+        if (extreme is not null)
+        {
+            extreme.Changed += OnExtremeChanged;
+        }
+
+        licence.Changed += OnLicenceChanged;
+        // From here on a theme change is applied and saved; the saved theme above was neither.
+        _ready = true;
+    }
+
     public override string Key => "settings";
 
     public override string Title => Loc.T("Settings");
@@ -142,10 +166,10 @@ public sealed partial class SettingsViewModel : PageViewModel
             Loc.T("Extreme tweaks switch off protections Windows turns on for good reasons, or change how the whole PC keeps time. Most players gain nothing measurable from them. They're here because people ask for them, and doing them through Combo's Tweaks is safer than a random script: every one is backed up and can be undone exactly."),
             new[] { new DialogSection(Loc.T("What can happen"), ExtremeGuide.DialogLines.Select(line => Loc.T(line)).ToList()) },
             Loc.T("Show extreme tweaks"), null, Loc.T("Cancel"),
-            Danger: true,
+            IsDanger: true,
             Loc.T("I've read this and I'll test them carefully"),
             UiConfirmationService.HighRiskWait,
-            Footnotes: new[] { Loc.T("This only shows them. Nothing on your PC changes until you apply one.") }));
+            Footer: new[] { Loc.T("This only shows them. Nothing on your PC changes until you apply one.") }), CancellationToken.None);
 
         // All three conditions must hold: the primary button, the tick box, and the dialog kept
         // open for at least HighRiskWait. Closing early or pressing Cancel leaves the setting off.

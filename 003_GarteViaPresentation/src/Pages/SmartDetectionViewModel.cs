@@ -75,9 +75,8 @@ public sealed partial class SmartDetectionViewModel : PageViewModel
         try
         {
             var hardware = await _hardware.GetAsync();
-            // Game Mode's card is checked first so its status is known before the background scan;
-            // recomputeRecommended refreshes the card's recommendation along with its state.
-            await _cards.EnsureCheckedAsync([GameModeId], recomputeRecommended: true);
+            // Game Mode's card is checked first, even while a game runs, so its status is known before the background scan.
+            await _cards.EnsureCheckedAsync([GameModeId], evenWhileGaming: true);
             var system = _system.Current;
 
             // A card whose status is Unknown or ReadFailed gives null rather than false, so the
@@ -102,8 +101,8 @@ public sealed partial class SmartDetectionViewModel : PageViewModel
             }, timeout: Background.ReadTimeout);
 
             Rows = [.. checks.Select(Row)];
-            var tips = checks.Count(c => c.Status == CheckStatus.Recommended);
-            var warnings = checks.Count(c => c.Status == CheckStatus.NeedsAttention);
+            var tips = checks.Count(c => c.Status == CheckStatus.Tip);
+            var warnings = checks.Count(c => c.Status == CheckStatus.Warning);
             // Both counts are shown whenever either is non-zero, e.g. 2 tips and 0 warnings reads
             // "2 tips, 0 warnings."
             Summary = tips == 0 && warnings == 0 ? Loc.T("Everything we check looks good.")
@@ -157,7 +156,7 @@ public sealed partial class SmartDetectionViewModel : PageViewModel
             "bios" => new DetectionRow(check, Loc.T("Open the BIOS guide"), "bios"),
             "resources" => new DetectionRow(check, Loc.T("Open Resources (official drivers)"), "resources"),
             "hardware" => new DetectionRow(check, Loc.T("Open Hardware"), "hardware"),
-            _ => new DetectionRow(check),
+            _ => new DetectionRow(check, string.Empty, null),
         };
     }
 

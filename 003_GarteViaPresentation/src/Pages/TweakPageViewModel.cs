@@ -310,6 +310,14 @@ public sealed partial class TweakPageViewModel : PageViewModel
         StateFilter.Value is not null ||
         NeedsRebootOnly ||
         NewOnly;
+
+    // How many of the filters IsFiltered looks at are on, for the button's count.
+    public int ActiveFilterCount =>
+        (RiskFilter.Value is not null ? 1 : 0) +
+        (ImpactFilter.Value is not null ? 1 : 0) +
+        (StateFilter.Value is not null ? 1 : 0) +
+        (NeedsRebootOnly ? 1 : 0) +
+        (NewOnly ? 1 : 0);
     public string FilterButtonText => ActiveFilterCount == 0
         ? Loc.T("Filter")
         : Loc.T($"Filter ({ActiveFilterCount})");

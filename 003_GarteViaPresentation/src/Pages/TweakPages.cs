@@ -60,7 +60,7 @@ public static class TweakPages
                 Tab(TweakTab.GeneralPowerPlan,
                     Loc.T("How hard the PC works when it could be saving power. Only one plan is active at a time."),
                     // The named presets first, then the individual settings.
-                    [.. plans is null ? [] : [plans], .. plan is null ? [] : [plan]],
+                    [.. plans is null ? Array.Empty<object>() : [plans], .. plan is null ? Array.Empty<object>() : [plan]],
                     // The presets' own switches are hidden from the full
                     // power settings.
                     sections:
@@ -277,7 +277,7 @@ public static class TweakPages
                     TweakTab.DebloatServices,
                     Loc.T("Turns off Windows services you probably don't use: a Basic preset, or your own pick. Updates, security, networking, Bluetooth, Xbox and audio keep working."),
                     services is null ? null : [services],
-                    punctured: services is not null),
+                    hidesCards: services is not null),
                 new TweakTabViewModel("uninstall", Loc.T("Uninstall"), default,
                     Loc.T("Windows apps you can remove for your account, and reinstall from the Microsoft Store whenever you like."),
                     uninstall is null ? [] : [uninstall], icon: "package-x"),
@@ -330,8 +330,8 @@ public static class TweakPages
                     Loc.T("Measure your ping, jitter and the fastest DNS server from here. Nothing runs until you press Run, and nothing on your PC changes."),
                     [ping, dns], icon: "activity"),
             ],
-            intro: Loc.T("Ping depends mostly on distance and your internet provider. These settings only remove delays and spikes your own PC, adapter or Wi-Fi add."),
-            notice: system.Network?.IsWifi == true
+            banner: Loc.T("Ping depends mostly on distance and your internet provider. These settings only remove delays and spikes your own PC, adapter or Wi-Fi add."),
+            advice: system.Network?.IsWifi == true
                 ? Loc.T("You're on Wi-Fi, which adds delay spikes and packet loss no setting can remove. A network cable is the biggest single improvement for online games.")
                 : null)
         {

@@ -91,7 +91,7 @@ public sealed partial class QuickOptimiseViewModel
         QuickGroup.Network => Loc.T("Network"),
         QuickGroup.Storage => Loc.T("Storage"),
         QuickGroup.Privacy => Loc.T("Privacy"),
-        QuickGroup.System => Loc.T("Cleaner Windows"),
+        QuickGroup.CleanerWindows => Loc.T("Cleaner Windows"),
         _ => group.ToString(),
     };
 

@@ -303,7 +303,7 @@ public sealed partial class QuickOptimiseViewModel : ObservableObject
         IEnumerable<TweakId> off = QuickOptimiseHistory.Ids(record.Current?.Applied ?? Enumerable.Empty<string>())
             .Where(id => _cards.Find(id) is { HasUndo: true }
                 && states.TryGetValue(id, out QuickTweakState state)
-                && state == QuickTweakState.Suggested);
+                && state == QuickTweakState.WouldChange);
         record.RecordCheck(draft.AllChanges, drives, off);
     }
 
@@ -500,11 +500,11 @@ public sealed partial class QuickOptimiseViewModel : ObservableObject
         // Only outcomes for tweaks this sheet asked for are counted, even if the report holds
         // others.
         List<TweakOutcome> mine = result.Outcomes.Where(o => requested.Contains(o.Id)).ToList();
-        List<TweakOutcome> done = mine.Where(o => o.Kind == OutcomeKind.Changed).ToList();
+        List<TweakOutcome> done = mine.Where(o => o.Kind == OutcomeKind.Applied).ToList();
         // The Done count includes settings already set, while only those actually Changed go into
         // Undo all; with 3 changed and 2 already set the title says 5 changes and Undo all reverts
         // 3.
-        int count = mine.Count(o => o.Kind is OutcomeKind.Changed or OutcomeKind.AlreadySet);
+        int count = mine.Count(o => o.Kind is OutcomeKind.Applied or OutcomeKind.AlreadyInState);
         // Ids that do not parse are dropped, so Undo all is sent only tweak ids the engine can
         // take.
         _changed = done.Select(o => TweakId.TryParse(o.Id, out TweakId id) ? (TweakId?)id : null).OfType<TweakId>().ToList();
@@ -518,7 +518,7 @@ public sealed partial class QuickOptimiseViewModel : ObservableObject
                 ? Loc.T("They take effect after you restart Windows.")
                 : Loc.T(restart, $"{restart} of them takes effect after you restart Windows.", $"{restart} of them take effect after you restart Windows."));
         }
-        List<TweakOutcome> skipped = mine.Where(o => o.Kind is OutcomeKind.Failed or OutcomeKind.Skipped or OutcomeKind.Unsafe or OutcomeKind.Needs).ToList();
+        List<TweakOutcome> skipped = mine.Where(o => o.Kind is OutcomeKind.Failed or OutcomeKind.Skipped or OutcomeKind.RolledBack or OutcomeKind.NeedsAttention).ToList();
         if (skipped.Count > 0)
         {
             string names = string.Join(", ", skipped.Select(p => Loc.T(p.Name)));
@@ -544,7 +544,7 @@ public sealed partial class QuickOptimiseViewModel : ObservableObject
     {
         // Any Changed outcome means the run did something, and the done screen reports it whatever
         // the status.
-        if (result.Outcomes.Any(o => o.Kind == OutcomeKind.Changed))
+        if (result.Outcomes.Any(o => o.Kind == OutcomeKind.Applied))
         {
             return null;
         }
@@ -603,8 +603,8 @@ public sealed partial class QuickOptimiseViewModel : ObservableObject
         _changed = _changed.Where(id => !undone.Contains(id.Value)).ToList();
         DoneTitle = Loc.T(undone.Count, $"Undone: {undone.Count} change", $"Undone: {undone.Count} changes");
         // This relies on the order of outcome values: Failed, plus everything after Reverted and
-        // before Needs, counts as not undone.
-        List<TweakOutcome> left = result.Outcomes.Where(o => o.Kind is OutcomeKind.Failed or (> OutcomeKind.Reverted and < OutcomeKind.Needs)).ToList();
+        // before NeedsAttention, counts as not undone.
+        List<TweakOutcome> left = result.Outcomes.Where(o => o.Kind is OutcomeKind.Failed or (> OutcomeKind.Reverted and < OutcomeKind.NeedsAttention)).ToList();
         string names = string.Join(", ", left.Select(k => Loc.T(k.Name)));
         DoneNote = left.Count > 0 ? Loc.T($"Not undone: {names}.") : string.Empty;
         CanUndo = _changed.Count > 0;

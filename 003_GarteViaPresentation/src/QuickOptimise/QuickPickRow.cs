@@ -54,12 +54,12 @@ public sealed partial class QuickPickRow : ObservableObject
     public bool IsSet => Pick.AlreadyOn;
 
     /// <summary>A write that needs no plan.</summary>
-    public bool HasSteps => Pick.Kind == QuickPickKind.Write && Pick.NeedsPlan is null;
+    public bool HasSteps => Pick.Kind == QuickPickKind.Steps && Pick.NeedsPlan is null;
 
     /// <summary>
     /// A manual point with a link to open, that isn't already the way this asks for it.
     /// </summary>
-    public bool HasSettings => Pick.Kind == QuickPickKind.Manual && Pick.Manual?.Link is not null && !Pick.AlreadyOn;
+    public bool HasSettings => Pick.Kind == QuickPickKind.Settings && Pick.Manual?.Link is not null && !Pick.AlreadyOn;
 
     /// <summary>The sentence on the link that opens it, or null for a manual point that can't be opened from here.</summary>
     public string? SettingsLabel => Pick.Manual?.LinkLabel is { } label ? Loc.T(label) : null;

@@ -60,7 +60,7 @@ public sealed record AppSettings
     public bool LowEndMode { get; init; }
 
     /// <summary>How visible the app's own motion is (High contrast): Full, Reduced or Static. Set by the accessibility bar's three-position control, which also mirrors the OS Animation effects option. Persisted per device and applied before the first frame, so a reduced-motion driver holds from the first paint.</summary>
-    public AppAnimations Animations { get; init; } = AppAnimations.Full;
+    public AppAnimations Animations { get; init; } = AppAnimations.LikeWindows;
 
     /// <summary>The Christmas background doodles are off: no falling snowflakes, no hanging stockings - the app stays as it is the rest of the year. Read once at startup, like Theme and LowEndMode - takes effect next launch.</summary>
     public bool ChristmasLookOff { get; init; } = false;

@@ -33,10 +33,10 @@ public static class GameSettingsMemory
 
     public static void Forget(SettingsStore settings, TweakId id, EngineRunResult? result)
     {
-        // Abandoned also forgets, unlike Remember.
+        // CompletedWithIssues also forgets, unlike Remember.
         if (settings is null || result?.Status
             is not (EngineRunStatus.Completed or EngineRunStatus.NothingToDo
-                    or EngineRunStatus.Abandoned))
+                    or EngineRunStatus.CompletedWithIssues))
             return;
 
         AppSettings saved = settings.Load();

@@ -41,13 +41,13 @@ public sealed partial class ResultPresenter : ObservableObject
         ArgumentNullException.ThrowIfNull(result);
         switch (result.Status)
         {
-            case RestartStatus.Refused:
+            case RestartStatus.Restarting:
                 Notify(ToastKind.Info, Loc.T("Restarting"), result.Message);
                 break;
-            case RestartStatus.NothingToRestart:
+            case RestartStatus.Busy:
                 Notify(ToastKind.Error, Loc.T("Not restarted"), result.Message);
                 break;
-            case RestartStatus.LaunchFailed:
+            case RestartStatus.Failed:
                 Notify(ToastKind.Warning, Loc.T("Not restarted"), result.Message);
                 break;
             default:
@@ -100,12 +100,12 @@ public sealed partial class ResultPresenter : ObservableObject
         RestartNeeded |= result.RestartNeeded;
         int done = result.Outcomes.Count(o => o.Kind == OutcomeKind.Applied);
         int undone = result.Outcomes.Count(o => o.Kind == OutcomeKind.Reverted);
-        // Partial results (applied with gaps, not completely off) count as failures and outrank
+        // Partial results (needing attention, not completely undone) count as failures and outrank
         // skipped notes in the summary below.
         List<TweakOutcome> failed = result.Outcomes.Where(o => o.Kind is OutcomeKind.Failed
-            or OutcomeKind.AppliedWithGaps or OutcomeKind.NotCompletelyOff).ToList();
+            or OutcomeKind.NeedsAttention or OutcomeKind.RevertFailed).ToList();
         List<TweakOutcome> skipped = result.Outcomes.Where(o => o.Kind is OutcomeKind.Skipped
-            or OutcomeKind.Unsupported or OutcomeKind.NoBackup).ToList();
+            or OutcomeKind.NotSupported or OutcomeKind.KeptNewerValue).ToList();
         switch (result.Status)
         {
             case EngineRunStatus.Cancelled:
@@ -116,15 +116,16 @@ public sealed partial class ResultPresenter : ObservableObject
                 toasts.Show(ToastKind.Info, Loc.T("Nothing to change"),
                     (skipped.FirstOrDefault()?.Detail ?? result.Outcomes.FirstOrDefault()?.Detail ?? Loc.T("Everything is already set.")));
                 break;
-            case EngineRunStatus.LaunchRefused:
-            case EngineRunStatus.PreCheckFailed:
-            case EngineRunStatus.VerificationFailed:
-            case EngineRunStatus.AlreadyInProgress:
-            case EngineRunStatus.HarnessPublicationFailed:
+            case EngineRunStatus.Busy:
+            case EngineRunStatus.SafeMode:
+            case EngineRunStatus.NotElevated:
+            case EngineRunStatus.RecoveryPending:
+            case EngineRunStatus.ServerEdition:
+            case EngineRunStatus.RiskNotAllowed:
                 // Only the first warning is shown for these statuses; the rest are not toasted.
                 toasts.Show(ToastKind.Warning, Loc.T("Not changed"), result.Warnings.FirstOrDefault() ?? Loc.T("This can't be done right now."));
                 break;
-            case EngineRunStatus.CancelFailed:
+            case EngineRunStatus.BackupFailed:
                 toasts.Show(ToastKind.Error, Loc.T("Stopped: backup couldn't be saved"),
                     Loc.T("Nothing more was changed. Check that your system drive has free space. Details are in the logs folder."));
                 break;

@@ -17,6 +17,9 @@ public sealed class SeasonGreetingMemory(IAppDataStore store, WinPath? file)
 		return paths.SeasonGreeting is { } file && test ? WinPath.Parse(file.Value + "-test") : paths.SeasonGreeting;
 	}
 
+	/// <summary>False when there is no file to keep the note in.</summary>
+	public bool CanRemember => file is not null;
+
 	/// <summary>Has this season note already been shown on this computer. The key names the day itself, so a later one is a new key.</summary>
 	public bool Played(string key)
 	{

@@ -130,8 +130,8 @@ public sealed class UiConfirmationService : IConfirmationService
                 null,
                 default,
                 Footer(review.Tweak.Restart == RestartKind.Restart),
-                Duration: default,
-                Typed: null,
+                AutoCloseAfter: default,
+                TypePhrase: null,
                 false,
                 Chips: Chips(review.Tweak)),
 
@@ -148,7 +148,7 @@ public sealed class UiConfirmationService : IConfirmationService
                 Loc.T($"Apply {Loc.T(high.Tweak.Name)}"),
                 null,
                 Loc.T("Cancel – keep current setting"),
-                Arm: true,
+                IsDanger: true,
                 Loc.T("I understand the downsides"),
                 HighRiskWait,
                 Footer(high.Tweak.Restart == RestartKind.Restart),
@@ -169,14 +169,14 @@ public sealed class UiConfirmationService : IConfirmationService
                 Loc.T($"Apply {Loc.T(extreme.Tweak.Name)}"),
                 null,
                 Loc.T("Cancel – keep current setting"),
-                Arm: true,
-                Armed: null,
+                IsDanger: true,
+                AcknowledgeText: null,
                 HighRiskWait,
                 Footer(extreme.Tweak.Restart == RestartKind.Restart)
                     .Append(Loc.T("Read \"Extreme tweaks — read first\" in Settings if you haven't."))
                     .ToArray(),
-                Duration: default,
-                Typed: TypedPhrase,
+                AutoCloseAfter: default,
+                TypePhrase: TypedPhrase,
                 true,
                 Chips: Chips(extreme.Tweak)),
 
@@ -262,7 +262,7 @@ public sealed class UiConfirmationService : IConfirmationService
                 Loc.T("Undo now"),
                 false,
                 null,
-                Duration: keep.Countdown),
+                AutoCloseAfter: keep.Countdown),
 
             // Actions other than cleaning can drop the internet for a moment, so
             // they say so; cleaning shows what it will remove.
@@ -428,7 +428,7 @@ public sealed class UiConfirmationService : IConfirmationService
                 .Concat(t.Changes.Select(Line))
                 .Select(line => plan.Tweaks.Count == 1 ? line : Loc.T(t.Name) + " › " + line))
                 .ToList(),
-            Collapsed: true));
+            Technical: true));
 
         // Notes are inserted at index 0, so they sit above every tweak section and the Technical
         // details section added before them.
@@ -449,7 +449,7 @@ public sealed class UiConfirmationService : IConfirmationService
 
         // The count is formatted in the current culture, so it matches the user's number format
         // inside the button text.
-        var count = plan.ChangeCount.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        var count = plan.Tweaks.Count.ToString(System.Globalization.CultureInfo.CurrentCulture);
 
         // These two profiles return early with their own title and button. The general title logic
         // below never sees them.
@@ -523,8 +523,8 @@ public sealed class UiConfirmationService : IConfirmationService
             all,
             sections,
             undo
-                ? Loc.T(plan.ChangeCount, $"Undo {count} change", $"Undo {count} changes")
-                : Loc.T(plan.ChangeCount, $"Apply {count} change", $"Apply {count} changes"),
+                ? Loc.T(plan.Tweaks.Count, $"Undo {count} change", $"Undo {count} changes")
+                : Loc.T(plan.Tweaks.Count, $"Apply {count} change", $"Apply {count} changes"),
             null,
             Loc.T("Cancel"),
             false,

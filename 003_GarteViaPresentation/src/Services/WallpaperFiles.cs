@@ -34,7 +34,7 @@ public static class WallpaperFiles
 		ArgumentNullException.ThrowIfNull(paths);
 		var written = 0;
 		// Pictures whose resource is missing are skipped silently and not counted.
-		foreach (var pic in Catalog.WallpaperTweak.Pictures)
+		foreach (var pic in Core.Tweaks.Catalog.WallpaperTweak.Pictures)
 		{
 			var target = AppPaths.WallpaperFile(paths.Root, pic.Value);
 			var bytes = Embedded(pic.Value + ".jpg");

@@ -84,7 +84,7 @@ public sealed class WeeklyClean
         var result = await cards.RunAutomaticActionsAsync(actions, Loc.T("Weekly clean")).ConfigureAwait(true);
         // Only a run that finished (succeeded, partial or failed) is recorded. A null result or
         // any other status leaves the date alone, so the next startup tries again.
-        if (result is null || result.Status is not (EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues or EngineRunStatus.Failed))
+        if (result is null || result.Status is not (EngineRunStatus.Completed or EngineRunStatus.CompletedWithIssues or EngineRunStatus.BackupFailed))
         {
             return false;
         }
@@ -98,7 +98,7 @@ public sealed class WeeklyClean
         settings.Save(current with
         {
             AutoCleanLastUtc = now,
-            CleanerLastRunUtc = result.Status == EngineRunStatus.Failed ? current.CleanerLastRunUtc : now,
+            CleanerLastRunUtc = result.Status == EngineRunStatus.BackupFailed ? current.CleanerLastRunUtc : now,
         });
         return true;
     }

@@ -523,6 +523,107 @@ public sealed partial class UpdateViewModel : ObservableObject
         _ => Task.CompletedTask,
     };
 
+    /// <summary>Downloads the offered version, puts it in place of this one and starts it; this copy then closes.
+    /// Anything that goes wrong before the start leaves the running version as it was.</summary>
+    private async Task UpdateNowAsync()
+    {
+        if (Offer is not { } offer || Stage is UpdateStage.Working or UpdateStage.Restarting)
+        {
+            return;
+        }
+
+        var manifest = offer.Manifest;
+        Error = null;
+        Note = null;
+        _goAnyway = false;
+        Steps.Clear();
+        var download = new UpdateStepRow { Text = Loc.T($"Downloading {offer.Version}") };
+        var install = new UpdateStepRow { Text = Loc.T("Putting it in place") };
+        var restart = new UpdateStepRow { Text = Loc.T("Restarting Combo's Tweaks") };
+        Steps.Add(download);
+        Steps.Add(install);
+        Steps.Add(restart);
+        Stage = UpdateStage.Working;
+        _log.Info($"Update: {RunningVersion} -> {offer.Version} started.");
+
+        // A data folder someone else made could hold a planted file, so nothing is run from it.
+        if (!_sources.DataFolderTrusted())
+        {
+            _log.Warn("Update: the data folder isn't one Combo's Tweaks made, so nothing is downloaded into it.");
+            Fail(download, Loc.T("Couldn't update here. Download the new version from the website instead. Nothing was changed."));
+            return;
+        }
+
+        var file = _paths.Updates.Append($"GarteVia-{offer.Version}.exe");
+        using var work = _work = new CancellationTokenSource();
+        try
+        {
+            download.State = "active";
+            await WaitWhileGamingAsync(download, work.Token).ConfigureAwait(true);
+            var started = _time.GetTimestamp();
+            var total = Math.Max(1, manifest.Download.Bytes);
+            var progress = new Progress<long>(done =>
+            {
+                download.Progress = Math.Min(100, 100.0 * done / total);
+                var perSecond = done / Math.Max(0.001, _time.GetElapsedTime(started).TotalSeconds);
+                download.ProgressText = done <= 0 ? string.Empty
+                    : Loc.T($"{Mb(done)} of {Mb(total)} MB, about {Seconds((total - done) / perSecond)} left");
+            });
+            await _sources.Downloader.DownloadAsync(manifest, file, progress, work.Token).ConfigureAwait(true);
+            download.State = "done";
+            download.Progress = -1;
+            download.ProgressText = string.Empty;
+
+            install.State = "active";
+            await WaitForChangesAsync(install, work.Token).ConfigureAwait(true);
+            await WaitWhileGamingAsync(install, work.Token).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            _log.Info("Update: cancelled; nothing was changed.");
+            TryDelete(file);
+            Steps.Clear();
+            Stage = UpdateStage.WhatsNew;
+            return;
+        }
+        catch (Exception e) when (e is IOException or HttpRequestException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            _log.Warn($"Update: the download failed ({e.GetType().Name}: {e.Message}).");
+            TryDelete(file);
+            Fail(download, Loc.T($"Couldn't download {offer.Version}. Nothing was changed, and {RunningVersion} keeps working."));
+            return;
+        }
+        finally
+        {
+            _work = null;
+        }
+
+        // From here on it can't be cancelled: the next step renames this copy.
+        Stage = UpdateStage.Restarting;
+        _state.Update(s => s with { UpdatedFrom = RunningVersion, UpdatedTo = offer.Version });
+        _host?.HideWindow();
+        var result = await new UpdateInstaller(_sources.Files, _sources.Launcher, _log, _time)
+            .InstallAsync(file, manifest, RunningVersion, Guid.NewGuid().ToString("N"), _sources.ExtraStartArgs, CancellationToken.None)
+            .ConfigureAwait(true);
+        if (result.Outcome == UpdateInstallOutcome.Started)
+        {
+            install.State = "done";
+            restart.State = "done";
+            _host?.ExitForUpdate();
+            return;
+        }
+
+        _host?.ShowWindow();
+        _state.Update(s => s with
+        {
+            UpdatedFrom = null,
+            UpdatedTo = null,
+            PutBackVersion = result.Outcome == UpdateInstallOutcome.PutBack ? offer.Version : s.PutBackVersion,
+        });
+        TryDelete(file);
+        Fail(result.Outcome == UpdateInstallOutcome.PutBack ? restart : install, result.Message ?? Loc.T("The update didn't work. Details are in the log."));
+    }
+
     private void Fail(UpdateStepRow step, string message)
     {
         step.State = "failed";

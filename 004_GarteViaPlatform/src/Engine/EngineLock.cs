@@ -28,23 +28,24 @@ public sealed class EngineLock : IEngineLock
 
         public Hold()
         {
-            using var answered = new ManualResetEventSlim();
+            var answer = new TaskCompletionSource<bool>();
             var thread = new Thread(() =>
             {
                 using var mutex = new Mutex(false, Name);
-                try { Taken = mutex.WaitOne(0); }
+                bool taken;
+                try { taken = mutex.WaitOne(0); }
                 // A run that died holding it left nothing half done that the journal can't tell.
-                catch (AbandonedMutexException) { Taken = true; }
-                answered.Set();
-                if (!Taken) return;
+                catch (AbandonedMutexException) { taken = true; }
+                answer.SetResult(taken);
+                if (!taken) return;
                 _release.Wait();
                 mutex.ReleaseMutex();
             }) { IsBackground = true, Name = "Engine lock" };
             thread.Start();
-            answered.Wait();
+            Taken = answer.Task.GetAwaiter().GetResult();
         }
 
-        public bool Taken { get; private set; }
+        public bool Taken { get; }
 
         public void Dispose() => _release.Set();
     }
