@@ -1,9 +1,13 @@
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Cli;
+using GarteVia.Core.Engine;
+using GarteVia.Core.Journal;
+using GarteVia.Core.Licensing;
 using GarteVia.Core.Profiles;
 using GarteVia.Core.Scripting;
 using GarteVia.Core.SystemModel;
 using GarteVia.Core.Timing;
+using GarteVia.Core.Tweaks;
 using GarteVia.Platform.Engine;
 using GarteVia.Platform.Timing;
 using GarteVia.Presentation.Services;
@@ -83,6 +87,26 @@ internal sealed class CliEngines : ICliEngineFactory
         var built = Platform.Engine.EngineFiles.Connect(Paths);
         _machine = built;
         return built.Reader;
+    }
+
+    /// <summary>The engine the app builds, over this run's one machine connection, with the
+    /// command line's confirmations.</summary>
+    public TweakEngine Create(IConfirmationService confirmations, bool readOnly, bool ignoreOsGate = false)
+    {
+        Machine();
+        var (reader, writer) = _machine!.Value;
+        var paths = Paths;
+        var store = new Platform.Files.AppDataStore(paths);
+        var session = _system.Value.Facts.Session;
+        return new TweakEngine(new EngineDependencies(TweakCatalog.All, System, reader, writer, new JournalStore(store, paths, time),
+            new EngineLock(), confirmations, new RestorePointService(), LicenceService.ForThisBuild(store, paths, time), new BootTimeProvider(),
+            time, session.InteractiveUserSid ?? session.ProcessUserSid, new Platform.Logging.FileEngineLog(paths, time),
+            // The one switch that lifts the Windows Server check, for a dry run that asked.
+            Options: ignoreOsGate ? new EngineOptions { AllowServerForContractTests = true } : null,
+            DataDirectory: new Platform.Files.DataDirectory(paths, time),
+            DnsChecks: new NetworkDnsChecks(new Platform.Network.UdpExchange(), new Platform.Network.HostResolver(), time),
+            Servicing: new RegistryServicingState(new Platform.Registry.RegistryReader(System().Session.UserMismatch), Platform.Registry.WindowsInstaller.IsBusy),
+            BitLocker: new BitLocker(), Restarter: new Restarter()));
     }
 
     public CustomProfile? FindCustomProfile(string nameOrId)

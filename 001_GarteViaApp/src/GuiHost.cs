@@ -149,7 +149,7 @@ internal static partial class GuiHost
             log.Error("Unexpected error on the UI thread (running: " + UiActivity.Describe(DateTimeOffset.UtcNow) + "): " + e.Exception);
             if (app.MainWindow?.DataContext is ShellViewModel shell)
             {
-                shell.Results.Notify(ToastKind.Danger, Loc.T("Something went wrong"),
+                shell.Results.Notify(ToastKind.Error, Loc.T("Something went wrong"),
                     Loc.T("That didn't finish. Details are in the logs folder. If a change was interrupted, Backups & Fixes offers to undo it."));
                 // Marked handled only when a shell exists to show the toast; before that the
                 // exception is logged and left to WPF's default handling.

@@ -189,7 +189,7 @@ public sealed class CrosshairCanvas : FrameworkElement
     {
         CrosshairDesign? design = Design;
         // With no arm shown by the design's lines nothing can be picked.
-        if (design is null || DevicePixels || !design.Lines().Any()) return null;
+        if (design is null || DevicePixels || !CrosshairSimple.Lines(design).Any()) return null;
 
         var (step, cx, cy) = ToCrosshair(point);
         // The allowance is at least 1.5 crosshair pixels, and 8 WPF units when zoomed out: at zoom
@@ -386,7 +386,7 @@ public sealed class CrosshairCanvas : FrameworkElement
                 // A round circle is a filled ellipse, not a stroked one.
                 dc.DrawEllipse(brush, null, centre, shape.Width * pixel / 2, shape.Height * pixel / 2);
                 return;
-            case CrosshairPart.Mimage:
+            case CrosshairPart.Image:
                 DrawImage(dc, shape, new Rect(left + shape.X * pixel, top + shape.Y * pixel,
                     shape.Width * pixel, shape.Height * pixel), showMissing);
                 return;

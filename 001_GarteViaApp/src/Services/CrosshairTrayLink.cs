@@ -37,14 +37,14 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
         // only other open windows.
         s_open?.Dispose();
         s_open = null;
-        // Nothing and KeptOn end here; every other outcome falls through to starting a new tray
+        // LeaveToWindow and LeaveToTray end here; every other outcome falls through to starting a new tray
         // copy.
         switch (CrosshairTrayHandoff.HandOff(NamedObjects.MutexExists("Local\\GarteVia.App.Open"),
             NamedObjects.MutexExists("Local\\GarteVia.Tray.CanHostCrosshair")))
         {
-            case CrosshairHandOff.Nothing:
+            case CrosshairHandOff.LeaveToWindow:
                 return;
-            case CrosshairHandOff.KeptOn:
+            case CrosshairHandOff.LeaveToTray:
                 dl.Info("Crosshair: the tray copy that's already running keeps it on.");
                 return;
         }

@@ -104,9 +104,9 @@ public sealed class WpfCrosshairOverlay
 		var design
 				= aim is not null
 						&& ((aim.Buttons.HasFlag(
-										CrosshairAimButtons.RightButton)
+										CrosshairAimButtons.Mouse)
 								&& OverlayWindow.IsRightButtonDown())
-						|| (aim.Buttons.HasFlag(CrosshairAimButtons.Trigger)
+						|| (aim.Buttons.HasFlag(CrosshairAimButtons.Controller)
 								&& Controllers.IsLeftTriggerHeld()))
 				? _show.Aim.Design : _show.Design;
 		if (design is not null

@@ -116,12 +116,12 @@ public sealed class WpfDialogPresenter : IDialogPresenter
         {
             var result = await dialog.ShowAsync(ct);
             // Primary counts only if the gate is still met at close time. Secondary counts only if
-            // it has text. An auto-close returns None and maps to Closed.
+            // it has text. An auto-close returns None and maps to Close.
             var button = result switch
             {
-                ContentDialogResult.Primary when model.PrimaryText is not null && dialog.CanConfirm => DialogButton.Confirm,
+                ContentDialogResult.Primary when model.PrimaryText is not null && dialog.CanConfirm => DialogButton.Primary,
                 ContentDialogResult.Secondary when model.SecondaryText is not null => DialogButton.Secondary,
-                _ => DialogButton.Closed,
+                _ => DialogButton.Close,
             };
             // The box state and the raw, untrimmed text are reported whatever button was used.
             return new DialogOutcome(button, acknowledge?.IsChecked == true, shown.Elapsed, phrase?.Text);

@@ -18,7 +18,8 @@ public sealed class FileEngineLog(AppPaths paths, TimeProvider time) : IEngineLo
     /// <summary>No byte-order mark, so the first line of a file starts with its time like every other.</summary>
     private static readonly UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false);
 
-    private readonly Lock _gate = new();
+    // Shared by every instance, so two logs in one process never open the day's file at once.
+    private static readonly Lock Gate = new();
     private bool _ready;
 
     public void Info(string message) => Write("INF", message);
@@ -33,7 +34,7 @@ public sealed class FileEngineLog(AppPaths paths, TimeProvider time) : IEngineLo
         // Names sort by date, which is how the report and the history readers find the newest.
         var file = paths.Logs.Append(string.Create(CultureInfo.InvariantCulture, $"gartevia-{now:yyyy-MM-dd}.log"));
         var line = string.Create(CultureInfo.InvariantCulture, $"{now:O} {level} {message}{Environment.NewLine}");
-        lock (_gate)
+        lock (Gate)
         {
             try
             {

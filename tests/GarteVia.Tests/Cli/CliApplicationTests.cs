@@ -68,19 +68,10 @@ public class CliApplicationTests
         var engine = Engine();
         await engine.ExecuteAsync(await engine.PlanApplyAsync(new ApplyRequest([tweak.Id]), default), ExecuteOptions.Default, null, default);
 
-        var (code, report) = Run(new CliApplication(tweaks: [], engines: new Engines(Engine, system)), "--report");
+        var (code, report) = Run(new CliApplication(tweaks: [], engines: new FakeEngines(_ => Engine(), system)), "--report");
 
         Assert.Equal(0, code);
         Assert.Contains("Report test", report);
         Assert.Contains("now: as set", report);
-    }
-
-    private sealed class Engines(Func<TweakEngine> engine, SystemInfo system) : ICliEngineFactory
-    {
-        public TweakEngine Create(IConfirmationService confirmations, bool readOnly, bool ignoreOsGate = false) => engine();
-
-        public SystemInfo System() => system;
-
-        public bool EulaAccepted => true;
     }
 }

@@ -36,19 +36,10 @@ public class PlanGateTests
             LicenceService.ForThisBuild(store, paths, TimeProvider.System), seams, TimeProvider.System, "S-1-5-21-1"));
         var host = new FakeCliHost();
 
-        var code = new CliApplication(tweaks: [], engines: new Engines(engine, system)).Run(CliParser.Parse(["--apply", "gen.test-plus"]), host);
+        var code = new CliApplication(tweaks: [], engines: new FakeEngines(_ => engine, system)).Run(CliParser.Parse(["--apply", "gen.test-plus"]), host);
 
         Assert.Equal(Codes.BlockedByPlan, code);
         Assert.StartsWith("These need Plus or Premium", host.Error.ToString());
         Assert.Equal(new RegistryValue.DWord(1), machine[key, "Value"]);
-    }
-
-    private sealed class Engines(TweakEngine engine, SystemInfo system) : ICliEngineFactory
-    {
-        public TweakEngine Create(IConfirmationService confirmations, bool readOnly, bool ignoreOsGate = false) => engine;
-
-        public SystemInfo System() => system;
-
-        public bool EulaAccepted => true;
     }
 }
