@@ -11,6 +11,7 @@ using GarteVia.Core.Measure;
 using GarteVia.Core.NetworkTests;
 using GarteVia.Core.Profiles;
 using GarteVia.Core.Licensing;
+using GarteVia.Core.Localization;
 using GarteVia.Core.Startup;
 using GarteVia.Core.Timing;
 using GarteVia.Core.Updates;
@@ -225,6 +226,7 @@ public static class GuiComposition
         {
             Updates = updates,
             Experimental = experimentalSetting,
+            Languages = AppLanguages.Offered,
             Extras = new SettingsExtras(cards, s.System, s.Saver, s.Store, s.Paths,
                 s.Time, s.ExePath ?? (() => null)),
             Christmas = christmas,

@@ -685,7 +685,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     public partial string? LanguageMessage { get; private set; }
 
     /// <summary>Whether the new language needs a restart, which shows the Restart Now button.</summary>
-    public bool NeedsRestart => LanguageMessage.Length > 0;
+    public bool NeedsRestart => LanguageMessage?.Length > 0;
 
     /// <summary>
     /// Quits and starts Combo's Tweaks again (after a language change).

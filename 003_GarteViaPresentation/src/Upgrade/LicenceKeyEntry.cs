@@ -23,7 +23,7 @@ public sealed partial class LicenceKeyEntry : ObservableObject
     /// plan.</summary>
     public bool CanEnterKey => _licence.State.Status switch
     {
-        LicenceStatus.Expired or LicenceStatus.NotActivated => true,
+        LicenceStatus.Expired or LicenceStatus.NotActivated or LicenceStatus.Invalid => true,
         LicenceStatus.Active => _licence.State.Tier < TweakTier.Premium,
         _ => false,
     };

@@ -36,8 +36,9 @@ public static class EngineFiles
         var tcp = new TcpSettings();
         var storage = new ReservedStorage(powerShell);
         var firewall = new FirewallRules(powerShell, time);
+        var ecc = new NvidiaEcc();
 
-        return (new MachineReader(registry, new PowerReader(), adapters, devices, boot, dns, games, nvidia, new DisplayReader(), tasks, tcp, storage, firewall),
-            new MachineWriter(new RegistryWriter(mismatch), new PowerWriter(), new LiveSettings(), adapters, devices, boot, dns, games, nvidia, tasks, tcp, storage, firewall));
+        return (new MachineReader(registry, new PowerReader(), adapters, devices, boot, dns, games, nvidia, new DisplayReader(), tasks, tcp, storage, firewall, ecc),
+            new MachineWriter(new RegistryWriter(mismatch), new PowerWriter(), new LiveSettings(), adapters, devices, boot, dns, games, nvidia, tasks, tcp, storage, firewall, ecc));
     }
 }

@@ -16,4 +16,5 @@ public sealed record MachineReader(
     IScheduledTaskReader ScheduledTasks,
     ITcpSettingsReader Tcp,
     IStorageSettingsReader Storage,
-    IFirewallReader Firewall) : IMachineReader;
+    IFirewallReader Firewall,
+    INvidiaEccReader NvidiaEcc) : IMachineReader;

@@ -16,4 +16,5 @@ public sealed record MachineWriter(
     IScheduledTaskWriter ScheduledTasks,
     ITcpSettingsWriter Tcp,
     IStorageSettingsWriter Storage,
-    IFirewallWriter Firewall) : IMachineWriter;
+    IFirewallWriter Firewall,
+    INvidiaEccWriter NvidiaEcc) : IMachineWriter;
