@@ -1,9 +1,11 @@
 using GarteVia.Core.Abstractions;
+using GarteVia.Core.Actions;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Journal;
 using GarteVia.Core.Licensing;
 using GarteVia.Core.Tweaks;
 using GarteVia.Core.Tweaks.Catalog;
+using GarteVia.Presentation;
 using GarteVia.Presentation.Cards;
 using GarteVia.Presentation.Services;
 using GarteVia.Tests.Fakes;
@@ -21,6 +23,7 @@ internal sealed class GuiRig
     public AppPaths Paths { get; } = new(new FakeKnownFolders());
     public FakeDesktop Desktop { get; } = new(GamingDesktop.Facts);
     public FakeClock Time { get; } = new();
+    public LicenceService Licence { get; }
     public TweakEngine Engine { get; }
     public SettingsStore Settings { get; }
     public TweakCardStore Cards { get; }
@@ -28,13 +31,19 @@ internal sealed class GuiRig
     public GuiRig(params ITweak[] tweaks)
     {
         var seams = new FakeEngineSeams();
-        var licence = LicenceService.ForThisBuild(Store, Paths, TimeProvider.System);
+        Licence = LicenceService.ForThisBuild(Store, Paths, TimeProvider.System);
         Engine = new TweakEngine(new EngineDependencies(tweaks, () => Desktop.Current!, Machine, Machine,
-            new JournalStore(Store, Paths, TimeProvider.System), seams, seams, seams, licence, seams, TimeProvider.System, "S-1-5-21-1"));
+            new JournalStore(Store, Paths, TimeProvider.System), seams, seams, seams, Licence, seams, TimeProvider.System, "S-1-5-21-1"));
         Settings = new SettingsStore(Store, Paths);
-        Cards = new TweakCardStore(Engine, Desktop, new OperationRunner(), licence, new ResultPresenter(Desktop),
+        Cards = new TweakCardStore(Engine, Desktop, new OperationRunner(), Licence, new ResultPresenter(Desktop),
             new ExtremeTweaksSetting(Settings, Engine), new ExperimentalTweaksSetting(Settings));
     }
+
+    /// <summary>The whole window's view models, as GuiComposition.Build composes them over this rig's engine.</summary>
+    public ShellViewModel Shell() => GuiComposition.Build(Engine, new GuiServices(Desktop, Desktop, Desktop, Desktop, Desktop, Store, Paths,
+        TimeProvider.System, Licence, Desktop, Desktop, new FakeUdpExchange(new FakeClock(), []),
+        new OneWayActions([], new NetworkRepairAction(Desktop, Desktop, () => Desktop.Current!, TimeProvider.System), new WinsockResetAction(Desktop)),
+        Desktop, new FakeKnownFolders()));
 
     /// <summary>A registry tweak on General › Core that writes 0 over the value <paramref name="name"/>.</summary>
     public static RegistryTweak Tweak(string name, Risk risk) => new()

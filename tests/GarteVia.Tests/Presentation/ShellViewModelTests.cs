@@ -1,13 +1,7 @@
-using GarteVia.Core.Abstractions;
-using GarteVia.Core.Actions;
-using GarteVia.Core.Engine;
-using GarteVia.Core.Journal;
-using GarteVia.Core.Licensing;
 using GarteVia.Core.Tweaks;
 using GarteVia.Core.Tweaks.Catalog;
 using GarteVia.Presentation;
 using GarteVia.Presentation.Services;
-using GarteVia.Tests.Fakes;
 
 namespace GarteVia.Tests.Presentation;
 
@@ -26,24 +20,12 @@ public class ShellViewModelTests
         Values = [RegistryTweak.DWord(@"HKLM\SOFTWARE\GarteViaTest", "Value", 0)],
     };
 
-    private readonly MemoryAppDataStore _store = new();
-    private readonly AppPaths _paths = new(new FakeKnownFolders());
-
-    private ShellViewModel Shell(bool eulaAccepted = true)
+    private static ShellViewModel Shell(bool eulaAccepted = true)
     {
-        var desktop = new FakeDesktop(GamingDesktop.Facts);
-        var machine = new FakeMachine();
-        var seams = new FakeEngineSeams();
-        var licence = LicenceService.ForThisBuild(_store, _paths, TimeProvider.System);
+        var rig = new GuiRig(Tweak);
         if (eulaAccepted)
-            new SettingsStore(_store, _paths).Save(new AppSettings { AcceptedEulaVersion = AppSettings.CurrentEulaVersion });
-        var engine = new TweakEngine(new EngineDependencies([Tweak], () => desktop.Current!, machine, machine,
-            new JournalStore(_store, _paths, TimeProvider.System), seams, seams, seams, licence, seams, TimeProvider.System, "S-1-5-21-1"));
-        var actions = new OneWayActions([], new NetworkRepairAction(desktop, desktop, () => desktop.Current!, TimeProvider.System),
-            new WinsockResetAction(desktop));
-        return GuiComposition.Build(engine, new GuiServices(desktop, desktop, desktop, desktop, desktop, _store, _paths,
-            TimeProvider.System, licence, desktop, desktop, new FakeUdpExchange(new FakeClock(), []), actions, desktop,
-            new FakeKnownFolders()));
+            rig.Settings.Save(new AppSettings { AcceptedEulaVersion = AppSettings.CurrentEulaVersion });
+        return rig.Shell();
     }
 
     [Theory]
