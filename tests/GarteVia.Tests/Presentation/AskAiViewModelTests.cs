@@ -1,0 +1,41 @@
+using GarteVia.Core.Ai;
+using GarteVia.Core.Tweaks;
+using GarteVia.Presentation.Pages;
+
+namespace GarteVia.Tests.Presentation;
+
+public class AskAiViewModelTests
+{
+    /// <summary>Answers as the server does: the text it is given, and the count of questions left.</summary>
+    private sealed class AnsweringClient(string answer) : IAiClient
+    {
+        public AiRequest? Asked { get; private set; }
+        public bool IsSetUp => true;
+        public string ServerHost => "localhost";
+        public Task<AiReply> AskAsync(AiRequest request, CancellationToken cancellationToken)
+        {
+            Asked = request;
+            return Task.FromResult(new AiReply(AiOutcome.Answered, answer, RemainingToday: 0, DailyLimit: 1));
+        }
+    }
+
+    [Fact]
+    public async Task A_question_sent_comes_back_answered_with_the_tweak_it_names_as_a_link_and_no_questions_left()
+    {
+        var rig = new GuiRig(GuiRig.Tweak("Value", Risk.Safe));
+        await rig.Cards.RefreshAsync();
+        var client = new AnsweringClient("Try **[[gen.test-value]]**.");
+        var page = new AskAiViewModel(rig.Cards, rig.Desktop, client, rig.Settings, rig.Licence, rig.Time);
+
+        page.AgreeCommand.Execute(null);
+        page.Question = "What should I turn on?";
+        await page.SendCommand.ExecuteAsync(null);
+
+        Assert.Equal("What should I turn on?", client.Asked!.Question);
+        Assert.NotNull(client.Asked.InstallId);
+        var answer = page.Messages.Last();
+        Assert.False(answer.IsProblem);
+        Assert.Equal([new AiSegment("Try "), new AiSegment("Value", TweakId.Parse("gen.test-value")), new AiSegment(".")], answer.Segments);
+        Assert.Equal(0, page.QuestionsLeft);
+    }
+}
