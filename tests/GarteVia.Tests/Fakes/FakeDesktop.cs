@@ -2,6 +2,7 @@ using System.Net;
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Actions;
 using GarteVia.Core.NetworkTests;
+using GarteVia.Core.Resources;
 using GarteVia.Core.Startup;
 using GarteVia.Core.SystemModel;
 using GarteVia.Presentation.Services;
@@ -9,7 +10,8 @@ using GarteVia.Presentation.Services;
 namespace GarteVia.Tests.Fakes;
 
 /// <summary>The window's side of the desktop, for the GUI's view models: a PC that reads as the facts given, a network
-/// that never answers, an empty startup folder, and toasts, themes, files and links that go nowhere.</summary>
+/// that never answers, an empty startup folder, toasts and themes that go nowhere, and files saved and links opened
+/// that are only kept.</summary>
 public sealed class FakeDesktop(SystemFacts facts) : IToastService, IThemeService, IFileSaver, IShellActions, ISystemSnapshot,
     IPinger, IHostResolver, IStartupFiles, INetworkRepairTools
 {
@@ -19,9 +21,25 @@ public sealed class FakeDesktop(SystemFacts facts) : IToastService, IThemeServic
 
     public void Apply(AppTheme theme) { }
 
-    public Task<string?> SaveTextAsync(string suggestedName, string filter, string content) => Task.FromResult<string?>(null);
+    /// <summary>The last file saved, under the name suggested, which is also the path the save answers.</summary>
+    public (string Name, string Content)? Saved { get; private set; }
 
-    public void OpenMail(string address) { }
+    public Task<string?> SaveTextAsync(string suggestedName, string filter, string content)
+    {
+        Saved = (suggestedName, content);
+        return Task.FromResult<string?>(suggestedName);
+    }
+
+    /// <summary>Every mail, website and shortcut opened, in turn.</summary>
+    public List<string> Opened { get; } = [];
+
+    public void OpenMail(string address) => Opened.Add("mailto:" + address);
+
+    public void OpenMail(string address, string subject) => Opened.Add($"mailto:{address}?subject={subject}");
+
+    public void OpenWebsite(Uri url) => Opened.Add(url.ToString());
+
+    public void OpenShortcut(ShortcutItem shortcut) => Opened.Add(shortcut.FileName);
 
     public void OpenLogsFolder() { }
 
