@@ -25,7 +25,7 @@ public class AskAiViewModelTests
         var rig = new GuiRig(GuiRig.Tweak("Value", Risk.Safe));
         await rig.Cards.RefreshAsync();
         var client = new AnsweringClient("Try **[[gen.test-value]]**.");
-        var page = new AskAiViewModel(rig.Cards, rig.Desktop, client, rig.Settings, rig.Licence, rig.Time);
+        var page = rig.Shell(s => s with { Ai = client }).Pages.OfType<AskAiViewModel>().Single();
 
         page.AgreeCommand.Execute(null);
         page.Question = "What should I turn on?";
