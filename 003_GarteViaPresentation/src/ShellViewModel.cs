@@ -236,9 +236,44 @@ public sealed partial class ShellViewModel : ObservableObject
                 entries.AddRange(tweaks.AllTabs.Select(tab => new PaletteItem(PaletteKind.Tab, tab.Title, page.Title, tab.Icon,
                     () => { tweaks.SelectTab(tab.Key); return ShowAsync(page); })));
         }
+        foreach (var settings in Pages.OfType<SettingsViewModel>())
+            entries.AddRange(SettingRows(settings).Select(row => new PaletteItem(PaletteKind.Setting, row.Title, settings.Title, settings.Icon,
+                () => ShowAsync(settings), row.Keywords)));
         if (QuickOptimiseScreen is { } quick)
             entries.Add(new(PaletteKind.Tool, QuickOptimiseViewModel.Title, QuickOptimiseViewModel.Subtitle, "zap", quick.OpenAsync));
+        if (UpdateScreen is { } updates)
+            entries.Add(new(PaletteKind.Tool, Loc.T("Check for updates now"), updates.LastCheckText, "rotate-cw", () => updates.CheckNowCommand.ExecuteAsync(null)));
+        if (UpgradeScreen is { } upgrade)
+            entries.Add(new(PaletteKind.Tool, upgrade.Title, upgrade.Subtitle, "rocket", () => { upgrade.Open(); return Task.CompletedTask; }));
+        entries.Add(new(PaletteKind.Tool, Loc.T("Show the welcome again"), string.Empty, "info", () => NavigateAsync("welcome")));
         return entries;
+    }
+
+    /// <summary>The settings the Settings page shows, under the labels it shows them by (its choices are their keywords).</summary>
+    private static IEnumerable<(string Title, IReadOnlyList<string>? Keywords)> SettingRows(SettingsViewModel s)
+    {
+        yield return (Loc.T("Theme"), s.ThemeChoices);
+        yield return (Loc.T("Animations"), s.AnimationChoices);
+        yield return (Loc.T("Low-end mode"), null);
+        if (s.ShowChristmasRow)
+            yield return (Loc.T("Christmas look"), null);
+        if (s.HasLanguages)
+            yield return (Loc.T("Language"), [.. s.Languages.Select(l => l.NativeName)]);
+        yield return (Loc.T("Re-apply tweaks Windows changes back"), null);
+        if (s.ShowTweakOptions)
+        {
+            yield return (Loc.T("Show Extreme tweaks"), null);
+            yield return (Loc.T("Show experimental tweaks"), null);
+        }
+        yield return (Loc.T("Start with Windows"), null);
+        if (s.HasUpdates)
+            yield return (Loc.T("Check for updates"), null);
+        yield return (Loc.T("Licence"), [s.LicenceKeyLinkText]);
+        if (s.IsDeveloperBuild)
+        {
+            yield return (Loc.T("Preview as"), [Loc.T("Free"), Loc.T("Plus"), Loc.T("Premium")]);
+            yield return (Loc.T("AI developer token"), null);
+        }
     }
 
     private void SaveExpanded(NavSection section)

@@ -51,7 +51,10 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();
-    public IGameFileReader GameFiles => throw new NotSupportedException();
+    /// <summary>What the machine's files read, when a test gives it some.</summary>
+    public IGameFileReader? Files { get; set; }
+
+    public IGameFileReader GameFiles => Files ?? throw new NotSupportedException();
     public INvidiaSettingsReader Nvidia => throw new NotSupportedException();
     public IDisplayReader Displays => throw new NotSupportedException();
     public IScheduledTaskReader ScheduledTasks => throw new NotSupportedException();
