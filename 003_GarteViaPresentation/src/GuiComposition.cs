@@ -316,7 +316,7 @@ public static class GuiComposition
         // With no timer, there's no heartbeat to release — closing then has nothing
         // to drop, and the timer tools aren't offered at all.
         if (timerHold is not null)
-            shell.ShuttingDown += (_, _) => timerHold.Set(TimerHoldLevel.Off);
+            shell.ShuttingDown += (_, _) => timerHold.Dispose();
         shell.ShuttingDown += (_, _) =>
         {
             // Read before Shutdown, which could otherwise change what this reports, so the

@@ -16,9 +16,9 @@ public sealed class CleanerTarget(
     string name,
     string description,
     Risk risk,
+    bool perUser,
     Func<IReadOnlyList<WinPath>> roots,
     CleanerServices services,
-    bool perUser = false,
     bool blockWhileRestartPending = false,
     string? note = null) : IOneShotAction
 {

@@ -84,6 +84,7 @@ public static class CleanerTargets
                 name: Loc.T("Your temporary files"),
                 description: Loc.T("Leftovers in your user TEMP folder that apps didn't delete. Anything changed in the last 24 hours, or in use, is kept."),
                 risk: Risk.Safe,
+                perUser: true,
                 roots: () => user is not null ? UserTemp(user) : [],
                 services: services),
 
@@ -92,6 +93,7 @@ public static class CleanerTargets
                 name: Loc.T("Windows temporary files"),
                 description: Loc.T("Leftovers in Windows' own Temp folder. Anything changed in the last 24 hours, or in use, is kept."),
                 risk: Risk.Safe,
+                perUser: false,
                 roots: () => [folders.Windows.Append("Temp")],
                 services: services),
 
@@ -100,6 +102,7 @@ public static class CleanerTargets
                 name: Loc.T("GPU shader caches"),
                 description: Loc.T("DirectX shader cache folders from Windows, NVIDIA and AMD found on this PC."),
                 risk: Risk.Moderate,
+                perUser: true,
                 roots: () => user is not null ? ShaderCaches(user) : [],
                 services: services,
                 note: Loc.T("Games stutter briefly the first time you play them again while the cache rebuilds.")),
@@ -109,6 +112,7 @@ public static class CleanerTargets
                 name: Loc.T("Browser caches (Chrome, Edge, Firefox)"),
                 description: Loc.T("Saved copies of web pages and images. Your history, passwords, cookies and sign-ins are not touched. Close your browser first: files in use are kept."),
                 risk: Risk.Safe,
+                perUser: true,
                 roots: () => user is not null ? BrowserCaches(files, user) : [],
                 services: services,
                 note: Loc.T("Websites load a little slower the first time you visit them again.")),
@@ -118,6 +122,7 @@ public static class CleanerTargets
                 name: Loc.T("Crash dumps and error reports"),
                 description: Loc.T("Memory dumps and error reports Windows and apps saved after crashes."),
                 risk: Risk.Safe,
+                perUser: false,
                 roots: () => CrashReports(folders, user),
                 services: services,
                 note: Loc.T("If you're troubleshooting crashes with support, keep these until they've seen them.")),
@@ -127,6 +132,7 @@ public static class CleanerTargets
                 name: Loc.T("Delivery Optimization cache"),
                 description: Loc.T("Update pieces Windows kept to share with other PCs. Windows downloads them again if it needs them."),
                 risk: Risk.Safe,
+                perUser: false,
                 roots: () => [folders.Windows.Append("ServiceProfiles").Append("NetworkService")
                     .Append("AppData").Append("Local").Append("Microsoft").Append("Windows")
                     .Append("DeliveryOptimization").Append("Cache")],
@@ -138,6 +144,7 @@ public static class CleanerTargets
                 name: Loc.T("Graphics driver installer leftovers"),
                 description: Loc.T("Files NVIDIA and AMD driver installers unpack and leave behind (C:\\NVIDIA, C:\\AMD). The installed drivers aren't affected."),
                 risk: Risk.Safe,
+                perUser: false,
                 roots: () => DriverLeftovers(files, folders),
                 services: services),
 
@@ -146,6 +153,7 @@ public static class CleanerTargets
                 name: Loc.T("Thumbnail cache"),
                 description: Loc.T("Small pictures File Explorer saves for folders of photos and videos. They are made again when needed."),
                 risk: Risk.Safe,
+                perUser: true,
                 roots: () => user is null
                     ? []
                     : [user.LocalAppData.Append("Microsoft").Append("Windows").Append("Explorer")],
@@ -157,6 +165,7 @@ public static class CleanerTargets
                 name: Loc.T("Game launcher caches and logs"),
                 description: Loc.T("Web caches, logs and crash dumps of Steam and the Epic Games Launcher. Games, saves and settings are never touched."),
                 risk: Risk.Safe,
+                perUser: false,
                 roots: () => LauncherCaches(folders, user),
                 services: services),
 
@@ -167,6 +176,7 @@ public static class CleanerTargets
                 name: Loc.T("Prefetch"),
                 description: Loc.T("Windows' notes on how programs start, used to start them faster. Windows rebuilds them as you use the PC."),
                 risk: Risk.Moderate,
+                perUser: false,
                 roots: () => [folders.Windows.Append("Prefetch")],
                 services: services,
                 note: Loc.T("What can happen: apps and games open slower for the first few launches. No FPS gain."))

@@ -124,6 +124,13 @@ public sealed record CrosshairSettings
     /// </summary>
     public string NextPad { get; init; } = "";
 
+    /// <summary>These settings with shortcut <paramref name="index"/>'s pad button set to <paramref name="pad"/>.</summary>
+    public CrosshairSettings WithShortcutPad(int index, string pad) =>
+        this with { Shortcuts = [.. Shortcuts.Select((c, i) => i == index ? c with { Pad = pad } : c)] };
+
+    /// <summary>These settings with <see cref="NextPad"/> set to <paramref name="pad"/>.</summary>
+    public CrosshairSettings WithNextPad(string pad) => this with { NextPad = pad };
+
     /// <summary>
     /// Where the crosshair has been dragged.
     /// </summary>

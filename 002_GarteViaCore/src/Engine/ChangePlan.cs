@@ -14,6 +14,9 @@ public sealed record ChangePlan(
 {
     public bool IsEmpty => Tweaks.Count == 0;
 
+    /// <summary>How many changes the planned tweaks make between them.</summary>
+    public int ChangeCount => Tweaks.Sum(t => t.Changes.Count);
+
     public bool HasHighRisk => Tweaks.Any(t => t.EffectiveRisk >= Risk.High);
 
     public bool NeedsRestart => Tweaks.Any(t => t.Restart == RestartKind.Restart);

@@ -301,7 +301,7 @@ public sealed partial class TweakEngine
             if (!TryDecode(entry.Entry, out var handler, out var change))
             {
                 // Recorded by a newer build's handler; can't be described or reverted here.
-                warnings.Add(Loc.T($"{Loc.T(TweakDisplayName(entry.Operation.TweakId))}: made by a newer version of Combo's Tweaks."));
+                warnings.Add(Loc.T($"{Loc.T(TweakDisplayName(entry.Operation.TweakId))}: made by a newer version of {ProductInfo.Name}."));
                 continue;
             }
 

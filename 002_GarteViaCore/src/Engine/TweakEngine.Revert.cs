@@ -17,7 +17,7 @@ public sealed partial class TweakEngine
         JournalIndex journal, IMachineWriter writer, List<string> warnings, IProgress<EngineProgress>? progress,
         CancellationToken ct)
     {
-        if (!system.Session.IsElevated) { return EngineRunResult.Refused(EngineRunStatus.NotElevated, Loc.T("Combo's Tweaks needs to run as administrator to change system settings.")); }
+        if (!system.Session.IsElevated) { return EngineRunResult.Refused(EngineRunStatus.NotElevated, Loc.T($"{ProductInfo.Name} needs to run as administrator to change system settings.")); }
 
         // Planned again under the lock, so the entries undone are the ones on disk now.
         var plan = PlanRevertCore(request, system, journal, out var entries);

@@ -8,4 +8,5 @@ public enum LicenceStatus
     Expired,
     Invalid,
     DeveloperBuild,
+    Trial,
 }

@@ -47,8 +47,8 @@ public static class AppLanguages
 	/// <summary>Every language there is, in the order the settings list offers them. One language more needs both its resource and a row in this list.</summary>
 	public static IReadOnlyList<AppLanguage> All { get; } = [English, Spanish, PortugueseBrazil, German, French, Polish, Russian, ChineseSimplified];
 
-	/// <summary>The ones this build can show, in <see cref="All"/>'s order: English, and each language whose pack is embedded.</summary>
-	public static IReadOnlyList<AppLanguage> Offered { get; } = [.. All.Where(l => l == English || Translations.Load(l.Code).Count > 0)];
+	/// <summary>The ones this build can show, in <see cref="All"/>'s order.</summary>
+	public static IReadOnlyList<AppLanguage> Offered { get; } = [English, Spanish, PortugueseBrazil, German, French, Polish, Russian, ChineseSimplified];
 
 	/// <summary>The language with that code, case ignored, the pseudo one included; none where there is no such language.</summary>
 	public static AppLanguage Find(string code) => All.Append(Pseudo).FirstOrDefault(l => string.Equals(l.Code, code, StringComparison.OrdinalIgnoreCase));

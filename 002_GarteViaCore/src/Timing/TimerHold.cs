@@ -4,9 +4,9 @@ namespace GarteVia.Core.Timing;
 
 /// <summary>
 /// The window's own hold on the Windows timer: a finer timer at one <see cref="TimerHoldLevel"/> while the app is
-/// open, let go when set Off.
+/// open, let go when set Off or disposed.
 /// </summary>
-public sealed class TimerHold(ITimerResolution timer)
+public sealed class TimerHold(ITimerResolution timer) : IDisposable
 {
     /// <summary>What is held now; Off when Windows refused the last request.</summary>
     public TimerHoldLevel Level { get; private set; }
@@ -51,6 +51,9 @@ public sealed class TimerHold(ITimerResolution timer)
         TunedMs = ms;
         return Set(TimerHoldLevel.Tuned);
     }
+
+    /// <summary>Lets go of the hold, as setting it Off does.</summary>
+    public void Dispose() => Set(TimerHoldLevel.Off);
 
     private double? MsOf(TimerHoldLevel level) => level switch
     {

@@ -54,7 +54,7 @@ public static class TweakCatalog
         InputTweaks.GlobalTimerRequests,
         .. GpuTweaks.All,
         GpuTweaks.GamePotatoGraphics, // game potato-graphics menu
-        .. HardwareTweaks.All, // USB 3 and drive tweaks (shown on the Hardware page)
+        .. HardwareTweaks.All, // USB 3 and drive tweaks (shown on the Hardware page, beside its read-only graphics card, memory, drives and storage tips)
         TimerTweaks.TimerHoldAtStartup,
         AppSettingsTweaks.StartWithWindows, // the app's own settings, like starting with Windows
         AdapterTweaks.AdapterPowerSavingOff,

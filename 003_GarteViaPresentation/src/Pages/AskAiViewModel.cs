@@ -489,7 +489,7 @@ public sealed partial class AskAiViewModel : PageViewModel
     {
         // The token counts only while the licence is in trial, so a paid licence is always counted
         // by its key.
-        bool trial = _licence is { State.Status: LicenceStatus.DeveloperBuild };
+        bool trial = _licence is { State.Status: LicenceStatus.Trial };
         if (trial && _settings.Load().AiDevToken is { Length: > 0 } token)
         {
             return token;

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using GarteVia.Core;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Localization;
 using GarteVia.Presentation.Cards;
@@ -112,7 +113,7 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
                     CreatedUtc = p.CreatedUtc,
                     TypeText = p.Kind switch
                     {
-                        RestorePointKind.GarteVia => "Combo's Tweaks",
+                        RestorePointKind.GarteVia => ProductInfo.Name,
                         RestorePointKind.System => Loc.T("Automatic"),
                         _ => "Windows",
                     },

@@ -218,11 +218,10 @@ public sealed partial class BiosGuideViewModel : PageViewModel
             // restarter is non-null.
             CommandResult started = await restarter!.RestartToBiosAsync(default);
 
-            // On failure Windows' own words are shown as they came, beside the plain message.
             await dialogs.ShowAsync(new DialogModel(
                 Loc.T("Restart to BIOS"),
-                started.Succeeded ? Loc.T("Windows is closing. The PC restarts into the BIOS setup.") : Loc.T("Couldn't restart into the BIOS setup."),
-                started.Succeeded || string.IsNullOrWhiteSpace(started.Output) ? [] : [new DialogSection(Loc.T("What Windows said"), [started.Output], Technical: true)],
+                started.Succeeded ? Loc.T("Windows is closing. The PC restarts into the BIOS setup.") : RunnerFeedback.Friendly(started, Loc.T("Couldn't restart into the BIOS setup.")),
+                [],
                 string.Empty, null, Loc.T("OK")), CancellationToken.None);
         }
         finally

@@ -146,10 +146,10 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             // capture was open; an index out of range saves nothing but still refreshes the
             // shortcuts.
             case KeyTarget.Shortcut when shortcut >= 0 && shortcut < Current.Shortcuts.Count:
-                Save(s => s with { Shortcuts = [.. s.Shortcuts.Select((c, i) => i == shortcut ? c with { Pad = text } : c)] });
+                Save(s => s.WithShortcutPad(shortcut, text));
                 break;
             case KeyTarget.Next:
-                Save(s => s with { NextPad = text });
+                Save(s => s.WithNextPad(text));
                 break;
             case KeyTarget.ShowHide:
                 Save(s => s with { Pad = text });

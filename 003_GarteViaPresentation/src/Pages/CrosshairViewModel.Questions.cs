@@ -1,47 +1,16 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GarteVia.Core.Monitoring;
 using GarteVia.Presentation.Services;
 using GarteVia.Core.Localization;
-using GarteVia.Core.Machine;
-using GarteVia.Core.Crosshair;
 
 namespace GarteVia.Presentation.Pages;
 
 /// <summary>
-/// The crosshair page's own questions and program picker, built from <c>CrosshairViewModel.13.cs</c>, which comes from
+/// The crosshair page's own questions, built from <c>CrosshairViewModel.13.cs</c>, which comes from
 /// another revision of this page and is left out of the build.
 /// </summary>
 public sealed partial class CrosshairViewModel
 {
-    /// <summary>
-    /// Asks the user for a program on their machine and offers its game in the profile
-    /// control's pick list. A game that already has a profile is only reported.
-    /// </summary>
-    public async Task PickProfileProgramAsync()
-    {
-        // Without a file service there is no picker, so nothing happens.
-        if (Files == null) return;
-        var path = await Files.PickProgramAsync();
-        // A cancelled pick returns null and changes nothing.
-        if (path == null) return;
-        // The file name is made canonical so profile lookup and the game choices compare the same
-        // form.
-        var program = GamePrograms.Canonical(DrsTarget.FileNameOf(path));
-        if (CrosshairGameProfiles.For(Current.GameProfiles, program) is { } existing)
-        {
-            ProfileMessage = Loc.T($"{existing.Name} already has its own crosshair. Change it in the list.");
-            return;
-        }
-        // Programs match case-insensitively; an unknown program gets a new choice named after it.
-        var game = GameChoices.FirstOrDefault(g => g.Programs.Contains(program, StringComparer.OrdinalIgnoreCase))
-            ?? new CrosshairGameChoice(CrosshairGameProfiles.NameOf(program), [program]);
-        // A new choice goes to the top of the list so it is easy to see; an existing one keeps its
-        // place.
-        if (!GameChoices.Contains(game)) GameChoices.Insert(0, game);
-        NewProfileGame = game;
-    }
-
     /// <summary>Asks before a crosshair is deleted; true when there is no dialog to ask with.</summary>
     async Task<bool> ConfirmDeleteAsync(CrosshairTileViewModel tile)
     {

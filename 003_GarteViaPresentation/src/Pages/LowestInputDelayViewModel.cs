@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using GarteVia.Core;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Licensing;
 using GarteVia.Core.SystemModel;
@@ -172,7 +173,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
                 TweakStatusKind.AlreadySetByWindows => Loc.T("On (already set on this PC)"),
                 _ => global.IsChecking ? Loc.T("Checking…") : Loc.T("Off"),
             };
-        HoldState = _hold.Level != TimerHoldLevel.Off ? Loc.T($"{_hold.HeldText} while Combo's Tweaks is open") : Loc.T("Off");
+        HoldState = _hold.Level != TimerHoldLevel.Off ? Loc.T($"{_hold.HeldText} while {ProductInfo.Name} is open") : Loc.T("Off");
         // The startup line counts as on only when there is an undo. A startup task that this tool
         // did not create shows as Off.
         StartupState = startup?.HasUndo == true ? Loc.T("On (tray at sign-in)") : Loc.T("Off");

@@ -19,7 +19,7 @@ public static class LanguageChoice
 
         // An accepted EULA version above zero marks an existing install even with no language
         // saved, so it is never asked.
-        return saved.Language is null && saved.AcceptedEulaVersion == 0 && !afterUpdate && offered.Count > 1;
+        return string.IsNullOrEmpty(saved.Language) && saved.AcceptedEulaVersion == 0 && !afterUpdate && offered.Count > 1;
     }
 
     /// <summary>

@@ -449,7 +449,7 @@ public sealed class UiConfirmationService : IConfirmationService
 
         // The count is formatted in the current culture, so it matches the user's number format
         // inside the button text.
-        var count = plan.Tweaks.Count.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        var count = plan.ChangeCount.ToString(System.Globalization.CultureInfo.CurrentCulture);
 
         // These two profiles return early with their own title and button. The general title logic
         // below never sees them.
@@ -523,8 +523,8 @@ public sealed class UiConfirmationService : IConfirmationService
             all,
             sections,
             undo
-                ? Loc.T(plan.Tweaks.Count, $"Undo {count} change", $"Undo {count} changes")
-                : Loc.T(plan.Tweaks.Count, $"Apply {count} change", $"Apply {count} changes"),
+                ? Loc.T(plan.ChangeCount, $"Undo {count} change", $"Undo {count} changes")
+                : Loc.T(plan.ChangeCount, $"Apply {count} change", $"Apply {count} changes"),
             null,
             Loc.T("Cancel"),
             false,

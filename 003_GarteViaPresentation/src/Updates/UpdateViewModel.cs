@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using GarteVia.Core;
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Localization;
@@ -539,7 +540,7 @@ public sealed partial class UpdateViewModel : ObservableObject
         Steps.Clear();
         var download = new UpdateStepRow { Text = Loc.T($"Downloading {offer.Version}") };
         var install = new UpdateStepRow { Text = Loc.T("Putting it in place") };
-        var restart = new UpdateStepRow { Text = Loc.T("Restarting Combo's Tweaks") };
+        var restart = new UpdateStepRow { Text = Loc.T($"Restarting {ProductInfo.Name}") };
         Steps.Add(download);
         Steps.Add(install);
         Steps.Add(restart);
@@ -549,7 +550,7 @@ public sealed partial class UpdateViewModel : ObservableObject
         // A data folder someone else made could hold a planted file, so nothing is run from it.
         if (!_sources.DataFolderTrusted())
         {
-            _log.Warn("Update: the data folder isn't one Combo's Tweaks made, so nothing is downloaded into it.");
+            _log.Warn($"Update: the data folder isn't one {ProductInfo.Name} made, so nothing is downloaded into it.");
             Fail(download, Loc.T("Couldn't update here. Download the new version from the website instead. Nothing was changed."));
             return;
         }

@@ -1,3 +1,4 @@
+using GarteVia.Core;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Licensing;
 using GarteVia.Core.Localization;
@@ -62,7 +63,7 @@ public sealed class PlanEnd(
                 Loc.T($"Buy {plan}"),
                 graceOver ? null : Loc.T("Undo them now"),
                 graceOver ? Loc.T("Undo them now") : Loc.T("Not now"),
-                Footer: graceOver ? null : [Loc.T($"If you don't buy {plan} by {until}, they're undone the next time you open Combo's Tweaks.")]), CancellationToken.None);
+                Footer: graceOver ? null : [Loc.T($"If you don't buy {plan} by {until}, they're undone the next time you open {ProductInfo.Name}.")]), CancellationToken.None);
             // Closing the dialog or pressing Not now before the deadline changes nothing; the next
             // check asks again.
             if (outcome.Button == DialogButton.Primary)

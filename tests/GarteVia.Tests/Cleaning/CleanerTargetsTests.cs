@@ -1,5 +1,8 @@
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Cleaning;
+using GarteVia.Core.Engine;
+using GarteVia.Core.Journal;
+using GarteVia.Core.Licensing;
 using GarteVia.Core.SystemModel;
 using GarteVia.Tests.Fakes;
 
@@ -32,5 +35,20 @@ public class CleanerTargetsTests
         Assert.Equal(
             [@"C:\Windows\Temp\link", @"C:\Windows\Temp\link\elsewhere.dat", @"C:\Windows\Temp\locked.tmp", @"C:\Windows\Temp\new.log"],
             files.Paths.Select(p => p.Value).Where(p => p.StartsWith(@"C:\Windows\Temp\")).Order());
+    }
+
+    [Fact]
+    public async Task A_per_user_target_is_blocked_when_run_from_another_account()
+    {
+        var system = SystemInfoBuilder.Build(GamingDesktop.Facts with { Session = GamingDesktop.Facts.Session with { InteractiveUserSid = "S-1-5-21-2" } });
+        var (machine, seams, store, paths) = (new FakeMachine(), new FakeEngineSeams(), new MemoryAppDataStore(), new AppPaths(new FakeKnownFolders()));
+        var engine = new TweakEngine(new EngineDependencies([], () => system, machine, machine, new JournalStore(store, paths, TimeProvider.System),
+            seams, seams, seams, LicenceService.ForThisBuild(store, paths, TimeProvider.System), seams, TimeProvider.System, "S-1-5-21-1"));
+        var files = new FakeFiles();
+
+        var plans = await engine.PlanActionsAsync(CleanerTargets.Create(files, files, new FakeKnownFolders(), new RegistryServicingState(machine), TimeProvider.System), default);
+
+        Assert.Equal(TweakEngine.PerUserMismatchTextPublic, plans.Single(p => p.Id == "clean.user-temp").Blocker);
+        Assert.NotEqual(TweakEngine.PerUserMismatchTextPublic, plans.Single(p => p.Id == "clean.windows-temp").Blocker);
     }
 }

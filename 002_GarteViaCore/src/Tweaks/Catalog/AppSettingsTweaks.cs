@@ -64,7 +64,7 @@ public static class AppSettingsTweaks
             ShortDescription = "Starts Combo's Tweaks in the tray when you sign in. Off unless you turn it on in Settings.",
             Details = new TweakDetails(
                 WhatItChanges: @"One startup entry for your account: HKCU\Software\Microsoft\Windows\CurrentVersion\Run › GarteVia = ""…\GarteVia.exe"" --tray.",
-                Why: "So Combo's Tweaks is one click away in the tray after you sign in.",
+                Why: "So GarteVia is one click away in the tray after you sign in.",
                 HowToUndo: "Turn Start with Windows off in Settings: the startup entry is removed.",
                 SideEffects: [new SideEffect(SideEffectKind.Other, "A small tray icon after you sign in. It starts without administrator rights and changes nothing by itself.")],
                 HonestyNote: "Keep GarteVia.exe where it is: the entry points to this file."),

@@ -26,7 +26,7 @@ public static class FpsTweaks
 
     /// <summary>
     /// A copy of the hidden Ultimate Performance plan, made active. One power plan is active at a
-    /// time, so it shares its group with Combo's Desktop and Laptop plans.
+    /// time, so it shares its group with GarteVia's Desktop and Laptop plans.
     /// </summary>
     public static FixedChangeTweak UltimatePerformance { get; } = new()
     {
@@ -46,7 +46,7 @@ public static class FpsTweaks
             "Switch the tweak off: the plan you had before is active again and the copy is deleted.",
             [new SideEffect(SideEffectKind.MorePower, "The processor uses more power and runs warmer, also when the PC is idle."),
              new SideEffect(SideEffectKind.Battery, "On a laptop the battery runs down much faster.")],
-            "Most games gain little on a fast desktop. Don't use it on a laptop: use Combo's Laptop plan instead."),
+            "Most games gain little on a fast desktop. Don't use it on a laptop: use the Laptop plan instead."),
         Impact = Impact.Situational,
         Risk = Risk.Safe,
         LaptopRisk = Risk.Moderate,

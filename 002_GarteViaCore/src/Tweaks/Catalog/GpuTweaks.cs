@@ -40,7 +40,7 @@ public static class GpuTweaks
         Details = new TweakDetails(
             "NVIDIA's Base Profile, through the driver's own settings API. Desktop: Low latency mode On, Power management mode " +
             "Prefer maximum performance, Shader cache size Unlimited. Laptop: Low latency mode On only. A copy of all your NVIDIA " +
-            "profiles is saved to Combo's Tweaks' backups folder first.",
+            "profiles is saved to GarteVia's backups folder first.",
             "Games without their own settings for these use the Base Profile's values.",
             "Switch the tweak off: each setting goes back to what it was.",
             [new SideEffect(SideEffectKind.MorePower, "Desktop: the graphics card keeps its clocks up while a game runs, so it uses more power.")],

@@ -24,7 +24,7 @@ public static class NetworkToolTweaks
         ShortDescription = "Marks your game's network traffic as high priority, so a router with QoS sends it first when the connection is busy.",
         Details = new TweakDetails(
             "One Group Policy QoS policy per game program you pick: HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\QoS\\" +
-            "Combo's Tweaks <program> › DSCP Value = 46 (Expedited Forwarding) for all its outgoing traffic, and " +
+            GameQosTweak.KeyPrefix + "<program> › DSCP Value = 46 (Expedited Forwarding) for all its outgoing traffic, and " +
             "HKLM\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\QoS › Do not use NLA = 1 so the policy applies on every network.",
             "When someone else is downloading or streaming, a router that honours DSCP sends your game's packets first.",
             "Switch the game off on Network › Network Priority and restart: its policy is removed.",

@@ -153,7 +153,7 @@ public static class QolTweaks
         Benefit = TweakBenefit.CleanerWindows,
         Risk = Risk.Safe,
         Restart = RestartKind.SignOut,
-        Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference | TweakFlags.RequiresWindows11,
+        Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.PersonalPreference,
         Added = Added,
         Keywords = ["right-click", "context menu", "show more options", "classic menu", "Windows 11"],
         AppliesWhen = s => s.Os.IsWin11
@@ -431,8 +431,8 @@ public static class QolTweaks
         Name = "Combo's Tweaks wallpaper",
         ShortDescription = "Sets one of four wallpapers made for Combo's Tweaks. Undo puts your own picture back.",
         Details = new(
-            WhatItChanges: @"HKCU\Control Panel\Desktop › Wallpaper = the picture you pick (in Combo's Tweaks' data folder, C:\ProgramData\GarteVia\wallpapers), WallpaperStyle = ""10"" (Fill) and TileWallpaper = ""0"", then shows it straight away.",
-            Why: "Dark, calm backgrounds made for gaming PCs, in Combo's Tweaks' colours.",
+            WhatItChanges: @"HKCU\Control Panel\Desktop › Wallpaper = the picture you pick (in GarteVia's data folder, C:\ProgramData\GarteVia\wallpapers), WallpaperStyle = ""10"" (Fill) and TileWallpaper = ""0"", then shows it straight away.",
+            Why: "Dark, calm backgrounds made for gaming PCs, in GarteVia's colours.",
             HowToUndo: "Switch the tweak off: your previous picture, its fit and tiling come back straight away.",
             SideEffects: [new(SideEffectKind.Appearance, "Your desktop picture changes.")],
             HonestyNote: "Only offered when your background is a picture (not a slideshow or Windows Spotlight), so Undo can put yours back exactly."),

@@ -78,7 +78,7 @@ public static class TimerTweaks
             ShortDescription = "Starts Combo's Tweaks minimised to the tray when you sign in, to keep the timer held.",
             Details = new TweakDetails(
                 WhatItChanges: @"One startup entry for your account: HKCU\Software\Microsoft\Windows\CurrentVersion\Run › GarteVia.TimerHold = ""…\GarteVia.exe"" --tray --hold <value>. It starts without administrator rights and only holds the timer.",
-                Why: "Without it, the timer is only held while you have Combo's Tweaks open.",
+                Why: "Without it, the timer is only held while you have GarteVia open.",
                 HowToUndo: "Release or Turn it all off (Advanced › Timer Resolution), or Undo everything: the startup entry is removed and a running tray copy closes.",
                 SideEffects: [
                     new SideEffect(SideEffectKind.MorePower, "The finer timer stays on all the time you're signed in: slightly more power use and heat."),
@@ -89,7 +89,7 @@ public static class TimerTweaks
             Risk = Risk.Safe,
             // No admin: the Run value sits under HKCU, and the live hold is a per-process API on the medium integrity
             // tray process.
-            Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser | TweakFlags.RequiresWindows11,
+            Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.PerUser,
             Keywords = ["timer", "timer resolution", "tray", "startup"],
             AppliesWhen = s => s.Os.IsWin11
                 ? Applicability.Yes
