@@ -98,7 +98,7 @@ internal sealed class CliEngines : ICliEngineFactory
         var paths = Paths;
         var store = new Platform.Files.AppDataStore(paths);
         var session = _system.Value.Facts.Session;
-        return new TweakEngine(new EngineDependencies(TweakCatalog.All, System, reader, writer, new JournalStore(store, paths, time),
+        return new TweakEngine(new EngineDependencies(TweakCatalog.All, System, reader, readOnly ? null : writer, new JournalStore(store, paths, time),
             new EngineLock(), confirmations, new RestorePointService(), LicenceService.ForThisBuild(store, paths, time), new BootTimeProvider(),
             time, session.InteractiveUserSid ?? session.ProcessUserSid, new Platform.Logging.FileEngineLog(paths, time),
             // The one switch that lifts the Windows Server check, for a dry run that asked.

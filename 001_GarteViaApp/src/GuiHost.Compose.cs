@@ -61,7 +61,7 @@ internal static partial class GuiHost
         var snackbar = new SnackbarService();
         snackbar.SetSnackbarPresenter(window.SnackbarPresenterControl);
         var timer = new WindowsTimer();
-        var games = new GameActivityMonitor();
+        var games = new GameActivityMonitor(reader);
         games.Start();
         var images = new CrosshairImageStore(store, paths);
         Controls.CrosshairCanvas.Images = images;

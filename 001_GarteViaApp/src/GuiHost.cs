@@ -55,6 +55,8 @@ internal static partial class GuiHost
         var notes = DataDirectory.CopyBackFromSetAside(paths);
 
         var settings = new SettingsStore(new AppDataStore(paths), paths);
+        // The crosshair changes the tray saved in its own file are taken over before the settings are read.
+        CrosshairTrayChanges.Adopt(settings, new AppDataStore(paths), new AppDataStore(), paths);
         var current = settings.Load();
 
         var themes = new WpfThemeService();

@@ -302,7 +302,7 @@ internal static class TrayHost
                 ShowInTaskbar = false, ShowActivated = false,
                 Title = "Combo Crosshair",
             };
-            var games = new GameActivityMonitor();
+            var games = new GameActivityMonitor(Platform.Engine.EngineFiles.Connect(paths).Reader);
             var page = new CrosshairViewModel(changes, new LicencePlan(licence), new Services.WpfCrosshairOverlay(window))
             {
                 Images = Controls.CrosshairCanvas.Images,

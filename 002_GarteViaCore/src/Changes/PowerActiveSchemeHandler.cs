@@ -22,9 +22,9 @@ public sealed class PowerActiveSchemeHandler : ChangeHandler<PowerActiveSchemeCh
     protected override JsonNode Capture(PowerActiveSchemeChange spec, IMachineReader machine) =>
         new JsonObject { ["active"] = machine.Power.GetActiveScheme().ToString() };
 
-    /// <summary>The copy carries the tag as its description, which is how it is recognised.</summary>
+    /// <summary>The copy carries the tag as its description, which is how it is recognised; a plan without a description isn't ours.</summary>
     protected override bool IsApplied(PowerActiveSchemeChange spec, IMachineReader machine) =>
-        machine.Power.ReadDescription(machine.Power.GetActiveScheme()).Contains(spec.Tag, StringComparison.Ordinal);
+        machine.Power.ReadDescription(machine.Power.GetActiveScheme())?.Contains(spec.Tag, StringComparison.Ordinal) == true;
 
     protected override bool MatchesOriginal(PowerActiveSchemeChange spec, JsonNode original, IMachineReader machine) =>
         machine.Power.GetActiveScheme() == Guid.Parse(original["active"]!.GetValue<string>());

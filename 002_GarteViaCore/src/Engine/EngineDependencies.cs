@@ -16,7 +16,7 @@ public sealed record EngineDependencies(
     IReadOnlyList<ITweak> Tweaks,
     Func<SystemInfo> System,
     IMachineReader Reader,
-    IMachineWriter Writer,
+    IMachineWriter? Writer,
     JournalStore Journal,
     IEngineLock Lock,
     IConfirmationService Confirmations,

@@ -17,8 +17,8 @@ public interface IGameFileReader
     WinPath? ProgramFiles => null;
 
     /// <param name="file">Absolute path on the user's drive.</param>
-    /// <returns>The file's bytes.</returns>
-    byte[] ReadAllBytes(WinPath file);
+    /// <returns>The file's bytes; null when the file isn't there.</returns>
+    byte[]? ReadAllBytes(WinPath file);
 
     /// <summary>True if <paramref name="file"/> exists.</summary>
     bool FileExists(WinPath file);

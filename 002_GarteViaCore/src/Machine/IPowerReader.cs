@@ -13,8 +13,8 @@ public interface IPowerReader
     IReadOnlyList<PowerSchemeInfo> ListSchemes();
     /// <summary>The AC and DC values of one setting, or null if it cannot be read.</summary>
     (uint Ac, uint Dc)? ReadIndex(Guid scheme, Guid subgroup, Guid setting);
-    /// <summary>Returns the text Windows stores.</summary>
-    string ReadDescription(Guid scheme);
+    /// <summary>Returns the text Windows stores; null for a plan without one.</summary>
+    string? ReadDescription(Guid scheme);
     /// <summary>
     /// False for schemes with no Windows default, such as a copy, so RestoreDefaultScheme must not
     /// be offered for them.

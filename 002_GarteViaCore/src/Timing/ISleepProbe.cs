@@ -1,6 +1,6 @@
 namespace GarteVia.Core.Timing;
 
-/// <summary>One observed <c>Sleep(1)</c> oversleep, in ms.</summary>
+/// <summary>How long one <c>Sleep(1)</c> took in all, in ms.</summary>
 public interface ISleepProbe
 {
     /// <summary>

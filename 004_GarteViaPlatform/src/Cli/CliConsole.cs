@@ -48,11 +48,12 @@ public sealed partial class CliConsole : ICliHost, IDisposable
         _console = mode == CliMode.Silent
             ? TextWriter.Null
             : new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
-        Error = mode == CliMode.Silent
-            ? TextWriter.Null
-            : new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)) { AutoFlush = true };
         if (outPath is not null)
             _file = new StreamWriter(Path.GetFullPath(outPath), false, new UTF8Encoding(false));
+        // With no console at all, errors go to the --out file with the rest.
+        Error = mode == CliMode.Silent
+            ? _file ?? TextWriter.Null
+            : new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)) { AutoFlush = true };
         Out = _file ?? _console;
     }
 

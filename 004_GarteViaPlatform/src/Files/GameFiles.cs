@@ -14,7 +14,11 @@ public sealed class GameFiles(IKnownFolders known) : IGameFileReader, IGameFileW
 
     public WinPath? ProgramFiles => known.ProgramFiles;
 
-    public byte[] ReadAllBytes(WinPath file) => File.ReadAllBytes(file.Value);
+    public byte[]? ReadAllBytes(WinPath file)
+    {
+        try { return File.ReadAllBytes(file.Value); }
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { return null; }
+    }
 
     public bool FileExists(WinPath file) => File.Exists(file.Value);
 

@@ -5,7 +5,7 @@ using GarteVia.Core.Timing;
 namespace GarteVia.Platform.Timing;
 
 /// <summary>
-/// The system timer through ntdll, in the 100 ns units it counts in, and the oversleep of one
+/// The system timer through ntdll, in the 100 ns units it counts in, and the whole time of one
 /// <c>Sleep(1)</c> timed with the stopwatch.
 /// </summary>
 public sealed partial class WindowsTimer : ITimerResolution, ISleepProbe
@@ -74,6 +74,6 @@ public sealed partial class WindowsTimer : ITimerResolution, ISleepProbe
     {
         var started = Stopwatch.GetTimestamp();
         Thread.Sleep(1);
-        return Stopwatch.GetElapsedTime(started).TotalMilliseconds - 1;
+        return Stopwatch.GetElapsedTime(started).TotalMilliseconds;
     }
 }

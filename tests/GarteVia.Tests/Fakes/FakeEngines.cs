@@ -1,6 +1,7 @@
 using GarteVia.Core.Cli;
 using GarteVia.Core.Engine;
 using GarteVia.Core.SystemModel;
+using GarteVia.Core.Timing;
 
 namespace GarteVia.Tests.Fakes;
 
@@ -13,4 +14,8 @@ public sealed class FakeEngines(Func<IConfirmationService, TweakEngine> create, 
     public SystemInfo System() => system;
 
     public bool EulaAccepted => true;
+
+    public ITimerResolution? Timer { get; init; }
+
+    public ISleepProbe? SleepProbe { get; init; }
 }

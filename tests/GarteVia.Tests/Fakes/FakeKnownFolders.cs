@@ -2,7 +2,7 @@ using GarteVia.Core.Abstractions;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>The usual Windows folders, with nobody signed in.</summary>
+/// <summary>The usual Windows folders, with nobody signed in unless a test says who.</summary>
 public sealed class FakeKnownFolders : IKnownFolders
 {
     public WinPath ProgramData => WinPath.Parse(@"C:\ProgramData");
@@ -11,5 +11,5 @@ public sealed class FakeKnownFolders : IKnownFolders
 
     public WinPath Windows => WinPath.Parse(@"C:\Windows");
 
-    public UserProfilePaths? InteractiveUser => null;
+    public UserProfilePaths? InteractiveUser { get; init; }
 }

@@ -3,7 +3,7 @@ using GarteVia.Core.Machine;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>A machine whose registry lives in memory; every other part of it is out of reach.</summary>
+/// <summary>A machine whose registry lives in memory, with the power and game file readers a test gives it; every other part of it is out of reach.</summary>
 public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
 {
     private readonly HashSet<RegistryPath> _keys = [];
@@ -46,12 +46,12 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     IRegistryReader IMachineReader.Registry => this;
     IRegistryWriter IMachineWriter.Registry => this;
 
-    public IPowerReader Power => throw new NotSupportedException();
+    public IPowerReader Power { get; set; } = null!;
     public INetworkAdapterReader Network => throw new NotSupportedException();
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();
-    public IGameFileReader GameFiles => throw new NotSupportedException();
+    public IGameFileReader GameFiles { get; set; } = null!;
     public INvidiaSettingsReader Nvidia => throw new NotSupportedException();
     public IDisplayReader Displays => throw new NotSupportedException();
     public IScheduledTaskReader ScheduledTasks => throw new NotSupportedException();

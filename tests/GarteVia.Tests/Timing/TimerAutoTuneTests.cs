@@ -17,7 +17,7 @@ public class TimerAutoTuneTests
     public async Task The_steadiest_accepted_value_wins_and_the_timer_is_let_go()
     {
         // 0.500 is quicker on average but jumps about; 0.510 is refused.
-        var timer = new FakeTimer(new() { [0.500] = [0.9, 1.5], [0.507] = [1.1] });
+        var timer = new FakeTimer(new() { [0.500] = [1.0, 1.1], [0.507] = [1.1] });
 
         var result = await TimerAutoTune.RunAsync(timer, timer, 10, null, [0.500, 0.507, 0.510], CancellationToken.None);
 
