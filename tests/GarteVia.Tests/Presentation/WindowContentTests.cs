@@ -30,7 +30,7 @@ public class WindowContentTests
     public async Task The_wallpaper_can_apply_once_start_up_has_put_its_picture_on_disk()
     {
         var rig = new GuiRig();
-        rig.Machine.Files = new StoreFiles(rig.Store);
+        rig.Machine.GameFiles = new StoreFiles(rig.Store);
         var shell = rig.Shell();
         var context = new TweakContext(rig.Desktop.Current!, rig.Machine, "nebula", AppData: rig.Paths.Root);
         Assert.NotNull(WallpaperTweak.WhyNot(context));
@@ -59,7 +59,7 @@ public class WindowContentTests
     private sealed class StoreFiles(MemoryAppDataStore store) : IGameFileReader
     {
         public UserProfilePaths InteractiveUser => throw new NotSupportedException();
-        public byte[] ReadAllBytes(WinPath file) => store.Files[file];
+        public byte[]? ReadAllBytes(WinPath file) => store.Files[file];
         public bool FileExists(WinPath file) => store.Exists(file);
         public bool AnyProcessRunning(IReadOnlyList<string> processNames) => false;
     }
