@@ -59,7 +59,7 @@ public sealed partial class TweakEngine
             // Each change is probed separately, so 2 of 3 applied gives Partial and 0 of
             // 3 gives NotApplied.
             int done = spec.Count(s => HandlerFor(s).IsApplied(s, _d.Reader));
-            var kind = done == spec.Count && spec.Count > 0 ? TweakStatusKind.Applied
+            var kind = done == spec.Count && spec.Count > 0 ? TweakStatusKind.AlreadySetByWindows
                      : done > 0 ? TweakStatusKind.Partial : TweakStatusKind.NotApplied;
             return new TweakStatusResult(tweak.Id, new TweakStatus(kind, null), finishUpdate, false, note, null);
         }

@@ -11,7 +11,7 @@ namespace GarteVia.Core.Hardware;
 /// </summary>
 public static class DriverChange
 {
-    /// <summary>True when the tweak has an undo, is applied, is not retired, is marked to be redone after a driver update, and has no choice.</summary>
+    /// <summary>True when the tweak has an undo, was changed back outside the app, is not retired, is marked to be redone after a driver update, and has no choice.</summary>
     public static bool NeedsRedo(ITweak tweak, TweakStatusKind status, bool hasUndo)
     {
         // Every condition must hold, so a tweak with a choice or without an undo is never offered
@@ -21,7 +21,7 @@ public static class DriverChange
             && !RetiredTweaks.IsRetired(tweak)
             && tweak.Warnings.HasFlag(TweakWarnings.RedoAfterDriverUpdate)
             && tweak.Choice is null
-            && status is TweakStatusKind.Applied or TweakStatusKind.ChangedOutsideApp;
+            && status is TweakStatusKind.ChangedOutsideApp;
     }
 
     /// <summary>True when the tweak sits on the GPU, potato graphics, or MSI tab.</summary>

@@ -64,7 +64,7 @@ public sealed partial class PotatoBackToNormalViewModel : ObservableObject, IUse
     public bool CanReset => !IsOn
         && _reset is { HasUndo: false, IsChecking: false, CanToggle: true }
         && _reset.StatusKind is
-            TweakStatusKind.Applied or TweakStatusKind.Partial or TweakStatusKind.AlreadySetByWindows;
+            TweakStatusKind.NotApplied or TweakStatusKind.Partial;
 
     /// <summary>Whether there is anything to tell the player, which decides how the card sits.</summary>
     public bool NeedsAttention => IsOn || CanReset;

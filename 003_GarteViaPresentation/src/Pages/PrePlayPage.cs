@@ -163,9 +163,9 @@ public sealed partial class PrePlayViewModel : ObservableObject
                 Presentation.Services.Background.ReadTimeout);
             // Rows are replaced in one assignment, so HasRows and the list change together.
             Rows = checks.Select(Row).ToList();
-            // Both Warning and Info count toward the summary; only checks with other
+            // Both Warning and Tip count toward the summary; only checks with other
             // statuses count as all set.
-            int notes = checks.Count(c => c.Status is CheckStatus.Warning or CheckStatus.Info);
+            int notes = checks.Count(c => c.Status is CheckStatus.Warning or CheckStatus.Tip);
             Summary = notes == 0
                 ? Loc.T("All set: nothing to change before you play.")
                 : Loc.T(notes, $"{notes} thing worth a look before you play.", $"{notes} things worth a look before you play.");

@@ -3,8 +3,8 @@ using GarteVia.Core.Machine;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>A machine whose registry lives in memory; every other part of it is out of reach.</summary>
-public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
+/// <summary>A machine whose registry lives in memory, with the few reads in FakeMachine.Reads.cs; every other part of it is out of reach.</summary>
+public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
 {
     private readonly HashSet<RegistryPath> _keys = [];
     private readonly Dictionary<(RegistryPath Key, string Name), RegistryValue> _values = [];
@@ -46,14 +46,14 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     IRegistryReader IMachineReader.Registry => this;
     IRegistryWriter IMachineWriter.Registry => this;
 
-    public IPowerReader Power => throw new NotSupportedException();
+    public IPowerReader Power => this;
     public INetworkAdapterReader Network => throw new NotSupportedException();
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();
-    public IGameFileReader GameFiles => throw new NotSupportedException();
-    public INvidiaSettingsReader Nvidia => throw new NotSupportedException();
-    public IDisplayReader Displays => throw new NotSupportedException();
+    public IGameFileReader GameFiles => this;
+    public INvidiaSettingsReader Nvidia => this;
+    public IDisplayReader Displays => this;
     public IScheduledTaskReader ScheduledTasks => throw new NotSupportedException();
     public ITcpSettingsReader Tcp => throw new NotSupportedException();
     public IStorageSettingsReader Storage => throw new NotSupportedException();
