@@ -1,11 +1,8 @@
 using GarteVia.Core.Abstractions;
 using GarteVia.Core.Cli;
-using GarteVia.Core.Engine;
-using GarteVia.Core.Journal;
-using GarteVia.Core.Licensing;
-using GarteVia.Core.SystemModel;
 using GarteVia.Core.Tweaks;
 using GarteVia.Tests.Fakes;
+using GarteVia.Tests.Presentation;
 
 namespace GarteVia.Tests.Cli;
 
@@ -15,17 +12,15 @@ public class CliApplyTests
 {
     private static readonly RegistryPath Key = RegistryPath.Parse(@"HKCU\System\GameConfigStore");
 
-    private readonly FakeMachine _machine = new();
+    private readonly FakeMachine _machine;
     private readonly CliApplication _app;
 
     public CliApplyTests()
     {
+        var rig = new GuiRig([.. TweakCatalog.All]);
+        _machine = rig.Machine;
         _machine.SetValue(Key, "GameDVR_Enabled", new RegistryValue.DWord(1));
-        var (seams, store, paths) = (new FakeEngineSeams(), new MemoryAppDataStore(), new AppPaths(new FakeKnownFolders()));
-        var system = SystemInfoBuilder.Build(GamingDesktop.Facts);
-        _app = new CliApplication(engines: new FakeEngines(confirmations => new TweakEngine(new EngineDependencies(TweakCatalog.All,
-            () => system, _machine, _machine, new JournalStore(store, paths, TimeProvider.System), seams, confirmations, seams,
-            LicenceService.ForThisBuild(store, paths, TimeProvider.System), seams, TimeProvider.System, "S-1-5-21-1")), system));
+        _app = new CliApplication(engines: rig.Cli());
     }
 
     private (int Code, string Out, string Error) Run(params string[] args)

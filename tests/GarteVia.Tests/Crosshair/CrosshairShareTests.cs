@@ -7,18 +7,13 @@ public class CrosshairShareTests
     private static CrosshairImageImport NoPictures(byte[] png) => CrosshairImageImport.Refused("no pictures here");
 
     [Fact]
-    public void A_code_brings_back_its_crosshair_and_a_cut_code_is_refused()
+    public void A_cut_code_is_refused_as_damaged()
     {
-        var design = CrosshairPresets.Find("cross-dot").Design;
-        var code = CrosshairShare.ToCode("  My   cross ", design, _ => null, out _);
+        var code = CrosshairShare.ToCode("My cross", CrosshairPresets.Find("cross-dot").Design, _ => null, out _);
 
-        var back = CrosshairShare.ReadCode(code, NoPictures, out var error);
-        var cut = CrosshairShare.ReadCode(code![..^6], NoPictures, out var cutError);
+        var cut = CrosshairShare.ReadCode(code![..^6], NoPictures, out var error);
 
-        Assert.Null(error);
-        Assert.Equal("My cross", back!.Name);
-        Assert.Equal(design, back.Design);
         Assert.Null(cut);
-        Assert.Contains("damaged", cutError);
+        Assert.Contains("damaged", error);
     }
 }

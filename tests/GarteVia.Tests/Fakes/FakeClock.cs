@@ -12,4 +12,12 @@ public sealed class FakeClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => DateTimeOffset.UnixEpoch.AddTicks(_ticks);
 
     public void Advance(TimeSpan by) => _ticks += by.Ticks;
+
+    /// <summary>A clock that reads <paramref name="now"/>.</summary>
+    public static FakeClock At(DateTimeOffset now)
+    {
+        var clock = new FakeClock();
+        clock.Advance(now - DateTimeOffset.UnixEpoch);
+        return clock;
+    }
 }

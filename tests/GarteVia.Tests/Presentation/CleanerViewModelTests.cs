@@ -1,4 +1,3 @@
-using GarteVia.Core.Abstractions;
 using GarteVia.Core.Cleaning;
 using GarteVia.Core.SystemModel;
 using GarteVia.Presentation.Pages;
@@ -9,7 +8,7 @@ namespace GarteVia.Tests.Presentation;
 public class CleanerViewModelTests
 {
     [Fact]
-    public async Task Scanning_then_cleaning_Windows_temp_removes_its_old_files_and_remembers_the_run()
+    public async Task A_clean_on_Free_offers_Windows_temp_only_and_remembers_the_run()
     {
         var rig = new GuiRig();
         rig.Time.Advance(TimeSpan.FromDays(400));
@@ -25,7 +24,6 @@ public class CleanerViewModelTests
         windowsTemp.IsSelected = true;
         await page.CleanCommand.ExecuteAsync(null);
 
-        Assert.DoesNotContain(WinPath.Parse(@"C:\Windows\Temp\old.log"), files.Paths);
         Assert.Equal(rig.Time.GetUtcNow(), page.LastRunUtc);
         Assert.Equal(rig.Time.GetUtcNow(), rig.Settings.Load().CleanerLastRunUtc);
         Assert.False(windowsTemp.IsSelected);

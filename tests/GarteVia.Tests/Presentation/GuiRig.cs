@@ -3,6 +3,7 @@ using GarteVia.Core.Actions;
 using GarteVia.Core.Engine;
 using GarteVia.Core.Journal;
 using GarteVia.Core.Licensing;
+using GarteVia.Core.SystemModel;
 using GarteVia.Core.Tweaks;
 using GarteVia.Core.Tweaks.Catalog;
 using GarteVia.Presentation;
@@ -18,8 +19,11 @@ internal sealed class GuiRig
 {
     public static readonly RegistryPath Key = RegistryPath.Parse(@"HKLM\SOFTWARE\GarteViaTest");
 
-    public FakeMachine Machine { get; } = new();
-    public MemoryAppDataStore Store { get; } = new();
+    private readonly ITweak[] _tweaks;
+    private readonly FakeEngineSeams _seams = new();
+
+    public FakeMachine Machine { get; }
+    public MemoryAppDataStore Store { get; }
     public AppPaths Paths { get; } = new(new FakeKnownFolders());
     public FakeDesktop Desktop { get; } = new(GamingDesktop.Facts);
     public FakeClock Time { get; } = new();
@@ -28,25 +32,43 @@ internal sealed class GuiRig
     public SettingsStore Settings { get; }
     public TweakCardStore Cards { get; }
 
-    public GuiRig(params ITweak[] tweaks)
+    public GuiRig(params ITweak[] tweaks) : this(new(), new(), tweaks) { }
+
+    private GuiRig(FakeMachine machine, MemoryAppDataStore store, ITweak[] tweaks)
     {
-        var seams = new FakeEngineSeams();
+        (Machine, Store, _tweaks) = (machine, store, tweaks);
         Licence = LicenceService.ForThisBuild(Store, Paths, TimeProvider.System);
-        Engine = new TweakEngine(new EngineDependencies(tweaks, () => Desktop.Current!, Machine, Machine,
-            new JournalStore(Store, Paths, TimeProvider.System), seams, seams, seams, Licence, seams, TimeProvider.System, "S-1-5-21-1"));
+        Engine = NewEngine(_seams);
         Settings = new SettingsStore(Store, Paths);
         Cards = new TweakCardStore(Engine, Desktop, new OperationRunner(), Licence, new ResultPresenter(Desktop),
             new ExtremeTweaksSetting(Settings, Engine), new ExperimentalTweaksSetting(Settings));
     }
 
-    /// <summary>The whole window's view models, as GuiComposition.Build composes them over this rig's engine.</summary>
-    public ShellViewModel Shell() => GuiComposition.Build(Engine, new GuiServices(Desktop, Desktop, Desktop, Desktop, Desktop, Store, Paths,
-        TimeProvider.System, Licence, Desktop, Desktop, new FakeUdpExchange(new FakeClock(), []),
-        new OneWayActions([], new NetworkRepairAction(Desktop, Desktop, () => Desktop.Current!, TimeProvider.System), new WinsockResetAction(Desktop)),
-        Desktop, new FakeKnownFolders()));
+    /// <summary>The app opened again on this rig's PC and data, with <paramref name="tweaks"/> as its catalogue.</summary>
+    public GuiRig Reopen(params ITweak[] tweaks) => new(Machine, Store, tweaks);
 
-    /// <summary>A registry tweak on General › Core that writes 0 over the value <paramref name="name"/>.</summary>
-    public static RegistryTweak Tweak(string name, Risk risk) => new()
+    /// <summary>The command line's engines over this rig's PC and data, as CliEngines builds them; <paramref name="system"/>
+    /// is what the command line reads of the PC (this rig's desktop unless given).</summary>
+    public FakeEngines Cli(SystemInfo? system = null) => new(NewEngine, system ?? Desktop.Current!);
+
+    private TweakEngine NewEngine(IConfirmationService confirmations) => new(new EngineDependencies(_tweaks, () => Desktop.Current!,
+        Machine, Machine, new JournalStore(Store, Paths, TimeProvider.System), _seams, confirmations, _seams, Licence, _seams,
+        TimeProvider.System, "S-1-5-21-1"));
+
+    /// <summary>The whole window's view models, as GuiComposition.Build composes them over this rig's engine;
+    /// <paramref name="with"/> changes the services the test needs.</summary>
+    public ShellViewModel Shell(Func<GuiServices, GuiServices>? with = null)
+    {
+        var s = new GuiServices(Desktop, Desktop, Desktop, Desktop, Desktop, Store, Paths,
+            TimeProvider.System, Licence, Desktop, Desktop, new FakeUdpExchange(new FakeClock(), []),
+            new OneWayActions([], new NetworkRepairAction(Desktop, Desktop, () => Desktop.Current!, TimeProvider.System), new WinsockResetAction(Desktop)),
+            Desktop, new FakeKnownFolders());
+        return GuiComposition.Build(Engine, with?.Invoke(s) ?? s);
+    }
+
+    /// <summary>A registry tweak on General › Core that writes 0 over the value <paramref name="name"/> (and over each
+    /// of <paramref name="more"/>).</summary>
+    public static RegistryTweak Tweak(string name, Risk risk, params string[] more) => new()
     {
         Id = TweakId.Parse("gen.test-" + name.ToLowerInvariant()),
         Category = TweakCategory.General,
@@ -56,6 +78,6 @@ internal sealed class GuiRig
         Details = new TweakDetails("", "", "", []),
         Impact = Impact.Small,
         Risk = risk,
-        Values = [RegistryTweak.DWord(Key.ToString(), name, 0)],
+        Values = [.. more.Prepend(name).Select(v => RegistryTweak.DWord(Key.ToString(), v, 0))],
     };
 }

@@ -57,14 +57,15 @@ public class ShellViewModelTests
     public async Task Start_runs_each_startup_work_item_once()
     {
         var shell = Shell();
-        var runs = new int[2];
+        var runs = new int[3];
         shell.StartupWork.Add(() => { runs[0]++; return Task.CompletedTask; });
         shell.StartupWork.Add(() => { runs[1]++; throw new InvalidOperationException("A failing item doesn't stop the rest."); });
+        shell.StartupWork.Add(() => { runs[2]++; return Task.CompletedTask; });
 
         await shell.StartAsync();
         shell.Shutdown();
 
-        Assert.Equal([1, 1], runs);
+        Assert.Equal([1, 1, 1], runs);
     }
 
     [Fact]
