@@ -3,7 +3,7 @@ using GarteVia.Core.Machine;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>A machine whose registry lives in memory; every other part of it is out of reach.</summary>
+/// <summary>A machine whose registry and game files live in memory; every other part of it is out of reach.</summary>
 public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
 {
     private readonly HashSet<RegistryPath> _keys = [];
@@ -51,7 +51,9 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();
-    public IGameFileReader GameFiles => throw new NotSupportedException();
+    /// <summary>The game files on this machine, in memory.</summary>
+    public FakeGameFiles Files { get; } = new();
+    public IGameFileReader GameFiles => Files;
     public INvidiaSettingsReader Nvidia => throw new NotSupportedException();
     public IDisplayReader Displays => throw new NotSupportedException();
     public IScheduledTaskReader ScheduledTasks => throw new NotSupportedException();
@@ -65,7 +67,7 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     IDeviceWriter IMachineWriter.Devices => throw new NotSupportedException();
     IBootElementWriter IMachineWriter.Boot => throw new NotSupportedException();
     IDnsWriter IMachineWriter.Dns => throw new NotSupportedException();
-    IGameFileWriter IMachineWriter.GameFiles => throw new NotSupportedException();
+    IGameFileWriter IMachineWriter.GameFiles => Files;
     INvidiaSettingsWriter IMachineWriter.Nvidia => throw new NotSupportedException();
     IScheduledTaskWriter IMachineWriter.ScheduledTasks => throw new NotSupportedException();
     ITcpSettingsWriter IMachineWriter.Tcp => throw new NotSupportedException();

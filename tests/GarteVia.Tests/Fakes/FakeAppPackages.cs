@@ -1,0 +1,13 @@
+using GarteVia.Core.Debloat;
+
+namespace GarteVia.Tests.Fakes;
+
+/// <summary>The Windows apps installed for the signed-in account; Windows removes any it is asked to.</summary>
+public sealed class FakeAppPackages(params InstalledPackage[] installed) : IAppPackages
+{
+    public List<InstalledPackage> Installed { get; } = [.. installed];
+
+    public IReadOnlyList<InstalledPackage> ListForCurrentUser() => Installed;
+
+    public bool RemoveForCurrentUser(string packageFullName) => Installed.RemoveAll(p => p.PackageFullName == packageFullName) > 0;
+}
