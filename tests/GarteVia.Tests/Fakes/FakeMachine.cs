@@ -3,7 +3,7 @@ using GarteVia.Core.Machine;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>A machine whose registry lives in memory, with the few reads in FakeMachine.Reads.cs or the power and game file readers a test gives it; every other part of it is out of reach.</summary>
+/// <summary>A machine whose registry and game files live in memory, with the few reads in FakeMachine.Reads.cs or the power and game file readers a test gives it; every other part of it is out of reach.</summary>
 public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
 {
     private readonly HashSet<RegistryPath> _keys = [];
@@ -51,7 +51,9 @@ public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegis
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();
-    public IGameFileReader GameFiles { get => field ?? this; set; }
+    /// <summary>The game files on this machine, in memory.</summary>
+    public FakeGameFiles Files { get; } = new();
+    public IGameFileReader GameFiles { get => field ?? Files; set; }
     public INvidiaSettingsReader Nvidia => this;
     public IDisplayReader Displays => this;
     public IScheduledTaskReader ScheduledTasks => throw new NotSupportedException();
@@ -65,7 +67,7 @@ public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegis
     IDeviceWriter IMachineWriter.Devices => throw new NotSupportedException();
     IBootElementWriter IMachineWriter.Boot => throw new NotSupportedException();
     IDnsWriter IMachineWriter.Dns => throw new NotSupportedException();
-    IGameFileWriter IMachineWriter.GameFiles => throw new NotSupportedException();
+    IGameFileWriter IMachineWriter.GameFiles => Files;
     INvidiaSettingsWriter IMachineWriter.Nvidia => throw new NotSupportedException();
     IScheduledTaskWriter IMachineWriter.ScheduledTasks => throw new NotSupportedException();
     ITcpSettingsWriter IMachineWriter.Tcp => throw new NotSupportedException();
