@@ -3,7 +3,7 @@ using GarteVia.Core.Machine;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>A machine whose registry lives in memory; every other part of it is out of reach.</summary>
+/// <summary>A machine whose registry, game files and graphics settings live in memory; every other part of it is out of reach.</summary>
 public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
 {
     private readonly HashSet<RegistryPath> _keys = [];
@@ -47,13 +47,19 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     IRegistryWriter IMachineWriter.Registry => this;
 
     public IPowerReader Power => throw new NotSupportedException();
-    public INetworkAdapterReader Network => throw new NotSupportedException();
+    /// <summary>The network adapters' drivers, when a test gives them.</summary>
+    public INetworkAdapterReader? Adapters { get; set; }
+    public INetworkAdapterReader Network => Adapters ?? throw new NotSupportedException();
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();
-    public IGameFileReader GameFiles => throw new NotSupportedException();
-    public INvidiaSettingsReader Nvidia => throw new NotSupportedException();
-    public IDisplayReader Displays => throw new NotSupportedException();
+    /// <summary>The game files on this machine, in memory.</summary>
+    public FakeGameFiles Files { get; } = new();
+    public IGameFileReader GameFiles => Files;
+    /// <summary>The NVIDIA driver's settings and the monitors, in memory.</summary>
+    public FakeGraphics Graphics { get; } = new();
+    public INvidiaSettingsReader Nvidia => Graphics;
+    public IDisplayReader Displays => Graphics;
     public IScheduledTaskReader ScheduledTasks => throw new NotSupportedException();
     public ITcpSettingsReader Tcp => throw new NotSupportedException();
     public IStorageSettingsReader Storage => throw new NotSupportedException();
@@ -65,7 +71,7 @@ public sealed class FakeMachine : IMachineReader, IMachineWriter, IRegistryReade
     IDeviceWriter IMachineWriter.Devices => throw new NotSupportedException();
     IBootElementWriter IMachineWriter.Boot => throw new NotSupportedException();
     IDnsWriter IMachineWriter.Dns => throw new NotSupportedException();
-    IGameFileWriter IMachineWriter.GameFiles => throw new NotSupportedException();
+    IGameFileWriter IMachineWriter.GameFiles => Files;
     INvidiaSettingsWriter IMachineWriter.Nvidia => throw new NotSupportedException();
     IScheduledTaskWriter IMachineWriter.ScheduledTasks => throw new NotSupportedException();
     ITcpSettingsWriter IMachineWriter.Tcp => throw new NotSupportedException();

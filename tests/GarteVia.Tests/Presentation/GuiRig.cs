@@ -39,11 +39,12 @@ internal sealed class GuiRig
             new ExtremeTweaksSetting(Settings, Engine), new ExperimentalTweaksSetting(Settings));
     }
 
-    /// <summary>The whole window's view models, as GuiComposition.Build composes them over this rig's engine.</summary>
-    public ShellViewModel Shell() => GuiComposition.Build(Engine, new GuiServices(Desktop, Desktop, Desktop, Desktop, Desktop, Store, Paths,
+    /// <summary>The whole window's view models, as GuiComposition.Build composes them over this rig's engine;
+    /// <paramref name="with"/> adds the optional seams a test needs.</summary>
+    public ShellViewModel Shell(Func<GuiServices, GuiServices>? with = null) => GuiComposition.Build(Engine, (with ?? (s => s))(new GuiServices(Desktop, Desktop, Desktop, Desktop, Desktop, Store, Paths,
         TimeProvider.System, Licence, Desktop, Desktop, new FakeUdpExchange(new FakeClock(), []),
         new OneWayActions([], new NetworkRepairAction(Desktop, Desktop, () => Desktop.Current!, TimeProvider.System), new WinsockResetAction(Desktop)),
-        Desktop, new FakeKnownFolders()));
+        Desktop, new FakeKnownFolders())));
 
     /// <summary>A registry tweak on General › Core that writes 0 over the value <paramref name="name"/>.</summary>
     public static RegistryTweak Tweak(string name, Risk risk) => new()
