@@ -47,7 +47,9 @@ public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegis
     IRegistryWriter IMachineWriter.Registry => this;
 
     public IPowerReader Power { get => field ?? this; set; }
-    public INetworkAdapterReader Network => throw new NotSupportedException();
+    /// <summary>The network adapters' drivers, when a test gives them.</summary>
+    public INetworkAdapterReader? Adapters { get; set; }
+    public INetworkAdapterReader Network => Adapters ?? throw new NotSupportedException();
     public IDeviceReader Devices => throw new NotSupportedException();
     public IBootElementReader Boot => throw new NotSupportedException();
     public IDnsReader Dns => throw new NotSupportedException();

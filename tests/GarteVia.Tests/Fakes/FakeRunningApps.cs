@@ -9,7 +9,7 @@ public sealed class FakeRunningApps(params RunningApp[] running) : IRunningApps
 
     public List<string> Reopened { get; } = [];
 
-    public IReadOnlyList<RunningApp> List() => Running;
+    public IReadOnlyList<RunningApp> List() => [.. Running];
 
     public bool RequestClose(int processId) => Running.RemoveAll(a => a.ProcessId == processId) > 0;
 
