@@ -40,7 +40,7 @@ public static class FpsTweaks
         ShortDescription = "Turns on Windows' own Ultimate Performance power plan: the processor stays at full speed and nothing waits to wake up.",
         Details = new TweakDetails(
             "A copy of Windows' hidden Ultimate Performance scheme (powercfg -duplicatescheme e9a42b02-d5df-448d-aa00-03f14749eb61), " +
-            "named \"Ultimate Performance (Combo's Tweaks)\", becomes the active power plan. Your own plans aren't changed.",
+            $"named \"Ultimate Performance ({ProductInfo.Name})\", becomes the active power plan. Your own plans aren't changed.",
             "Balanced lowers the processor's speed and parks cores when it's idle, and it takes a moment to speed up again. " +
             "Ultimate Performance never does, so frame times stay steadier when a game's load jumps.",
             "Switch the tweak off: the plan you had before is active again and the copy is deleted.",
@@ -62,7 +62,7 @@ public static class FpsTweaks
         ],
         Changes =
         [
-            new PowerActiveSchemeChange(UltimateTemplate, "Ultimate Performance (Combo's Tweaks)",
+            new PowerActiveSchemeChange(UltimateTemplate, $"Ultimate Performance ({ProductInfo.Name})",
                 PowerActiveSchemeChange.UltimateTag),
         ],
     };
