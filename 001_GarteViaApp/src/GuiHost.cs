@@ -54,9 +54,10 @@ internal static partial class GuiHost
         // what Load sees; the list is logged once the log exists.
         var notes = DataDirectory.CopyBackFromSetAside(paths);
 
-        var settings = new SettingsStore(new AppDataStore(paths), paths);
+        var data = new AppDataStore(paths);
+        var settings = new SettingsStore(data, paths);
         // The crosshair changes the tray saved in its own file are taken over before the settings are read.
-        CrosshairTrayChanges.Adopt(settings, new AppDataStore(paths), new AppDataStore(), paths);
+        CrosshairTrayChanges.Adopt(settings, data, new AppDataStore(), paths);
         var current = settings.Load();
 
         var themes = new WpfThemeService();

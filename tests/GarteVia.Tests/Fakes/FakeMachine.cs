@@ -3,7 +3,7 @@ using GarteVia.Core.Machine;
 
 namespace GarteVia.Tests.Fakes;
 
-/// <summary>A machine whose registry and game files live in memory, with the few reads in FakeMachine.Reads.cs or the power and game file readers a test gives it; every other part of it is out of reach.</summary>
+/// <summary>A machine whose registry and game files live in memory, with the few reads in FakeMachine.Reads.cs or the game file reader a test gives it; every other part of it is out of reach.</summary>
 public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegistryReader, IRegistryWriter
 {
     private readonly HashSet<RegistryPath> _keys = [];
@@ -46,7 +46,7 @@ public sealed partial class FakeMachine : IMachineReader, IMachineWriter, IRegis
     IRegistryReader IMachineReader.Registry => this;
     IRegistryWriter IMachineWriter.Registry => this;
 
-    public IPowerReader Power { get => field ?? this; set; }
+    public IPowerReader Power => this;
     /// <summary>The network adapters' drivers, when a test gives them.</summary>
     public INetworkAdapterReader? Adapters { get; set; }
     public INetworkAdapterReader Network => Adapters ?? throw new NotSupportedException();
