@@ -27,6 +27,9 @@ public static class AiPcSummary
         "Ultimate Performance (Combo's Tweaks)",
         "Combo's Desktop plan",
         "Combo's Laptop plan",
+        $"Ultimate Performance ({ProductInfo.Name})",
+        $"{ProductInfo.Name} Desktop plan",
+        $"{ProductInfo.Name} Laptop plan",
     };
 
     /// <summary>

@@ -1,6 +1,9 @@
+using GarteVia.Core;
 using GarteVia.Core.Ai;
+using GarteVia.Core.SystemModel;
 using GarteVia.Core.Tweaks;
 using GarteVia.Presentation.Pages;
+using GarteVia.Tests.Fakes;
 
 namespace GarteVia.Tests.Presentation;
 
@@ -48,5 +51,13 @@ public class AskAiViewModelTests
 
         Assert.Equal(AiAskingAs.Free, page.AskingAs);
         Assert.Equal(1, page.DailyLimit);
+    }
+
+    [Fact]
+    public void The_pc_summary_names_the_power_plan_the_app_made()
+    {
+        var system = SystemInfoBuilder.Build(GamingDesktop.Facts with { ActivePowerSchemeName = $"Ultimate Performance ({ProductInfo.Name})" });
+
+        Assert.Contains($"Power plan: Ultimate Performance ({ProductInfo.Name})", AiPcSummary.Build(system, []));
     }
 }
