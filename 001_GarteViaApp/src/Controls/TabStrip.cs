@@ -59,6 +59,8 @@ public sealed class TabStrip : ListBox
             _scroll.ScrollChanged += (_, _) => MoveUnderline(animate: false, onlyIfMoved: true);
         }
         _placed = false;
+        _lastX = double.NaN;
+        _lastWidth = double.NaN;
     }
 
     private void MoveUnderline(bool animate, bool onlyIfMoved = false)
