@@ -425,7 +425,7 @@ namespace GarteVia.Core.Crosshair
                     {
                         CrosshairLayerKind.Line or CrosshairLayerKind.Chevron => (Of(layer.Thickness), Of(layer.Thickness)),
                         CrosshairLayerKind.Dot => (Of(layer.Size), Of(layer.Size)),
-                        CrosshairLayerKind.Rectangle => (Of(layer.Length), Of(layer.Height)),
+                        CrosshairLayerKind.Rectangle => layer.Rotation % 180 == 90 ? (Of(layer.Height), Of(layer.Length)) : (Of(layer.Length), Of(layer.Height)),
                         _ => ImageBox(layer.Length, layer.Height, layer.Rotation) is var b ? (Of(b.Width), Of(b.Height)) : (0, 0)
                     };
                 }
