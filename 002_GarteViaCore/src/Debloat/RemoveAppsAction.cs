@@ -40,8 +40,10 @@ public sealed class RemoveAppsAction(
 
         foreach (var (app, package) in picked)
         {
-            // Cancelling stops before the next package, and records removed so far are never saved
-            // because the exception skips the store update.
+            // Cancelling stops before the next package, and records removed so far are saved
+            // before the exception skips the store update below.
+            if (cancellationToken.IsCancellationRequested && done.Count > 0)
+                removed.Add(done);
             cancellationToken.ThrowIfCancellationRequested();
 
             // The checks are repeated at run time because the picked list comes from the caller

@@ -9,5 +9,13 @@ public sealed class FakeAppPackages(params InstalledPackage[] installed) : IAppP
 
     public IReadOnlyList<InstalledPackage> ListForCurrentUser() => Installed;
 
-    public bool RemoveForCurrentUser(string packageFullName) => Installed.RemoveAll(p => p.PackageFullName == packageFullName) > 0;
+    /// <summary>Runs after each removal, for a test that cancels part way.</summary>
+    public Action? AfterRemove { get; init; }
+
+    public bool RemoveForCurrentUser(string packageFullName)
+    {
+        var removed = Installed.RemoveAll(p => p.PackageFullName == packageFullName) > 0;
+        AfterRemove?.Invoke();
+        return removed;
+    }
 }

@@ -49,6 +49,22 @@ public class DebloatPageTests
     }
 
     [Fact]
+    public async Task Apps_removed_before_a_cancel_stay_on_the_reinstall_list()
+    {
+        var cancel = new CancellationTokenSource();
+        var weather = new InstalledPackage("Microsoft.BingWeather", "Microsoft.BingWeather_4.0_x64__8wekyb3d8bbwe", "Microsoft.BingWeather_8wekyb3d8bbwe", false, false, false);
+        var news = new InstalledPackage("Microsoft.BingNews", "Microsoft.BingNews_4.0_x64__8wekyb3d8bbwe", "Microsoft.BingNews_8wekyb3d8bbwe", false, false, false);
+        var packages = new FakeAppPackages(weather, news) { AfterRemove = cancel.Cancel };
+        var removed = new RemovedAppsStore(new MemoryAppDataStore(), new AppPaths(new FakeKnownFolders()));
+        var action = new RemoveAppsAction(packages, [(BuiltInApps.Find(weather.Name)!, weather), (BuiltInApps.Find(news.Name)!, news)], removed, TimeProvider.System);
+
+        await Assert.ThrowsAsync<OperationCanceledException>(() => action.ExecuteAsync(cancel.Token));
+
+        Assert.Equal(weather.PackageFamilyName, Assert.Single(removed.Load()).PackageFamilyName);
+        Assert.Contains(news, packages.Installed);
+    }
+
+    [Fact]
     public async Task Uninstalling_an_MSI_program_on_Free_opens_the_upgrade_at_Plus()
     {
         var rig = new GuiRig();
