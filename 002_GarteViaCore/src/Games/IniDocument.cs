@@ -48,7 +48,7 @@ namespace GarteVia.Core.Games
             else if (bytes is [0xFF, 0xFE, ..])
             {
                 encoding = new UnicodeEncoding(
-                    false, false);
+                    false, true);
                 bom = true;
                 offset = 2;
             }

@@ -21,6 +21,14 @@ public class GameFilesTests
     }
 
     [Fact]
+    public void A_UTF16_settings_file_is_written_back_in_UTF16()
+    {
+        var bytes = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("[Section]\r\nKey=1\r\n")).ToArray();
+
+        Assert.Equal(bytes, IniDocument.Parse(bytes).ToBytes());
+    }
+
+    [Fact]
     public void Steam_library_folders_are_read_from_libraryfolders_vdf()
     {
         const string vdf = """
