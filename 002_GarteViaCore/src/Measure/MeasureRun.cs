@@ -57,9 +57,25 @@ public sealed class MeasureStore
 
     public void Add(MeasureRun run)
     {
-        // A history that will not read loads as empty, so the next Add writes over it with this
-        // single run.
-        var all = Load().Append(run).TakeLast(Kept).ToList();
+        // A history that will not parse loads as empty, so the next Add writes over it with this
+        // single run. A history that cannot be read right now is left as it is and this run is not kept.
+        List<MeasureRun> existing;
+        try
+        {
+            var bytes = store.ReadAllBytes(paths.Measurements);
+            existing = bytes is null
+                ? new List<MeasureRun>()
+                : JsonSerializer.Deserialize<List<MeasureRun>>(bytes, Options) ?? [];
+        }
+        catch (JsonException)
+        {
+            existing = [];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return;
+        }
+        var all = existing.Append(run).TakeLast(Kept).ToList();
         store.WriteAllBytesAtomic(paths.Measurements, JsonSerializer.SerializeToUtf8Bytes(all, Options));
     }
 }

@@ -9,7 +9,10 @@ public sealed class MemoryAppDataStore : IAppDataStore
 
     public bool Exists(WinPath file) => Files.ContainsKey(file);
 
-    public byte[]? ReadAllBytes(WinPath file) => Files.GetValueOrDefault(file);
+    /// <summary>Files another program holds open, so reading them fails.</summary>
+    public HashSet<WinPath> InUse { get; } = [];
+
+    public byte[]? ReadAllBytes(WinPath file) => InUse.Contains(file) ? throw new IOException("In use.") : Files.GetValueOrDefault(file);
 
     public void WriteAllBytesAtomic(WinPath file, ReadOnlySpan<byte> content) => Files[file] = content.ToArray();
 

@@ -49,4 +49,18 @@ public class MeasurePageTests
             new MeasureLine("Stutters", "4 → 2"),
         ], picture.Lines);
     }
+
+    [Fact]
+    public void A_run_added_while_the_history_is_in_use_leaves_the_history_as_it_was()
+    {
+        var rig = new GuiRig();
+        var runs = new MeasureStore(rig.Store, rig.Paths);
+        runs.Add(new MeasureRun("game.exe", DateTimeOffset.UtcNow, MeasureLabel.Before, 60, new FrameStats(6000, 60, 100, 50, null, 10, 4)));
+
+        rig.Store.InUse.Add(rig.Paths.Measurements);
+        runs.Add(new MeasureRun("game.exe", DateTimeOffset.UtcNow, MeasureLabel.After, 60, new FrameStats(7200, 60, 120, 52, null, 8.3, 2)));
+        rig.Store.InUse.Clear();
+
+        Assert.Equal(MeasureLabel.Before, Assert.Single(runs.Load()).Label);
+    }
 }
