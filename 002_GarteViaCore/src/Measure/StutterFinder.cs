@@ -106,7 +106,7 @@ public static class StutterFinder
             total++;
             // Same window as Near, read from the stutter's side: a point counts if a stutter there
             // would fall near some spike.
-            if (spikes.Any(s => s.From < t + After && s.To > t - Before)) within++;
+            if (spikes.Any(s => s.From < t + Before && s.To > t - After)) within++;
         }
         return total == 0 ? 0 : (double)within / total;
     }
@@ -118,5 +118,5 @@ public static class StutterFinder
         return list.Count == 0 ? 0 : list[list.Count / 2];
     }
 
-    internal static bool Near(UsageSlice s, TimeSpan t) => s.From < t + After && s.To > t - Before;
+    internal static bool Near(UsageSlice s, TimeSpan t) => s.From < t + Before && s.To > t - After;
 }

@@ -1,4 +1,5 @@
 using GarteVia.Core.Measure;
+using GarteVia.Core.Monitoring;
 
 namespace GarteVia.Tests.Measure;
 
@@ -18,5 +19,19 @@ public class FrameTimesTests
         Assert.Equal(100, stats.Low1Fps, 6);
         Assert.Null(stats.Low01Fps);
         Assert.Equal(2, stats.Stutters);
+    }
+
+    [Fact]
+    public void A_program_that_spiked_just_before_each_stutter_is_named_as_the_suspect()
+    {
+        // Twenty half-second slices; the updater is busy at 2.0-2.5 s and 7.0-7.5 s, and the game
+        // stutters half a second after each.
+        var slices = Enumerable.Range(0, 20).Select(i => new UsageSlice(
+            TimeSpan.FromSeconds(i * 0.5), TimeSpan.FromSeconds(i * 0.5 + 0.5),
+            [new BusyProgram("updater", "Updater", null, i is 4 or 14 ? 50 : 0, 0, 0, [])])).ToList();
+
+        var suspects = StutterFinder.Suspects([TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(8)], slices, []);
+
+        Assert.Equal("updater", Assert.Single(suspects!).Name);
     }
 }
