@@ -373,6 +373,12 @@ public sealed partial class BackupLibraryViewModel : ObservableObject
                 },
                 Background.ReadTimeout);
         }
+        catch (TimeoutException)
+        {
+            await RefreshAsync();
+            Status = Background.TimeoutText(Loc.T("Deleting backups"), Background.ReadTimeout);
+            return;
+        }
         finally
         {
             IsBusy = false;
