@@ -213,18 +213,29 @@ public sealed partial class BackupsViewModel : PageViewModel
 
     private async Task ExportAsync(bool html)
     {
-        var report = await Background.RunAsync("Building the report", ct => _engine.BuildReportAsync(ct));
-        // The invariant culture keeps the file name stamp the same in every locale, for example
-        // 20240305-1407 for 14:07 on 5 March 2024.
-        var stamp = report.Generated.ToString("yyyyMMdd-HHmm", System.Globalization.CultureInfo.InvariantCulture);
-        var path = await _saver.SaveTextAsync(
-            $"gartevia-report-{stamp}.{(html ? "html" : "txt")}",
-            html ? Loc.T("Web page") + " (*.html)|*.html" : Loc.T("Text file") + " (*.txt)|*.txt",
-            html ? report.ToHtml() : report.ToText());
+        try
+        {
+            var report = await Background.RunAsync("Building the report", ct => _engine.BuildReportAsync(ct));
+            // The invariant culture keeps the file name stamp the same in every locale, for example
+            // 20240305-1407 for 14:07 on 5 March 2024.
+            var stamp = report.Generated.ToString("yyyyMMdd-HHmm", System.Globalization.CultureInfo.InvariantCulture);
+            var path = await _saver.SaveTextAsync(
+                $"gartevia-report-{stamp}.{(html ? "html" : "txt")}",
+                html ? Loc.T("Web page") + " (*.html)|*.html" : Loc.T("Text file") + " (*.txt)|*.txt",
+                html ? report.ToHtml() : report.ToText());
 
-        // A null path means no file was written, so no toast is shown.
-        if (path is not null)
-            _toasts.Show(ToastKind.Success, Loc.T("Report saved"), path);
+            // A null path means no file was written, so no toast is shown.
+            if (path is not null)
+                _toasts.Show(ToastKind.Success, Loc.T("Report saved"), path);
+        }
+        catch (TimeoutException)
+        {
+            _toasts.Show(ToastKind.Warning, Loc.T("Backups are taking long to read"), Background.TimeoutText(Loc.T("Building the report"), Background.ReadTimeout));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            _toasts.Show(ToastKind.Error, Loc.T("Couldn't save the report"), ex.Message);
+        }
     }
 
     /// <summary>
