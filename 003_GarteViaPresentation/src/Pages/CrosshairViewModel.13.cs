@@ -21,7 +21,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         // Only tiles in LiveTiles are accepted; anything else throws before any change is
         // committed.
         if (!LiveTiles.Contains(tile)) throw new ArgumentException("Not one of My crosshairs.", nameof(tile));
-        bool inIt = Current.Folders.Any(f => f.Id == folderId);
+        bool inIt = Current.Folders.Any(f => f.Id == folderId && f.Items.Contains(tile.Id));
 
         Commit(c => c with
         {
