@@ -136,7 +136,7 @@ public sealed partial class DnsTestViewModel : ObservableObject
         }
 
         // "Current" is the current provider on one or more adapters.
-        var current = scores.Where(s => s.Candidate.IsCurrent)
+        var current = scores.Where(s => s.Candidate.IsCurrent && s.MedianMs is not null)
             .OrderBy(s => s.MedianMs)
             .FirstOrDefault();
         if (current is null || ReferenceEquals(current, fastest))
@@ -146,8 +146,8 @@ public sealed partial class DnsTestViewModel : ObservableObject
                 : Loc.T("Your current DNS is the fastest of these. There's no reason to switch.");
         }
 
-        // Both medians are non-null here: the fastest has one, and the current one sorts no lower
-        // than it, with nulls sorting first.
+        // Both medians are non-null here: the fastest has one, and only current scores that
+        // answered are picked.
         var gap = current.MedianMs!.Value - fastest.MedianMs!.Value;
         // A gap under 10 ms counts as too small to notice; 12.4 ms shows as "12 ms".
         return gap < 10

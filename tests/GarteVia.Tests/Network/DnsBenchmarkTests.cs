@@ -1,5 +1,6 @@
 using System.Net;
 using GarteVia.Core.NetworkTests;
+using GarteVia.Presentation.Pages;
 using GarteVia.Tests.Fakes;
 
 namespace GarteVia.Tests.Network;
@@ -24,5 +25,17 @@ public class DnsBenchmarkTests
         Assert.Equal((12.0, 30), (scores[0].MedianMs!.Value, scores[0].Answered));
         Assert.True(scores[2].Candidate.IsCurrent);
         Assert.Equal((null, 30), (scores[3].MedianMs, scores[3].Timeouts));
+    }
+
+    [Fact]
+    public async Task When_your_current_DNS_never_answers_the_verdict_names_the_fastest()
+    {
+        var clock = new FakeClock();
+        var udp = new FakeUdpExchange(clock, new() { [IPAddress.Parse("1.1.1.1")] = TimeSpan.FromMilliseconds(12) });
+        var page = new DnsTestViewModel(new DnsBenchmark(udp, clock), () => ["192.168.1.1"]);
+
+        await page.RunCommand.ExecuteAsync(null);
+
+        Assert.Equal("Fastest here: Cloudflare.", page.Verdict);
     }
 }
