@@ -121,12 +121,12 @@ public sealed partial class FixRowViewModel : ObservableObject
 
     /// <summary>
     /// Order matters: checking wins over everything, and a pending change wins over "can be fixed".
-    /// "Not available" shows only when the card's status is Unknown.
+    /// "Not available" shows when the card's status is Unknown or the card is not supported here.
     /// </summary>
     public string StatusText => Card.IsChecking ? Loc.T("Checking…")
         : Card.HasUndo ? Loc.T("Fixed by Combo's Tweaks. Undo fix puts the old values back.")
         : (CardNeedsFix || HasAlsoUndoes) ? Loc.T("Can be fixed.")
-        : Card.StatusKind == TweakStatusKind.Unknown ? (Card.StatusDetail ?? Loc.T("Not available on this PC."))
+        : (Card.StatusKind is TweakStatusKind.Unknown or TweakStatusKind.NotSupported || !Card.IsSupported) ? (Card.StatusDetail ?? Loc.T("Not available on this PC."))
         : Loc.T("Already fine: nothing to fix.");
 
     public bool IsFixed => Card.HasUndo;
