@@ -440,10 +440,11 @@ public sealed partial class FpsLimiterViewModel : PageViewModel
     /// <summary>Remembers a list-changing action so leaving and returning waits for it.</summary>
     private void Track(Task task)
     {
-        var earlier = _pending;
+        var earlier = _pending.IsCompleted ? Task.CompletedTask : _pending;
         // Tasks are chained rather than replaced, so the returned task waits for every earlier
-        // action as well; a faulted one makes the combined task fault too.
-        _pending = Task.WhenAll(earlier, task);
+        // action as well; a faulted one still counts as finished, so later waits don't rethrow it.
+        _pending = Task.WhenAll(earlier, task).ContinueWith(t => _ = t.Exception,
+            CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
     }
 
     /// <summary>
