@@ -155,7 +155,17 @@ public sealed partial class ProfilesViewModel : PageViewModel
             SaveMessage = Loc.T(CustomProfileStore.NameRule);
             return;
         }
-        (IReadOnlyList<string> ids, IReadOnlyDictionary<string, string> options, IReadOnlyList<string> leftOut) = await CurrentSetupAsync();
+        (IReadOnlyList<string> TweakIds, IReadOnlyDictionary<string, string> Options, IReadOnlyList<string> LeftOut) setup;
+        try
+        {
+            setup = await CurrentSetupAsync();
+        }
+        catch (TimeoutException)
+        {
+            SaveMessage = Loc.T("Your current tweaks couldn't be read in time. Try again in a moment.");
+            return;
+        }
+        (IReadOnlyList<string> ids, IReadOnlyDictionary<string, string> options, IReadOnlyList<string> leftOut) = setup;
         if (ids.Count is 0)
         {
             SaveMessage = Loc.T("Nothing to save yet: turn on the tweaks you want first, then save them as a profile.");
