@@ -499,12 +499,15 @@ public sealed partial class ServicesPresetsViewModel : ObservableObject, ILoadsW
 
         // Nothing applied any more, so the ticks go back to Basic's services that can change here.
         await this.LoadAsync();
-        // This runs after the reload, which clears IsChanged and leaves both presets inactive, so
-        // the Basic default ticks aren't replaced with the changed set.
-        foreach (var row in this.Rows)
+        // This runs after the reload, so the Basic default ticks aren't replaced with the changed
+        // set; when Custom is still applied, the reload's restored ticks stay.
+        if (!this.IsCustomActive)
         {
-            // Rows that can't change here are left unticked, the same rule LoadAsync applies.
-            row.IsChecked = row.InBasic && row.CanTick;
+            foreach (var row in this.Rows)
+            {
+                // Rows that can't change here are left unticked, the same rule LoadAsync applies.
+                row.IsChecked = row.InBasic && row.CanTick;
+            }
         }
     }
 }
