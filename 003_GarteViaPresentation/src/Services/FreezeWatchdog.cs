@@ -70,8 +70,9 @@ public sealed class FreezeWatchdog : IDisposable
         _stop.Set();
         // Bounded join: a Tick stuck in stack capture must not hold up shutdown for more than two
         // seconds.
-        if (_thread.IsAlive)
-            _thread.Join(TimeSpan.FromSeconds(2));
+        // A Tick still running after that keeps waiting on the stop event, so it is left undisposed.
+        if (_thread.IsAlive && !_thread.Join(TimeSpan.FromSeconds(2)))
+            return;
         _stop.Dispose();
         _self.Dispose();
     }
