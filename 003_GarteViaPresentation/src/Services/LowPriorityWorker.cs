@@ -102,9 +102,9 @@ public sealed class LowPriorityWorker : IDisposable
         lock (_gate)
         {
             Runner? runner = _runner;
-            // Only a runner in the middle of an item is retired. If the timed-out item is still
+            // Only a runner in the middle of this item is retired. If the timed-out item is still
             // queued, Skip alone keeps it from running and the current runner goes on.
-            if (runner is { Busy: true })
+            if (runner is { Busy: true } && ReferenceEquals(runner.Current, item))
             {
                 runner.Abandoned = true;
                 _runner = null;
@@ -166,11 +166,13 @@ public sealed class LowPriorityWorker : IDisposable
             if (item.Skip)
                 continue;
 
+            runner.Current = item;
             runner.Busy = true;
             item.Run();
             // An abandoned runner's work finishes for no one; handing it the next item too
             // would hold that one hostage to the very thing that timed out.
             runner.Busy = false;
+            runner.Current = null;
         }
     }
 
@@ -180,6 +182,7 @@ public sealed class LowPriorityWorker : IDisposable
     {
         public volatile bool Busy;
         public volatile bool Abandoned;
+        public volatile Item? Current;
         public Thread? Thread { get; set; }
     }
 
