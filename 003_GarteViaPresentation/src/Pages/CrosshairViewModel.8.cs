@@ -115,7 +115,9 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 	private async Task ExportAsync(IEnumerable<(string Name, CrosshairDesign Design)> crosshairs, string name)
 	{
 		if (Saver is null) return;
-		string? path = await Saver.SaveTextAsync($"{name}.{CrosshairShare.FileExtension}", FileFilter, CrosshairShare.ToFile(crosshairs, ReadImagePng));
+		string? path;
+		try { path = await Saver.SaveTextAsync($"{name}.{CrosshairShare.FileExtension}", FileFilter, CrosshairShare.ToFile(crosshairs, ReadImagePng)); }
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Fail(Loc.T($"{name} couldn't be exported: {ex.Message}")); return; }
 		if (path is not null) Say(Loc.T($"Exported {name} to {path}."));
 	}
 
