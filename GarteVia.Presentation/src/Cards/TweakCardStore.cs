@@ -234,7 +234,7 @@ public sealed class TweakCardStore : IPlanSource
         var wanted = ids.Where(_byId.ContainsKey).Distinct().ToList();
         // The new view replaces what earlier views asked for, so their waiters are released.
         List<Waiter> satisfied;
-        HashSet<TweakId> wanted_;
+        HashSet<TweakId> stillNeeded;
         using (_gate.EnterScope())
         {
             _inView = wanted;
@@ -243,10 +243,10 @@ public sealed class TweakCardStore : IPlanSource
             _waiters.RemoveAll(w => w.ForView);
             // Cards that non-view waiters still need are kept in the queue, along with the new
             // view's cards and urgent ones.
-            wanted_ = _waiters.SelectMany(w => w.Remaining).ToHashSet();
+            stillNeeded = _waiters.SelectMany(w => w.Remaining).ToHashSet();
             // Dropping queued cards bumps the version, so a pass that is already running stops
             // instead of checking cards that are no longer wanted.
-            if (_queue.RemoveAll(id => !wanted_.Contains(id) && !wanted.Contains(id) && !_urgent.Contains(id)) > 0)
+            if (_queue.RemoveAll(id => !stillNeeded.Contains(id) && !wanted.Contains(id) && !_urgent.Contains(id)) > 0)
                 _version++;
         }
         foreach (Waiter waiter in satisfied)
