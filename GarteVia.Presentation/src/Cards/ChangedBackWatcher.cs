@@ -87,7 +87,7 @@ public sealed partial class ChangedBackWatcher : ObservableObject
     // Applied again where a Windows update set the user's choice back, so that choosing a
     // tweak means something rather than being an invitation to do the job twice.
     //
-    // It only goes this far for tweaks below the Caution risk level, and only once per tweak
+    // It only goes this far for tweaks below the High risk level, and only once per tweak
     // and Windows build. The rest stay the nudge they have always been.
     public Task ReapplyAutomaticallyAsync()
     {
@@ -97,7 +97,7 @@ public sealed partial class ChangedBackWatcher : ObservableObject
         // The list is materialised before the await, so a refresh during the run cannot change
         // which tweaks get marked afterwards.
         var ids = _cards.Cards
-                        .Where(c => ChangedBack.Contains(c.Id) && (int)c.Tweak.Risk < (int)Risk.High
+                        .Where(c => ChangedBack.Contains(c.Id) && c.Tweak.Risk < Risk.High
                                                                && !saved.AutoReapplied.Contains(Mark(c.Id)))
                         .Select(c => c.Id)
                         .ToList();
