@@ -142,7 +142,7 @@ public sealed class HardwareDetailsReader : IHardwareDetailsReader
             {
                 RegistryValue.DWord disable => disable.Value == 0,
                 null => true,
-                _ => (bool?)null
+                _ => null
             };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
@@ -163,7 +163,7 @@ public sealed class HardwareDetailsReader : IHardwareDetailsReader
             {
                 RegistryValue.DWord secureBoot => secureBoot.Value == 1,
                 null => false,
-                _ => (bool?)null
+                _ => null
             };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
@@ -197,7 +197,7 @@ public sealed class HardwareDetailsReader : IHardwareDetailsReader
             (temperature is null or 0) && WindowsSystemFactsSource.ToULong(WindowsSystemFactsSource.Get(counter, "Wear")) is { } wear && wear == 0
                 ? null
                 : (int?)WindowsSystemFactsSource.ToULong(WindowsSystemFactsSource.Get(counter, "Wear")),
-            temperature is 0 ? (int?)null : temperature,
+            temperature is 0 ? null : temperature,
             readErrors is null && writeErrors is null ? (long?)null : (long)((readErrors ?? 0UL) + (writeErrors ?? 0UL)),
             (int?)WindowsSystemFactsSource.ToULong(WindowsSystemFactsSource.Get(counter, "PowerOnHours")));
     }

@@ -26,7 +26,7 @@ public sealed partial class PresetGroupViewModel : ObservableObject, Pages.ILoad
     /// Lists every tweak of every preset and may repeat an id when two presets share it, as both
     /// NVIDIA presets do; Members removes the repeats.
     /// </summary>
-    public IEnumerable<TweakId> TweaksUsed => Presets.SelectMany(p => (IEnumerable<TweakId>)p.Tweaks);
+    public IEnumerable<TweakId> TweaksUsed => Presets.SelectMany(p => p.Tweaks);
 
     public PresetGroupViewModel(string infoIcon, string infoTitle, string infoText, IReadOnlyList<PresetCardViewModel> presets)
     {
