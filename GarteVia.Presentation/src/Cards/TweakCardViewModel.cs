@@ -115,7 +115,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
 
     public string? ImpactIcon => IsBenefit
         ? TweakIcons.For(Tweak.Benefit!.Value)
-        : IsNoMeasuredGain ? "flask-conical" : null;
+        : IsNoMeasuredGain ? TweakIcons.NoMeasuredGain : null;
 
     public string ImpactLabelText => HasImpactBars
         ? Loc.T($"Impact: {ImpactText}")
