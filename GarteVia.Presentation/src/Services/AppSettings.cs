@@ -32,7 +32,7 @@ public sealed record AppSettings
     /// <summary>Whether the user chose to view Unsupported (Windows 10/11 widgets, Edge) tweaks. Off by default - entry, not the buy.</summary>
     public bool ShowUnsupported { get; init; }
 
-    /// <summary>The last time any cleaner ran, from any path - this device, a schedule, or another device last heartbeat. Cross-device attribution is deferred; see NAME1292.</summary>
+    /// <summary>The last time any cleaner ran, by hand or on the weekly schedule; null = never.</summary>
     public DateTimeOffset? CleanerLastRunUtc { get; init; }
 
     /// <summary>Whether the user opted in to Extreme tweaks (system-design alterations). Off by default - entry, not the buy.</summary>
@@ -44,13 +44,13 @@ public sealed record AppSettings
     /// <summary>User-entered ping test targets, in addition to the last-hop gateway the monitor always adds. Empty => the default set (game servers + Cloudflare resolvers) is used instead.</summary>
     public IReadOnlyList<string> CustomPingHosts { get; init; } = [];
 
-    /// <summary>When an app-made restore point was last laid down (any path); null = never. Per-device, like the rest of AppSettings - see that record's xmldoc. Drives the Background-activity page's restore-point status (NAME1056).</summary>
+    /// <summary>When an app-made restore point was last laid down (any path); null = never. Per-device, like the rest of AppSettings. Drives the dashboard's backup status.</summary>
     public DateTimeOffset? RestorePointCreatedUtc { get; init; }
 
-    /// <summary>When the Best tier was last switched to, from any path; null = never switched. Per-device, like the rest of AppSettings - restore-point creation's prerequisite is local (a restore point lives on this machine's C: drive). Drives the Background-activity page's best-tier status (NAME1056).</summary>
+    /// <summary>When apps were last removed; null = never. Per-device, like the rest of AppSettings.</summary>
     public DateTimeOffset? AppsRemovedUtc { get; init; }
 
-    /// <summary>When the Smart Scan was last run; null = never. Per-device - the scan reads this machine's own assets, so its record lives here, like the rest of the local record above; drives the Background-activity page's status line, stamped by the Background-activity page's hand-editor, auto-reapply (Slice 7) and Smart Scan (NAME1056).</summary>
+    /// <summary>When the Smart Scan was last run; null = never. Per-device, since the scan reads this machine; shown on the Smart Scan page and the dashboard.</summary>
     public DateTimeOffset? SmartScanUtc { get; init; }
 
     /// <summary>BCP-47 tag the UI is shown in (Settings > Appearance). "" = follow the Windows display language; any other value is an id in Loc.Locales - see that class for what exists. Read once at startup, like Theme.</summary>
@@ -65,34 +65,34 @@ public sealed record AppSettings
     /// <summary>The Christmas background doodles are off: no falling snowflakes, no hanging stockings - the app stays as it is the rest of the year. Read once at startup, like Theme and LowEndMode - takes effect next launch.</summary>
     public bool ChristmasLookOff { get; init; } = false;
 
-    /// <summary>OSVersion.Version.ToString() from the last run - fuels the account screen's Windows-update diagnosis for a tweak that has stopped working (NAME913). Null before that check first runs.</summary>
+    /// <summary>The Windows build and update revision ("Build.Ubr") seen on the last run, so a Windows update since then can be told apart from a tweak changed back for another reason. Null before that check first runs.</summary>
     public string? LastWindowsBuild { get; init; }
 
-    /// <summary>The tweak that closed changed-back's five-day shortfall by getting itself remembered (Slice 13), so its card's suffix and its Overview row say why the room is broader. Null once dismissed with the nudge - the line stays just a count again - or before any tweak has earned that.</summary>
+    /// <summary>The changed-back tweaks the banner was last dismissed for, as their sorted ids joined by commas; the banner shows again once the set differs. Null before any dismissal.</summary>
     public string? ChangedBackDismissed { get; init; }
 
-    /// <summary>Slice 7 (Smart Scan design notes section 4b): automatically re-apply a menu item whose Windows asset was just replaced, silently. Persisted per-device because the assets it re-applies are themselves per-device. The value's consequence is decided where the value is read (AutoReapplyCoordinator.ShouldRun), not projected into a second field here.</summary>
+    /// <summary>Automatically re-apply a tweak that a Windows update set back, once per tweak and Windows build. Persisted per-device because the settings it re-applies are themselves per-device. The value's consequence is decided where the value is read (ChangedBackWatcher.ReapplyAutomaticallyAsync), not projected into a second field here.</summary>
     public bool AutoReapply { get; init; } = true;
 
-    /// <summary>The game-settings save slots, by BuiltIn id (NAME772) - lets the game-settings page find what it wrote last time.</summary>
+    /// <summary>The game settings saved from Game Settings, as the option value keyed by tweak id - lets them be saved again after a game sets them back.</summary>
     public IReadOnlyDictionary<string, string> GameSettingsSaved { get; init; } = new Dictionary<string, string>();
 
-    /// <summary>Which game was last on the game-settings page, by library id (NAME763); blank after a reset.</summary>
+    /// <summary>The games-reset banner's tweaks when it was last dismissed, as their sorted ids joined by commas; blank until dismissed.</summary>
     public string GameResetDismissed { get; init; } = "";
 
-    /// <summary>The id a Smart Scan found is mapping a replacement (NAME544), until its info message is seen. Blank once dismissed.</summary>
+    /// <summary>The GPU and installed driver ("gpu@driver") the out-of-date driver notice was last dismissed for; blank until dismissed.</summary>
     public string DriverNoticeDismissed { get; init; } = "";
 
-    /// <summary>Whether the global measurement hotkey is armed - asked-and-answered (notes w), so the capture button is a setting, not a command. Off by default: the press is global and silent, and taking the key is not something to do without being asked.</summary>
+    /// <summary>Whether the global measurement hotkey is armed - asked-and-answered, so the capture button is a setting, not a command. Off by default: the press is global and silent, and taking the key is not something to do without being asked.</summary>
     public bool MeasureHotkey { get; init; }
 
-    /// <summary>The hotkey chosen behind the Measure a spot capture button (notes w): "" until one is - there is no good universal default to reserve system-wide - else as HotkeyBinding.FromText reads it back, normalized, so a name Windows no longer recognizes fails back to "" like nothing was saved rather than throwing on restore.</summary>
+    /// <summary>The hotkey chosen behind the Measure a spot capture button: "" until one is - there is no good universal default to reserve system-wide - else as HotkeyBinding.FromText reads it back, normalized, so a name Windows no longer recognizes fails back to "" like nothing was saved rather than throwing on restore.</summary>
     public string MeasureHotkeyKeys { get; init; } = "";
 
-    /// <summary>The on-top crosshair overlay's shape, colour, size and per-game enables (NAME263) - Core's type written as-is rather than re-shaped here.</summary>
+    /// <summary>The on-top crosshair overlay's shape, colour, size and per-game enables - Core's type written as-is rather than re-shaped here.</summary>
     public CrosshairSettings Crosshair { get; init; } = new();
 
-    /// <summary>Whether the background cleaner schedule is on - asked-and-answered, so it's recorded that it was asked (notes security list item 18). Off by default.</summary>
+    /// <summary>Whether the background cleaner schedule is on - asked-and-answered, so it's recorded that it was asked. Off by default.</summary>
     public bool AutoClean { get; init; }
 
     /// <summary>When the scheduled background clean last ran; null = never.</summary>
@@ -102,10 +102,10 @@ public sealed record AppSettings
     public IReadOnlyList<string> AutoReapplied { get; init; } = Array.Empty<string>();
 
     /// <summary>Whether the app checks for a newer version once a day, just before a call home it already makes.</summary>
-    /// <remarks>On by default - the check is read-only and fails silently, so the default changes nothing about what the app sends. The field's consequence lives in ShouldCheck in GarteVia.Presentation.Services.UpdateChecker, not a second projection here.</remarks>
+    /// <remarks>On by default - the check is read-only and fails silently, so the default changes nothing about what the app sends. The field's consequence lives where UpdateViewModel asks whether checks are allowed, not a second projection here.</remarks>
     public bool CheckForUpdates { get; init; } = true;
 
-    /// <summary>The NVIDIA driver the app last applied a level-2 ("new NVIDIA Control Panel") identifier flip against - kept so a later driver update can be noticed (nvidia-transition-patch-potential.md section 5). Blank = never flipped (or read with no driver detected), which the driver-change check deliberately skips. Compared only when an NVIDIA driver is detected now - a current value of "" never reads as a change.</summary>
+    /// <summary>The NVIDIA driver the app last applied a level-2 ("new NVIDIA Control Panel") identifier flip against - kept so a later driver update can be noticed. Blank = never flipped (or read with no driver detected), which the driver-change check deliberately skips. Compared only when an NVIDIA driver is detected now - a current value of "" never reads as a change.</summary>
     public string GpuDriverAtApply { get; init; } = "";
 
     /// <summary>The NVIDIA driver whose change the driver-change notice was last dismissed against - a different value than GpuDriverAtApply means a new update has landed since, so the notice shows again.</summary>
@@ -117,7 +117,7 @@ public sealed record AppSettings
     /// <summary>Whether the user has ticked "also include my PC summary" on the AI assistant's consent screen. On by default. When on, only a fixed low-sensitivity subset is sent (see AppShell.AssistantPcSummary) - never a serial number or similar identifier - and the consent screen states that plainly.</summary>
     public bool AiSendPcSummary { get; init; } = true;
 
-    /// <summary>A devtools admin token, Settings > Developer tab only (NAME651). Blank is the default and means no grant: the backend recognises no token and its extra rules never open.</summary>
+    /// <summary>A devtools admin token, Settings > Developer tab only. Blank is the default and means no grant: the backend recognises no token and its extra rules never open.</summary>
     public string AiDevToken { get; init; } = "";
 
     /// <summary>A random per-install id, generated the first time the assistant runs - never shown to the user, never a name or hardware detail, just enough to tell one machine's usage from another's on the usage page. Persists across launches and settings syncs on the same machine (part of this file); a fresh install generates a new one.</summary>
@@ -129,7 +129,7 @@ public sealed record AppSettings
     /// <summary>Acknowledgements for the running build, keyed "Id=Status". Recording the pair rather than just the id means the flag lifting and the same flag coming back later read as different things: a dismissal never outlives the state it was given in.</summary>
     public IReadOnlyList<string> AiKnownOn { get; init; } = [];
 
-    /// <summary>The Setup-page game groupings the user has collapsed. Stored as their BuiltIn id.</summary>
+    /// <summary>The navigation menu's groups the user has collapsed, by group key.</summary>
     public IReadOnlyList<string> CollapsedNavGroups { get; init; } = [];
 
     /// <summary>Whether the recorded terms version is the current one.</summary>
