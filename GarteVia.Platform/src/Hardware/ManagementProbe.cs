@@ -12,7 +12,7 @@ internal static partial class ManagementProbe
     /// Any failure, including a missing netapi32 export, reports the device as neither joined nor
     /// workplace-joined.
     /// </summary>
-    public static (bool Azure, bool Domain) JoinState()
+    public static (bool Entra, bool Workplace) JoinState()
     {
         try
         {
