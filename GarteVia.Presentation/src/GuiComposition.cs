@@ -139,12 +139,12 @@ public static class GuiComposition
             },
         };
         // The seasonal card counts as in front only while the window is active and not minimised.
-        var w = s.Window;
+        var window = s.Window;
         var christmas = new ChristmasViewModel(new(settings), s.Licence, Pricing.Current,
             s.SeasonTime ?? s.Time, s.Shell,
             new SeasonGreetingMemory(s.Store, SeasonGreetingMemory.FileFor(s.Paths,
                 test: s.SeasonTime is not null)))
-        { InFront = w is null ? null : () => w.IsActive && !w.IsMinimized };
+        { InFront = window is null ? null : () => window.IsActive && !window.IsMinimized };
         var pages = new List<PageViewModel>();
         pages.Add(new DashboardViewModel(s.System, cards, engine, s.Licence)
         {
@@ -161,8 +161,8 @@ public static class GuiComposition
             Time = s.Time,
             BootTime = bootTimes,
             RestorePoints = s.RestorePointCatalog,
-            Busy = s.ProcessUsage is { } busyX
-                ? new BusyProgramsViewModel(busyX, s.RunningApps, () =>
+            Busy = s.ProcessUsage is { } processUsage
+                ? new BusyProgramsViewModel(processUsage, s.RunningApps, () =>
                     [.. from i in StartupApps.List(engine.Machine, s.StartupFiles, s.Folders, s.System.Current.Session.UserMismatch)
                         where i.State is StartupState.Enabled
                         select i.Command ?? i.Name], s.Time, Environment.ProcessorCount, s.Folders.Windows.Value)
