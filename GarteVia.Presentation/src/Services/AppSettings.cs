@@ -59,7 +59,7 @@ public sealed record AppSettings
     /// <summary>Auto-detected on a low-spec machine (under 12 GB RAM) and turns off the decorative depth motion, ahead of animation reduction. Re-detected each launch; persisted so Settings shows it.</summary>
     public bool LowEndMode { get; init; }
 
-    /// <summary>How visible the app's own motion is (High contrast): Full, Reduced or Static. Set by the accessibility bar's three-position control, which also mirrors the OS Animation effects option. Persisted per device and applied before the first frame, so a reduced-motion driver holds from the first paint.</summary>
+    /// <summary>How the app's own motion is shown: like Windows, on or off. Set by the Animations choice in Settings. Persisted per device and applied before the first frame, so the choice holds from the first paint.</summary>
     public AppAnimations Animations { get; init; } = AppAnimations.LikeWindows;
 
     /// <summary>The Christmas background doodles are off: no falling snowflakes, no hanging stockings - the app stays as it is the rest of the year. Read once at startup, like Theme and LowEndMode - takes effect next launch.</summary>
