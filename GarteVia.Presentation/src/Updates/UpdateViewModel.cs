@@ -94,7 +94,7 @@ public sealed partial class UpdateViewModel : ObservableObject
     public bool ShowNotes => Stage == UpdateStage.WhatsNew;
 
     /// <summary>
-    /// The &amp;&amp; binds only to Failed: Working and Restarting show steps even with none.
+    /// Shown while working, restarting or failed, and only once there are steps to show.
     /// </summary>
     public bool ShowSteps => Stage is UpdateStage.Working or UpdateStage.Restarting or UpdateStage.Failed && Steps.Count > 0;
 
