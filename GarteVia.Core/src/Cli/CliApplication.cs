@@ -40,7 +40,7 @@ public sealed class CliApplication
         if (parsed.Error is not null)
         {
             host.Error.WriteLine(parsed.Error);
-            return 2;
+            return Codes.BadArguments;
         }
 
         var arguments = parsed.Arguments;
@@ -52,18 +52,18 @@ public sealed class CliApplication
             && !(parsed.Action == CliAction.Apply && CliParser.HasFlag(arguments, "--dry-run")))
         {
             host.Error.WriteLine("--diagnostic-ignore-os-gate is only accepted with --scan or --dry-run.");
-            return 2;
+            return Codes.BadArguments;
         }
 
         switch (parsed.Action)
         {
             case CliAction.Version:
                 host.Out.WriteLine(VersionLine());
-                return 0;
+                return Codes.Ok;
 
             case CliAction.Help:
                 host.Out.WriteLine(HelpText());
-                return 0;
+                return Codes.Ok;
 
             case CliAction.Scan:
                 return Scan(parsed, host, diagnosticOverride);
@@ -77,7 +77,7 @@ public sealed class CliApplication
             case CliAction.ListProfiles:
                 foreach (var profile in BuiltInProfiles.All)
                     host.Out.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{profile.Id,-22} {profile.Name,-24} {profile.Description}"));
-                return 0;
+                return Codes.Ok;
 
             case CliAction.TimerTest:
                 return TimerTest(parsed, host);
@@ -93,7 +93,7 @@ public sealed class CliApplication
                 if (engines is null)
                 {
                     host.Error.WriteLine("This command isn't available in this host.");
-                    return 10;
+                    return Codes.UnknownError;
                 }
                 var commands = new CliWriteCommands(engines, host);
                 // The switch has no default, so FpsCap is the fallback arm: only the five actions
@@ -111,14 +111,14 @@ public sealed class CliApplication
             // is in use, so it is reported as a usage error rather than opening the app.
             case CliAction.Gui:
                 host.Error.WriteLine("No command given.");
-                return 2;
+                return Codes.BadArguments;
 
             default:
                 // arguments[0] is read without a length check. This is only reached for an action
                 // with no case here, which implies the parser produced an action from at least one
                 // argument.
                 host.Error.WriteLine(string.Create(CultureInfo.InvariantCulture, $"'{arguments[0]}' is not available in this build yet."));
-                return 2;
+                return Codes.BadArguments;
         }
     }
 
@@ -129,7 +129,7 @@ public sealed class CliApplication
         if (engines?.Timer is not { } timer || engines.SleepProbe is not { } probe)
         {
             host.Error.WriteLine("The timer test isn't available in this host.");
-            return 10;
+            return Codes.UnknownError;
         }
 
         var samples = 500;
@@ -139,7 +139,7 @@ public sealed class CliApplication
         if (CliParser.GetOption(parsed.Arguments, "--samples") is { } count && !(int.TryParse(count, NumberStyles.None, CultureInfo.InvariantCulture, out samples) && samples is >= 10 and <= 5000))
         {
             host.Error.WriteLine(string.Create(CultureInfo.InvariantCulture, $"--samples must be a number from 10 to {5000}."));
-            return 2;
+            return Codes.BadArguments;
         }
 
         host.Out.WriteLine(timer.Query() is { } before ? $"Timer resolution: {before.Summary}" : "Timer resolution: Windows didn't report it.");
@@ -148,7 +148,7 @@ public sealed class CliApplication
         var result = TimerPrecisionTest.RunAsync(probe, timer, samples: samples).GetAwaiter().GetResult();
         host.Out.WriteLine(result.Statistics.Summary);
         host.Out.WriteLine("No changes were made.");
-        return 0;
+        return Codes.Ok;
     }
 
     private int Scan(CliParseResult parsed, ICliHost host, bool ignoreOsGate)
@@ -156,7 +156,7 @@ public sealed class CliApplication
         if (facts is null)
         {
             host.Error.WriteLine("System scan is not available in this host.");
-            return 10;
+            return Codes.UnknownError;
         }
 
         // Formats are case-sensitive: "JSON" is rejected as unknown.
@@ -164,7 +164,7 @@ public sealed class CliApplication
         if (output is not "txt" and not "json")
         {
             host.Error.WriteLine($"Unknown --format '{output}'. Use txt or json.");
-            return 2;
+            return Codes.BadArguments;
         }
 
         var system = SystemInfoBuilder.Build(facts.Read());
@@ -174,7 +174,7 @@ public sealed class CliApplication
             ? ScanReport.Json(system, _tweaks, ignoreOsGate) + Environment.NewLine
             : ScanReport.Text(system, _tweaks, ignoreOsGate);
         host.Out.Write(text);
-        return 0;
+        return Codes.Ok;
     }
 
     private int ExportDiagnostics(CliParseResult parsed, ICliHost host)
@@ -183,14 +183,14 @@ public sealed class CliApplication
         if (string.IsNullOrWhiteSpace(folder))
         {
             host.Error.WriteLine("Usage: --export-diagnostics <folder>");
-            return 2;
+            return Codes.BadArguments;
         }
         // Nothing here changes the machine, but a support bundle has to come from a real read of it. With no
         // system reader there is no honest snapshot to write, so say so rather than bundling estimates.
         if (facts is null)
         {
             host.Error.WriteLine("Diagnostics are not available in this host.");
-            return 10;
+            return Codes.UnknownError;
         }
 
         string? networkSnapshot = null;
@@ -231,10 +231,10 @@ public sealed class CliApplication
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
         {
             host.Error.WriteLine($"Could not write the diagnostics: {error.Message}");
-            return 2;
+            return Codes.BadArguments;
         }
         host.Out.WriteLine("No changes were made.");
-        return 0;
+        return Codes.Ok;
     }
 
     private int ListTweaks(CliParseResult parsed, ICliHost host)
@@ -243,19 +243,19 @@ public sealed class CliApplication
         if (output is not "txt" and not "md")
         {
             host.Error.WriteLine($"Unknown --format '{output}'. Use txt or md.");
-            return 2;
+            return Codes.BadArguments;
         }
         // Markdown output goes out even when the tweak list is empty; the "No tweaks found."
         // message applies only to the text format.
         if (output == "md")
         {
             host.Out.Write(TweakDocs.Markdown(_tweaks));
-            return 0;
+            return Codes.Ok;
         }
         if (_tweaks.Count == 0)
         {
             host.Out.WriteLine("No tweaks found.");
-            return 0;
+            return Codes.Ok;
         }
         foreach (var tweak in _tweaks)
         {
@@ -265,7 +265,7 @@ public sealed class CliApplication
             host.Out.WriteLine(string.Create(CultureInfo.InvariantCulture,
                 $"{tweak.Id.Value,-40} {TweakText.Display(tweak.Category),-15} {TweakTiers.Display(tweak.Tier),-8} {tweak.Risk,-9} {TweakText.ImpactLabel(tweak),-24} {tweak.Name}"));
         }
-        return 0;
+        return Codes.Ok;
     }
 
     public static string VersionLine()

@@ -43,16 +43,16 @@ public sealed class CliConfirmationService : IConfirmationService
         {
             case PlanPreviewConfirmation _ or ModerateConfirmation _ or UndoTweaksConfirmation _:
                 if (!_consent.Yes)
-                    return Refuse(3, "Add --yes to confirm these changes (the plan is printed above).");
+                    return Refuse(Codes.Blocked, "Add --yes to confirm these changes (the plan is printed above).");
                 return new ConfirmationAnswer(ConfirmationChoice.Confirm);
 
             case HighRiskConfirmation h:
                 if (!_consent.AcceptHighRisk.Contains(h.Tweak.Id.Value))
-                    return Refuse(3, "High-risk tweak: add --accept-high-risk " + h.Tweak.Id.Value + " after reading its downsides above.");
+                    return Refuse(Codes.Blocked, "High-risk tweak: add --accept-high-risk " + h.Tweak.Id.Value + " after reading its downsides above.");
                 return new ConfirmationAnswer(ConfirmationChoice.Confirm, true, TimeSpan.FromSeconds(5));
 
             case ExtremeConfirmation:
-                return Refuse(3, "Extreme tweaks can only be applied in the app, after typing I UNDERSTAND.");
+                return Refuse(Codes.Blocked, "Extreme tweaks can only be applied in the app, after typing I UNDERSTAND.");
 
             case RestorePointUnavailableConfirmation rpu:
                 // Undo is never blocked for lack of a restore point. The warning goes to the error
@@ -72,7 +72,7 @@ public sealed class CliConfirmationService : IConfirmationService
                 // Exit code 4 sets restore-point refusals apart from code 3, which is used for
                 // missing consent. The message offers only the flags that this request's
                 // CanEnableProtection and CanContinue allow.
-                return Refuse(4,
+                return Refuse(Codes.NoRestorePoint,
                     rpu.CanEnableProtection
                         ? $"No restore point: {rpu.Reason} Add --enable-system-protection to turn System Protection on and create one{(rpu.CanContinue ? ", or --continue-without-restore-point" : string.Empty)}."
                         : rpu.CanContinue
@@ -88,9 +88,9 @@ public sealed class CliConfirmationService : IConfirmationService
                 // The remote-session check comes before --yes, so no flag can approve cutting off
                 // a remote session.
                 if (!n.CanApplyNow)
-                    return Refuse(3, "These tweaks restart the network adapter, which would cut off a remote session. Run them at the PC itself.");
+                    return Refuse(Codes.Blocked, "These tweaks restart the network adapter, which would cut off a remote session. Run them at the PC itself.");
                 if (!_consent.Yes)
-                    return Refuse(3, "These tweaks restart the network adapter (a few seconds offline). Add --yes to confirm.");
+                    return Refuse(Codes.Blocked, "These tweaks restart the network adapter (a few seconds offline). Add --yes to confirm.");
                 return new ConfirmationAnswer(ConfirmationChoice.Confirm);
 
             case KeepChangesConfirmation k:
@@ -109,7 +109,7 @@ public sealed class CliConfirmationService : IConfirmationService
             default:
                 // Any request type not handled above is refused, so a new kind of question fails
                 // closed until it gets a case here.
-                return Refuse(3, "This change needs a confirmation the command line can't give. Use the app.");
+                return Refuse(Codes.Blocked, "This change needs a confirmation the command line can't give. Use the app.");
         }
     }
 
