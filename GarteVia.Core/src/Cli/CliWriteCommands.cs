@@ -33,7 +33,7 @@ internal sealed class CliWriteCommands
         var dryRun = dryRunOnly || CliParser.HasFlag(args, "--dry-run");
         // With dry-run-only and no --apply value, this falls back to the quick-optimise profile. A
         // real apply has no default, so a missing target is reported as a usage error.
-        var target = dryRunOnly ? CliParser.GetOption(args, "--apply") ?? "quick-optimise" : CliParser.GetOption(args, "--apply");
+        var target = dryRunOnly ? CliParser.GetOption(args, "--apply") ?? QuickOptimisePlanner.ProfileId : CliParser.GetOption(args, "--apply");
         if (string.IsNullOrWhiteSpace(target))
         {
             _host.Error.WriteLine("Usage: --apply <tweak-id[,tweak-id...]> or --apply <profile>. Run --list-tweaks or --list-profiles.");
@@ -541,7 +541,7 @@ internal sealed class CliWriteCommands
 
             // The drive list is read only for quick-optimise; other profiles get null and never
             // invoke the callback.
-            profile = ProfileResolver.Resolve(id, system, tweaks, plan, id == "quick-optimise" ? drives?.Invoke() : null);
+            profile = ProfileResolver.Resolve(id, system, tweaks, plan, id == QuickOptimisePlanner.ProfileId ? drives?.Invoke() : null);
             if (profile.Quick is { } quick)
             {
                 // Quick Optimise's own defaults, chosen details included.

@@ -102,7 +102,7 @@ public sealed partial class CustomProfileStore
         var file = paths.Profiles.Append(Slug(name) + ".json");
         // The anonymous type's properties are camel-cased by the options, giving the "name",
         // "tweakIds", "options" and "savedUtc" keys that Read looks up.
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(new { Schema = 1, profile.Name, profile.TweakIds, profile.Options, profile.SavedUtc }, Json);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(new { Schema = CustomProfile.Schema, profile.Name, profile.TweakIds, profile.Options, profile.SavedUtc }, Json);
         store.WriteAllBytesAtomic(file, bytes);
         return profile;
     }

@@ -33,7 +33,7 @@ public static class ProfileResolver
         var profile = BuiltInProfiles.All.FirstOrDefault(p => string.Equals(p.Id, profileId, StringComparison.Ordinal))
             ?? throw new ArgumentException($"Unknown profile '{profileId}'.", nameof(profileId));
 
-        if (profile.Id == "quick-optimise")
+        if (profile.Id == QuickOptimisePlanner.ProfileId)
         {
             // Only Quick Optimise receives the drive facts; the other profiles never look at
             // drives.

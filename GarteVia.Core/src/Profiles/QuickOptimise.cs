@@ -45,7 +45,7 @@ public sealed record QuickOptimisePlan(
         Dictionary<TweakId, string> options = on.Where(p => p.Options != null).SelectMany(p => p.Options!).ToDictionary(o => o.Key, o => o.Value);
         // Distinct keeps the first occurrence of each tweak in pick order. An empty option map is
         // sent as null, so the request never carries an empty dictionary.
-        return new ApplyRequest([.. on.SelectMany(p => p.Changes).Distinct()], "quick-optimise", options.Count == 0 ? null : options);
+        return new ApplyRequest([.. on.SelectMany(p => p.Changes).Distinct()], QuickOptimisePlanner.ProfileId, options.Count == 0 ? null : options);
     }
 
     /// <summary>Defaulted options of the currently-ON switches (null when none apply).</summary>
