@@ -53,7 +53,7 @@ public static class ProfileResolver
                         && !RetiredTweaks.IsExperimental(t) && !RetiredTweaks.IsRetired(t) // Retired (HAGS#01/#02): a removed tweak never reaches a profile
                         && t.Risk < Risk.High                  // High and above need manual opt-in
                         && t.Category != TweakCategory.HighRisk
-                        && (int)t.Tier <= (int)plan)           // Lite sees only Free+Lite tweaks (17.8.1)
+                        && t.Tier <= plan)           // Lite sees only Free+Lite tweaks
             .ToList();
 
         // This uses the machine-specific EffectiveRisk, whereas the candidate filter above uses
