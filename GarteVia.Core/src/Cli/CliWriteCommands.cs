@@ -282,9 +282,9 @@ internal sealed class CliWriteCommands
     {
         // Stated, not asked: it's what the switch says, and naming the result
         // line by line is how a command line user knows it held.
-        var out_ = writer.PauseBitLockerForNextRestart();
-        _host.Out.WriteLine(out_ is not null
-            ? "BitLocker couldn't be paused (" + out_ + "). Have your recovery key ready (aka.ms/myrecoverykey) before you restart."
+        var failure = writer.PauseBitLockerForNextRestart();
+        _host.Out.WriteLine(failure is not null
+            ? "BitLocker couldn't be paused (" + failure + "). Have your recovery key ready (aka.ms/myrecoverykey) before you restart."
             : "BitLocker is paused until your next restart. Restart soon: until then, anyone with physical access could read this drive.");
     }
 
