@@ -69,22 +69,22 @@ public sealed record CustomProfile(string Name, IReadOnlyList<string> TweakIds,
         {
             // Both an unparseable id and a parsed id with no matching tweak become null and are
             // handled the same way below.
-            var id = TweakId.TryParse(raw, out var parsed) ? tweaks.FirstOrDefault(t => t.Id == parsed) : null;
+            var tweak = TweakId.TryParse(raw, out var parsed) ? tweaks.FirstOrDefault(t => t.Id == parsed) : null;
             // Gate again on load, not only on save. A file saved before a tweak was reclassified,
             // or edited by hand, cannot slip a refused tweak through.
-            if (id is null || !CanInclude(id))
+            if (tweak is null || !CanInclude(tweak))
             {
                 // The raw text is reported, not the parsed id, so the user sees exactly what was
                 // in the file, including malformed entries.
                 leftOut.Add(raw);
                 continue;
             }
-            if (id.Choice is not null)
+            if (tweak.Choice is not null)
             {
                 // Options may be null, or may have no entry for this tweak. Either way stored is
                 // null, and Find decides whether null means "use the default".
-                var stored = Options?.GetValueOrDefault(id.Id.Value);
-                var chosen = id.Choice.Find(stored);
+                var stored = Options?.GetValueOrDefault(tweak.Id.Value);
+                var chosen = tweak.Choice.Find(stored);
                 // A value outside the tweak's option set drops the whole tweak instead of falling
                 // back, so nothing out of range is ever applied.
                 if (chosen is null)
@@ -94,10 +94,10 @@ public sealed record CustomProfile(string Name, IReadOnlyList<string> TweakIds,
                 }
                 // The value stored is the one from the option set, not the stored string, so only
                 // values the tweak defines reach the engine.
-                options[id.Id] = chosen.Value;
+                options[tweak.Id] = chosen.Value;
             }
 
-            ids.Add(id.Id);
+            ids.Add(tweak.Id);
         }
 
         // An empty options map is sent as null, so a profile with no choices looks the same as one
