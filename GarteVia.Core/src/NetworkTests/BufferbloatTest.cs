@@ -196,7 +196,7 @@ public static class BufferbloatTest
 
             // With no idle answers there is nothing to compare against, so the loaded phases are
             // skipped.
-            if (idle.Item1 is null)
+            if (idle.MedianMs is null)
             {
                 return new BufferbloatResult(null, null, null,
                     Sent, Lost);
@@ -207,9 +207,9 @@ public static class BufferbloatTest
 
             // A download that moved no bytes means the load never ran, so its ping median would
             // describe an idle line.
-            if (!down.Item3)
+            if (!down.Loaded)
             {
-                return new BufferbloatResult(idle.Item1, null, null, Sent,
+                return new BufferbloatResult(idle.MedianMs, null, null, Sent,
                     Lost)
                 {
                     Problem = BufferbloatProblem.NoTraffic
@@ -219,16 +219,16 @@ public static class BufferbloatTest
             var up = await PhaseAsync(Loc.T("Measuring ping while uploading…"), load.UploadUntilCancelledAsync, cancellationToken)
                 .ConfigureAwait(false);
 
-            return up.Item3
-                ? new BufferbloatResult(idle.Item1, down.Item1, up.Item1,
+            return up.Loaded
+                ? new BufferbloatResult(idle.MedianMs, down.MedianMs, up.MedianMs,
                     Sent, Lost)
                 {
-                    DownloadMbps = down.Item2,
-                    UploadMbps = up.Item2
+                    DownloadMbps = down.Mbps,
+                    UploadMbps = up.Mbps
                 }
-                : new BufferbloatResult(idle.Item1, down.Item1, null, Sent, Lost)
+                : new BufferbloatResult(idle.MedianMs, down.MedianMs, null, Sent, Lost)
                 {
-                    DownloadMbps = down.Item2,
+                    DownloadMbps = down.Mbps,
                     Problem = BufferbloatProblem.NoTraffic
                 };
         }
