@@ -357,42 +357,42 @@ public static class QuickOptimisePlanner
                 .Where(id => !_used.Contains(id))
                 .Select(id => _byId.GetValueOrDefault(id))
                 .OfType<ITweak>()
-                .Select(t => (t, Option: options?.GetValueOrDefault(t.Id.Value) ?? DefaultOption(t)))
-                .Where(p => p.Item1.Choice == null || p.Option is not null)
-                .Where(p => Eligible(p.Item1))
-                .Where(p => State(p.Item1) != QuickTweakState.Unavailable)
+                .Select(t => (Tweak: t, Option: options?.GetValueOrDefault(t.Id.Value) ?? DefaultOption(t)))
+                .Where(p => p.Tweak.Choice == null || p.Option is not null)
+                .Where(p => Eligible(p.Tweak))
+                .Where(p => State(p.Tweak) != QuickTweakState.Unavailable)
                 .ToList();
             // A pick whose tweaks are all missing, ineligible or unavailable adds no row at all.
             if (tweaks.Count == 0)
                 return;
             // Ids are marked used even when the tweak is above the plan's tier, so no later pick
             // can offer it again.
-            _used.UnionWith(tweaks.Select(p => p.Item1.Id.Value));
+            _used.UnionWith(tweaks.Select(p => p.Tweak.Id.Value));
 
             // A tweak whose tier for its chosen option sits above the user's plan is kept out of
             // "covered" and never goes into the row's ids, so it is shown but not applied.
-            var covered = tweaks.Where(p => p.Item1.TierFor(p.Item2) <= _input.Plan).ToList();
+            var covered = tweaks.Where(p => p.Tweak.TierFor(p.Option) <= _input.Plan).ToList();
             var aboveTier = tweaks.Except(covered).ToList();
             // A tweak counts as still to apply unless it is already set or could not be checked;
             // Unknown states (no dry run handed in) count as still to apply.
-            var unset = covered.Where(p => Checked(p.Item1) is not (QuickTweakState.AlreadySet or QuickTweakState.CouldNotCheck)).ToList();
+            var unset = covered.Where(p => Checked(p.Tweak) is not (QuickTweakState.AlreadySet or QuickTweakState.CouldNotCheck)).ToList();
             // Only when nothing is left to apply does a could-not-check tweak turn the whole row
             // into "couldn't be checked"; one unset tweak beside it keeps the normal reason.
-            var couldNotCheck = unset.Count == 0 && covered.Any(p => Checked(p.Item1) == QuickTweakState.CouldNotCheck);
+            var couldNotCheck = unset.Count == 0 && covered.Any(p => Checked(p.Tweak) == QuickTweakState.CouldNotCheck);
 
             // With nothing left to apply, the row points at the lowest tier among the tweaks the
             // plan doesn't cover.
             TweakTier? needed = unset.Count != 0 || couldNotCheck || aboveTier.Count <= 0
                 ? null
-                : aboveTier.Min(p => p.Item1.TierFor(p.Item2));
+                : aboveTier.Min(p => p.Tweak.TierFor(p.Option));
             // Read per tweak from the catalog: a personal preference never starts ticked.
-            var personal = tweaks.Any(p => p.Item1.Flags.HasFlag(TweakFlags.PersonalPreference));
+            var personal = tweaks.Any(p => p.Tweak.Flags.HasFlag(TweakFlags.PersonalPreference));
             // Only options for tweaks that will actually be applied are passed on; an empty map
             // becomes null.
-            var chosen = unset.Where(p => p.Item2 is not null).ToDictionary(p => p.Item1.Id, p => p.Item2!);
+            var chosen = unset.Where(p => p.Option is not null).ToDictionary(p => p.Tweak.Id, p => p.Option!);
             Picks.Add(new QuickPick(key, group, icon, name,
                 couldNotCheck && !unknown ? Loc.T("This couldn't be checked on your PC, so it's left as it is.") : reason,
-                [.. unset.Select(p => p.Item1.Id)],
+                [.. unset.Select(p => p.Tweak.Id)],
                 onByDefault && !personal,
                 needed,
                 needed is null ? 0 : aboveTier.Count,
