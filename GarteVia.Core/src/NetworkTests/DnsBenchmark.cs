@@ -133,7 +133,7 @@ public sealed class DnsBenchmark(IUdpExchange udp, TimeProvider time)
             var sorted = times[c].Order().ToList();
             // Each score carries the count of answered queries along with its timeouts and
             // failures.
-            return new DnsScore(c, sorted.Count == 0 ? null : Rank(sorted, 50), sorted.Count == 0 ? null : Rank(sorted, 90), sorted.Count, timeouts[c], failures[c]);
+            return new DnsScore(c, sorted.Count == 0 ? null : Percentile(sorted, 50), sorted.Count == 0 ? null : Percentile(sorted, 90), sorted.Count, timeouts[c], failures[c]);
         }).OrderBy(s => s.MedianMs ?? double.MaxValue));
         return scores;
     }
@@ -175,7 +175,7 @@ public sealed class DnsBenchmark(IUdpExchange udp, TimeProvider time)
     }
 
     /// <summary>The <paramref name="p"/>th percentile of the sorted samples, by nearest rank.</summary>
-    private static double Rank(List<double> sorted, int p) =>
+    private static double Percentile(List<double> sorted, int p) =>
         sorted[Math.Clamp((int)Math.Ceiling(p / 100.0 * sorted.Count) - 1, 0, sorted.Count - 1)];
 }
 
