@@ -6,7 +6,7 @@ using GarteVia.Core.Timing;
 namespace GarteVia.Core.Cli;
 
 /// <summary>
-/// Everything <see cref="CliRunner"/> needs from the host it runs in: a place to write, and a place to put
+/// Everything <see cref="CliApplication"/> needs from the host it runs in: a place to write, and a place to put
 /// a support bundle (the host says where — it knows Downloads/Desktop, the core doesn't).
 /// </summary>
 public interface ICliHost
