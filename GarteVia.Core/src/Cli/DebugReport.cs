@@ -8,8 +8,8 @@ using GarteVia.Core.Tweaks;
 namespace GarteVia.Core.Cli;
 
 /// <summary>
-/// The one-file debug report a player attaches to a bug
-/// (docs/prd/features/036-debug-report.md): what this PC is, which tweaks are how, the newest log lines,
+/// The one-file debug report a player attaches to a bug:
+/// what this PC is, which tweaks are how, the newest log lines,
 /// and how the app itself performed this session — all with <see cref="PrivacyRedactor"/> applied last, so no
 /// account name or ticket can hide in any of it. Building it changes nothing and sends nothing.
 /// </summary>

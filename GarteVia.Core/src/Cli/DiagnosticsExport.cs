@@ -7,9 +7,9 @@ using GarteVia.Core.Tweaks;
 namespace GarteVia.Core.Cli;
 
 /// <summary>
-/// Builds the bounded diagnostics bundle the issue template asks users to attach
-/// (docs/prd/features/008-discord-support.md): nothing personal, nothing destructive, every byte
-/// redacted through <see cref="PrivacyRedactor"/> before it leaves this method (NFR-3.2).
+/// Builds the bounded diagnostics bundle the issue template asks users to attach:
+/// nothing personal, nothing destructive, every byte
+/// redacted through <see cref="PrivacyRedactor"/> before it leaves this method.
 ///
 /// The packaging (zip) lives in the platform UI shell; this returns relative path → UTF-8 content.
 /// </summary>

@@ -22,8 +22,8 @@ public interface ICliHost
     string WriteUserFile(string directory, string fileName, string content);
 
     /// <summary>
-    /// Ask the player for a short typed answer — one line, nothing stored
-    /// (docs/prd/features/039-eula-wiring.md). Null when there is no one to ask, or the
+    /// Ask the player for a short typed answer — one line, nothing stored.
+    /// Null when there is no one to ask, or the
     /// player declined or ran out of time.
     /// </summary>
     string? Prompt(string question, TimeSpan? timeout = null) => null;
@@ -58,11 +58,10 @@ public interface ICliEngineFactory
 
     /// <summary>
     /// The timer-resolution reading/override, or null where there is no privileged native authority (Linux) or
-    /// it could not be loaded — the tweak then simply cannot run here (docs/research/timing/01-windows-timing.md).
+    /// it could not be loaded — the tweak then simply cannot run here.
     /// </summary>
     ITimerResolution? Timer => null;
 
-    /// <summary>The deep-sleep probe, or null off Windows / when power-CFG cannot be loaded
-    /// (docs/prd/features/053-deep-sleep-availability.md).</summary>
+    /// <summary>The deep-sleep probe, or null off Windows / when power-CFG cannot be loaded.</summary>
     ISleepProbe? SleepProbe => null;
 }

@@ -8,8 +8,8 @@ namespace GarteVia.Core.Profiles;
 
 /// <summary>
 /// Named profiles, one JSON file per slot, in the profiles folder
-/// (P3 4.1, 4.1a). The stored name is preserved verbatim for display; the filename
-/// and Runtime profile-id are derived from its slug (§17.8 — both must be
+/// The stored name is preserved verbatim for display; the filename
+/// and Runtime profile-id are derived from its slug (both must be
 /// filesystem- and slug-safe, identically).
 /// </summary>
 public sealed partial class CustomProfileStore

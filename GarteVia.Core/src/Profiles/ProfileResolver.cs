@@ -4,7 +4,7 @@ using GarteVia.Core.Tweaks;
 namespace GarteVia.Core.Profiles;
 
 /// <summary>
-/// Maps a profile id to the catalogue subset it ticks/opts-in (P1 3.4), with the rules
+/// Maps a profile id to the catalogue subset it ticks/opts-in, with the rules
 /// derived from tweak metadata (<see cref="ITweak.EffectiveRisk"/>, flags, tiers) apart from
 /// Laptop Safe's short exclusion list. Quick Optimise is handed to
 /// <see cref="QuickOptimisePlanner"/> end-to-end.
@@ -47,10 +47,10 @@ public static class ProfileResolver
                 quick);
         }
 
-        // 17.8.1: a plan only gets the tweaks its tier covers.
+        // A plan only gets the tweaks its tier covers.
         var candidates = tweaks
             .Where(t => !t.Flags.HasFlag(TweakFlags.ExcludeFromProfiles)
-                        && !RetiredTweaks.IsExperimental(t) && !RetiredTweaks.IsRetired(t) // Retired (HAGS#01/#02): a removed tweak never reaches a profile
+                        && !RetiredTweaks.IsExperimental(t) && !RetiredTweaks.IsRetired(t) // Retired: a removed tweak never reaches a profile
                         && t.Risk < Risk.High                  // High and above need manual opt-in
                         && t.Category != TweakCategory.HighRisk
                         && t.Tier <= plan)           // Lite sees only Free+Lite tweaks

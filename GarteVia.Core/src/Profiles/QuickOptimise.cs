@@ -6,14 +6,14 @@ using GarteVia.Core.Tweaks;
 namespace GarteVia.Core.Profiles;
 
 /// <summary>
-/// <b>Things to do</b> — Easy mode's single screen, and the §3
-/// <b>one-option-per-decision rule</b>. Engine tweaks (the §3.1 allow-list) collapse into
+/// <b>Things to do</b> — Easy mode's single screen, and the
+/// <b>one-option-per-decision rule</b>. Engine tweaks (the allow-list) collapse into
 /// plain-language switches: where the underlying choice is several flags that only make sense
 /// together (Power plan, "stay at full speed" means Ultimate Performance), the bundle is one
-/// switch that touches every flag it implies (§3.1.2). Switches default on only when the
+/// switch that touches every flag it implies. Switches default on only when the
 /// measurement says more speed is almost certainly free, and every card under them reads
-/// through <see cref="QuickState"/>'s RMCAB vocabulary, never as a device error (§3.2).
-/// Mixed-drive PCs keep every GPU setting per-GPU (§3.4); where a setting exists only through
+/// through <see cref="QuickState"/>'s RMCAB vocabulary, never as a device error.
+/// Mixed-drive PCs keep every GPU setting per-GPU; where a setting exists only through
 /// NVIDIA it is withheld on AMD, and where it exists on AMD but not on NVIDIA the switch
 /// appears only with no NVIDIA card in the machine — no toggle may be a no-op there.
 /// Pure: plans from observed state only — no clocks, no I/O; the tweak catalogue and the
@@ -67,10 +67,10 @@ public sealed record QuickOptimisePlan(
 
 /// <summary>
 /// Everything <see cref="QuickOptimise.Build"/> reads — nothing else. <c>Tweaks</c> is the full
-/// catalogue: its entries that are on the §3.1 allow-list become switches (off-allow-list
+/// catalogue: its entries that are on the allow-list become switches (off-allow-list
 /// catalogue entries are not Easy mode's business). <c>Drives</c>/<c>States</c>/<c>DeviceName</c>/
 /// <c>ManualDone</c> feed the per-GPU and storage groups; omit them and those groups are simply
-/// absent. <c>DrivesUnknown</c>/<c>ManualDone</c> come from <see cref="Probe"/> (§1.3): a failed
+/// absent. <c>DrivesUnknown</c>/<c>ManualDone</c> come from <see cref="Probe"/>: a failed
 /// probe is never reported as "no drives".
 /// </summary>
 public sealed record QuickOptimiseInput(

@@ -1,7 +1,7 @@
 namespace GarteVia.Core.Profiles;
 
 /// <summary>
-/// A named profile as carried in a <c>.combos</c> "combosProfile" object (P3 4.2, V1OUT 5.2):
+/// A named profile as carried in a <c>.combos</c> "combosProfile" object:
 /// the same name/ids/options as a <see cref="CustomProfile"/> but with no save timestamp
 /// (on import the slot is re-stamped at the local clock).
 /// </summary>
