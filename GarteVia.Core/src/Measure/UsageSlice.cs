@@ -17,5 +17,5 @@ public sealed record StutterSuspect(
     double PeakIoBytesPerSecond)
 {
     /// <summary>Whether the CPU peak reached 3%.</summary>
-    public bool ByCpu => PeakCpuPercent >= 3;
+    public bool ByCpu => PeakCpuPercent >= StutterFinder.CpuSpikeMin;
 }
