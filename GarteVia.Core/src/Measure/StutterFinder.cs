@@ -39,7 +39,7 @@ public static class StutterFinder
     {
         ArgumentNullException.ThrowIfNull(stutters); ArgumentNullException.ThrowIfNull(slices);
         ArgumentNullException.ThrowIfNull(ignore);
-        if (slices.Count < 2) return null;        // "чаще N" из одного среза — это не корреляция, а наблюдение
+        if (slices.Count < 2) return null;        // "more often than N" from a single slice is an observation, not a correlation
 
         // Only stutters inside the sampled span count — "chance" is measured over that span,
         // and a stutter outside it has nothing to be near.
