@@ -58,8 +58,8 @@ public static class Thermals
     }
 
     /// <summary>
-    /// The summary as plain rows for the menu window. A row reads as a note when it crossed notice
-    /// (ADR 0023): the recorder only writes numbers and flags, so the words are made here.
+    /// The summary as plain rows for the menu window. A row reads as a note when it crossed notice:
+    /// the recorder only writes numbers and flags, so the words are made here.
     /// </summary>
     public static IReadOnlyList<(string Name, string Value, bool Note)> Lines(ThermalSummary summary)
     {
@@ -88,7 +88,7 @@ public static class Thermals
 
     /// <summary>
     /// One plain suggestion, or null when nothing showed. A measurement without a suggestion
-    /// would just be data; a suggestion nobody can act on is not one (ADR 0023).
+    /// would just be data; a suggestion nobody can act on is not one.
     /// </summary>
     public static string? Advice(ThermalSummary summary)
     {
