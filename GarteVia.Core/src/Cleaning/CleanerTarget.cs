@@ -107,8 +107,8 @@ public sealed class CleanerTarget(
             // A path that isn't there is nothing to report — there's no entry.
             if (services.Files.GetEntry(path) is null) continue;
 
-            var (check, verdict) = services.Guard.Check(path);
-            if (check is { } resolved)
+            var (folder, verdict) = services.Guard.Check(path);
+            if (folder is { } resolved)
             {
                 // Different input paths can resolve to the same root; keeping one copy avoids
                 // scanning or cleaning it twice.
