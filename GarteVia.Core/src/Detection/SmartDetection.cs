@@ -172,11 +172,11 @@ public static class SmartDetection
     /// </summary>
     private static DetectionCheck Memory(DetectionFacts f)
     {
-        string speed = string.Create(CultureInfo.InvariantCulture, $"{f.System.Memory.TotalGb:0.#} GB");
+        string size = string.Create(CultureInfo.InvariantCulture, $"{f.System.Memory.TotalGb:0.#} GB");
         HardwareDetails? details = f.Hardware;
         if (details is null)
         {
-            return new DetectionCheck(Loc.T("Memory"), f.System.Memory.SpeedMts is { } plain ? $"{speed} · {plain} MT/s" : speed,
+            return new DetectionCheck(Loc.T("Memory"), f.System.Memory.SpeedMts is { } plain ? $"{size} · {plain} MT/s" : size,
                 CheckStatus.Unknown, Loc.T("The memory sticks couldn't be read."));
         }
 
@@ -185,7 +185,7 @@ public static class SmartDetection
         // language HardwareAdvice used for its labels.
         string? running = assessment.Facts.FirstOrDefault(x => x.Label == "Speed now" || x.Label == Loc.T("Speed now"))?.Value;
         string? rated = assessment.Facts.FirstOrDefault(x => x.Label == "Rated speed" || x.Label == Loc.T("Rated speed"))?.Value;
-        string detail = string.Join(" · ", new[] { speed, running is null ? null : Loc.T($"running at {running}"), rated is null ? null : Loc.T($"rated {rated}") }
+        string detail = string.Join(" · ", new[] { size, running is null ? null : Loc.T($"running at {running}"), rated is null ? null : Loc.T($"rated {rated}") }
             .Where(x => x is not null));
 
         // An action tip (such as memory below its rated speed) comes before a plain note.
