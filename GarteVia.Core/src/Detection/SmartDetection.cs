@@ -219,19 +219,19 @@ public static class SmartDetection
 
         // Sizes are in decimal gigabytes (1e9), the way drive makers state them. A 1 TB drive
         // shows as "1000 GB", not 931.
-        string model = string.Join(" + ", details.Drives.Select(d => $"{HardwareAdvice.DriveKind(d)} {Math.Round(d.SizeBytes / 1e9):0} GB"));
+        string drives = string.Join(" + ", details.Drives.Select(d => $"{HardwareAdvice.DriveKind(d)} {Math.Round(d.SizeBytes / 1e9):0} GB"));
 
         // A drive with a sick part is the first thing to look at, before any tweak.
-        if (details.Drives.SelectMany(HardwareAdvice.DriveProblems).FirstOrDefault() is { } parts)
+        if (details.Drives.SelectMany(HardwareAdvice.DriveProblems).FirstOrDefault() is { } problem)
         {
-            return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Warning, parts, PageKey: "hardware");
+            return new DetectionCheck(Loc.T("Storage"), drives, CheckStatus.Warning, problem, PageKey: "hardware");
         }
 
         // True only when every drive is a hard disk. A mix of an SSD and an HDD falls through to
         // the TRIM check.
         if (details.Drives.All(d => d.Media == DriveMedia.Hdd))
         {
-            return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Tip,
+            return new DetectionCheck(Loc.T("Storage"), drives, CheckStatus.Tip,
                 Loc.T("Windows runs from a hard disk. An SSD makes Windows and game loading much faster."));
         }
 
@@ -239,11 +239,11 @@ public static class SmartDetection
         // therefore ends up reporting "SSD with TRIM on".
         if (details.TrimOn is false)
         {
-            return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Tip,
+            return new DetectionCheck(Loc.T("Storage"), drives, CheckStatus.Tip,
                 Loc.T("TRIM is off, so SSDs slowly get slower. Hardware › Storage › Optimise drives runs it now."), PageKey: "hardware");
         }
 
-        return new DetectionCheck(Loc.T("Storage"), model, CheckStatus.Good, Loc.T("SSD with TRIM on."));
+        return new DetectionCheck(Loc.T("Storage"), drives, CheckStatus.Good, Loc.T("SSD with TRIM on."));
     }
 
     /// <summary>
