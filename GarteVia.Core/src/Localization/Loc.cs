@@ -69,8 +69,8 @@ public static class AppLanguages
 		var language = display.TwoLetterISOLanguageName;
 		// Chinese is left out so a display language of another Chinese script is never given
 		// zh-Hans just for sharing "zh"; English is left out so the fallback stays the last step.
-		if (language != "zh" && offered.FirstOrDefault(l => l != English && l.Code.Split('-')[0].Equals(language, StringComparison.OrdinalIgnoreCase)) is { } chain)
-			return chain;
+		if (language != "zh" && offered.FirstOrDefault(l => l != English && l.Code.Split('-')[0].Equals(language, StringComparison.OrdinalIgnoreCase)) is { } sameLanguage)
+			return sameLanguage;
 		return English;
 	}
 }
