@@ -607,7 +607,7 @@ internal sealed class CliWriteCommands
 
     private static string DidYouMean(string input, IEnumerable<string> candidates)
     {
-        var (best, distance) = candidates.Select(c => (c, Distance(input, c))).OrderBy(x => x.Item2).FirstOrDefault();
+        var (best, distance) = candidates.Select(c => (c, Distance: Distance(input, c))).OrderBy(x => x.Distance).FirstOrDefault();
         // A suggestion is offered only within max(3, length/3) edits. A 6-character input allows 3
         // and a 12-character input allows 4. With no candidates, best is null and nothing is
         // added.
