@@ -66,7 +66,7 @@ public sealed record QuickOptimisePlan(
 }
 
 /// <summary>
-/// Everything <see cref="QuickOptimise.Build"/> reads — nothing else. <c>Tweaks</c> is the full
+/// Everything <see cref="QuickOptimisePlanner.Plan"/> reads — nothing else. <c>Tweaks</c> is the full
 /// catalogue: its entries that are on the allow-list become switches (off-allow-list
 /// catalogue entries are not Easy mode's business). <c>Drives</c>/<c>States</c>/<c>DeviceName</c>/
 /// <c>ManualDone</c> feed the per-GPU and storage groups; omit them and those groups are simply
