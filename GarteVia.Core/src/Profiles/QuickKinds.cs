@@ -1,6 +1,6 @@
 namespace GarteVia.Core.Profiles;
 
-/// <summary>What one can be switched to.</summary>
+/// <summary>The group a Quick Optimise pick sits in.</summary>
 public enum QuickGroup
 {
     Power,
