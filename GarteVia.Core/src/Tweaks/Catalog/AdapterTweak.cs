@@ -21,12 +21,12 @@ public sealed class AdapterTweak : DeclarativeTweak
     public IReadOnlyList<(string Keyword, string Value, string Note)> Advanced { get; init; } = Array.Empty<(string Keyword, string Value, string Note)>();
 
     /// <summary>Advanced properties set by the driver's value NAME (e.g. "Disabled"): the matching registry value is set when the adapter offers that named value.</summary>
-    public IReadOnlyList<(string ValueName, string Value, string Note)> AdvancedNamed { get; init; } = Array.Empty<(string ValueName, string Value, string Note)>();
+    public IReadOnlyList<(string Keyword, string DisplayValue, string Note)> AdvancedNamed { get; init; } = Array.Empty<(string Keyword, string DisplayValue, string Note)>();
 
     /// <summary>
-    /// Keywords and value names share one target namespace, since both name an advanced property.
+    /// Keywords from both lists share one target namespace, since both name an advanced property.
     /// </summary>
-    public IEnumerable<string> AdvancedKeywords => Advanced.Select(a => a.Keyword).Concat(AdvancedNamed.Select(a => a.ValueName));
+    public IEnumerable<string> AdvancedKeywords => Advanced.Select(a => a.Keyword).Concat(AdvancedNamed.Select(a => a.Keyword));
 
     /// <summary>Power-saving features ("*EEE", "WolShutdownLinkSpeed", "ReduceSpeedOnPowerDown", ...); switched off only when the driver reports them as "Enabled" or "Disabled".</summary>
     public IReadOnlyList<string> PowerFeatures { get; init; } = Array.Empty<string>();
@@ -87,13 +87,13 @@ public sealed class AdapterTweak : DeclarativeTweak
             if (property is not null && (property.ValidRegistryValues.Count == 0 || property.ValidRegistryValues.Contains(value, System.StringComparer.Ordinal)))
                 changes.Add(new NetAdapterAdvancedChange(guid, keyword, value, note));
         }
-        foreach (var (valueName, value, note) in AdvancedNamed)
+        foreach (var (keyword, displayValue, note) in AdvancedNamed)
         {
-            var property = context.Machine.Network.ReadAdvanced(guid, valueName);
+            var property = context.Machine.Network.ReadAdvanced(guid, keyword);
             // The driver's display name is turned into its registry value; null when no value has
             // that name.
-            var label = property?.RegistryValueNamed(value);
-            if (label is not null) changes.Add(new NetAdapterAdvancedChange(guid, valueName, label, note));
+            var registryValue = property?.RegistryValueNamed(displayValue);
+            if (registryValue is not null) changes.Add(new NetAdapterAdvancedChange(guid, keyword, registryValue, note));
         }
         // Power-saving features are left alone on Modern Standby PCs.
         if (!context.System.Power.IsModernStandby)
