@@ -12,7 +12,7 @@ namespace GarteVia.Core.Tweaks.Catalog;
 public static class AdapterTweaks
 {
     /// <summary>
-    /// Shared suffix appended to every InPlainEnglish text in this catalog. Changing it changes all
+    /// Shared suffix appended to every HonestyNote text in this catalog. Changing it changes all
     /// seven tweaks.
     /// </summary>
     const string NoPing = "Won't lower your ping to game servers.";
@@ -22,7 +22,7 @@ public static class AdapterTweaks
     const string NoSuchSetting = "Your network adapter's driver doesn't have this setting.";
 
     // The date the MIMO and U-APSD tweaks were added.
-    static readonly DateOnly Phase3 = new(2026, 10, 3);
+    static readonly DateOnly MimoAndUapsdAdded = new(2026, 10, 3);
 
     // Intel's support page on Wi-Fi driver settings, cited by the MIMO and U-APSD tweaks.
     const string IntelWifiSettings = "https://www.intel.com/content/www/us/en/support/articles/000005585/wireless/legacy-intel-wireless-products.html";
@@ -312,7 +312,7 @@ public static class AdapterTweaks
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.CausesNetworkInterruption,
-        Added = Phase3,
+        Added = MimoAndUapsdAdded,
         Keywords = ["wi-fi", "wifi", "MIMO", "SMPS", "power save", "Intel", "antenna"],
         AppliesWhen = WiFi,
         NoChangesReason = "Your Wi-Fi adapter's driver doesn't have MIMO Power Save Mode (Intel and Killer drivers do).",
@@ -321,7 +321,7 @@ public static class AdapterTweaks
     };
 
     /// <summary>
-    /// Same AdapterNamed pattern as the MIMO tweak: "Disabled" is matched against the driver's
+    /// Same AdvancedNamed pattern as the MIMO tweak: "Disabled" is matched against the driver's
     /// listed names. Source records Disabled as Intel's default, so on many PCs applying it changes
     /// nothing.
     /// </summary>
@@ -353,7 +353,7 @@ public static class AdapterTweaks
         Impact = Impact.Situational, Risk = Risk.Safe, LaptopRisk = Risk.Moderate,
         Phase = TweakPhase.NetworkInterrupting,
         Flags = TweakFlags.ExcludeFromProfiles | TweakFlags.CausesNetworkInterruption,
-        Added = Phase3,
+        Added = MimoAndUapsdAdded,
         Keywords = ["wi-fi", "wifi", "U-APSD", "UAPSD", "WMM power save", "Intel"],
         AppliesWhen = WiFi,
         NoChangesReason = "Your Wi-Fi adapter's driver doesn't have U-APSD support (Intel and Killer drivers do).",
