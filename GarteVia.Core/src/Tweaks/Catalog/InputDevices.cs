@@ -57,7 +57,7 @@ public static class InputDevices
         var managed = power.GroupBy(p => p.PnpInstanceId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
-        var called = new List<(DeviceNode Physical, DeviceNode Function, bool Controller, bool Mouse, bool Digitizer)>();
+        var classified = new List<(DeviceNode Physical, DeviceNode Function, bool Controller, bool KeyboardMouse, bool Digitizer)>();
         foreach (var function in tree.Where(IsHidUsbFunction))
         {
             var physical = PhysicalDevice(function, byId);
@@ -75,13 +75,13 @@ public static class InputDevices
                 i.Equals(MouseCollection, StringComparison.OrdinalIgnoreCase)
                 || i.Equals(KeyboardCollection, StringComparison.OrdinalIgnoreCase));
             bool digitizer = ids.Any(i => i.StartsWith(DigitizerPrefix, StringComparison.OrdinalIgnoreCase));
-            called.Add((physical, function, controller, keyboardMouse, digitizer));
+            classified.Add((physical, function, controller, keyboardMouse, digitizer));
         }
 
         var drivable = new List<UsbInputDevice>();
         // Functions are grouped by physical device so that a composite device yields one entry,
         // not one per interface.
-        foreach (var group in called.GroupBy(f => f.Physical.InstanceId, StringComparer.OrdinalIgnoreCase))
+        foreach (var group in classified.GroupBy(f => f.Physical.InstanceId, StringComparer.OrdinalIgnoreCase))
         {
             var physical = group.First().Physical;
             // Non-removable devices, and devices inside the PC's own container, are never planned.
@@ -109,10 +109,10 @@ public static class InputDevices
                 // the entry with no power nodes.
                 functions = group.Where(f => f.Controller).Select(f => f.Function).ToList();
             }
-            else if (group.Any(f => f.Mouse))
+            else if (group.Any(f => f.KeyboardMouse))
             {
                 kind = UsbInputKind.KeyboardMouse;
-                functions = group.Where(f => f.Mouse).Select(f => f.Function).ToList();
+                functions = group.Where(f => f.KeyboardMouse).Select(f => f.Function).ToList();
             }
             else
             {

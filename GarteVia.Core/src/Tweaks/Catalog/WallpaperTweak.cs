@@ -105,8 +105,8 @@ public sealed class WallpaperTweak : DeclarativeTweak
         }
 
         // The label reads "Nebula: purple clouds and stars"; the note names the part before the colon.
-        var picked = picture.Label[..picture.Label.IndexOf(':', StringComparison.Ordinal)];
+        var shortName = picture.Label[..picture.Label.IndexOf(':', StringComparison.Ordinal)];
         // The short name is translated on its own before it is placed in the sentence.
-        return Loc.T($"Your desktop shows Combo's Tweaks' {Loc.T(picked)} wallpaper.");
+        return Loc.T($"Your desktop shows Combo's Tweaks' {Loc.T(shortName)} wallpaper.");
     }
 }

@@ -34,7 +34,7 @@ public sealed class Win32PriorityTweak : DeclarativeTweak
         Preset(40, null),
         Preset(36, null),
         Preset(24, "the value \"Background services\" writes"),
-        Preset(2, "Windows' default"),
+        Preset(WindowsDefault, "Windows' default"),
     ];
 
     /// <summary>
@@ -100,12 +100,12 @@ public sealed class Win32PriorityTweak : DeclarativeTweak
         // NumberStyles.None rejects signs, spaces and separators, so "+5" and "1,0" fail. A bare
         // "0x" fails as an empty hex number.
         var ok = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
-            ? uint.TryParse(s.AsSpan(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hex)
-            : uint.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out hex);
+            ? uint.TryParse(s.AsSpan(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var parsed)
+            : uint.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out parsed);
 
         // Above 63 sets bits outside the three two-bit fields, so it is refused. For example,
         // "0x26" becomes 38.
-        return ok && hex <= 63 ? hex : null;
+        return ok && parsed <= 63 ? parsed : null;
     }
 
     /// <summary>A one-line plain-English reading of a value.</summary>
