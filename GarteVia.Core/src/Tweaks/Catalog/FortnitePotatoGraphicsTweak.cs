@@ -70,15 +70,15 @@ public sealed class FortnitePotatoGraphicsTweak : DeclarativeTweak
         Settings(MediumLodBias);
 
     /// <summary>
-    /// Only the third entry varies by look. LookOf reads 0x00738E8F, so it must stay the LOD bias
-    /// id.
+    /// Only the third entry varies by look. LookOf reads NvidiaSettingIds.LodBias, so it must stay the
+    /// LOD bias id.
     /// </summary>
     private static IReadOnlyList<NvidiaProfilePresetTweak.PresetSetting> Settings(uint lodBias) =>
     [
-        new(0x10D48A85, 8u, "Antialiasing - Transparency Supersampling"),
-        new(0x00638E8F, 0u, "Texture filtering - Driver Controlled LOD Bias"),
-        new(0x00738E8F, lodBias, "Texture filtering - LOD Bias (DX)"),
-        new(0x00CE2691, 20u, "Texture filtering - Quality"),
+        new(NvidiaSettingIds.TransparencySupersampling, NvidiaSettingIds.TransparencySupersamplingAll, "Antialiasing - Transparency Supersampling"),
+        new(NvidiaSettingIds.DriverControlledLodBias, 0u, "Texture filtering - Driver Controlled LOD Bias"),
+        new(NvidiaSettingIds.LodBias, lodBias, "Texture filtering - LOD Bias (DX)"),
+        new(NvidiaSettingIds.TextureFilteringQuality, NvidiaSettingIds.TextureFilteringHighPerformance, "Texture filtering - Quality"),
     ];
 
     /// <summary>The settings a look writes; null for an unknown look.</summary>
@@ -122,7 +122,7 @@ public sealed class FortnitePotatoGraphicsTweak : DeclarativeTweak
     {
         ArgumentNullException.ThrowIfNull(nvidia);
         // Only the LOD bias is read, since it is the one value that tells the looks apart.
-        var reading = nvidia.Read(target, 0x00738E8Fu);
+        var reading = nvidia.Read(target, NvidiaSettingIds.LodBias);
         // A value inherited from elsewhere doesn't count as a look set in this profile.
         if (!reading.SetHere)
         {

@@ -23,7 +23,7 @@ public sealed class NvidiaMaxFrameRateTweak : DeclarativeTweak
     /// NVIDIA DRS setting ID for Max Frame Rate; the same number forms both declared target
     /// patterns, so they stay in step with the changes.
     /// </summary>
-    private const uint SettingId = 0x10835002;
+    private const uint SettingId = NvidiaSettingIds.MaxFrameRate;
 
     /// <summary>
     /// The validator accepts exactly what NvidiaCapOption.ParseList accepts, so an option that
@@ -78,13 +78,13 @@ public sealed class NvidiaVsyncOffTweak : DeclarativeTweak
     /// NVIDIA DRS setting ID for Vertical sync; it is used both in the declared targets and in
     /// every change.
     /// </summary>
-    private const uint SettingId = 0x00A879CF;
+    private const uint SettingId = NvidiaSettingIds.VerticalSync;
 
     /// <summary>
     /// Driver value written for V-Sync off; there is no numeric choice, so every change writes this
     /// value.
     /// </summary>
-    private const uint VSyncOffValue = 0x08416747;
+    private const uint VSyncOffValue = NvidiaSettingIds.VerticalSyncForceOff;
 
     private static readonly TweakChoice ChoiceDefinition = new(
         "Where to turn V-Sync off", [], true,

@@ -25,15 +25,15 @@ public sealed class NvidiaProfilePresetTweak : DeclarativeTweak
     /// <summary>The Desktop preset's settings.</summary>
     public static IReadOnlyList<PresetSetting> DesktopSettings { get; } =
     [
-        new(8102046, 1, "Low latency mode"),
-        new(274197361, 1, "Power management mode"),
-        new(11306135, 4294967295, "Shader cache size"),
+        new(NvidiaSettingIds.MaxPrerenderedFrames, 1, "Low latency mode"),
+        new(NvidiaSettingIds.PowerManagementMode, NvidiaSettingIds.PreferMaximumPerformance, "Power management mode"),
+        new(NvidiaSettingIds.ShaderCacheSize, NvidiaSettingIds.ShaderCacheUnlimited, "Shader cache size"),
     ];
 
     /// <summary>The Laptop preset's settings.</summary>
     public static IReadOnlyList<PresetSetting> LaptopSettings { get; } =
     [
-        new(8102046, 1, "Low latency mode"),
+        new(NvidiaSettingIds.MaxPrerenderedFrames, 1, "Low latency mode"),
     ];
 
     /// <summary>
