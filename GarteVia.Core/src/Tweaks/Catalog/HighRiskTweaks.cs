@@ -126,7 +126,7 @@ public static class HighRiskTweaks
             // Modern Standby PCs are refused even when every common check passes.
             return !s.Power.IsModernStandby ? Applicability.Yes : Applicability.No(Loc.T("Not on Modern Standby PCs: it would stop the PC sleeping properly."));
         },
-        Changes = [new BcdElementChange(0x260000A5, BcdValueType.Boolean, 1, "disabledynamictick")],
+        Changes = [new BcdElementChange(BcdElements.DisableDynamicTick, BcdValueType.Boolean, 1, "disabledynamictick")],
     };
 }
 

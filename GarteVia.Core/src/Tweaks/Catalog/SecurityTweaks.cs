@@ -200,7 +200,7 @@ public static class SecurityTweaks
         },
         Changes =
         [
-            new BcdElementChange(0x250000F0u, Machine.BcdValueType.Integer, 0, "hypervisorlaunchtype"),
+            new BcdElementChange(Machine.BcdElements.HypervisorLaunchType, Machine.BcdValueType.Integer, 0, "hypervisorlaunchtype"),
         ],
     };
 
