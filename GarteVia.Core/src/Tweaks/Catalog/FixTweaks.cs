@@ -15,7 +15,7 @@ namespace GarteVia.Core.Tweaks.Catalog;
 /// </summary>
 public static class FixTweaks
 {
-    private const string ConsentStore = @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone";
+    private const string MicrophoneConsent = @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone";
     private const string WebcamConsent = @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
     private const string StorePolicy = @"HKLM\SOFTWARE\Policies\Microsoft\WindowsStore";
     private const string AppPrivacyPolicy = @"HKLM\SOFTWARE\Policies\Microsoft\Windows\AppPrivacy";
@@ -117,11 +117,11 @@ public static class FixTweaks
         [
             .. ServiceTargets("Audiosrv", "AudioEndpointBuilder"),
             TargetPattern.For(new RegistryValueChange(
-                RegistryPath.Parse(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone",
+                RegistryPath.Parse(@"HKLM\" + MicrophoneConsent,
                     RegistryViewKind.Native64),
                 "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
-                RegistryPath.Parse(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone",
+                RegistryPath.Parse(@"HKCU\" + MicrophoneConsent,
                     RegistryViewKind.Native64),
                 "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
@@ -138,7 +138,7 @@ public static class FixTweaks
             // Only hives whose ConsentStore\microphone key already exists get Value = Allow. A
             // missing key is skipped, not created, so HKLM may be changed while HKCU is not, or
             // the reverse.
-            changes.AddRange(new[] { "HKLM", "HKCU" }.Select(hive => $@"{hive}\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone")
+            changes.AddRange(new[] { "HKLM", "HKCU" }.Select(hive => $@"{hive}\{MicrophoneConsent}")
                 .Select(value => RegistryPath.Parse(value, RegistryViewKind.Native64))
                 .Where(key => context.Machine.Registry.KeyExists(key))
                 .Select(key => (ChangeSpec)new RegistryValueChange(key, "Value", new RegistryValue.Str("Allow"))));
@@ -240,7 +240,7 @@ public static class FixTweaks
         Keywords = ["slow internet", "download speed", "autotuning", "TCP", "fix"],
         WhatCanHappen = ["Downloads can use your full speed again.", "Combo's Tweaks' network tweaks are switched off (you can turn them on again)."],
         Targets = [new TargetPattern("tcp.autotuning:GLOBAL".ToUpperInvariant())],
-        Build = _ => [new TcpAutoTuningChange("normal")],
+        Build = _ => [new TcpAutoTuningChange(TcpAutoTuning.Normal)],
     };
 
     /// <summary>
@@ -424,11 +424,11 @@ public static class FixTweaks
         [
             .. ServiceTargets("FrameServer"),
             TargetPattern.For(new RegistryValueChange(
-                RegistryPath.Parse(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam",
+                RegistryPath.Parse(@"HKLM\" + WebcamConsent,
                     RegistryViewKind.Native64),
                 "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
-                RegistryPath.Parse(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam",
+                RegistryPath.Parse(@"HKCU\" + WebcamConsent,
                     RegistryViewKind.Native64),
                 "Value", Desired: null)),
             TargetPattern.For(new RegistryValueChange(
@@ -443,7 +443,7 @@ public static class FixTweaks
             changes.AddRange(ServiceDefaults(context, "FrameServer"));
             // Allow is only written under hives whose webcam consent key exists. Missing keys are
             // not created.
-            changes.AddRange(new[] { "HKLM", "HKCU" }.Select(hive => $@"{hive}\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam")
+            changes.AddRange(new[] { "HKLM", "HKCU" }.Select(hive => $@"{hive}\{WebcamConsent}")
                 .Select(value => RegistryPath.Parse(value, RegistryViewKind.Native64))
                 .Where(key => context.Machine.Registry.KeyExists(key))
                 .Select(key => (ChangeSpec)new RegistryValueChange(key, "Value", new RegistryValue.Str("Allow"))));
