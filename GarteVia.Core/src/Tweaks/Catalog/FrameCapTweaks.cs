@@ -60,9 +60,7 @@ public sealed class NvidiaMaxFrameRateTweak : DeclarativeTweak
             return [];
         }
 
-        var changes = new List<ChangeSpec>();
-        changes.AddRange(options.Select(o => Change(o.Target, o.Fps)));
-        return changes;
+        return [.. options.Select(o => Change(o.Target, o.Fps))];
     }
 }
 
@@ -124,9 +122,7 @@ public sealed class NvidiaVsyncOffTweak : DeclarativeTweak
             return [];
         }
 
-        var changes = new List<ChangeSpec>();
-        changes.AddRange(options.Select(o => Change(o.Target)));
-        return changes;
+        return [.. options.Select(o => Change(o.Target))];
     }
 }
 

@@ -74,9 +74,7 @@ public sealed class GamePotatoGraphicsTweak : DeclarativeTweak
         }
 
         // One entry per program: a duplicated program keeps its first entry.
-        var deduplicatedPairs = new List<(string Look, string Program)>();
-        deduplicatedPairs.AddRange(pairs.DistinctBy(p => p.Program, StringComparer.OrdinalIgnoreCase));
-        return deduplicatedPairs;
+        return [.. pairs.DistinctBy(p => p.Program, StringComparer.OrdinalIgnoreCase)];
     }
 
     /// <summary>Encodes one look and its programs back into the exact shape Parse reads;
@@ -94,15 +92,13 @@ public sealed class GamePotatoGraphicsTweak : DeclarativeTweak
         ArgumentNullException.ThrowIfNull(targets);
         // Built the same way as TargetPrefix so the prefix here matches it.
         var prefix = "nvidia.drs:PROGRAM/".ToUpperInvariant();
-        var programs = new List<string>();
         // Requires a '/' after the program, so "PROGRAM/GAME.EXE/0X..." yields "game.exe". The
         // last '/' is used, so a program path keeps its own slashes.
-        programs.AddRange(targets.Where(t =>
+        return [.. targets.Where(t =>
                 t.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
                 t.LastIndexOf('/') > prefix.Length)
             .Select(t => t[prefix.Length..t.LastIndexOf('/')].ToLowerInvariant()).Distinct(
-                StringComparer.Ordinal));
-        return programs;
+                StringComparer.Ordinal)];
     }
 
     public override TweakChoice? Choice => ChoiceDefinition;

@@ -78,11 +78,9 @@ public sealed partial class GameQosTweak : DeclarativeTweak
         // applying part of it.
         if (items.Length == 0 || !items.All(IsProgram))
             return [];
-        List<string> programs = [];
         // Duplicates are compared case-insensitively, so "Game.exe|game.EXE" keeps only the first
         // spelling.
-        programs.AddRange(items.Distinct(StringComparer.OrdinalIgnoreCase));
-        return [.. programs];
+        return [.. items.Distinct(StringComparer.OrdinalIgnoreCase)];
     }
 
     /// <summary>The file name of <paramref name="program"/>: everything after the final '\'.</summary>

@@ -30,11 +30,9 @@ public sealed class UsbInputPresetTweak : DeclarativeTweak
     public IReadOnlyList<UsbInputDevice> Devices(IMachineReader machine)
     {
         ArgumentNullException.ThrowIfNull(machine);
-        var drivable = new List<UsbInputDevice>();
-        drivable.AddRange(InputDevices.Find(machine.Devices.ListDeviceTree(), machine.Devices.ListPowerManagedDevices())
-            .Where(d => d.Kind == For));
-        // A fresh array is returned, so callers cannot change the internal list.
-        return [.. drivable];
+        // A fresh array is returned, so callers cannot change the list Find built.
+        return [.. InputDevices.Find(machine.Devices.ListDeviceTree(), machine.Devices.ListPowerManagedDevices())
+            .Where(d => d.Kind == For)];
     }
 
     /// <inheritdoc />
