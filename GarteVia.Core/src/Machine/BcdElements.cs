@@ -2,7 +2,7 @@ namespace GarteVia.Core.Machine;
 
 /// <summary>
 /// The fixed identity of the BCD elements this app reads. The values are the documented identifiers
-/// in Microsoft's BCD reference - named constants with a citation, not magic values (ADR 0018; ADR 0008).
+/// in Microsoft's BCD reference - named constants with a citation, not magic values.
 /// </summary>
 public static class BcdElements
 {
