@@ -2,7 +2,7 @@ namespace GarteVia.Core.Machine;
 
 /// <summary>
 /// A live source of truth about the machine: registry, power, network, devices,
-/// boot configuration and more. It keeps <c>[LiveReading]</c> steps testable,
+/// boot configuration and more. It keeps the steps that read it testable,
 /// because they read what the machine says rather than remembering what they
 /// wrote.
 /// </summary>

@@ -37,7 +37,7 @@ public sealed partial class GameQosTweak : DeclarativeTweak
     ];
 
     /// <summary>
-    /// The option is free text, so Options is empty and validity rests on Programs. A single bad
+    /// The option is free text, so Values is empty and validity rests on Programs. A single bad
     /// entry makes Programs return nothing, which fails the whole option.
     /// </summary>
     private static readonly TweakChoice ChoiceDefinition = new(

@@ -119,7 +119,7 @@ public static class QolTweaks
     };
 
     /// <summary>
-    /// Both the written value and the WhatItDoes text are built from this path, so a change here
+    /// Both the written value and the WhatItChanges text are built from this path, so a change here
     /// moves them together. The InprocServer32 subkey is appended where the value is declared.
     /// </summary>
     private const string ClassicMenuClsid = @"HKCU\Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}";
