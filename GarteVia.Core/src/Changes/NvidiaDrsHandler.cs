@@ -200,7 +200,7 @@ public sealed class NvidiaDrsHandler : IEffectfulChangeHandler
     {
         ArgumentNullException.ThrowIfNull(original);
         // Records without a settingId fall back to this id when they are formatted.
-        uint id = original["settingId"]?.GetValue<uint>() ?? 0x10835002;
+        uint id = original["settingId"]?.GetValue<uint>() ?? NvidiaSettingIds.MaxFrameRate;
         if (!original["setHere"]!.GetValue<bool>())
         {
             // Not overridden here — which is how most settings sit, global included.
@@ -224,11 +224,11 @@ public sealed class NvidiaDrsHandler : IEffectfulChangeHandler
         // falls back to hex otherwise.
         switch (settingId)
         {
-            case 0x10835002: // Frame rate limit
+            case NvidiaSettingIds.MaxFrameRate: // Frame rate limit
                 return value == 0
                     ? Loc.T("Off")
                     : Loc.T($"{value.ToString(CultureInfo.InvariantCulture)} FPS");
-            case 0x007BA09E: // Pre-rendered frames
+            case NvidiaSettingIds.MaxPrerenderedFrames: // Pre-rendered frames
                 return value switch
                 {
                     0 => Loc.T("Off (the game decides)"),
@@ -237,7 +237,7 @@ public sealed class NvidiaDrsHandler : IEffectfulChangeHandler
                         $"{value.ToString(CultureInfo.InvariantCulture)} pre-rendered frame",
                         $"{value.ToString(CultureInfo.InvariantCulture)} pre-rendered frames")
                 };
-            case 0x1057EB71: // Power management mode
+            case NvidiaSettingIds.PowerManagementMode: // Power management mode
                 return value switch
                 {
                     0 => Loc.T("Adaptive"),
@@ -248,48 +248,48 @@ public sealed class NvidiaDrsHandler : IEffectfulChangeHandler
                     5 => Loc.T("Optimal power"),
                     _ => Hex(value)
                 };
-            case 0x00A879CF: // Vertical sync
+            case NvidiaSettingIds.VerticalSync: // Vertical sync
                 return value switch
                 {
-                    0x60925292 => Loc.T("Use the 3D application setting"),
-                    0x08416747 => Loc.T("Off"),
-                    0x47814940 => Loc.T("On"),
-                    0x32610244 => Loc.T("On at half the refresh rate"),
-                    0x71271021 => Loc.T("On at a third of the refresh rate"),
-                    0x13245256 => Loc.T("On at a quarter of the refresh rate"),
-                    0x18888888 => Loc.T("Fast"),
+                    NvidiaSettingIds.VerticalSyncApplication => Loc.T("Use the 3D application setting"),
+                    NvidiaSettingIds.VerticalSyncForceOff => Loc.T("Off"),
+                    NvidiaSettingIds.VerticalSyncForceOn => Loc.T("On"),
+                    NvidiaSettingIds.VerticalSyncHalf => Loc.T("On at half the refresh rate"),
+                    NvidiaSettingIds.VerticalSyncThird => Loc.T("On at a third of the refresh rate"),
+                    NvidiaSettingIds.VerticalSyncQuarter => Loc.T("On at a quarter of the refresh rate"),
+                    NvidiaSettingIds.VerticalSyncFast => Loc.T("Fast"),
                     _ => Hex(value)
                 };
-            case 0x00AC8497: // Cache size
+            case NvidiaSettingIds.ShaderCacheSize: // Cache size
                 // Values are in MB. Whole multiples of 1024 show as GB, so 4096 shows as "4 GB"
                 // and 1536 shows as "1536 MB". The maximum uint value shows as "Unlimited".
-                return value == uint.MaxValue ? Loc.T("Unlimited")
+                return value == NvidiaSettingIds.ShaderCacheUnlimited ? Loc.T("Unlimited")
                      : value >= 1024 && value % 1024 == 0
                          ? Loc.T($"{(value / 1024).ToString(CultureInfo.InvariantCulture)} GB")
                          : Loc.T($"{value.ToString(CultureInfo.InvariantCulture)} MB");
-            case 0x10D48A85: // Antialiasing replay mode
+            case NvidiaSettingIds.TransparencySupersampling: // Antialiasing replay mode
                 return value switch
                 {
                     0 => Loc.T("Off"),
-                    0x8 => "AA_MODE_REPLAY_MODE_ALL",
+                    NvidiaSettingIds.TransparencySupersamplingAll => "AA_MODE_REPLAY_MODE_ALL",
                     _ => Hex(value)
                 };
-            case 0x00638E8F:
+            case NvidiaSettingIds.DriverControlledLodBias:
                 return value switch
                 {
                     0 => Loc.T("Off"),
                     1 => Loc.T("On"),
                     _ => Hex(value)
                 };
-            case 0x00738E8F: // Texture filtering - LOD bias
+            case NvidiaSettingIds.LodBias: // Texture filtering - LOD bias
                 return NvidiaSettingIds.LodBiasText(value);
-            case 0x00CE2691: // Texture filtering - Quality
+            case NvidiaSettingIds.TextureFilteringQuality: // Texture filtering - Quality
                 return value switch
                 {
                     0 => Loc.T("Quality"),
-                    10 => Loc.T("Performance"),
-                    20 => Loc.T("High performance"),
-                    unchecked((uint)-10) => Loc.T("High quality"),
+                    NvidiaSettingIds.TextureFilteringPerformance => Loc.T("Performance"),
+                    NvidiaSettingIds.TextureFilteringHighPerformance => Loc.T("High performance"),
+                    NvidiaSettingIds.TextureFilteringHighQuality => Loc.T("High quality"),
                     _ => Hex(value)
                 };
             default:
