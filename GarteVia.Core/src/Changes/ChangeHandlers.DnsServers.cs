@@ -9,7 +9,7 @@ namespace GarteVia.Core.Changes;
 /// </summary>
 public sealed class DnsServersHandler : ChangeHandler<DnsServersChange>
 {
-    public override string Kind => "dns.servers";
+    public override string Kind => DnsServersChange.KindName;
 
     protected override JsonNode Capture(DnsServersChange spec, IMachineReader machine)
     {

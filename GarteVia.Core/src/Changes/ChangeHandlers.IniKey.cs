@@ -49,7 +49,7 @@ public sealed record IniKeyChange(
 
 public sealed class IniKeyHandler : ChangeHandler<IniKeyChange>
 {
-    public override string Kind => "ini.key";
+    public override string Kind => IniKeyChange.KindName;
 
     protected override JsonNode Capture(IniKeyChange spec, IMachineReader machine)
     {

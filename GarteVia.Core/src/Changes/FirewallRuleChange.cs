@@ -15,5 +15,5 @@ public sealed record FirewallRuleChange(string Name, string DisplayName, bool En
     /// <summary>
     /// Upper-cased, so rule names differing only in letter case map to the same target.
     /// </summary>
-    public override string TargetKey => ("firewall.rule:" + Name).ToUpperInvariant();
+    public override string TargetKey => (KindName + ":" + Name).ToUpperInvariant();
 }

@@ -11,7 +11,7 @@ namespace GarteVia.Core.Changes;
 /// </summary>
 public sealed class FirewallRuleHandler : ChangeHandler<FirewallRuleChange>
 {
-    public override string Kind => "firewall.rule";
+    public override string Kind => FirewallRuleChange.KindName;
 
     protected override JsonNode Capture(FirewallRuleChange spec, IMachineReader machine) => new JsonObject
     {
@@ -23,7 +23,7 @@ public sealed class FirewallRuleHandler : ChangeHandler<FirewallRuleChange>
     {
         // Two refusals, checked in order. Names outside the NETDIS- prefix are never handled, and
         // a rule that read as absent has no state to go back to.
-        reason = !spec.Name.StartsWith("NETDIS-", StringComparison.OrdinalIgnoreCase)
+        reason = !spec.Name.StartsWith(FirewallRuleChange.NetworkDiscoveryPrefix, StringComparison.OrdinalIgnoreCase)
             ? Loc.T("Only Network Discovery rules can be changed.")
             : original["enabled"] is null
                 ? Loc.T($"The firewall rule \"{spec.DisplayName}\" wasn't found.")

@@ -12,7 +12,7 @@ public sealed record TcpRssChange(bool Enabled) : ChangeSpec
     /// <summary>
     /// A single global target, so every RSS change conflicts with every other.
     /// </summary>
-    public override string TargetKey => "tcp.rss:GLOBAL".ToUpperInvariant();
+    public override string TargetKey => $"{KindName}:GLOBAL".ToUpperInvariant();
 }
 
 public sealed class TcpRssHandler : ChangeHandler<TcpRssChange>

@@ -205,7 +205,7 @@ public static class ForbiddenTargets
 
         // Only disabling the app's own firewall rules is allowed.
         if (spec is FirewallRuleChange rule)
-            return rule.Enabled || !rule.Name.StartsWith("NETDIS-", StringComparison.OrdinalIgnoreCase);
+            return rule.Enabled || !rule.Name.StartsWith(FirewallRuleChange.NetworkDiscoveryPrefix, StringComparison.OrdinalIgnoreCase);
 
         // The driver-update exclusion policy may only be switched on.
         if (DriverUpdatesPolicy.Matches(spec.TargetKey))
