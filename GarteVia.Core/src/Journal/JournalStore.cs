@@ -131,7 +131,7 @@ public sealed class JournalStore
             var document = JsonSerializer.Deserialize<JournalDocument>(bytes, JsonOptions);
             // Only schema 1 is accepted; any other schema, or a document that deserializes to
             // null, counts as unreadable.
-            return document?.Schema == 1 ? document : null;
+            return document?.Schema == JournalDocument.CurrentSchema ? document : null;
         }
         catch (JsonException)
         {
