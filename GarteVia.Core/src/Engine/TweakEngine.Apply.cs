@@ -21,21 +21,21 @@ public sealed partial class TweakEngine
         var blocker = ApplyBlocker(system, journal); if (blocker is not null) { return EngineRunResult.Refused(EngineRunStatus.RecoveryPending, blocker); }
 
         ChangePlan? plan = await PlanApplyCoreAsync(request, system, journal, ct).ConfigureAwait(false);
-        var skippedOutcomes = plan.Skipped.Select(s => new TweakOutcome(s.Id, s.Name, s.Reason == SkipReason.AlreadySet ? OutcomeKind.AlreadyInState : OutcomeKind.NotSupported, s.Text)).ToList();
+        var outcomes = plan.Skipped.Select(s => new TweakOutcome(s.Id, s.Name, s.Reason == SkipReason.AlreadySet ? OutcomeKind.AlreadyInState : OutcomeKind.NotSupported, s.Text)).ToList();
         if (plan.IsEmpty)
         {
             bool allUnsupported = plan.Skipped.Count > 0 && plan.Skipped.All(s => s.Reason == SkipReason.NotSupported);
             // ServerEdition is returned only when every skip was NotSupported and a global blocker
             // exists. An empty plan with no skips counts as NothingToDo.
             return new EngineRunResult(allUnsupported && system.GlobalBlocker(_options.AllowServerForContractTests) is not null
-                ? EngineRunStatus.ServerEdition : EngineRunStatus.NothingToDo, skippedOutcomes, false, warnings);
+                ? EngineRunStatus.ServerEdition : EngineRunStatus.NothingToDo, outcomes, false, warnings);
         }
 
         // Confirmation, built from the plan rather than the UI's own best guess.
         if (!await ConfirmPlanAsync(plan, options.PreviewShown, ct).ConfigureAwait(false))
         {
             _log.Info("Apply cancelled at confirmation; nothing was changed.");
-            return new EngineRunResult(EngineRunStatus.Cancelled, skippedOutcomes, false, warnings);
+            return new EngineRunResult(EngineRunStatus.Cancelled, outcomes, false, warnings);
         }
         // Plan notes are added only after confirmation, so a cancelled run never carries them.
         warnings.AddRange(plan.Notes ?? Array.Empty<string>());
@@ -48,7 +48,7 @@ public sealed partial class TweakEngine
                 disruptive.Select(t => t.Name).ToList(), !system.Session.IsRemote), ct).ConfigureAwait(false);
             _log.Info($"Network interruption confirmation: {answer.Choice}.");
             if (answer.Choice is not ConfirmationChoice.Confirm and not ConfirmationChoice.ApplyAtNextRestart)
-            { return new EngineRunResult(EngineRunStatus.Cancelled, skippedOutcomes, false, warnings); }
+            { return new EngineRunResult(EngineRunStatus.Cancelled, outcomes, false, warnings); }
             // Adapters are restarted now only on Confirm in a local session. In a remote session
             // the change waits for the next restart, since dropping the network would also drop
             // the session.
@@ -57,10 +57,10 @@ public sealed partial class TweakEngine
 
         // A declined or failed restore-point gate cancels the run before any tweak is written.
         if (!await RestorePointGateAsync(system, forRevert: false, hasHigh: plan.HasHighRisk, writer, warnings, ct).ConfigureAwait(false))
-        { return new EngineRunResult(EngineRunStatus.Cancelled, skippedOutcomes, false, warnings); }
+        { return new EngineRunResult(EngineRunStatus.Cancelled, outcomes, false, warnings); }
 
         EngineRunStatus status = EngineRunStatus.Completed;
-        var keep = new List<(ITweak Tweak, JournalOperation Op)>();
+        var adapterOps = new List<(ITweak Tweak, JournalOperation Op)>();
         var probation = new List<(ITweak Tweak, JournalOperation Op)>();
         bool restartNeeded = false;
         for (int i = 0; i < plan.Tweaks.Count; i++)
@@ -70,7 +70,7 @@ public sealed partial class TweakEngine
             // not yet started is reported as Cancelled.
             if (ct.IsCancellationRequested)
             {
-                skippedOutcomes.AddRange(plan.Tweaks.Skip(i).Select(t => new TweakOutcome(t.Id.Value, t.Name, OutcomeKind.Cancelled, Loc.T("Cancelled before this tweak started."))));
+                outcomes.AddRange(plan.Tweaks.Skip(i).Select(t => new TweakOutcome(t.Id.Value, t.Name, OutcomeKind.Cancelled, Loc.T("Cancelled before this tweak started."))));
                 status = EngineRunStatus.Cancelled; break;
             }
             progress?.Report(new EngineProgress(Loc.T($"Applying {Loc.T(planned.Name)}"), i, plan.Tweaks.Count));
@@ -81,14 +81,14 @@ public sealed partial class TweakEngine
             var (_, skip, captures) = await PlanTweakAsync(tweak, system, ct, request.OptionFor(tweak.Id)).ConfigureAwait(false);
             if (skip is not null)
             {
-                skippedOutcomes.Add(new TweakOutcome(skip.Id, skip.Name, skip.Reason == SkipReason.AlreadySet ? OutcomeKind.AlreadyInState : OutcomeKind.NotSupported, skip.Text));
+                outcomes.Add(new TweakOutcome(skip.Id, skip.Name, skip.Reason == SkipReason.AlreadySet ? OutcomeKind.AlreadyInState : OutcomeKind.NotSupported, skip.Text));
                 continue;
             }
             // A failed DNS pre-check skips only this tweak, and nothing is written for it.
             string? preCheckProblem = await CheckDnsServersAsync(captures!, ct).ConfigureAwait(false);
             if (preCheckProblem is not null)
             {
-                skippedOutcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name, OutcomeKind.Skipped, preCheckProblem));
+                outcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name, OutcomeKind.Skipped, preCheckProblem));
                 continue;
             }
             (TweakOutcome outcome, bool backupFailed, JournalOperation? operation) = ApplyOne(tweak, captures!, writer);
@@ -106,21 +106,21 @@ public sealed partial class TweakEngine
                     // than the earlier applied state.
                     if (_session is not null) { TrySave(_session, warnings); }
                     _log.Warn($"{tweak.Id}: DNS check after switching failed; previous DNS restored.");
-                    skippedOutcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name,
+                    outcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name,
                         restored ? OutcomeKind.RolledBack : OutcomeKind.RollbackFailed,
                         Loc.T("Websites couldn't be looked up with the new DNS servers, so your previous DNS was put back automatically.")));
                     continue;
                 }
                 // Only operations that contain an adapter change are queued for the adapter
                 // restart. Other applied tweaks need no restart of the network.
-                if (operation is not null && operation.Entries.Any(e => TryDecode(e, out _, out var s) && s is IAdapterChange)) { keep.Add((tweak, operation)); }
+                if (operation is not null && operation.Entries.Any(e => TryDecode(e, out _, out var s) && s is IAdapterChange)) { adapterOps.Add((tweak, operation)); }
 
                 if (operation is not null && tweak.Flags.HasFlag(TweakFlags.NeedsKeepChangesCheck))
                 {
                     probation.Add((tweak, operation));
                 }
             }
-            skippedOutcomes.Add(outcome);
+            outcomes.Add(outcome);
             // A restart is owed only for tweaks that were actually applied. Skipped or rolled-back
             // tweaks never set it.
             restartNeeded |= outcome.Kind == OutcomeKind.Applied && tweak.Restart == RestartKind.Restart;
@@ -128,7 +128,7 @@ public sealed partial class TweakEngine
             // are marked as not started.
             if (backupFailed)
             {
-                skippedOutcomes.AddRange(plan.Tweaks.Skip(i + 1).Select(t => new TweakOutcome(t.Id.Value, t.Name, OutcomeKind.Skipped, Loc.T("Not started because the backup could not be saved."))));
+                outcomes.AddRange(plan.Tweaks.Skip(i + 1).Select(t => new TweakOutcome(t.Id.Value, t.Name, OutcomeKind.Skipped, Loc.T("Not started because the backup could not be saved."))));
                 status = EngineRunStatus.BackupFailed;
                 break;
             }
@@ -151,20 +151,20 @@ public sealed partial class TweakEngine
                     op.State = ok ? OperationState.RolledBack : OperationState.RollbackFailed;
                     // The earlier Applied outcome is removed so that each tweak is reported
                     // exactly once, with its final state.
-                    skippedOutcomes.RemoveAll(o => o.Id == tweak.Id.Value);
-                    skippedOutcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name, ok ? OutcomeKind.RolledBack : OutcomeKind.RollbackFailed,
+                    outcomes.RemoveAll(o => o.Id == tweak.Id.Value);
+                    outcomes.Add(new TweakOutcome(tweak.Id.Value, tweak.Name, ok ? OutcomeKind.RolledBack : OutcomeKind.RollbackFailed,
                         Loc.T("Undone because the change wasn't confirmed within 15 seconds.")));
                 }
                 if (_session is not null) { TrySave(_session, warnings); }
             }
         }
 
-        if (keep.Count > 0)
+        if (adapterOps.Count > 0)
         {
             if (restartAdaptersNow)
             {
                 progress?.Report(new EngineProgress(Loc.T("Restarting the network adapter (your internet drops for a few seconds)"), plan.Tweaks.Count, plan.Tweaks.Count));
-                RestartAdaptersWithRollback(keep, writer, skippedOutcomes, warnings);
+                RestartAdaptersWithRollback(adapterOps, writer, outcomes, warnings);
             }
             else
             {
@@ -178,8 +178,8 @@ public sealed partial class TweakEngine
         progress?.Report(new EngineProgress(Loc.T("Done"), plan.Tweaks.Count, plan.Tweaks.Count));
         // A run that finished the loop is downgraded when any outcome is neither Applied nor
         // AlreadyInState. Examples are a skip, a rollback or a cancellation.
-        if (status == EngineRunStatus.Completed && skippedOutcomes.Any(o => o.Kind is not (OutcomeKind.Applied or OutcomeKind.AlreadyInState)))
+        if (status == EngineRunStatus.Completed && outcomes.Any(o => o.Kind is not (OutcomeKind.Applied or OutcomeKind.AlreadyInState)))
         { status = EngineRunStatus.CompletedWithIssues; }
-        return new EngineRunResult(status, skippedOutcomes, restartNeeded, warnings);
+        return new EngineRunResult(status, outcomes, restartNeeded, warnings);
     }
 }
