@@ -416,7 +416,7 @@ public sealed partial class TweakEngine
                 Loc.T("The backup could not be saved, so nothing was changed.")), true, null);
         }
 
-        var slipped = false;
+        var saving = false;
         try
         {
             for (var i = 0; i < captured.Count; i++)
@@ -426,11 +426,11 @@ public sealed partial class TweakEngine
                 // The entry is marked Applied before the verification below, so a value that
                 // didn't stick is still rolled back with the others.
                 op.Entries[i].State = EntryState.Applied;
-                // slipped brackets each SaveJournal so the catch can tell a failed save after a
+                // saving brackets each SaveJournal so the catch can tell a failed save after a
                 // successful write from a failed write or a value that didn't stick.
-                slipped = true;
+                saving = true;
                 SaveJournal(file);
-                slipped = false;
+                saving = false;
 
                 // A write that doesn't stick is a failure, not a success.
                 if (!c.Handler.IsApplied(c.Spec, _d.Reader))
@@ -442,9 +442,9 @@ public sealed partial class TweakEngine
 
             // Completed is saved only after every change was written, saved and verified.
             op.State = OperationState.Completed;
-            slipped = true;
+            saving = true;
             SaveJournal(file);
-            slipped = false;
+            saving = false;
             _log.Info($"Applied {tweak.Id} ({captured.Count} change(s)).");
             return (new TweakOutcome(tweak.Id.Value, tweak.Name, OutcomeKind.Applied), false, op);
         }
@@ -452,7 +452,7 @@ public sealed partial class TweakEngine
         {
             // Every recorded entry is put back, and the journal has to agree with what actually happened:
             // a backup that still claims the tweak is applied would be a trap on the next session.
-            var journalConsistent = slipped && ex is IOException or UnauthorizedAccessException;
+            var journalConsistent = saving && ex is IOException or UnauthorizedAccessException;
             _log.Warn($"Apply of {tweak.Id} failed, rolling back: {ex.Message}");
             // Rollback gets the handlers in the same order as captured, which matches op.Entries
             // by index; false is passed as the last argument.
