@@ -499,10 +499,10 @@ public sealed partial class TweakEngine
         }
 
         // An action that returns null for applicability counts as applicable.
-        var seen = action.IsApplicable(system);
-        if (seen is not null && !seen.IsApplicable)
+        var applicability = action.IsApplicable(system);
+        if (applicability is not null && !applicability.IsApplicable)
         {
-            return seen.Reason;
+            return applicability.Reason;
         }
 
         var needed = Plans.TierOfAction(action.Id);

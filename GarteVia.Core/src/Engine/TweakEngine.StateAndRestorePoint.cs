@@ -15,7 +15,7 @@ public sealed partial class TweakEngine
         {
             TweakContext ctx = Context(system);
             string? note = NoteOf(tweak, ctx);
-            Applicability point = Applicable(tweak, system);
+            Applicability applicability = Applicable(tweak, system);
             // Tweaks with changes still recorded in the journal are reported from those entries
             // first, even when retired or no longer applicable, so they stay visible and can be
             // undone.
@@ -23,7 +23,7 @@ public sealed partial class TweakEngine
             if (outstanding.Count > 0)
             {
                 string? blockReason = RetiredTweaks.IsRetired(tweak) ? RetiredTweaks.Reason
-                    : !point ? Loc.T($"No longer recommended on this PC: {point.Reason}")
+                    : !applicability ? Loc.T($"No longer recommended on this PC: {applicability.Reason}")
                     : null;
                 // The block reason explains why the tweak cannot be applied again; the status
                 // still reflects what is live on the PC.
@@ -33,8 +33,8 @@ public sealed partial class TweakEngine
             // allows them.
             if (RetiredTweaks.IsRetired(tweak) && !_options.ApplyRetiredForTests)
                 return new TweakStatusResult(tweak.Id, TweakStatus.NotSupported(RetiredTweaks.Reason), null, false, null, null);
-            if (!point)
-                return new TweakStatusResult(tweak.Id, TweakStatus.NotSupported(point.Reason), null, false, null, null);
+            if (!applicability)
+                return new TweakStatusResult(tweak.Id, TweakStatus.NotSupported(applicability.Reason), null, false, null, null);
 
             ManualSetting? setting = tweak.Manual(system);
             if (setting is not null)
@@ -50,16 +50,16 @@ public sealed partial class TweakEngine
                 ? Loc.T($"{fr} Restart first, then this can be turned on.")
                 : null;
 
-            IReadOnlyList<ChangeSpec> spec = await tweak.DescribeChangesAsync(ctx, ct).ConfigureAwait(false);
-            if (spec.Count == 0)
+            IReadOnlyList<ChangeSpec> specs = await tweak.DescribeChangesAsync(ctx, ct).ConfigureAwait(false);
+            if (specs.Count == 0)
                 return new TweakStatusResult(tweak.Id,
                     tweak.Choice is null or { MultiSelect: true } ? TweakStatus.NotSupported(tweak.NoChangesReason) : new TweakStatus(TweakStatusKind.NotApplied, null),
                     null, false, note, null);
 
             // Each change is probed separately, so 2 of 3 applied gives Partial and 0 of
             // 3 gives NotApplied.
-            int done = spec.Count(s => HandlerFor(s).IsApplied(s, _d.Reader));
-            var kind = done == spec.Count && spec.Count > 0 ? TweakStatusKind.AlreadySetByWindows
+            int done = specs.Count(s => HandlerFor(s).IsApplied(s, _d.Reader));
+            var kind = done == specs.Count && specs.Count > 0 ? TweakStatusKind.AlreadySetByWindows
                      : done > 0 ? TweakStatusKind.Partial : TweakStatusKind.NotApplied;
             return new TweakStatusResult(tweak.Id, new TweakStatus(kind, null), finishUpdate, false, note, null);
         }
