@@ -16,11 +16,10 @@ public sealed partial class TweakEngine
     private async Task<ChangePlan> PlanApplyCoreAsync(ApplyRequest request, SystemInfo system, JournalIndex journal,
         CancellationToken ct = default)
     {
-        EngineDependencies d = _d;
         List<PlannedTweak> plan = new ();
         List<SkippedItem> skipped = new ();
         TweakTier needs = Plans.TierOfProfile(request.ProfileId);
-        if (needs > d.Licence.Tier)
+        if (needs > _d.Licence.Tier)
         {
             skipped.AddRange(request.Tweaks.Select(id =>
             {
@@ -195,30 +194,29 @@ public sealed partial class TweakEngine
     public async Task<RestartResult> RestartAsync(
         CancellationToken cancellationToken = default)
     {
-        EngineDependencies d = _d;
-        if (d.Restarter is null)
+        if (_d.Restarter is null)
         {
             return new RestartResult(RestartStatus.Failed, Loc.T("Restart Windows from the Start menu."), false);
         }
-        using IDisposable? hold = d.Lock.TryAcquire();
+        using IDisposable? hold = _d.Lock.TryAcquire();
         if (hold is null)
         {
             return new RestartResult(RestartStatus.Busy,
                 Loc.T("Another Combo's Tweaks operation is running. Try again when it has finished."), false);
         }
-        List<string> restartJournal = new ();
-        JournalIndex restartIndex = LoadForWrite(restartJournal);
-        List<string> changesSinceBoot = BootChangesSinceBoot(restartIndex);
+        List<string> warnings = new ();
+        JournalIndex journal = LoadForWrite(warnings);
+        List<string> changesSinceBoot = BootChangesSinceBoot(journal);
         BitLockerVolume bitLocker = ReadBitLocker();
         // A BitLocker pause is offered only when boot-time changes were made since the last start
         // and the volume needs a pause.
         bool offerPause = changesSinceBoot.Count > 0 && bitLocker.NeedsPause;
-        string? pauseStop = offerPause ? PauseBlocker(d.System()) : null;
+        string? pauseStop = offerPause ? PauseBlocker(_d.System()) : null;
         // CanPause is false when a pause blocker exists; the blocker text is passed along so the
         // dialog can say why.
         RestartConfirmation confirmation
             = new (changesSinceBoot, bitLocker, offerPause && pauseStop is null, pauseStop);
-        ConfirmationAnswer answer = await d.Confirmations.ConfirmAsync(confirmation, cancellationToken).ConfigureAwait(false);
+        ConfirmationAnswer answer = await _d.Confirmations.ConfirmAsync(confirmation, cancellationToken).ConfigureAwait(false);
         // Pausing needs both the user's choice and CanPause. A PauseAndRestart answer given when
         // pausing wasn't offered still restarts, just without touching BitLocker.
         bool pausing = answer.Choice == ConfirmationChoice.PauseAndRestart && confirmation.CanPause;
@@ -232,7 +230,7 @@ public sealed partial class TweakEngine
             // Suspending goes through the restart journal so the pause is recorded before Windows
             // goes down; if it fails, no restart is attempted.
             string? suspendFailure = RecordBitLockerAction(BitLockerSuspendId, "Pause BitLocker for one restart",
-                () => d.BitLocker.SuspendForOneRestart(), restartJournal);
+                () => _d.BitLocker.SuspendForOneRestart(), warnings);
             if (suspendFailure is not null)
             {
                 return new RestartResult(RestartStatus.Failed,
@@ -240,7 +238,7 @@ public sealed partial class TweakEngine
             }
         }
         // A null result means the restart was accepted. Any text is the failure reason.
-        string? restartFailure = d.Restarter.Restart();
+        string? restartFailure = _d.Restarter.Restart();
         if (restartFailure is not null)
         {
             _log.Error($"Restart failed: {restartFailure}");
@@ -249,7 +247,7 @@ public sealed partial class TweakEngine
             // message then tells the user how to resume it.
             bool resumed = pausing
                 && RecordBitLockerAction(BitLockerResumeId, "Resume BitLocker",
-                    () => d.BitLocker.Resume(), restartJournal) is null;
+                    () => _d.BitLocker.Resume(), warnings) is null;
             string restartMessage = pausing
                 ? (resumed
                     ? Loc.T($"Windows didn't restart ({restartFailure}). BitLocker was turned back on. Restart from the Start menu.")
