@@ -51,7 +51,7 @@ public sealed partial class TweakEngine
     /// <param name="warnings">The receiving warning list.</param>
     /// <param name="ct">Cancels confirmation.</param>
     /// <returns><see langword="true"/> when work may continue.</returns>
-    private async System.Threading.Tasks.Task<bool> RestorePointGateCoreAsync(
+    private async Task<bool> RestorePointGateCoreAsync(
         SystemInfo system, bool forRevert, bool hasHigh,
         IMachineWriter writer, List<string> warnings, CancellationToken ct)
     {
@@ -188,7 +188,7 @@ public sealed partial class TweakEngine
         }
 
         var system = _d.System();
-        var warnings = new System.Collections.Generic.List<string>();
+        var warnings = new List<string>();
         var index = LoadForWrite(warnings);
 
         // Any warning from loading the journal is shown first as the reason, since it likely
@@ -217,7 +217,7 @@ public sealed partial class TweakEngine
             return EngineRunResult.Refused(EngineRunStatus.RecoveryPending, blocker);
         }
 
-        var outcomes = new System.Collections.Generic.List<TweakOutcome>();
+        var outcomes = new List<TweakOutcome>();
         var ready = new List<(IOneShotAction Action, ActionPlan Plan)>();
         foreach (var action in actions)
         {
