@@ -31,7 +31,7 @@ public sealed record RegistryFlagsChange(RegistryPath Key, string ValueName, uin
     /// </summary>
     public static uint? Number(RegistryValue value) => value switch
     {
-        RegistryValue.Str s when uint.TryParse(s.Value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var text) => text,
+        RegistryValue.Str s when uint.TryParse(s.Value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) => parsed,
         RegistryValue.DWord number => number.Value,
         _ => null,
     };
