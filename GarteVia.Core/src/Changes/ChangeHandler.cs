@@ -32,7 +32,7 @@ public interface IEffectfulChangeHandler : IChangeHandler
 {
 	/// <summary>Apply plus, in the same breath, the machine-level
 	/// consequence that makes it real. Returns the effect's details to
-	/// fold into this alteration's original.</summary>
+	/// fold into this change's original.</summary>
 	JsonNode ApplyWithEffects(ChangeSpec spec, IMachineReader reader, IMachineWriter writer);
 
 	/// <summary>Restore plus that consequence's undo.</summary>
@@ -40,20 +40,20 @@ public interface IEffectfulChangeHandler : IChangeHandler
 		ChangeSpec spec, JsonNode original, IMachineReader reader, IMachineWriter writer);
 }
 
-/// <summary>Everything known about one alteration kind: what it captures
+/// <summary>Everything known about one change kind: what it captures
 /// across the boundary, what undoing it can promise, what's in effect,
-/// and how a draft serializes. Handlers are stateless by obligation — the single instance serves every engine on
+/// and how a spec serializes. Handlers are stateless by obligation — the single instance serves every engine on
 /// every thread, and anything that differs between engine instances must
 /// travel as an argument, not a field.
 ///
-/// Statements about an already-captured alteration are behavioral, never a
+/// Statements about an already-captured change are behavioral, never a
 /// type probe: a kind doesn't know its own variant.</summary>
 public abstract class ChangeHandler<TSpec> : IChangeHandler
 	where TSpec : ChangeSpec
 {
 	public abstract string Kind { get; }
 
-	/// <summary>Captures <see cref="Boundary.Live"/> before anything of the
+	/// <summary>Captures the live state before anything of the
 	/// batch has been applied: it must be the pre-apply state regardless of
 	/// what a previous apply of the same spec left behind — uninstall
 	/// restoring a value only a session had changed is the worked example.</summary>
