@@ -28,8 +28,8 @@ public sealed partial class TweakEngine
     {
         cancellationToken.ThrowIfCancellationRequested();
         var writer = _d.Writer ?? throw new InvalidOperationException("This engine is read-only.");
-        using var busy = _d.Lock.TryAcquire();
-        if (busy is null)
+        using var writeLock = _d.Lock.TryAcquire();
+        if (writeLock is null)
         {
             return Task.FromResult(EngineRunResult.Refused(
                 EngineRunStatus.Busy, Loc.T("Another Combo's Tweaks operation is running.")));
@@ -95,8 +95,8 @@ public sealed partial class TweakEngine
         if (!LoadReadOnly().Outstanding().Any(IsProvablyUnchanged)) return 0;
         // Another operation holds the lock, so this returns 0 and leaves the entries for a later
         // start-up instead of waiting.
-        using var busy = _d.Lock.TryAcquire();
-        if (busy is null) return 0;
+        using var writeLock = _d.Lock.TryAcquire();
+        if (writeLock is null) return 0;
 
         var closed = 0;
         // Reloaded under the lock because the unlocked check above may be stale. ToList snapshots
@@ -428,8 +428,8 @@ public sealed partial class TweakEngine
             return blocker;
         }
 
-        using var busy = _d.Lock.TryAcquire();
-        if (busy is null)
+        using var writeLock = _d.Lock.TryAcquire();
+        if (writeLock is null)
         {
             return "Another Combo's Tweaks operation is running.";
         }
@@ -459,8 +459,8 @@ public sealed partial class TweakEngine
             return Loc.T("BitLocker can't be controlled on this PC.");
         }
 
-        using var busy = _d.Lock.TryAcquire();
-        if (busy is null)
+        using var writeLock = _d.Lock.TryAcquire();
+        if (writeLock is null)
         {
             return Loc.T("Another Combo's Tweaks operation is running. Try again when it has finished.");
         }
