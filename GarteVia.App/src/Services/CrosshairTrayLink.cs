@@ -13,12 +13,12 @@ namespace GarteVia.App.Services;
 /// </summary>
 internal sealed class CrosshairTrayLink : ICrosshairTrayLink
 {
-    private readonly IEngineLog dl;
+    private readonly IEngineLog _log;
     private static Mutex? s_open;
 
     public CrosshairTrayLink(IEngineLog log)
     {
-        dl = log;
+        _log = log;
     }
 
     /// <summary>
@@ -45,14 +45,14 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
             case CrosshairHandOff.LeaveToWindow:
                 return;
             case CrosshairHandOff.LeaveToTray:
-                dl.Info("Crosshair: the tray copy that's already running keeps it on.");
+                _log.Info("Crosshair: the tray copy that's already running keeps it on.");
                 return;
         }
 
         // a tray copy from an older version can't host the crosshair, so a new one starts beside it
         if (NamedObjects.MutexExists("Local\\GarteVia.Tray") || NamedObjects.MutexExists("Local\\GarteVia.TrayHold"))
         {
-            dl.Info("Crosshair: an older version's tray copy is running; a tray copy for the " +
+            _log.Info("Crosshair: an older version's tray copy is running; a tray copy for the " +
                     "crosshair starts beside it.");
         }
 
@@ -61,7 +61,7 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
         // hand-off.
         if (own == null || !TrayHoldCommand.IsOwnExe(own))
         {
-            dl.Warn("Crosshair: Sample Utility's location couldn't be read, so the crosshair couldn't " +
+            _log.Warn("Crosshair: Sample Utility's location couldn't be read, so the crosshair couldn't " +
                     "be kept on from the tray.");
             return;
         }
@@ -74,11 +74,11 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
 
         if (failed == null)
         {
-            dl.Info("Crosshair: kept on from the tray (a tray copy without administrator rights).");
+            _log.Info("Crosshair: kept on from the tray (a tray copy without administrator rights).");
         }
         else
         {
-            dl.Warn($"Crosshair: the tray copy couldn't be started ({failed}), so the crosshair " +
+            _log.Warn($"Crosshair: the tray copy couldn't be started ({failed}), so the crosshair " +
                     "went off with the window.");
         }
     }
