@@ -52,7 +52,7 @@ internal sealed record GuiArgs(string? AfterUpdateToken, string? DevUpdateFeed,
         ArgumentNullException.ThrowIfNull(args);
         // Values are taken in this order, so a flag that sits right after an earlier switch is
         // consumed as that switch's value.
-        var token = Switch("--after-update");
+        var token = Switch(GarteVia.Core.Updates.UpdateInstaller.AfterUpdateFlag);
         var feed = Switch(DevUpdateFeedFlag);
         var pretendVersion = Switch(DevPretendVersionFlag);
         // Flags without a value are removed by exact match; only the first occurrence goes, and

@@ -247,7 +247,7 @@ internal static partial class GuiHost
         // Arguments for the relaunched version keep it on the same local feed and pass along the
         // forced start failure, so a test update run goes on with the same settings.
         IReadOnlyList<string>? relaunchArgs = folder is not null
-            ? ["--dev-update-feed", args.DevUpdateFeed!, .. (args.DevFailStart ? new[] { "--dev-fail-start" } : Array.Empty<string>())]
+            ? [GuiArgs.DevUpdateFeedFlag, args.DevUpdateFeed!, .. (args.DevFailStart ? new[] { GuiArgs.DevFailStartFlag } : Array.Empty<string>())]
             : null;
 
         return new GarteVia.Core.Updates.UpdateSources(

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using GarteVia.Core.Cli;
+using GarteVia.Core.Crosshair;
 using GarteVia.Core.Scripting;
 using GarteVia.Core.Timing;
 using GarteVia.Platform.Cli;
@@ -24,7 +25,7 @@ namespace GarteVia.App
                 // Tray mode takes its arguments and returns here, never reaching the relaunch flag
                 // or parser.
                 GuiArgs.Current = GuiArgs.Take(args.ToList());
-                return TrayHost.Run(TrayHoldCommand.HoldsTimer(args) ? TrayHoldCommand.HoldFrom(args) : null, args.Contains("--crosshair", StringComparer.OrdinalIgnoreCase));
+                return TrayHost.Run(TrayHoldCommand.HoldsTimer(args) ? TrayHoldCommand.HoldFrom(args) : null, args.Contains(CrosshairTrayHandoff.CrosshairFlag, StringComparer.OrdinalIgnoreCase));
             }
 
             var relaunched = args.Contains(RelaunchedFlag, StringComparer.Ordinal);

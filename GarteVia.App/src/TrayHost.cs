@@ -39,7 +39,7 @@ internal static class TrayHost
     public const string TimerTrayName = "Local\\GarteVia.TrayHold";
     public static int Run(double? holdMs, bool crosshairOnly)
     {
-        var owner = crosshairOnly ? "Local\\GarteVia.Tray.CrosshairOnly"
+        var owner = crosshairOnly ? CrosshairTrayHandoff.CrosshairOnlyTrayName
                     : holdMs is null  ? PlainTrayName
                                       : TimerTrayName;
         // Each mode (plain, timer hold, crosshair only) has its own session-local mutex name. A
@@ -50,7 +50,7 @@ internal static class TrayHost
 
         // The mutex is opened but never owned. It only has to exist, and the using keeps the name
         // alive until Run returns, so other processes can see this tray while it runs.
-        using var gui = new Mutex(false, "Local\\GarteVia.Tray.CanHostCrosshair");
+        using var gui = new Mutex(false, CrosshairTrayHandoff.TrayCanHostName);
 
         UseSavedLanguage();
         using var stop = TrayHoldControl.CreateStopEvent();
@@ -162,7 +162,7 @@ internal static class TrayHost
 
         private void Watch()
         {
-            bool appOpen = NamedObjects.MutexExists("Local\\GarteVia.App.Open");
+            bool appOpen = NamedObjects.MutexExists(CrosshairTrayHandoff.AppOpenName);
             // When the open state is unchanged, only the title is refreshed. The crosshair is
             // started or stopped only when the state flips.
             if (appOpen == _appWasOpen)
@@ -402,7 +402,7 @@ internal static class TrayHost
                 {
                     FirstName = FirstName,
                     // Anything that would sound off, or steal the screen from a game or the app itself.
-                    CanGreet = () => !NamedObjects.MutexExists("Local\\GarteVia.App.Open")
+                    CanGreet = () => !NamedObjects.MutexExists(CrosshairTrayHandoff.AppOpenName)
                                      && !settings.Load().ChristmasLookOff
                                      && GameActivityMonitor.ScreenIsFree(),
                 };

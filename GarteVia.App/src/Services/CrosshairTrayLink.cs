@@ -28,7 +28,7 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
     {
         // The named mutex lives as long as this handle; other copies only see the window as open
         // while it is held.
-        s_open ??= new Mutex(false, "Local\\GarteVia.App.Open");
+        s_open ??= new Mutex(false, CrosshairTrayHandoff.AppOpenName);
     }
 
     public void HandOff()
@@ -39,8 +39,8 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
         s_open = null;
         // LeaveToWindow and LeaveToTray end here; every other outcome falls through to starting a new tray
         // copy.
-        switch (CrosshairTrayHandoff.HandOff(NamedObjects.MutexExists("Local\\GarteVia.App.Open"),
-            NamedObjects.MutexExists("Local\\GarteVia.Tray.CanHostCrosshair")))
+        switch (CrosshairTrayHandoff.HandOff(NamedObjects.MutexExists(CrosshairTrayHandoff.AppOpenName),
+            NamedObjects.MutexExists(CrosshairTrayHandoff.TrayCanHostName)))
         {
             case CrosshairHandOff.LeaveToWindow:
                 return;
@@ -50,7 +50,7 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
         }
 
         // a tray copy from an older version can't host the crosshair, so a new one starts beside it
-        if (NamedObjects.MutexExists("Local\\GarteVia.Tray") || NamedObjects.MutexExists("Local\\GarteVia.TrayHold"))
+        if (NamedObjects.MutexExists(TrayHost.PlainTrayName) || NamedObjects.MutexExists(TrayHost.TimerTrayName))
         {
             _log.Info("Crosshair: an older version's tray copy is running; a tray copy for the " +
                     "crosshair starts beside it.");
@@ -66,7 +66,7 @@ internal sealed class CrosshairTrayLink : ICrosshairTrayLink
             return;
         }
 
-        string arguments = "--tray --crosshair";
+        string arguments = $"{TrayHoldCommand.TrayFlag} {CrosshairTrayHandoff.CrosshairFlag}";
 
         // an elevated copy starts the tray copy without administrator rights
         string? failed = Environment.IsPrivilegedProcess ?
