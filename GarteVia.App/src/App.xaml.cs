@@ -76,7 +76,7 @@ internal sealed class CliEngines : ICliEngineFactory
     public SystemInfo System() => _system.Value.Info;
     /// <summary>Whether the current end user agreement has been accepted, read from the same
     /// settings store the GUI reads and writes through <see cref="SettingsStore"/>.</summary>
-    public bool EulaAccepted => new SettingsStore(new Platform.Files.AppDataStore(Paths), Paths).Load().AcceptedEulaVersion >= 9;
+    public bool EulaAccepted => new SettingsStore(new Platform.Files.AppDataStore(Paths), Paths).Load().AcceptedEulaVersion >= AppSettings.CurrentEulaVersion;
     public ITimerResolution Timer => _timer;
     public ISleepProbe SleepProbe => _timer;
     public MachineReader Machine()
