@@ -34,8 +34,8 @@ public sealed class WpfHotkeyHost : IHotkeyHost
 
         // This creates the handle even if the window has not been shown yet.
         var handle = new WindowInteropHelper(window).EnsureHandle();
-        // 0x4000 is MOD_NOREPEAT, so holding the keys fires once.
-        if (!GlobalHotkey.Register(handle, HotkeyId, modifiers | 0x4000u, key))
+        // MOD_NOREPEAT, so holding the keys fires once.
+        if (!GlobalHotkey.Register(handle, HotkeyId, modifiers | GlobalHotkey.NoRepeat, key))
             return false;
 
         _pressed = pressed;
