@@ -33,9 +33,9 @@ namespace GarteVia.App
             // which stops a second elevation loop.
             args = args.Where(a => a != RelaunchedFlag).ToArray();
 
-            var immutable = args.ToList();
-            GuiArgs.Current = GuiArgs.Take(immutable);
-            var parsed = CliParser.Parse(immutable);
+            var remaining = args.ToList();
+            GuiArgs.Current = GuiArgs.Take(remaining);
+            var parsed = CliParser.Parse(remaining);
 
             // Only an unelevated first launch that needs admin relaunches; a relaunched child runs
             // with whatever rights it got.
