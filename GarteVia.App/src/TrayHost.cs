@@ -435,7 +435,6 @@ internal static class TrayHost
 
             var view = new WpfSeasonGreetingView { DataContext = _season, AutoClose = WpfSeasonGreetingView.TrayShownFor };
 
-            var host = this;
             WpfWindow? window = null;
             window = new WpfWindow
             {
@@ -451,7 +450,7 @@ internal static class TrayHost
                 Title = "Combo's Tweaks",
                 Content = new System.Windows.Controls.Border { Padding = new WpfThickness(48), Child = view },
             };
-            host._window = window;
+            _window = window;
             view.Closed += (_, _) => window.Close();
             // A stale window closing must not forget the greeting that replaced it.
             window.Closed += (_, _) => { if (_window == window) _window = null; };
