@@ -45,12 +45,12 @@ internal static class TrayHost
         // Each mode (plain, timer hold, crosshair only) has its own session-local mutex name. A
         // second launch in the same mode finds the mutex already owned and exits with 0, so each
         // mode runs at most once per session.
-        using var app = new Mutex(true, owner, out bool isNew);
+        using var instance = new Mutex(true, owner, out bool isNew);
         if (!isNew) return 0;
 
         // The mutex is opened but never owned. It only has to exist, and the using keeps the name
         // alive until Run returns, so other processes can see this tray while it runs.
-        using var gui = new Mutex(false, CrosshairTrayHandoff.TrayCanHostName);
+        using var canHost = new Mutex(false, CrosshairTrayHandoff.TrayCanHostName);
 
         UseSavedLanguage();
         using var stop = TrayHoldControl.CreateStopEvent();
