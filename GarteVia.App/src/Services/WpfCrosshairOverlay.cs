@@ -15,7 +15,7 @@ public sealed class WpfCrosshairOverlay
 	public WpfCrosshairOverlay(
 			System.Windows.Window main)
 	{
-		dm = main;
+		_main = main;
 		_gameInFront = true;
 		_shortcuts = [];
 		_combos = [];
@@ -36,19 +36,19 @@ public sealed class WpfCrosshairOverlay
 	{
 		ArgumentNullException.ThrowIfNull(show);
 		_show = show;
-		var w_screen = ScreenFor(show.ScreenId);
+		var screen = ScreenFor(show.ScreenId);
 		if (_window is null)
 		{
 			_window
 					= new CrosshairWindow(show.Scale);
-			_window.Open(w_screen.Bounds,
+			_window.Open(screen.Bounds,
 					show.OffsetX, show.OffsetY);
 			// Re-asserts topmost every second, since other full-screen windows can push a topmost
 			// window underneath.
 			_onTop = new(TimeSpan.FromSeconds(1),
 					System.Windows.Threading.DispatcherPriority.Background,
 					(_, _) => _window?.KeepOnTop(),
-					dm.Dispatcher);
+					_main.Dispatcher);
 			_onTop.Start();
 			SystemEvents.DisplaySettingsChanged
 					+= OnDisplaySettingsChanged;
@@ -56,7 +56,7 @@ public sealed class WpfCrosshairOverlay
 		else
 		{
 			_window.Resize(show.Scale);
-			_window.MoveTo(w_screen.Bounds,
+			_window.MoveTo(screen.Bounds,
 					show.OffsetX, show.OffsetY);
 		}
 		_window.LeaveOutOfRecordings(
@@ -72,7 +72,7 @@ public sealed class WpfCrosshairOverlay
 			_watch ??= new(TimeSpan.FromMilliseconds(10),
 					System.Windows.Threading.DispatcherPriority.Render,
 					(_, _) => Update(),
-					dm.Dispatcher);
+					_main.Dispatcher);
 			_watch.Start();
 		}
 		else
@@ -149,7 +149,7 @@ public sealed class WpfCrosshairOverlay
 	/// when the bounds match, because DPI or layout can change while the rectangle stays the same.
 	/// </summary>
 	private void OnDisplaySettingsChanged(object? sender, EventArgs e)
-			=> dm.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
+			=> _main.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
 					(Action)(() =>
 					{
 						if (_window is { } w && _show is { } s)
@@ -166,17 +166,17 @@ public sealed class WpfCrosshairOverlay
 		UnregisterKey();
 		if (CrosshairHotkey.Parse(keys) is not { } h)
 			return false;
-		var w_handle
-				= new System.Windows.Interop.WindowInteropHelper(dm)
+		var handle
+				= new System.Windows.Interop.WindowInteropHelper(_main)
 						.EnsureHandle();
 		if (!GlobalHotkey.Register(
-				w_handle, HotkeyId,
+				handle, HotkeyId,
 				h.Modifiers | GlobalHotkey.NoRepeat,
 				h.Key))
 			return false;
 		_pressed = pressed;
 		_keyOn = true;
-		Listen(w_handle);
+		Listen(handle);
 		return true;
 	}
 
@@ -201,13 +201,13 @@ public sealed class WpfCrosshairOverlay
 	public bool RegisterNudgeKeys(Action<int, int> moved)
 	{
 		UnregisterNudgeKeys();
-		var w_handle
-				= new System.Windows.Interop.WindowInteropHelper(dm)
+		var handle
+				= new System.Windows.Interop.WindowInteropHelper(_main)
 						.EnsureHandle();
 		for (var i = 0; i < Arrows.Length; i++)
 		{
 			if (!GlobalHotkey.Register(
-					w_handle, NudgeId + i,
+					handle, NudgeId + i,
 					NudgeModifiers,
 					Arrows[i].Key))
 			{
@@ -216,14 +216,14 @@ public sealed class WpfCrosshairOverlay
 				for (var j = 0; j < i; j++)
 				{
 					GlobalHotkey.Unregister(
-							w_handle, NudgeId + j);
+							handle, NudgeId + j);
 				}
 				StopListeningIfIdle();
 				return false;
 			}
 		}
 		_nudged = moved;
-		Listen(w_handle);
+		Listen(handle);
 		return true;
 	}
 
@@ -259,19 +259,19 @@ public sealed class WpfCrosshairOverlay
 		{
 			return false;
 		}
-		var w_handle
-				= new System.Windows.Interop.WindowInteropHelper(dm)
+		var handle
+				= new System.Windows.Interop.WindowInteropHelper(_main)
 				.EnsureHandle();
 		// Re-registering a slot frees its old binding first, because the same id cannot be
 		// registered twice on one window.
 		if (_shortcuts.ContainsKey(slot))
 		{
 			GlobalHotkey.Unregister(
-					w_handle, ShortcutId + slot);
+					handle, ShortcutId + slot);
 			_shortcuts.Remove(slot);
 		}
 		if (!GlobalHotkey.Register(
-				w_handle,
+				handle,
 				ShortcutId + slot,
 				h.Modifiers | GlobalHotkey.NoRepeat,
 				h.Key))
@@ -280,7 +280,7 @@ public sealed class WpfCrosshairOverlay
 			return false;
 		}
 		_shortcuts[slot] = pressed;
-		Listen(w_handle);
+		Listen(handle);
 		return true;
 	}
 
@@ -288,11 +288,11 @@ public sealed class WpfCrosshairOverlay
 	{
 		if (_keySource is not null)
 		{
-			foreach (var w_slot in _shortcuts.Keys)
+			foreach (var slot in _shortcuts.Keys)
 			{
 				GlobalHotkey.Unregister(
 						_keySource.Handle,
-						ShortcutId + w_slot);
+						ShortcutId + slot);
 			}
 		}
 		_shortcuts.Clear();
@@ -313,46 +313,46 @@ public sealed class WpfCrosshairOverlay
 			_padWatch?.Stop();
 			return;
 		}
-		var w_now = Controllers.Buttons();
+		var now = Controllers.Buttons();
 		for (var i = 0; i < combos.Count; i++)
 		{
 			// Seeds the held state from the buttons down right now, so a combo already held when
 			// watching starts does not fire until it is released and pressed again.
 			_comboDown[i] = CrosshairPad.Held(
-					combos[i].Buttons, w_now);
+					combos[i].Buttons, now);
 		}
 		_padWatch ??= new(PadEvery,
 				System.Windows.Threading.DispatcherPriority.Input,
 				(_, _) => ReadPad(),
-				dm.Dispatcher);
+				_main.Dispatcher);
 		_padWatch.Start();
 	}
 
 	private void ReadPad()
 	{
-		var w_combos = _combos;
-		var w_now = Controllers.Buttons();
+		var combos = _combos;
+		var now = Controllers.Buttons();
 		// Both bounds are checked because a combo callback can call WatchPad and swap _combos and
 		// _comboDown mid-loop; stopping at the shorter length keeps the index inside both.
-		for (var i = 0; i < w_combos.Count && i < _comboDown.Length; i++)
+		for (var i = 0; i < combos.Count && i < _comboDown.Length; i++)
 		{
-			var w_down = CrosshairPad.Held(
-					w_combos[i].Buttons, w_now);
+			var down = CrosshairPad.Held(
+					combos[i].Buttons, now);
 			// Fires only on the transition from released to held, so holding a combo down across
 			// many 30 ms ticks triggers it once.
-			if (w_down && !_comboDown[i])
+			if (down && !_comboDown[i])
 			{
 				_comboDown[i] = true;
-				w_combos[i].Pressed();
+				combos[i].Pressed();
 				// If the callback replaced the combo list, the rest of this loop would read stale
 				// state against the new array, so the pass ends here and the next tick starts
 				// fresh.
-				if (!ReferenceEquals(w_combos, _combos))
+				if (!ReferenceEquals(combos, _combos))
 					return;
 			}
 			else
 			{
-				_comboDown[i] = w_down;
+				_comboDown[i] = down;
 			}
 		}
 	}
@@ -369,7 +369,7 @@ public sealed class WpfCrosshairOverlay
 		_padCapture ??= new(PadEvery,
 				System.Windows.Threading.DispatcherPriority.Input,
 				(_, _) => ReadPadCapture(),
-				dm.Dispatcher);
+				_main.Dispatcher);
 		_padCapture.Start();
 	}
 
@@ -382,24 +382,24 @@ public sealed class WpfCrosshairOverlay
 
 	private void ReadPadCapture()
 	{
-		var w_now = Controllers.Buttons();
-		_padHeld |= w_now;
+		var now = Controllers.Buttons();
+		_padHeld |= now;
 		// Once any button has been seen, capture ends when every button is released, and the
 		// result is the union of all buttons held meanwhile. With nothing pressed it gives up
 		// after PadCaptureGiveUpMs and reports zero.
-		var w_done = _padHeld != 0
-				? w_now == 0
+		var done = _padHeld != 0
+				? now == 0
 				: Environment.TickCount64 >= _padGiveUp;
-		if (w_done)
+		if (done)
 		{
-			var w_picked = _padPicked;
-			if (w_picked is not null)
+			var picked = _padPicked;
+			if (picked is not null)
 			{
 				// The held set is copied before CancelPadCapture resets it to zero, and the
 				// callback runs last so it may start a new capture.
-				var w_held = _padHeld;
+				var held = _padHeld;
 				CancelPadCapture();
-				w_picked(w_held);
+				picked(held);
 			}
 		}
 	}
@@ -449,19 +449,19 @@ public sealed class WpfCrosshairOverlay
 			if (_nudged is { } moved)
 			{
 				handled = true;
-				var (_, w_dx, w_dy) =
+				var (_, dx, dy) =
 						Arrows[(int)(wParam - NudgeId)];
-				moved(w_dx, w_dy);
+				moved(dx, dy);
 			}
 		}
 		else if (wParam >= ShortcutId
 				&& wParam < ShortcutId + ShortcutLimit
 				&& _shortcuts.TryGetValue(
 						(int)(wParam - ShortcutId),
-						out var w_pressed))
+						out var pressed))
 		{
 			handled = true;
-			w_pressed();
+			pressed();
 		}
 		return 0;
 	}
@@ -581,14 +581,14 @@ public sealed class WpfCrosshairOverlay
 			// Centre of the monitor plus offset. For example, a 1920×1080 screen at 0,0 with
 			// offset 10,-5 gives a centre of 970,535, and the window is laid out Half pixels
 			// around it.
-			var w_centerX = _bounds.X
+			var centerX = _bounds.X
 					+ _bounds.Width / 2 + _offsetX;
-			var w_centerY = _bounds.Y
+			var centerY = _bounds.Y
 					+ _bounds.Height / 2 + _offsetY;
 			OverlayWindow.Place(
 					Handle,
-					w_centerX - Half,
-					w_centerY - Half,
+					centerX - Half,
+					centerY - Half,
 					Half * 2, Half * 2);
 		}
 
@@ -596,7 +596,7 @@ public sealed class WpfCrosshairOverlay
 				=> CrosshairGeometry.WindowSide(_scale) / 2;
 	}
 
-	private System.Windows.Window dm;
+	private System.Windows.Window _main;
 	private const int HotkeyId = 0x4340;
 	private const int NudgeId = 0x4341;
 	private const int ShortcutId = 0x4348;
