@@ -56,10 +56,10 @@ public sealed class UsageChart : FrameworkElement
         FormattedText Label(string text) => new(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 11, LabelBrush, dpi);
         // With a full window and capacity 60, sample 0 lands at the left edge and sample 59 at the
         // right; offset shifts a shorter run to the right.
-        double X(int nr) => left + (offset + nr) / (double)(capacity - 1) * width;
+        double X(int index) => left + (offset + index) / (double)(capacity - 1) * width;
         // Values outside 0–100 are pinned to the plot's bottom or top edge instead of being drawn
         // outside it.
-        double Y(double nt) => top + height - Math.Clamp(nt, 0, 100) / 100 * height;
+        double Y(double percent) => top + height - Math.Clamp(percent, 0, 100) / 100 * height;
 
         // Horizontal gridlines and the matching % scale on the left — pixel-aligned so they stay 1px.
         var pen = new Pen(GridBrush, 1);
@@ -108,11 +108,11 @@ public sealed class UsageChart : FrameworkElement
         // A null sample ends the line; the remaining runs are drawn on their own.
         var runs = new List<List<Point>>();
         List<Point>? current = null;
-        for (var nr = 0; nr < values.Count; nr++)
+        for (var index = 0; index < values.Count; index++)
         {
-            if (values[nr] is not { } nt) { current = null; continue; }
+            if (values[index] is not { } percent) { current = null; continue; }
             if (current is null) { current = new List<Point>(); runs.Add(current); }
-            current.Add(new Point(X(nr), Y(nt)));
+            current.Add(new Point(X(index), Y(percent)));
         }
         var stroke = new Pen(LineBrush, 2.5) { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
         stroke.Freeze();
