@@ -196,9 +196,9 @@ namespace GarteVia.App
                 var child = VisualTreeHelper.GetChild(root, i);
                 // Scroll viewers inside text boxes are skipped so a multi-line box is never taken
                 // for the page scroller.
-                if (child is ScrollViewer { TemplatedParent: not TextBoxBase })
+                if (child is ScrollViewer { TemplatedParent: not TextBoxBase } viewer)
                 {
-                    return (ScrollViewer)child;
+                    return viewer;
                 }
 
                 // The search is depth first, so the first scroll viewer in visual order wins.

@@ -189,7 +189,7 @@ public static class Motion {
     private static TranslateTransform? OwnTranslate(UIElement element)
     {
         var t = element.RenderTransform;
-        bool ours = t is TranslateTransform && !((Freezable)t).IsFrozen
+        bool ours = t is TranslateTransform && !t.IsFrozen
                  || element.RenderTransform is null
                  || ReferenceEquals(element.RenderTransform, Transform.Identity);
         return ours ? Translate(element) : null;
