@@ -519,7 +519,7 @@ public sealed class CrosshairCanvas : FrameworkElement
 
     private void DrawGrid(DrawingContext dc, double pixel, double left, double top)
     {
-        Brush intensity = GridOnLight ? GridLight : GridDark;
+        Brush line = GridOnLight ? GridLight : GridDark;
         Brush guide = GridOnLight ? GridLightGuide : GridDarkGuide;
         // From zoom 8 every crosshair pixel gets a line; below that lines are spaced by the whole
         // number of pixels nearest 16 units, at zoom 3 every 5 pixels, 15 units.
@@ -528,9 +528,9 @@ public sealed class CrosshairCanvas : FrameworkElement
         // Starts at the last grid line at or left of the canvas edge, keeping lines aligned with
         // the crosshair's top-left.
         for (double x = left - Math.Ceiling(left / step) * step; x <= ActualWidth; x += step)
-            dc.DrawRectangle(intensity, null, new Rect(Math.Round(x), 0, 1, ActualHeight));
+            dc.DrawRectangle(line, null, new Rect(Math.Round(x), 0, 1, ActualHeight));
         for (double y = top - Math.Ceiling(top / step) * step; y <= ActualHeight; y += step)
-            dc.DrawRectangle(intensity, null, new Rect(0, Math.Round(y), ActualWidth, 1));
+            dc.DrawRectangle(line, null, new Rect(0, Math.Round(y), ActualWidth, 1));
 
         (double middleX, double middleY) = Middle();
         // With a positive middle the guide goes through the middle of the crosshair's first pixel

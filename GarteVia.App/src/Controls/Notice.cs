@@ -50,11 +50,11 @@ public sealed class Notice : ControlsBorder
 
         // The text is the last DockPanel child, so it fills the width left by the icon and wraps
         // within it.
-        var grid = new DockPanel();
+        var dock = new DockPanel();
         DockPanel.SetDock(_icon, Dock.Left);
-        grid.Children.Add(_icon);
-        grid.Children.Add(_text);
-        Child = grid;
+        dock.Children.Add(_icon);
+        dock.Children.Add(_text);
+        Child = dock;
 
         // Change callbacks don't run for default values, so this call gives a fresh notice its
         // Info styling.
