@@ -10,10 +10,10 @@ public partial class DrivePickerView : System.Windows.Controls.UserControl
     }
 
     // Picking a drive - through the keyboard as well - is what closes the list.
-    private void OnPicked(object? Sender, System.Windows.Controls.SelectionChangedEventArgs E)
+    private void OnPicked(object? sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         // Only a newly added selection closes the list; a cleared selection leaves it open.
-        if(E.AddedItems.Count > 0 && PickButton.IsChecked == true)
+        if(e.AddedItems.Count > 0 && PickButton.IsChecked == true)
         {
             PickButton.IsChecked = false;
         }
