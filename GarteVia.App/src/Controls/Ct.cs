@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Attached paintable properties for native WPF controls (CT §9.3) carrying glyphs without nesting a panel per control.</summary>
+/// <summary>Attached paintable properties for native WPF controls carrying glyphs without nesting a panel per control.</summary>
 public static class Ct
 {
     /// <summary>Leading icon path.</summary>

@@ -4,7 +4,7 @@ using GarteVia.Core.Localization;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Five-dot performance readout (CT §7.4.19): accent dots equal to <see cref="Value"/>, the rest outline, always readable.</summary>
+/// <summary>Five-dot performance readout: accent dots equal to <see cref="Value"/>, the rest outline, always readable.</summary>
 public sealed class DotMeter : FrameworkElement
 {
     /// <summary>

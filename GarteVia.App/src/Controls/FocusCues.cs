@@ -5,7 +5,7 @@ using System.Windows.Input;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Window-wide keyboard-cue state (CT §7.3.5/§22): <see cref="KeyboardMode"/> tracks the last keyboard or pointer use, which the shared card style binds to.</summary>
+/// <summary>Window-wide keyboard-cue state: <see cref="KeyboardMode"/> tracks the last keyboard or pointer use, which the shared card style binds to.</summary>
 public sealed class FocusCues : INotifyPropertyChanged
 {
     /// <summary>

@@ -4,7 +4,7 @@ using GarteVia.Presentation.Charts;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Average + low-1% FPS lines over recorded sessions (CT §7.4.6): before-optimization points are hollow.</summary>
+/// <summary>Average + low-1% FPS lines over recorded sessions: before-optimization points are hollow.</summary>
 public sealed class FpsHistoryChart : FrameworkElement
 {
     public static readonly DependencyProperty PointsProperty = DependencyProperty.Register(

@@ -2,7 +2,7 @@ using Wpf.Ui.Controls;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Content dialog whose primary button respects <see cref="CanConfirm"/> (e.g. awaiting reboot, CT §11.3).</summary>
+/// <summary>Content dialog whose primary button respects <see cref="CanConfirm"/> (e.g. awaiting reboot).</summary>
 public sealed class GatedContentDialog : ContentDialog
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Wpf.Ui.Controls;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Toggle switch whose knob never flips on a click by itself, so a double-click cannot send the same change twice (CT §11.2, §11.7).</summary>
+/// <summary>Toggle switch whose knob never flips on a click by itself, so a double-click cannot send the same change twice.</summary>
 public sealed class GatedToggleSwitch : ToggleSwitch
 {
     /// <summary>

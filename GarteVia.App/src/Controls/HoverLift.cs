@@ -5,7 +5,7 @@ using System.Windows.Media.Animation;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Hover response shared by the large tappable cards and tiles (CT §9.3): a small upward motion under the cursor, the ease-out-back settle after it.</summary>
+/// <summary>Hover response shared by the large tappable cards and tiles: a small upward motion under the cursor, the ease-out-back settle after it.</summary>
 public static class HoverLift
 {
     /// <summary>Attach to a card or tile and the hover motion follows, in whatever the element is made of.</summary>

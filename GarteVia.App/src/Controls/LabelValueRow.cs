@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace GarteVia.App.Controls;
 
-/// <summary>Left label, right value. When both fit, the value keeps its natural width and the label takes the rest; when they overflow, the width left after the gap is split between them (CT §9.5.12).</summary>
+/// <summary>Left label, right value. When both fit, the value keeps its natural width and the label takes the rest; when they overflow, the width left after the gap is split between them.</summary>
 public sealed class LabelValueRow : Panel
 {
     public static readonly DependencyProperty GapProperty = DependencyProperty.Register(
