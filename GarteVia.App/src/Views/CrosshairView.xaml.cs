@@ -373,9 +373,9 @@ public partial class CrosshairView : System.Windows.Controls.UserControl
     {
         // Moving focus away from the capture control cancels it, so capture never stays open
         // unseen.
-        if(Page is { IsCapturingKey: true } Page2)
+        if(Page is { IsCapturingKey: true } Vm)
         {
-            Page2.CancelKeyCaptureCommand.Execute(null);
+            Vm.CancelKeyCaptureCommand.Execute(null);
         }
     }
 
