@@ -81,7 +81,7 @@ internal static class ProgramIcons
                 ImageSource? image = null;
                 try
                 {
-                    image = ToImage(ProgramIconReader.Read(key.Item1, key.Item2));
+                    image = ToImage(ProgramIconReader.Read(key.Source, key.Size));
                 }
                 finally
                 {
