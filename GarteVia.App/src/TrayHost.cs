@@ -285,7 +285,7 @@ internal static class TrayHost
             catch { host.ReleaseMutex(); host.Dispose(); throw; }
         }
 
-        private static CrosshairHost Draw(Mutex host, NotifyIcon icon)
+        private static CrosshairHost? Draw(Mutex host, NotifyIcon icon)
         {
             var paths = new AppPaths(new KnownFolders(false));
             var data = new AppDataStore();
@@ -316,7 +316,7 @@ internal static class TrayHost
                 window.Close();
                 host.ReleaseMutex();
                 host.Dispose();
-                return null!;
+                return null;
             }
             games.Start();
             page.Restore();
