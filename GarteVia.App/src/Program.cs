@@ -71,7 +71,7 @@ namespace GarteVia.App
             var source = new WindowsSystemFactsSource(runner);
             var code = new CliApplication(source, tweaks: null, runner, new PowerReader(), new CliEngines(source, runner, TimeProvider.System)).Run(parsed, console);
 
-            // A hold arrange owns the timer itself, and must not survive the run -- unless dry-run, which changed nothing.
+            // A hold action owns the timer itself, and must not survive the run -- unless dry-run, which changed nothing.
             if (parsed.Action == CliAction.TimerHold && !CliParser.HasFlag(args, "--dry-run") && code is 0 or 3010)
             {
                 new TrayHoldControl().Stop();
