@@ -99,7 +99,7 @@ namespace GarteVia.Core.Games
             List<string> result = new();
             for (int i = begin; i < end; i++)
             {
-                if (Translation(_lines[i]) is (string name, string value)
+                if (KeyValue(_lines[i]) is (string name, string value)
                     && string.Equals(name, key, System.StringComparison.OrdinalIgnoreCase))
                 {
                     result.Add(value);
@@ -138,7 +138,7 @@ namespace GarteVia.Core.Games
             }
             for (int i = range.Value.begin; i < range.Value.end; i++)
             {
-                if (Translation(_lines[i]) is (string found, string)
+                if (KeyValue(_lines[i]) is (string found, string)
                     && string.Equals(found, key, System.StringComparison.OrdinalIgnoreCase))
                 {
                     // Rewritten with the key's spelling as found, but indentation and spacing
@@ -171,7 +171,7 @@ namespace GarteVia.Core.Games
             // Walks backwards so each removal leaves the indices still to visit unchanged.
             for (int i = range.Value.end - 1; i >= range.Value.begin; i--)
             {
-                if (Translation(_lines[i]) is (string found, string)
+                if (KeyValue(_lines[i]) is (string found, string)
                     && string.Equals(found, key, System.StringComparison.OrdinalIgnoreCase))
                 {
                     _lines.RemoveAt(i);
@@ -207,12 +207,12 @@ namespace GarteVia.Core.Games
             string? current = null;
             foreach (string line in _lines)
             {
-                if (Separator(line) is (string section, _))
+                if (SectionHeader(line) is (string section, _))
                 {
                     current = section;
                 }
                 else if (current is not null
-                    && Translation(line) is (string name, _)
+                    && KeyValue(line) is (string name, _)
                     && string.Equals(name, key, System.StringComparison.OrdinalIgnoreCase))
                 {
                     return current;
@@ -231,7 +231,7 @@ namespace GarteVia.Core.Games
             List<string> result = new();
             for (int i = begin; i < end; i++)
             {
-                if (Translation(_lines[i]) is (string name, _))
+                if (KeyValue(_lines[i]) is (string name, _))
                 {
                     result.Add(name);
                 }
@@ -243,7 +243,7 @@ namespace GarteVia.Core.Games
         {
             for (int i = 0; i < _lines.Count; i++)
             {
-                if (Separator(_lines[i]) is (string name, _)
+                if (SectionHeader(_lines[i]) is (string name, _)
                     && string.Equals(name, section,
                         System.StringComparison.OrdinalIgnoreCase))
                 {
@@ -251,7 +251,7 @@ namespace GarteVia.Core.Games
                     // The body runs to the next header or the file's end; only a section's first
                     // occurrence is ever found.
                     while (end < _lines.Count
-                        && Separator(_lines[end]) is null)
+                        && SectionHeader(_lines[end]) is null)
                     {
                         end++;
                     }
@@ -261,7 +261,7 @@ namespace GarteVia.Core.Games
             return null;
         }
 
-        private static (string section, string)? Separator(string line)
+        private static (string section, string)? SectionHeader(string line)
         {
             string t = line.Trim();
             // Needs more than "[]"; the name is not trimmed, so "[ A ]" does not match section
@@ -270,7 +270,7 @@ namespace GarteVia.Core.Games
                 ? (t[1..^1], string.Empty) : null;
         }
 
-        private static (string key, string value)? Translation(string line)
+        private static (string key, string value)? KeyValue(string line)
         {
             string t = line.TrimStart();
             if (t.Length == 0 || t[0] is '#' or ';' or '[')
