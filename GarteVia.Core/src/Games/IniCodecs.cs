@@ -4,7 +4,7 @@ using System.Globalization;
 namespace GarteVia.Core.Games
 {
     /// <summary>
-    /// The notations an ini entry's worth can be written in - a UE
+    /// The notations an ini entry's value can be written in - a UE
     /// configuration file's own, for a game on Unreal's engine.
     /// </summary>
     public static class IniCodecs
@@ -23,7 +23,7 @@ namespace GarteVia.Core.Games
             _ => value,
         };
 
-        /// <summary>Whether two values in a notation name the same worth -
+        /// <summary>Whether two values in a notation name the same value -
         /// floats within 0.0005 of each other; what cannot be read in the
         /// notation is compared as trimmed text.</summary>
         public static bool Same(IniCodec codec, string? a, string? b)

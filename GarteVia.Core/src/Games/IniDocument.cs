@@ -88,7 +88,7 @@ namespace GarteVia.Core.Games
             return result;
         }
 
-        /// <summary>Every worth of a key in a section, in the file's own
+        /// <summary>Every value of a key in a section, in the file's own
         /// order.</summary>
         public IReadOnlyList<string> GetAll(string section, string key)
         {
@@ -109,7 +109,7 @@ namespace GarteVia.Core.Games
         }
 
         /// <summary>
-        /// The first worth of a key in a section, null where there is
+        /// The first value of a key in a section, null where there is
         /// none.
         /// </summary>
         public string? Get(string section, string key)
@@ -118,7 +118,7 @@ namespace GarteVia.Core.Games
             return all.Count > 0 ? all[0] : null;
         }
 
-        /// <summary>The worth of a key in a section, changed in the key's
+        /// <summary>The value of a key in a section, changed in the key's
         /// first line or added after the section's last non-blank line -
         /// the section too, at the file's end, where it is missing.</summary>
         public void Set(string section, string key, string value)
