@@ -167,7 +167,7 @@ namespace GarteVia.Core.Games
             {
                 return;
             }
-            bool set = false;
+            bool removed = false;
             // Walks backwards so each removal leaves the indices still to visit unchanged.
             for (int i = range.Value.end - 1; i >= range.Value.begin; i--)
             {
@@ -175,10 +175,10 @@ namespace GarteVia.Core.Games
                     && string.Equals(found, key, System.StringComparison.OrdinalIgnoreCase))
                 {
                     _lines.RemoveAt(i);
-                    set = true;
+                    removed = true;
                 }
             }
-            if (set)
+            if (removed)
             {
                 // Recomputed because the removals shifted the section's end.
                 range = Range(section);
