@@ -200,9 +200,9 @@ public sealed record NvidiaCapOption(int Fps, string? Program)
         }
 
         var at = option.IndexOf('@', StringComparison.Ordinal);
-        var time = at < 0 ? option : option[..at];
+        var capText = at < 0 ? option : option[..at];
         var path = at < 0 ? null : option[(at + 1)..].Trim();
-        return FrameCap.TryParse(time, out var fps) && (path is null || GameExe.IsValid(path, out _))
+        return FrameCap.TryParse(capText, out var fps) && (path is null || GameExe.IsValid(path, out _))
             ? new NvidiaCapOption(fps, path)
             : null;
     }
