@@ -134,13 +134,12 @@ public static class ActiveCaps
         if (bytes is null) return;
 
         var doc = IniDocument.Parse(bytes);
-        const string section = "/Script/FortniteGame.FortGameUserSettings";
-        int? limit = doc.Get(section, "FrameRateLimit") is { } v
+        int? limit = doc.Get(Fortnite.Section, "FrameRateLimit") is { } v
             && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (int)Math.Round(d) : null;
         list.Add(new ActiveCap("Fortnite (GameUserSettings.ini)", limit is { } n ? FrameCap.Text(n) : Loc.T("Not set"),
             null, limit is > 0, limit > 0 ? limit : null, false));
 
-        if (string.Equals(doc.Get(section, "bUseVSync")?.Trim(), "True", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(doc.Get(Fortnite.Section, "bUseVSync")?.Trim(), "True", StringComparison.OrdinalIgnoreCase))
             list.Add(new ActiveCap(Loc.T("Fortnite V-Sync (GameUserSettings.ini)"), Loc.T("On"),
                 Loc.T("FPS stops at your refresh rate in this game."), true, null, true));
     }

@@ -39,8 +39,8 @@ public static class Uncapped
             // its own cap or V-Sync would override the global value for that game.
             if (selected.IsGlobal)
             {
-                maxFrames.AddRange(ProfilesWith(machine, 0x10835002u, v => v != 0));
-                vsync.AddRange(ProfilesWith(machine, 0x00A879CFu, NvidiaSettingIds.VerticalSyncCaps));
+                maxFrames.AddRange(ProfilesWith(machine, NvidiaSettingIds.MaxFrameRate, v => v != 0));
+                vsync.AddRange(ProfilesWith(machine, NvidiaSettingIds.VerticalSync, NvidiaSettingIds.VerticalSyncCaps));
             }
             var goal = selected.IsGlobal ? Loc.T("Global settings") : KnownGames.NameFor(selected.Program);
             // Counts other games once each, case-insensitively, even when a profile appears in
