@@ -125,7 +125,7 @@ public static class CrosshairDowngrade
             // Every converted design gets the same glow values, so glow never makes two designs
             // differ in the older format.
             Glow = 0,
-            GlowStrength = 70,
+            GlowStrength = CrosshairDesign.DefaultGlowStrength,
         };
     }
 

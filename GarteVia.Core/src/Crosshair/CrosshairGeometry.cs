@@ -441,6 +441,6 @@ namespace GarteVia.Core.Crosshair
         public static int MaxReach { get; } = 30 + new[] { 54, 54, 39, 24, ImageBox(72, 72, 45).Width / 2 + 1, (int)Math.Ceiling(40 * Math.Sqrt(2) / 2) + 1 + 3, 40 }.Max() + 16;
 
         /// <summary>The window's side at <paramref name="scale"/>: big enough for the most a crosshair can reach.</summary>
-        public static int WindowSide(int scale) => 2 * (MaxReach * Math.Clamp(scale, 1, 3) + 8);
+        public static int WindowSide(int scale) => 2 * (MaxReach * Math.Clamp(scale, 1, CrosshairSettings.MaxScale) + 8);
     }
 }

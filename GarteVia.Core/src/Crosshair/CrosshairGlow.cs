@@ -26,7 +26,7 @@ namespace GarteVia.Core.Crosshair
             }
             byte[] made = new byte[width * height * 4];
             // Glow is held to 0..8. At 0 the result is fully clear.
-            glow = Math.Clamp(glow, 0, 8);
+            glow = Math.Clamp(glow, 0, CrosshairDesign.Limits.MaxGlow);
             if (glow == 0)
             {
                 return made;
@@ -43,7 +43,7 @@ namespace GarteVia.Core.Crosshair
             Blur(source, across, width, height, weights, true);
             Blur(across, blurred, width, height, weights, false);
             // Strength is a percentage held to 10..100, so the glow is never weaker than a tenth.
-            double strengthened = Math.Clamp(strength, 10, 100) / 100.0;
+            double strengthened = Math.Clamp(strength, CrosshairDesign.Limits.MinGlowStrength, CrosshairDesign.Limits.MaxGlowStrength) / 100.0;
             for (int i = 0; i < width * height; i++)
             {
                 int offset = i * 4;

@@ -46,7 +46,7 @@ public sealed record CrosshairLayer
 
 	/// <summary>The most letters a text of this letter size may hold.</summary>
 	public static int MaxTextFor(int size) =>
-		Math.Min(Limits.MaxText, 73 / (6 * Math.Clamp(size, 1, 3)));
+		Math.Min(Limits.MaxText, 73 / (6 * Math.Clamp(size, 1, Limits.MaxTextSize)));
 
 	/// <summary>
 	/// The field initialisers already set these three; the constructor repeats them, so a change to

@@ -362,7 +362,7 @@ public static class CrosshairShare
     {
         if (element.ValueKind != JsonValueKind.Object
             || !element.TryGetProperty("layers", out var layers) || layers.ValueKind != JsonValueKind.Array
-            || layers.GetArrayLength() is > 16 or 0)
+            || layers.GetArrayLength() is > CrosshairDesign.MaxLayers or 0)
         {
             return null;
         }
@@ -380,7 +380,7 @@ public static class CrosshairShare
         // pulls any out-of-range number back in.
         var seeThrough = element.TryGetProperty("seeThrough", out var st) && st.TryGetInt32(out var s) ? s : 0;
         var glow = element.TryGetProperty("glow", out var gl) && gl.TryGetInt32(out var g) ? g : 0;
-        var strength = element.TryGetProperty("glowStrength", out var gs) && gs.TryGetInt32(out var p) ? p : 70;
+        var strength = element.TryGetProperty("glowStrength", out var gs) && gs.TryGetInt32(out var p) ? p : CrosshairDesign.DefaultGlowStrength;
         return new CrosshairDesign { Layers = back, SeeThrough = seeThrough, Glow = glow, GlowStrength = strength }.Clamped();
     }
 

@@ -110,15 +110,15 @@ public static class CrosshairTrayHandoff {
             s = s with { Selected = tray.Selected, Design = chosen.Clamped(), Editing = tray.Selected };
 
         // Offsets are written only when the clamped values differ from the app's.
-        var ox = Math.Clamp(tray.OffsetX, -50, 50);
-        var oy = Math.Clamp(tray.OffsetY, -50, 50);
+        var ox = Math.Clamp(tray.OffsetX, -CrosshairSettings.MaxOffset, CrosshairSettings.MaxOffset);
+        var oy = Math.Clamp(tray.OffsetY, -CrosshairSettings.MaxOffset, CrosshairSettings.MaxOffset);
         // Compares the clamped values with the app's unclamped ones, so an app offset outside
         // -50..50 is always overwritten by its clamped value.
         if (ox != app.OffsetX || oy != app.OffsetY) s = s with { OffsetX = ox, OffsetY = oy };
 
         // Only names a built-in or a saved design still holds.
         var recent = tray.Recent.Where(id => Resolve(id) != null).Distinct(StringComparer.Ordinal)
-            .Take(12).ToList();
+            .Take(CrosshairSettings.MaxRecent).ToList();
         // Compared in order, so a recent list that was merely reordered still counts as a change.
         if (!recent.SequenceEqual(app.Recent, StringComparer.Ordinal)) s = s with { Recent = recent };
 
