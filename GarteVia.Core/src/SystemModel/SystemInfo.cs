@@ -37,7 +37,7 @@ public sealed record SystemInfo(
         if (Os.IsServer && !ignoreServerGate) return Loc.T("Windows Server isn't supported. Combo's Tweaks is for Windows 10 and 11 PCs.");
         if (Os.IsSMode) return Loc.T("Windows in S mode can't run system tweaks.");
         // Builds below 19041 are blocked even when the server gate is ignored.
-        if (Os.Build < 19041) return Loc.T("This Windows version is too old. Windows 10 version 2004 (build 19041) or newer is needed.");
+        if (Os.Build < SystemInfoBuilder.MinimumBuild) return Loc.T("This Windows version is too old. Windows 10 version 2004 (build 19041) or newer is needed.");
         return null;
     }
 }
