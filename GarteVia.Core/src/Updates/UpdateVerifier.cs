@@ -197,10 +197,10 @@ public static class UpdateVerifier
     /// before, when it has one; a manifest older than it is refused.</param>
     private static string? Problem(UpdateManifest m, DateTimeOffset? newestAccepted)
     {
-        if (m.Format != 1)
+        if (m.Format != UpdateManifest.CurrentFormat)
             return "The manifest is in a format this version doesn't know.";
 
-        if (!string.Equals(m.Product, "GarteVia", StringComparison.Ordinal))
+        if (!string.Equals(m.Product, UpdateManifest.ProductName, StringComparison.Ordinal))
             return "The manifest isn't for Combo's Tweaks.";
 
         // Both versions must parse, even though only the check results are used here.
