@@ -155,9 +155,8 @@ public static class CrosshairDowngrade
     {
         // Values outside the older ranges compare equal once clamped; a length of 45 and one of 30
         // both become 30.
-        int maximum = 30;
         return (
-            Math.Clamp(d.Length, 0, maximum),
+            Math.Clamp(d.Length, 0, 30),
             Math.Clamp(d.Gap, 0, 20),
             Math.Clamp(d.Thickness, 1, 10),
             Math.Clamp(d.Outline, 0, 3),

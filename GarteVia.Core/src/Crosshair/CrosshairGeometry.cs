@@ -77,10 +77,8 @@ namespace GarteVia.Core.Crosshair
         public static IReadOnlyList<CrosshairBox> LayerBoxes(CrosshairDesign design)
         {
             ArgumentNullException.ThrowIfNull(design);
-            List<CrosshairBox> boxes = [];
             // Boxes line up with the clamped layers, hidden ones included.
-            boxes.AddRange(design.Clamped().Layers.Select(l => Bounds([.. LayerShapes(l)])));
-            return [.. boxes];
+            return [.. design.Clamped().Layers.Select(l => Bounds([.. LayerShapes(l)]))];
         }
 
         /// <summary>
@@ -101,10 +99,9 @@ namespace GarteVia.Core.Crosshair
                 CrosshairLayerKind.Text => TextShapes(l),
                 _ => TurnedChevron(l)
             };
-            List<CrosshairShape> shapes = [.. made];
             // Shapes are made around the origin and only then moved by the layer's X and Y, so
             // rotation always turns about the layer's own middle.
-            return [.. shapes.Select(s => s with { X = s.X + l.X, Y = s.Y + l.Y })];
+            return [.. made.Select(s => s with { X = s.X + l.X, Y = s.Y + l.Y })];
         }
 
         /// <summary>One arm: a bar standing off the centre by the gap, on the side the layer points to.</summary>
@@ -396,12 +393,11 @@ namespace GarteVia.Core.Crosshair
         public static int Reach(CrosshairDesign design)
         {
             // Each shape's farthest edge from the origin on either axis, whichever side it lies.
-            int reached = Shapes(design).Select(s => s.Part == CrosshairPart.Circle
+            return Shapes(design).Select(s => s.Part == CrosshairPart.Circle
                     // Out to the ring's far edge, past its stroke, plus one pixel.
                     ? Math.Max(Math.Abs(s.X + (s.Width - 1) / 2), Math.Abs(s.Y + (s.Height - 1) / 2)) + (s.Width - 1) / 2 + (s.Stroke + 1) / 2 + 1
                     : Math.Max(Math.Max(-s.X, s.X + s.Width), Math.Max(-s.Y, s.Y + s.Height)))
                 .DefaultIfEmpty().Max();
-            return reached;
         }
 
         /// <summary>

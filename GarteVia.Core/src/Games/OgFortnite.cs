@@ -147,7 +147,7 @@ public static partial class OgFortnite
         // Arms are tested in order, so each "<=" only covers majors above the arm before it: 11
         // gives chapter 2 season 1, 19 gives chapter 3 season 1, 23 gives chapter 4 season 1, 28
         // gives chapter 5 season 1. Above 31 gives null.
-        var releases = major switch
+        return major switch
         {
             < 1 => null,
             1 => new OgFortniteSeason(1, (minor >= 8) ? "2" : "1"),
@@ -160,7 +160,6 @@ public static partial class OgFortnite
             <= 31 => new OgFortniteSeason(5, Num(major - 27)),
             _ => null,
         };
-        return releases;
     }
 
     /// <summary>

@@ -69,12 +69,10 @@ public static class GpuDriverKeys
     public static IReadOnlyList<GpuDriverKey> FindNvidia(IRegistryReader registry, SystemInfo system)
     {
         ArgumentNullException.ThrowIfNull(system);
-        List<GpuDriverKey> drivers = [];
         // Adapters with no key, and keys whose provider is missing or does not contain NVIDIA, are
         // dropped.
-        drivers.AddRange(system.Gpus.Where(g => g.Vendor == GpuVendor.Nvidia && g.IsPhysical).Select(g => Find(registry, g))
-            .OfType<GpuDriverKey>().Where(k => k.Provider?.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase) ?? false));
-        return [.. drivers];
+        return [.. system.Gpus.Where(g => g.Vendor == GpuVendor.Nvidia && g.IsPhysical).Select(g => Find(registry, g))
+            .OfType<GpuDriverKey>().Where(k => k.Provider?.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase) ?? false)];
     }
 
     /// <summary>

@@ -56,12 +56,10 @@ public static class MsiDevices
                     DWord(registry, Child(device, PrioritySuffix), "DevicePriority")));
             }
         }
-        var ordered = new List<MsiDevice>();
         // Devices are grouped by the MsiDeviceKind enum's declared order, then by name ignoring
         // case in the current culture, so reordering the enum members changes the on-screen
         // grouping.
-        ordered.AddRange(devices.OrderBy(device => device.Kind).ThenBy(device => device.Name, StringComparer.CurrentCultureIgnoreCase));
-        return ordered.AsReadOnly();
+        return devices.OrderBy(device => device.Kind).ThenBy(device => device.Name, StringComparer.CurrentCultureIgnoreCase).ToList().AsReadOnly();
     }
 
     /// <summary>The device's name as shown on screen: the part after the last semicolon in a <c>DeviceDesc</c> like <c>pci.inf,%PCI\VEN_10DE&amp;DEV_2684...%;NVIDIA GeForce RTX 4090</c>.</summary>

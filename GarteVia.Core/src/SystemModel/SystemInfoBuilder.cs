@@ -63,7 +63,7 @@ public static class SystemInfoBuilder
 
         var security = ClassifyManagement(facts);
 
-        var system = new SystemInfo(
+        return new SystemInfo(
             Os: os, Cpu: ClassifyCpu(facts.Cpu), Gpus: gpus, Memory: memory,
             FormFactor: formFactor, Power: power, Virt: virt, Security: security,
             Boot: boot, Session: session, Arch: arch,
@@ -74,7 +74,6 @@ public static class SystemInfoBuilder
             // Main display first so predicates resolving monitor.FirstOrDefault() see it.
             Monitors = [.. (facts.Monitors ?? []).OrderByDescending(m => m.IsMain)],
         };
-        return system;
     }
 
     public static HagsInfo? ClassifyHags(IReadOnlyList<Machine.GpuSchedulingCaps>? caps)
