@@ -108,7 +108,7 @@ public sealed record CrosshairDesign
         var colored = layers.Where(l => l.Kind != CrosshairLayerKind.Image).ToList();
         // Colour and outline come from the first visible non-image layer, falling back to the
         // first non-image layer even when it is hidden.
-        var extra = colored.FirstOrDefault(l => l.Visible) ?? colored.FirstOrDefault();
+        var styleLayer = colored.FirstOrDefault(l => l.Visible) ?? colored.FirstOrDefault();
         bool noLines = !lines.Any(l => l.Visible);
         static CrosshairLayer? RoleLayer(CrosshairRole role, List<CrosshairLayer> from)
             => from.FirstOrDefault(l => l.Role == role);
@@ -123,14 +123,14 @@ public sealed record CrosshairDesign
             Gap = line?.Gap ?? Math.Clamp(Gap, 0, Limits.MaxGap),
             Thickness = line?.Thickness ?? circle?.Thickness
                 ?? Math.Clamp(Thickness, Limits.MinThickness, Limits.MaxThickness),
-            Outline = extra?.Outline ?? Math.Clamp(Outline, 0, Limits.MaxOutline),
+            Outline = styleLayer?.Outline ?? Math.Clamp(Outline, 0, Limits.MaxOutline),
             Dot = dot?.Visible is true ? dot.Size : 0,
             Circle = circle?.Visible is true ? circle.Size : 0,
             TopLine = Shown(CrosshairRole.TopLine),
             RightLine = Shown(CrosshairRole.RightLine),
             LeftLine = Shown(CrosshairRole.LeftLine),
             BottomLine = Shown(CrosshairRole.BottomLine),
-            Color = extra?.Color ?? FormatColor(TryParseColor(Color, out var c) ? c : 0x4ADE80),
+            Color = styleLayer?.Color ?? FormatColor(TryParseColor(Color, out var c) ? c : 0x4ADE80),
         };
     }
     /// <summary>

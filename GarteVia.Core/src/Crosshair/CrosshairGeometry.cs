@@ -67,10 +67,10 @@ namespace GarteVia.Core.Crosshair
         {
             ArgumentNullException.ThrowIfNull(design);
             // Only the first layer with the arm's role is used, and only the first shape it makes.
-            CrosshairLayer? chevron = design.Clamped().Layers.FirstOrDefault(l => l.Role == CrosshairDesign.RoleOf(arm));
-            return chevron == null
+            CrosshairLayer? layer = design.Clamped().Layers.FirstOrDefault(l => l.Role == CrosshairDesign.RoleOf(arm));
+            return layer == null
                 ? null
-                : LayerShapes(chevron)[0];
+                : LayerShapes(layer)[0];
         }
 
         /// <summary>Each layer's own bounding box.</summary>
@@ -150,10 +150,10 @@ namespace GarteVia.Core.Crosshair
             double radians = turn * Math.PI / 180;
             // The tiny 1e-9 stops rounding error from pushing an exact whole side up to the next
             // pixel when Ceiling is applied.
-            double cos = Math.Abs(Math.Cos(radians)), sin = Math.Abs(Math.Sin(radians)), side = width * cos + height * sin - 1e-9, down = width * sin + height * cos - 1e-9;
-            int across = (int)Math.Ceiling(side), down_ = (int)Math.Ceiling(down);
+            double cos = Math.Abs(Math.Cos(radians)), sin = Math.Abs(Math.Sin(radians)), exactAcross = width * cos + height * sin - 1e-9, exactDown = width * sin + height * cos - 1e-9;
+            int across = (int)Math.Ceiling(exactAcross), down = (int)Math.Ceiling(exactDown);
             // Kept to the same oddness as the image's own sides, so the shape's middle falls together with the layer's own rather than a pixel off it.
-            return (across + ((across - width) % 2 == 0 ? 0 : 1), down_ + ((down_ - height) % 2 == 0 ? 0 : 1));
+            return (across + ((across - width) % 2 == 0 ? 0 : 1), down + ((down - height) % 2 == 0 ? 0 : 1));
         }
 
         private static CrosshairShape Dot(CrosshairLayer l)

@@ -302,9 +302,9 @@ public static class CrosshairShare
     {
         // Control characters go first, then splitting on spaces with empty entries removed folds
         // runs of spaces and trims both ends.
-        var controls = new string((name ?? string.Empty).Where(c => !char.IsControl(c)).ToArray())
+        var words = new string((name ?? string.Empty).Where(c => !char.IsControl(c)).ToArray())
             .Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var cleaned = string.Join(' ', controls);
+        var cleaned = string.Join(' ', words);
         if (cleaned.Length > 40)
         {
             // Cutting at 40 can leave a trailing space, which is trimmed so the name stays folded.
