@@ -291,32 +291,32 @@ public static partial class HardwareAdvice
     public static IReadOnlyList<string> DriveProblems(PhysicalDrive d)
     {
         ArgumentNullException.ThrowIfNull(d);
-        var outp = new List<string>();
-        if (d.Health is not { } h) return outp;
+        var problems = new List<string>();
+        if (d.Health is not { } h) return problems;
         // Windows' own verdict comes first. Wear, error and heat lines can still follow for the
         // same drive.
         if (h.Status == DriveHealthStatus.Unhealthy)
-            outp.Add(Loc.T($"{d.Name}: Windows reports this drive as failing. Back up your files now and plan to replace it."));
+            problems.Add(Loc.T($"{d.Name}: Windows reports this drive as failing. Back up your files now and plan to replace it."));
         else if (h.Status == DriveHealthStatus.Warning)
-            outp.Add(Loc.T($"{d.Name}: Windows reports a problem with this drive. Back up your files soon and check it with its maker's tool."));
+            problems.Add(Loc.T($"{d.Name}: Windows reports a problem with this drive. Back up your files soon and check it with its maker's tool."));
 
         // The pattern on int? is false for null, so a drive that reports no wear says nothing
         // about it.
         if (h.WearPercent is >= WearReplace)
-            outp.Add(Loc.T($"{d.Name} has used {h.WearPercent}% of its rated life. Back up your files and plan to replace it."));
+            problems.Add(Loc.T($"{d.Name} has used {h.WearPercent}% of its rated life. Back up your files and plan to replace it."));
         else if (h.WearPercent is >= WearTip)
-            outp.Add(Loc.T($"{d.Name} has used {h.WearPercent}% of its rated life. It's fine for now: keep backups of what matters."));
+            problems.Add(Loc.T($"{d.Name} has used {h.WearPercent}% of its rated life. It's fine for now: keep backups of what matters."));
 
         // Loc.T is given the count so it can choose between the singular and plural wording.
         if (h.UncorrectedErrors is > 0)
-            outp.Add(Loc.T(h.UncorrectedErrors.Value,
+            problems.Add(Loc.T(h.UncorrectedErrors.Value,
                 $"{d.Name} has had {h.UncorrectedErrors} error it couldn't correct. Back up your files and check it with its maker's tool.",
                 $"{d.Name} has had {h.UncorrectedErrors} errors it couldn't correct. Back up your files and check it with its maker's tool."));
 
         // 55 °C is past comfortable for disks that spin; SSDs throttle near 80 and are built for it.
         if (h.TemperatureC is { } temp && temp >= (d.Media == DriveMedia.Hdd ? 55 : 70))
-            outp.Add(Loc.T($"{d.Name} is at {temp} °C, hot for a drive. Check the airflow around it (an NVMe drive may need its heatsink)."));
-        return outp;
+            problems.Add(Loc.T($"{d.Name} is at {temp} °C, hot for a drive. Check the airflow around it (an NVMe drive may need its heatsink)."));
+        return problems;
     }
 
     /// <summary>How to say what kind of drive this is, for the "Your drives" window.</summary>
