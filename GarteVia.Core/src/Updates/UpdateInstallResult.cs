@@ -2,7 +2,7 @@ namespace GarteVia.Core.Updates;
 
 /// <summary>
 /// What <see cref="UpdateInstaller.InstallAsync"/> resolved an update to — what the running
-/// appliance shows, and whether it restarts.
+/// app shows, and whether it restarts.
 /// </summary>
 /// <param name="Outcome">How it resolved.</param>
 /// <param name="Message">What to show.</param>

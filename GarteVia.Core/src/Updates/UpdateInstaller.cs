@@ -43,11 +43,11 @@ public sealed class UpdateInstaller
     public static readonly TimeSpan StartTimeout = TimeSpan.FromMinutes(2);
 
     /// <summary>
-    /// The whole sequence, for the <b>running</b> appliance.
+    /// The whole sequence, for the <b>running</b> app.
     /// </summary>
     /// <param name="download">The checked download.</param>
     /// <param name="manifest">What was signed — its <c>Version</c> labels the log lines and messages. The file is checked against it again before use.</param>
-    /// <param name="runningVersion">What the running appliance reports, for the message and the log.</param>
+    /// <param name="runningVersion">What the running app reports, for the message and the log.</param>
     /// <param name="token">Passed to the started copy right after <see cref="AfterUpdateFlag"/>.</param>
     /// <param name="extraArgs">Arguments appended after the token. <c>null</c> means none.</param>
     /// <param name="cancellationToken">Cancels the start.</param>
