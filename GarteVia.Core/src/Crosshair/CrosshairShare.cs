@@ -21,7 +21,7 @@ public static class CrosshairShare
     public const string CodePrefix = "CTC1-";
 
     /// <summary>
-    /// The longest code the mod will look at (64,000 letters). A code is a few kilobytes
+    /// The longest code the app will look at (64,000 letters). A code is a few kilobytes
     /// at most, so anything longer is refused before it's unpacked.
     /// </summary>
     public const int MaxCodeLength = 64_000;
@@ -35,7 +35,7 @@ public static class CrosshairShare
     /// </summary>
     public const int MaxJsonBytes = 1024 * 1024;
 
-    /// <summary>The largest file the mod will look at (8 MB).</summary>
+    /// <summary>The largest file the app will look at (8 MB).</summary>
     public const int MaxFileBytes = 8 * 1024 * 1024;
 
     /// <summary>The most crosshairs a single exported file may count.</summary>
