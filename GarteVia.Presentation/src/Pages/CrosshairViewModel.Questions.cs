@@ -6,7 +6,7 @@ using GarteVia.Core.Localization;
 namespace GarteVia.Presentation.Pages;
 
 /// <summary>
-/// The crosshair page's own questions, built from <c>CrosshairViewModel.13.cs</c>, which comes from
+/// The crosshair page's own questions, built from <c>CrosshairViewModel.OtherRevision.cs</c>, which comes from
 /// another revision of this page and is left out of the build.
 /// </summary>
 public sealed partial class CrosshairViewModel
