@@ -318,14 +318,14 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     /// <summary>
     /// These are the slider bounds, and only the thickness starts above 0.
     /// </summary>
-    public int MaxLength => 30;
-    public int MaxGap => 20;
-    public int MinThickness => 1;
-    public int MaxThickness => 10;
-    public int MaxOutline => 3;
-    public int MaxDot => 10;
-    public int MaxCircle => 30;
-    public int MaxSeeThrough => 90;
+    public int MaxLength => CrosshairDesign.Limits.MaxLength;
+    public int MaxGap => CrosshairDesign.Limits.MaxGap;
+    public int MinThickness => CrosshairDesign.Limits.MinThickness;
+    public int MaxThickness => CrosshairDesign.Limits.MaxThickness;
+    public int MaxOutline => CrosshairDesign.Limits.MaxOutline;
+    public int MaxDot => CrosshairDesign.Limits.MaxDot;
+    public int MaxCircle => CrosshairDesign.Limits.MaxCircle;
+    public int MaxSeeThrough => CrosshairDesign.Limits.MaxSeeThrough;
 
     /// <summary>Save the design in the editor: as the saved design it is editing, under a name typed or its
     /// own name; a design that is not a saved one of your own is kept as a new saved design.</summary>

@@ -177,13 +177,13 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         set => MoveTo(Current.OffsetX, value);
     }
 
-    public static int MinOffset => -50;
-    public static int MaxOffset => 50;
+    public static int MinOffset => -CrosshairSettings.MaxOffset;
+    public static int MaxOffset => CrosshairSettings.MaxOffset;
 
     private void MoveTo(int x, int y)
     {
         // The same limit as MinOffset and MaxOffset. Change them together.
-        var max = 50;
+        var max = CrosshairSettings.MaxOffset;
         (x, y) = (Math.Clamp(x, -max, max), Math.Clamp(y, -max, max));
 
         // When clamping leaves the position as it was, nothing is saved. Dragging past 50 is one
@@ -250,7 +250,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     public bool HasShortcuts => ShortcutRows.Count > 0;
 
     /// <summary>You can add more, up to ten.</summary>
-    public bool CanAddShortcut => Current.Shortcuts.Count < 10 && !IsAddShortcutLocked;
+    public bool CanAddShortcut => Current.Shortcuts.Count < CrosshairSettings.MaxShortcuts && !IsAddShortcutLocked;
 
     /// <summary>A locked plan keeps to one shortcut.</summary>
     public bool IsAddShortcutLocked => Lock.IsLocked && Current.Shortcuts.Count >= 1;
@@ -390,7 +390,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         // once there are ten.
         var restored = now.ToList();
         foreach (var (index, shortcut) in back.OrderBy(b => b.Index))
-            if (restored.Count < 10)
+            if (restored.Count < CrosshairSettings.MaxShortcuts)
                 restored.Insert(Math.Clamp(index, 0, restored.Count), shortcut);
         return restored;
     }

@@ -42,7 +42,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     /// <summary>
     /// 16 is the most layers a design may hold; duplicating checks the same limit.
     /// </summary>
-    private bool CanAddLayer(string kind) => CanEditLayers && CurrentLayers.Count < 16;
+    private bool CanAddLayer(string kind) => CanEditLayers && CurrentLayers.Count < CrosshairDesign.MaxLayers;
 
     [RelayCommand(CanExecute = nameof(CanDuplicateLayer))]
     private void DuplicateLayer()
@@ -70,7 +70,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         SelectedLayerIndex = at;
     }
 
-    private bool CanDuplicateLayer() => CanEditLayers && HasSelectedLayer && CurrentLayers.Count < 16;
+    private bool CanDuplicateLayer() => CanEditLayers && HasSelectedLayer && CurrentLayers.Count < CrosshairDesign.MaxLayers;
 
     [RelayCommand(CanExecute = nameof(CanEditSelectedLayer))]
     private void DeleteLayer()
@@ -234,11 +234,11 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     public int LayerMaxSize => SelectedLayer?.MaxSizeForKind ?? 10;
     public int LayerMinThickness => SelectedLayer?.MinThicknessForKind ?? 1;
 
-    public int MaxLayerOffset => 30;
-    public int MinLayerOffset => -30;
-    public int MaxRectangle => 40;
+    public int MaxLayerOffset => CrosshairLayer.Limits.MaxOffset;
+    public int MinLayerOffset => -CrosshairLayer.Limits.MaxOffset;
+    public int MaxRectangle => CrosshairLayer.Limits.MaxRectangle;
 
-    public int MinLayerOpacity => 10;
+    public int MinLayerOpacity => CrosshairLayer.Limits.MinOpacity;
 
     private void LayersChanged()
     {

@@ -137,9 +137,9 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
     public bool CanEditGlow => GlowOn && !IsGlowLocked;
 
-    public int MaxGlow => 8;
-    public int MinGlowStrength => 10;
-    public int MaxGlowStrength => MaxHistory;
+    public int MaxGlow => CrosshairDesign.Limits.MaxGlow;
+    public int MinGlowStrength => CrosshairDesign.Limits.MinGlowStrength;
+    public int MaxGlowStrength => CrosshairDesign.Limits.MaxGlowStrength;
 
     private void ExtrasChanged()
     {
@@ -203,7 +203,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         SelectLayer(added);
     }
 
-    private bool CanAddImage() => CanEditLayers && Images is not null && Files is not null && CurrentLayers.Count < 16;
+    private bool CanAddImage() => CanEditLayers && Images is not null && Files is not null && CurrentLayers.Count < CrosshairDesign.MaxLayers;
 
     /// <summary>
     /// Swaps the selected image out for another file without losing where it sits or how it is turned; the new picture's longer side takes the old layer's longer side, keeping its own shape.
@@ -223,8 +223,8 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         double ratio = (double)Math.Max(layer.Length, layer.Height) / Math.Max(picture.Width, picture.Height);
         // Each side stays within 1 to 72, so a very thin picture never ends up with a side of
         // nothing.
-        int width = Math.Clamp((int)Math.Round(picture.Width * ratio), 1, 72);
-        int height = Math.Clamp((int)Math.Round(picture.Height * ratio), 1, 72);
+        int width = Math.Clamp((int)Math.Round(picture.Width * ratio), 1, CrosshairLayer.Limits.MaxImage);
+        int height = Math.Clamp((int)Math.Round(picture.Height * ratio), 1, CrosshairLayer.Limits.MaxImage);
 
         EditLayerAt(index, l => l with { Image = picture.Id, Length = width, Height = height });
     }
@@ -310,7 +310,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             || Images?.SizeOf(layer.Image) is not { } picture)
             return layer;
 
-        const int longest = 72;
+        const int longest = CrosshairLayer.Limits.MaxImage;
         double ratio = (double)picture.Height / picture.Width;
         // The side being changed leads and the other follows it: with a 100x50 picture (ratio
         // 0.5), a height of 30 gives a width of 60.

@@ -326,7 +326,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     {
         if (!CanUseFolders) { ShowUpgrade(); return; }
         // The limit of 30 only applies to new folders, so renaming still works at the limit.
-        if (renaming is null && Current.Folders.Count >= 30)
+        if (renaming is null && Current.Folders.Count >= CrosshairFolder.MaxFolders)
         {
             Fail(Loc.T($"That's the most folders ({30.ToString(CultureInfo.CurrentCulture)}). Delete one to make another."));
             return;

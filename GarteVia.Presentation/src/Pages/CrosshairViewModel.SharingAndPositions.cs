@@ -298,7 +298,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 	// ---- Helper positions
 
 	/// <summary>No more than twelve saved offsets.</summary>
-	public bool CanSavePosition => Current.Positions.Count < 12 && !IsNamingPosition;
+	public bool CanSavePosition => Current.Positions.Count < CrosshairSettings.MaxPositions && !IsNamingPosition;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(CanSavePosition))]
@@ -360,7 +360,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 		string name = PositionNameText.Trim();
 		if (name.Length == 0) { PositionMessage = Loc.T("Give it a name first."); return; }
 		// Names are cut to 30 characters, and trailing spaces left by the cut are trimmed.
-		if (name.Length > 30) name = name[..30].TrimEnd();
+		if (name.Length > CrosshairPosition.MaxName) name = name[..CrosshairPosition.MaxName].TrimEnd();
 
 		int x = Current.OffsetX, y = Current.OffsetY;
 		CrosshairPosition? same = Current.Positions.FirstOrDefault(p => p.X == x && p.Y == y);

@@ -353,7 +353,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             "left" => (-1, 0), "right" => (1, 0), "up" => (0, -1), "down" => (0, 1), _ => (0, 0),
         };
         // For example, at OffsetX 50 another "right" stays at 50. Each axis is clamped on its own.
-        const int max = 50;
+        const int max = CrosshairSettings.MaxOffset;
         Save(c => c with
         {
             OffsetX = Math.Clamp(c.OffsetX + dx, -max, max),
