@@ -42,7 +42,7 @@ public sealed partial class CustomProfileCardViewModel
     /// translations can reorder it.
     /// </summary>
     public string CountText => string.Concat(
-        T((long)_profile.TweakIds.Count, $"{_profile.TweakIds.Count} tweak", $"{_profile.TweakIds.Count} tweaks"),
+        T(_profile.TweakIds.Count, $"{_profile.TweakIds.Count} tweak", $"{_profile.TweakIds.Count} tweaks"),
         _profile.SavedUtc > DateTimeOffset.MinValue
             ? " · " + T($"saved {_profile.SavedUtc.ToLocalTime().ToString(T("d MMM yyyy"), Loc.DateCulture)}")
             : string.Empty);

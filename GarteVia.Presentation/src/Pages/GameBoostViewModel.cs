@@ -604,8 +604,7 @@ public sealed partial class GameBoostViewModel : PageViewModel
             {
                 // Rows are matched to saved choices by full path. A program with no path can't be
                 // remembered and always starts unticked.
-                var row = new BoostAppRow(a) { IsSelected = a.Path is not null && _programs.Contains(a.Path) };
-                return row;
+                return new BoostAppRow(a) { IsSelected = a.Path is not null && _programs.Contains(a.Path) };
             }).ToList();
             // Handlers are added only to new rows. Old rows are dropped along with the old list.
             foreach (var row in rows) row.PropertyChanged += OnRowChanged;

@@ -28,7 +28,7 @@ public sealed partial class LowestInputDelayViewModel : ObservableObject, IUsesT
     public const string SetPlanId = "set-timer-resolution";
 
     private static readonly TweakId GlobalId = InputTweaks.GlobalTimerRequests.Id;
-    private static readonly TweakId StartupId = ((DeclarativeTweak)TimerTweaks.TimerHoldAtStartup).Id;
+    private static readonly TweakId StartupId = TimerTweaks.TimerHoldAtStartup.Id;
 
     /// <summary>The local card store that owns the detection/revert flows.</summary>
     private readonly TweakCardStore _cards;

@@ -26,7 +26,7 @@ namespace GarteVia.Presentation.Pages;
 /// </summary>
 public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsWhenShown
 {
-    private static readonly TweakId Id = ((DeclarativeTweak)NetworkToolTweaks.GameQos).Id;
+    private static readonly TweakId Id = NetworkToolTweaks.GameQos.Id;
 
     // Shared loader hosts, kept by full path: marking one by name would raise priority for every
     // program that uses it.
@@ -65,7 +65,7 @@ public sealed partial class NetworkPriorityViewModel : ObservableObject, ILoadsW
         "Windows tags the game's packets (DSCP 46) through a QoS policy. It takes effect after a restart, and each game can be switched off on its own.");
 
     /// <summary>What to expect, from the tweak's declaration.</summary>
-    public IReadOnlyList<string> WhatCanHappen => [.. ((DeclarativeTweak)NetworkToolTweaks.GameQos).WhatCanHappen.Select(w => Loc.T(w))];
+    public IReadOnlyList<string> WhatCanHappen => [.. NetworkToolTweaks.GameQos.WhatCanHappen.Select(w => Loc.T(w))];
 
     /// <summary>Adding a game needs a file chooser; without one the add card is withheld.</summary>
     public bool CanAddGames => picker is not null;

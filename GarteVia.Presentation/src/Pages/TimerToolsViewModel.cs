@@ -335,7 +335,7 @@ public sealed partial class TimerToolsViewModel : ObservableObject, IUsesTweaks
     {
         // The recommendation is 507 µs or a remembered test result, from the hold alone.
         double recommended = _hold.RecommendedMs ?? DefaultRecommendedMs;
-        double? held = _hold.Level != TimerHoldLevel.Off ? _hold.HeldMs : (double?)null;
+        double? held = _hold.Level != TimerHoldLevel.Off ? _hold.HeldMs : null;
         // Only values from 0.5 to 1 ms get their own preset row; held or recommended values
         // outside that range still mark rows but add none.
         if (held is >= 0.5 and <= 1)
