@@ -81,7 +81,7 @@ public sealed partial class SmartDetectionViewModel : PageViewModel
 
             // A card whose status is Unknown or ReadFailed gives null rather than false, so the
             // detection can tell "couldn't read" apart from "off".
-            var gameMode = _cards.Cards.FirstOrDefault(c => c.Id.Value == "fps.game-mode-on") is { StatusKind: not TweakStatusKind.Unknown } card
+            var gameMode = _cards.Cards.FirstOrDefault(c => c.Id == GameModeId) is { StatusKind: not TweakStatusKind.Unknown } card
                 ? card.IsOn : (bool?)null;
 
             // Live reads (registry and the display APIs) go to the background so the UI thread
