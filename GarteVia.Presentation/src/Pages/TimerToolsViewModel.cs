@@ -356,10 +356,10 @@ public sealed partial class TimerToolsViewModel : ObservableObject, IUsesTweaks
         // The held preset is selected automatically, never mid-apply.
         if (!IsApplying)
         {
-            var held2 = Presets.FirstOrDefault(p => p.IsHeld);
-            if (held2 is not null && !ReferenceEquals(held2, SelectedPreset))
+            var heldRow = Presets.FirstOrDefault(p => p.IsHeld);
+            if (heldRow is not null && !ReferenceEquals(heldRow, SelectedPreset))
             {
-                Select(held2);
+                Select(heldRow);
             }
         }
         // After Apply or Release the status already comes from the operation itself, so those
