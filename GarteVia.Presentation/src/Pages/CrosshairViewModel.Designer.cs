@@ -102,7 +102,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     [RelayCommand]
     private void ResetView()
     {
-        PreviewZoom = 8;
+        PreviewZoom = DefaultZoom;
         SetPan(0, 0);
     }
 

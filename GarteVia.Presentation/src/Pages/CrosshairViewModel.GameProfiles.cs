@@ -446,7 +446,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
 
     /// <summary>True while the key button shows the default key, F8, and
     /// has nothing to reset.</summary>
-    public bool IsDefaultKey => KeyName == "F8";
+    public bool IsDefaultKey => KeyName == CrosshairKeys.Default;
 
     [RelayCommand]
     private void StartKeyCapture()
@@ -504,7 +504,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
     {
         KeyProblem = null;
         // Sets the key before ending capture so re-registration uses F8.
-        SetKey("F8");
+        SetKey(CrosshairKeys.Default);
         EndKeyCapture();
     }
 }

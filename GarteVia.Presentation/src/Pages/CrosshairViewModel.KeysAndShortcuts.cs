@@ -35,10 +35,10 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         if (key is >= 0x10 and <= 0x12 or 0x5B or 0x5C or >= 0xA0 and <= 0xA5) return true;
 
         // Alt 1, Ctrl 2, Shift 4, Win 8.
-        uint mods = (uint)((ctrl ? 2 : 0)
-                  | (alt ? 1 : 0)
-                  | (shift ? 4 : 0)
-                  | (win ? 8 : 0));
+        uint mods = (ctrl ? CrosshairHotkey.Control : 0)
+                  | (alt ? CrosshairHotkey.Alt : 0)
+                  | (shift ? CrosshairHotkey.Shift : 0)
+                  | (win ? CrosshairHotkey.Win : 0);
         var hotkey = new CrosshairHotkey(mods, key);
         var problem = hotkey.Problem;
         // The Measure FPS check runs only for a key with no other problem, so a reserved or system

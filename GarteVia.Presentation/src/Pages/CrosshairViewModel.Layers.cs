@@ -116,22 +116,22 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
             if (!value)
                 _glowBeforeOff = Design.GlowLook.Count;
 
-            Edit(d => d with { Glow = value ? (_glowBeforeOff ?? 4) : 0 });
+            Edit(d => d with { Glow = value ? (_glowBeforeOff ?? DefaultGlow) : 0 });
         }
     }
 
     public int GlowSize {
         // While glow is off the slider shows the size it will come back at, not the zero that is
         // stored.
-        get => GlowOn ? Design.GlowLook.Count : (_glowBeforeOff ?? 4);
+        get => GlowOn ? Design.GlowLook.Count : (_glowBeforeOff ?? DefaultGlow);
         // Glow size never drops below 1 here, since 0 is what marks glow as off.
         set { if (!IsGlowLocked && GlowOn) Edit(d => d with { Glow = Math.Max(1, value) }); }
     }
 
     public int GlowStrength {
-        // The stored strength is clamped for display only; a value set outside 10 to MaxHistory is
+        // The stored strength is clamped for display only; a value set outside 10 to MaxGlowStrength is
         // stored as given.
-        get => Math.Clamp(Design.GlowStrength, MinGlowStrength, MaxHistory);
+        get => Math.Clamp(Design.GlowStrength, MinGlowStrength, MaxGlowStrength);
         set { if (!IsGlowLocked && GlowOn) Edit(d => d with { GlowStrength = value }); }
     }
 

@@ -90,7 +90,7 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
                      .Select(id => Tiles.FirstOrDefault(t => t.Id == id))
                      .OfType<CrosshairTileViewModel>()
                      .Where(t => !t.IsLocked)
-                     .Take(6))
+                     .Take(RecentShown))
         {
             RecentTiles.Add(tile);
         }
