@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using GarteVia.Core.Localization;
 using GarteVia.Core.Games;
@@ -25,7 +26,7 @@ public sealed partial class LaunchOptionsViewModel : ObservableObject
         // The game names are taken in catalog order. Game names are assumed to be unique, because
         // Game looks up the first match by name.
         names.AddRange(LaunchOptions.All.Select(g => g.Game));
-        Games = new Items<string>(names);
+        Games = new ReadOnlyCollection<string>(names);
         _shell = shell;
         _toasts = toasts;
         // This throws if the catalog is empty. It starts on the first game.
@@ -61,7 +62,7 @@ public sealed partial class LaunchOptionsViewModel : ObservableObject
         {
             var options = new List<LaunchOptionRow>();
             options.AddRange(Game.Options.Select(o => new LaunchOptionRow(o, Copy)));
-            return new Items<LaunchOptionRow>(options);
+            return new ReadOnlyCollection<LaunchOptionRow>(options);
         }
     }
 
@@ -75,7 +76,7 @@ public sealed partial class LaunchOptionsViewModel : ObservableObject
             // Only the explanation is translated. The option text is shown exactly as it must be
             // typed.
             rows.AddRange(Game.Myths.Select(m => new LaunchMythRow(m.Option, Loc.T(m.Why))));
-            return new Items<LaunchMythRow>(rows);
+            return new ReadOnlyCollection<LaunchMythRow>(rows);
         }
     }
 
