@@ -374,8 +374,8 @@ public sealed class UiConfirmationService : IConfirmationService
         }
 
         // The Secondary button exists only when pausing is possible. This matches Map, where
-        // Secondary means ConfirmAnyway only for a pausable restart. A non-pausable restart falls
-        // to the generic arm, so Primary means ConfirmAnyway.
+        // Secondary means Confirm only for a pausable restart. A non-pausable restart falls
+        // to the generic arm, so Primary means Confirm.
         return new DialogModel(
             Loc.T("Restart now?"),
             Loc.T("Save your work first: open programs will close."),
