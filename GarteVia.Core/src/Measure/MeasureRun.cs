@@ -43,11 +43,7 @@ public sealed class MeasureStore
     {
         try
         {
-            // A null result means nothing has been recorded yet and reads as an empty history.
-            var bytes = store.ReadAllBytes(paths.Measurements);
-            return bytes is null
-                ? new List<MeasureRun>()
-                : JsonSerializer.Deserialize<List<MeasureRun>>(bytes, Options) ?? [];
+            return Read();
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
@@ -62,10 +58,7 @@ public sealed class MeasureStore
         List<MeasureRun> existing;
         try
         {
-            var bytes = store.ReadAllBytes(paths.Measurements);
-            existing = bytes is null
-                ? new List<MeasureRun>()
-                : JsonSerializer.Deserialize<List<MeasureRun>>(bytes, Options) ?? [];
+            existing = Read();
         }
         catch (JsonException)
         {
@@ -77,5 +70,15 @@ public sealed class MeasureStore
         }
         var all = existing.Append(run).TakeLast(Kept).ToList();
         store.WriteAllBytesAtomic(paths.Measurements, JsonSerializer.SerializeToUtf8Bytes(all, Options));
+    }
+
+    /// <summary>The stored history; read and parse errors are left to the caller.</summary>
+    List<MeasureRun> Read()
+    {
+        // A null result means nothing has been recorded yet and reads as an empty history.
+        var bytes = store.ReadAllBytes(paths.Measurements);
+        return bytes is null
+            ? new List<MeasureRun>()
+            : JsonSerializer.Deserialize<List<MeasureRun>>(bytes, Options) ?? [];
     }
 }
