@@ -583,8 +583,8 @@ public sealed partial class TweakCardViewModel : ObservableObject
         HasUndo = result.HasUndo;
         Manual = result.Manual;
         StatusKind = result.Status.Kind;
-        // An Enabled status with no undo means the setting was already as wanted, so the detail
-        // text says there is nothing to undo instead of using the check's text.
+        // AlreadySetByWindows comes only with no undo (a tweak with changes to undo reads Applied),
+        // so the detail text says there is nothing to undo instead of using the check's text.
         StatusDetail = result.Status.Kind == TweakStatusKind.AlreadySetByWindows ? Loc.T("Nothing to undo.") : Translated(result.Status.Detail);
         Advisory = Translated(result.Advisory);
         Note = Translated(result.Note);

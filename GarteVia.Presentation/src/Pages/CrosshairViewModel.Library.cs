@@ -233,9 +233,10 @@ public sealed partial class CrosshairViewModel : PageViewModel, ICrosshairLibrar
         // Only the last delete is remembered. A second delete replaces it, so only the most recent
         // one can be undone.
         _lastDeleted = (saved, index, IsFavourite(saved.Id), inFolders, keys);
-        Save(l => l with { Saved = RemoveAt(l.Saved, index), Folders = [.. l.Folders.Select(f => f with { Items = [.. f.Items.Where(id => id != saved.Id)] })] });
-        // Its keys go too: a shortcut to a mark no one can open any more would just say "unknown" (the undo gives
-        // it a working one back).
+        Save(l => l with { Saved = RemoveAt(l.Saved, index), Folders = [.. l.Folders.Select(f => f with { Items = [.. f.Items.Where(id => id != saved.Id)] })],
+            Shortcuts = [.. l.Shortcuts.Select(to => to.Crosshair == saved.Id ? new CrosshairShortcut(null!) : to)] });
+        // Its keys go too, each slot left empty: a shortcut to a mark no one can open any more would
+        // just say "unknown" (the undo puts it back into the same slot).
         if (keys.Count > 0) ShortcutsChanged();
         Say(Loc.T($"Deleted {saved.Name}."), true);
     }

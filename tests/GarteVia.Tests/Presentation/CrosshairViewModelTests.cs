@@ -53,4 +53,22 @@ public class CrosshairViewModelTests
         Assert.Equal("F9", Saved().Shortcuts.Single().Keys);
         Assert.False(page.IsCapturingKey);
     }
+
+    [Fact]
+    public void Deleting_a_crosshair_frees_its_shortcut_key_and_undo_gives_it_back()
+    {
+        var page = Page();
+        page.CopyCode(page.Presets.Single(t => t.Id == "dot"));
+        page.PastedCode = _desktop.Copied;
+        page.AddFromCodeCommand.Execute(null);
+        var mine = Assert.Single(page.Saved);
+        page.PickShortcutCrosshairCommand.Execute(mine);
+        page.CaptureKey(0x78, false, false, false, false); // F9
+
+        mine.DeleteCommand.Execute(null);
+        Assert.DoesNotContain(Saved().Shortcuts, s => s.Crosshair == mine.Id || s.Keys == "F9");
+
+        page.UndoDeleteCommand.Execute(null);
+        Assert.Equal("F9", Saved().Shortcuts.Single(s => s.Crosshair == mine.Id).Keys);
+    }
 }
